@@ -1,0 +1,7 @@
+// How a tween goes on when it reaches its end.
+public enum TweenMode
+{
+	Once,
+	Loop,
+	PingPong,
+}

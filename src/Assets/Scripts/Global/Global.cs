@@ -1,0 +1,69 @@
+using System;
+using System.Collections;
+using System.Threading;
+using UnityEngine;
+
+// The boot object of scene 0: lives through every scene, hosts coroutines for static code and
+// starts what nothing else starts.
+public class Global : MonoBehaviour
+{
+	public static Global instance;
+
+	// The folder under Resources that holds this edition's assets.
+	public static string ResourceRoot = "Brakes";
+
+	void Awake()
+	{
+		if (instance != null && instance != this)
+		{
+			Destroy(gameObject);
+			return;
+		}
+		instance = this;
+		DontDestroyOnLoad(gameObject);
+	}
+
+	void OnDestroy()
+	{
+		if (instance == this)
+			instance = null;
+	}
+
+	// Runs the action once the wait is over.
+	public static void After(YieldInstruction wait, Action action)
+	{
+		instance.StartCoroutine(AfterWait(wait, action));
+	}
+
+	public static void After(CustomYieldInstruction wait, Action action)
+	{
+		instance.StartCoroutine(AfterWait(wait, action));
+	}
+
+	static IEnumerator AfterWait(object wait, Action action)
+	{
+		yield return wait;
+		action();
+	}
+
+	// A semaphore that a worker thread releases when it is done; the callback then runs on the main thread.
+	public static Semaphore CreateWaiter(Action callback, out Coroutine coroutine)
+	{
+		var waiter = new Semaphore(0, 1);
+		coroutine = instance.StartCoroutine(Wait(waiter, callback));
+		return waiter;
+	}
+
+	public static void ReleaseWaiter(Semaphore waiter)
+	{
+		waiter.Release();
+	}
+
+	static IEnumerator Wait(Semaphore waiter, Action callback)
+	{
+		while (!waiter.WaitOne(0))
+			yield return null;
+		waiter.Close();
+		callback();
+	}
+}
