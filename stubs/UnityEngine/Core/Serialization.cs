@@ -75,6 +75,31 @@ namespace UnityEngine
 				f.SetValue(dst, CopyValue(f.GetValue(src), f.FieldType, map));
 		}
 
+		// Unity's serializer never leaves a serialized field null when it loads an object: strings are
+		// empty, arrays and lists empty, serializable classes (UnityEvents among them) constructed.
+		internal static void FillDefaults(object target, int depth = 0)
+		{
+			if (depth > 7)
+				return;
+			foreach (var f in SerializedFields(target.GetType()))
+			{
+				var t = f.FieldType;
+				var value = f.GetValue(target);
+				if (value == null)
+				{
+					if (t == typeof(string))
+						value = "";
+					else if (t.IsArray)
+						value = Array.CreateInstance(t.GetElementType(), 0);
+					else if (!typeof(Object).IsAssignableFrom(t) && !t.IsValueType)
+						value = NewInstance(t);
+					f.SetValue(target, value);
+				}
+				if (value != null && !(value is Object) && !(value is string) && !t.IsValueType && !t.IsArray && !(value is IList))
+					FillDefaults(value, depth + 1);
+			}
+		}
+
 		internal static object CloneObject(object src, Dictionary<object, object> map)
 		{
 			var dst = NewInstance(src.GetType());
