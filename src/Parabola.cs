@@ -8,7 +8,7 @@ public class Parabola
 
     public Parabola(float yDisplacement)
     {
-        _yDisplacement = yDisplacement;
+        _yDisplacement = this.yDisplacement = yDisplacement;
     }
 
     public float distance

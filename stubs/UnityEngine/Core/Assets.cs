@@ -15,6 +15,7 @@ namespace UnityEngine
 		public static ScriptableObject CreateInstance(Type type)
 		{
 			var so = (ScriptableObject)Serialization.NewInstance(type);
+			Serialization.FillDefaults(so);
 			so.Created();
 			return so;
 		}

@@ -99,6 +99,7 @@ namespace UnityEngine
 			if (type == typeof(Transform) || type == typeof(RectTransform))
 				return transform;
 			var c = (Component)Serialization.NewInstance(type);
+			Serialization.FillDefaults(c);
 			Attach(c);
 			foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
 				foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
