@@ -55,6 +55,8 @@ namespace UnityEngine
 		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
 	}
 
+	public delegate void AdvertisingIdentifierCallback(string advertisingId, bool trackingEnabled, string errorMsg);
+
 	public static class Application
 	{
 		/// <summary>The version the phone reports for the installed app.</summary>
@@ -83,6 +85,13 @@ namespace UnityEngine
 		}
 		public static string dataPath { get { return AppContext.BaseDirectory; } }
 		public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
+
+		/// <summary>Answers at once with the phone's advertising id; true when the request was made.</summary>
+		public static bool RequestAdvertisingIdentifierAsync(AdvertisingIdentifierCallback delegateMethod)
+		{
+			delegateMethod(AdvertisingIdentifier.id, AdvertisingIdentifier.trackingEnabled, string.Empty);
+			return true;
+		}
 
 		public static void OpenURL(string url) { Debug.Log("OpenURL: " + url); }
 

@@ -12,6 +12,21 @@ public class Global : MonoBehaviour
 	// The folder under Resources that holds this edition's assets.
 	public static string ResourceRoot = "Brakes";
 
+	// This edition's extra translation folders, under <ResourceRoot>/Translation/ and Common/Translation/:
+	// each holds a table per language that adds to the main one and overrides its keys. Brakes has none.
+	public string[] additionalTranslationFiles = new string[0];
+	public string[] additionalCommonTranslationFiles = new string[0];
+
+	public string[] GetAdditionalTranslationFiles()
+	{
+		return additionalTranslationFiles;
+	}
+
+	public string[] GetAdditionalCommonTranslationFiles()
+	{
+		return additionalCommonTranslationFiles;
+	}
+
 	void Awake()
 	{
 		if (instance != null && instance != this)

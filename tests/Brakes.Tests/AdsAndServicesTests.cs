@@ -1,0 +1,191 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GoogleMobileAds.Api;
+using GooglePlayGames;
+using GooglePlayGames.BasicApi;
+using UnityEngine;
+using Xunit;
+
+namespace Brakes.Tests
+{
+	// The outside services as the first commit's code meets them: IronSource rewarded video through
+	// AdMediation, AdMob banners through BannerAd, the ad policy through AdConfiguration and RemoteSettings,
+	// the phone through AndroidFramework's wrappers, and Google Play Games sign-in.
+	public class AdsAndServicesTests : EngineTest
+	{
+		public AdsAndServicesTests()
+		{
+			IronSource.ResetTestState();
+			BannerView.MakeBannersLoad(false);
+			PlayGamesPlatform.ResetTestState();
+			new GameObject("Global").AddComponent<Global>();
+		}
+
+		[Fact]
+		public void RewardedVideoIsRefusedUntilOneIsAvailableThenOpensRewardsAndCloses()
+		{
+			var seen = new List<string>();
+			System.Action opened = () => seen.Add("opened");
+			IronSourceEvents.onRewardedVideoAdOpenedEvent += opened;
+			AdMediation.onVideoAvailabilityChanged = available => seen.Add("available:" + available);
+			try
+			{
+				AdMediation.supersonicAppKey = "test-app-key";
+				new GameObject("Ads").AddComponent<AdMediation>();
+				Engine.Step();
+				Assert.True(IronSource.Agent.initialized);
+
+				// None available: the show is refused and the 8 s time-out closes it without a reward.
+				Assert.False(AdMediation.IsRewardedVideoAvailable());
+				AdMediation.ShowRewardedVideo((name, amount) => seen.Add("reward:" + name + ":" + amount), () => seen.Add("closed"), "IAP_Store", "Trial", 1);
+				Engine.Steps(40, 0.25f);
+				Assert.Equal(new[] { "closed", "reward:NoReward:0" }, seen);
+				seen.Clear();
+
+				// The test makes one available: it opens, rewards the placement's amount and closes.
+				IronSource.MakeVideoAvailable("Trial", 1);
+				Engine.Step();
+				Assert.Equal(new[] { "available:True" }, seen);
+				Assert.True(AdMediation.IsRewardedVideoAvailable());
+				Assert.Equal(1, AdMediation.GetRewardAmount("IAP_Store"));
+				seen.Clear();
+
+				AdMediation.ShowRewardedVideo((name, amount) => seen.Add("reward:" + name + ":" + amount), () => seen.Add("closed"), "IAP_Store", "Trial", 1);
+				Engine.Step();
+				Assert.Equal(new[] { "opened", "available:False" }, seen);
+				Engine.Steps(50, 0.25f);
+				Assert.Equal(new[] { "opened", "available:False", "reward:Trial:1", "closed" }, seen);
+				Assert.False(AdMediation.IsRewardedVideoAvailable());
+				Assert.Contains(UnityEngine.Analytics.Analytics.events, e => e.name == "RewardAdSuccess");
+				NoExceptionsLogged();
+			}
+			finally
+			{
+				IronSourceEvents.onRewardedVideoAdOpenedEvent -= opened;
+				AdMediation.onVideoAvailabilityChanged = null;
+			}
+		}
+
+		[Fact]
+		public void BannerFailsToLoadAndRetriesUntilBannersLoad()
+		{
+			AdConfiguration.banners = true;
+			BannerAd.admobBannerAdUnit = "test-banner-unit";
+			BannerAd.ShowBanner(BannerAd.TYPE_STANDARD, BannerAd.POSITION_BOTTOM);
+			var banner = BannerView.lastCreated;
+			Assert.Equal(AdPosition.Bottom, banner.position);
+			Assert.False(banner.visible);
+			Assert.Contains("Log: HandleFailedToReceiveAd event received with message: No fill", Engine.log);
+
+			// BannerAd asks again 30 s later; once the test lets banners load, it is on screen.
+			BannerView.MakeBannersLoad(true);
+			Engine.Steps(125, 0.25f);
+			Assert.Equal(2, banner.loadRequests);
+			Assert.True(banner.visible);
+
+			BannerAd.RemoveBanner();
+			Assert.False(banner.visible);
+		}
+
+		[Fact]
+		public void AdPolicyComesFromTheRemoteSettingsFile()
+		{
+			// No file: every setting keeps its default.
+			AdConfiguration.minimumGames = 5;
+			AdConfiguration.Setup();
+			Assert.Equal(5, AdConfiguration.minimumGames);
+			Assert.Equal(7, RemoteSettings.GetInt("missing", 7));
+
+			File.WriteAllText(Path.Combine(dataFolder, "remote-settings.json"),
+				"{\"ads-banners\": false, \"ads-minimum_games\": 3, \"ads-maximum_seconds\": 240, \"ads-russian_ad_network_allowed\": false}");
+			RemoteSettings.ForceUpdate();
+			Assert.False(AdConfiguration.banners);
+			Assert.Equal(3, AdConfiguration.minimumGames);
+			Assert.Equal(240, AdConfiguration.maximumSeconds);
+			Assert.False(AdConfiguration.russianAdNetworkAllowed);
+
+			// With banners off, BannerAd shows none.
+			var before = BannerView.lastCreated;
+			BannerAd.ShowBanner(0, 0);
+			Assert.Same(before, BannerView.lastCreated);
+			AdConfiguration.banners = true;
+		}
+
+		[Fact]
+		public void AndroidWrappersAnswerFromThePhone()
+		{
+			var activity = android.app.Activity.current;
+			Assert.Equal(Path.Combine(dataFolder, "files"), activity.getFilesDir());
+			Assert.True(Directory.Exists(activity.getFilesDir()));
+			Assert.Equal(Application.temporaryCachePath, activity.getCacheDir());
+			Assert.Equal(Application.identifier, activity.getPackageName());
+			Assert.Equal(28, android.os.Build.GetSdkVersion());
+			Assert.Equal("mounted", android.os.Environment.getExternalStorageState());
+			var country = activity.jo.Call<AndroidJavaObject>("getResources").Call<AndroidJavaObject>("getConfiguration").Get<AndroidJavaObject>("locale").Call<string>("getCountry");
+			Assert.Equal(AndroidPhone.country, country);
+			Assert.Equal(2, country.Length);
+
+			// FileCache keeps its files in the phone's cache dir.
+			var cache = new FileCache("missions", "v2");
+			using (var stream = cache.OpenWrite("list.json"))
+				stream.WriteByte(42);
+			Assert.True(File.Exists(Path.Combine(activity.getCacheDir(), "missions", "v2", "list.json")));
+
+			android.widget.Toast.showText("Saved!");
+			Assert.Contains("Log: Toast: Saved!", Engine.log);
+
+			// A bundle goes through a parcel and back.
+			var bundle = new android.os.Bundle();
+			bundle.putStringArrayList("ITEM_ID_LIST", new[] { "coins_1", "coins_2" });
+			var parcel = android.os.Parcel.obtain();
+			bundle.writeToParcel(parcel, 0);
+			var copy = android.os.Bundle.createFromParcel(parcel);
+			Assert.True(copy.containsKey("ITEM_ID_LIST"));
+			Assert.Equal(new[] { "coins_1", "coins_2" }, copy.getStringArrayList("ITEM_ID_LIST"));
+			Assert.Equal(0, copy.getResponseCode());
+
+			// No other app's service is on the phone; an unknown call warns and answers the default.
+			Assert.False(new android.content.ServiceConnection().Bind(activity.jo, "com.android.vending.billing.InAppBillingService.BIND", "com.android.vending"));
+			Assert.Equal(0L, new AndroidJavaClass("android.os.SystemClock").CallStatic<long>("uptimeMillis"));
+			Assert.Contains(Engine.log, line => line.StartsWith("Warning: AndroidJavaObject: the phone has no answer for android.os.SystemClock.uptimeMillis"));
+		}
+
+		[Fact]
+		public void PlayGamesSignInIsRefusedUntilATestUserSignsIn()
+		{
+			var config = new PlayGamesClientConfiguration.Builder().EnableSavedGames().Build();
+			PlayGamesPlatform.InitializeInstance(config);
+			PlayGamesPlatform.Activate();
+			bool? result = null;
+			PlayGamesPlatform.Instance.Authenticate(ok => result = ok, true);
+			Assert.False(result);
+			Social.localUser.Authenticate(ok => result = ok);
+			Assert.False(result);
+			Assert.False(Social.localUser.authenticated);
+			UIStatus status = UIStatus.Valid;
+			PlayGamesPlatform.Instance.ShowAchievementsUI(s => status = s);
+			Assert.Equal(UIStatus.NotAuthorized, status);
+			Social.ReportProgress("runbronze", 50.0, ok => result = ok);
+			Assert.False(result);
+			Assert.Empty(PlayGamesPlatform.reportedProgress);
+
+			PlayGamesPlatform.LetTestUserSignIn("Tester");
+			Social.localUser.Authenticate(ok => result = ok);
+			Assert.True(result);
+			Assert.Equal("Tester", Social.localUser.userName);
+			Social.ReportProgress("runbronze", 50.0, ok => result = ok);
+			Social.ReportProgress("runbronze", 20.0, null);
+			PlayGamesPlatform.Instance.ShowLeaderboardUI(null, s => status = s);
+			Assert.Equal(50.0, PlayGamesPlatform.reportedProgress["runbronze"]);
+			Assert.Equal(UIStatus.Valid, status);
+			Assert.Equal(new[] { "leaderboards" }, PlayGamesPlatform.screensOpened);
+
+			PlayGamesPlatform.Instance.SignOut();
+			Assert.False(Social.localUser.authenticated);
+
+			// The achievement and leaderboard ids come from <ResourceRoot>/config; with none there are none.
+			Assert.NotNull(GameCenter_GPGSConfig.instance.achievements);
+		}
+	}
+}
