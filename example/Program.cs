@@ -1,6 +1,7 @@
 // The start: does the engine's part and nothing more. It sets the data folder if asked, loads
 // scene 0 and runs frames until Application.Quit or the number of frames given, printing the log.
-//   dotnet run --project example -- [--data <folder>] [--frames <n>]
+// With --server, the game's server stand-in serves the folder over loopback and the game is pointed at it.
+//   dotnet run --project example -- [--data <folder>] [--frames <n>] [--server <folder>]
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -18,6 +19,8 @@ static class Program
 				Engine.dataPath = args[++i];
 			else if (args[i] == "--frames")
 				frames = int.Parse(args[++i]);
+			else if (args[i] == "--server")
+				Environment.SetEnvironmentVariable("BRAKES_SERVER", GameServer.Start(args[++i]));
 		}
 		const float step = 1f / 60f;
 		var clock = Stopwatch.StartNew();
@@ -34,6 +37,7 @@ static class Program
 					Thread.Sleep(TimeSpan.FromSeconds(ahead));
 			}
 		}
+		GameServer.Stop();
 		Console.WriteLine("Stopped after " + Time.frameCount + " frames in scene " + SceneManager.GetActiveScene().buildIndex + " (" + SceneManager.GetActiveScene().name + ")");
 		return 0;
 	}

@@ -15,6 +15,8 @@ public class CloudConfig
 	public string messagesFolderUri;
 	public string missionsConfigUri;
 	public string xpromoconfigUri;
+	// The remote settings that CloudSettings reads: a JSON object of keys and values.
+	public string settingsUri;
 	// A replay's address, with {0} for its id.
 	public string replayFetchUri;
 	public string replaySubmitUri;
@@ -65,6 +67,7 @@ public class CloudConfig
 		config.messagesFolderUri = Read(json, "messagesFolderUri", configUri);
 		config.missionsConfigUri = Read(json, "missionsConfigUri", configUri);
 		config.xpromoconfigUri = Read(json, "xpromoconfigUri", configUri);
+		config.settingsUri = Read(json, "settingsUri", configUri);
 		config.replayFetchUri = Read(json, "replayFetchUri", configUri);
 		config.replaySubmitUri = Read(json, "replaySubmitUri", configUri);
 		return config;

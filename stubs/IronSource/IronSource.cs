@@ -44,9 +44,10 @@ public class IronSource
 			Send(0f, () => IronSourceEvents.RaiseAvailabilityChanged(true));
 	}
 
-	/// <summary>Test hook: back to no video and no pending message (the SDK stays initialized, as the app process does).</summary>
+	/// <summary>Test hook: back to no video, no pending message and no listener (the SDK stays initialized, as the app process does).</summary>
 	public static void ResetTestState()
 	{
+		IronSourceEvents.ClearListeners();
 		videoAvailable = false;
 		rewardName = null;
 		rewardAmount = 0;

@@ -13,9 +13,26 @@ public class IronSourceEvents : MonoBehaviour
 	public static event Action<bool> onRewardedVideoAvailabilityChangedEvent;
 	public static event Action<IronSourceError> onInterstitialAdLoadFailedEvent;
 
+	// The SDK's message object lives through scene loads, as the app's ad session does.
+	void Awake()
+	{
+		DontDestroyOnLoad(gameObject);
+	}
+
 	void Update()
 	{
 		IronSource.DeliverDue();
+	}
+
+	// A new app process: nobody listens yet.
+	internal static void ClearListeners()
+	{
+		onRewardedVideoAdOpenedEvent = null;
+		onRewardedVideoAdStartedEvent = null;
+		onRewardedVideoAdRewardedEvent = null;
+		onRewardedVideoAdClosedEvent = null;
+		onRewardedVideoAvailabilityChangedEvent = null;
+		onInterstitialAdLoadFailedEvent = null;
 	}
 
 	internal static void RaiseOpened() { onRewardedVideoAdOpenedEvent?.Invoke(); }

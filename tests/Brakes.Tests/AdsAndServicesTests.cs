@@ -31,9 +31,11 @@ namespace Brakes.Tests
 			AdMediation.onVideoAvailabilityChanged = available => seen.Add("available:" + available);
 			try
 			{
-				AdMediation.supersonicAppKey = "test-app-key";
-				new GameObject("Ads").AddComponent<AdMediation>();
-				Engine.Step();
+				// A fresh start of the app: scene 0's Global sets the key and its AdMediation starts the SDK.
+				AdMediation.bSupersonicStarted = false;
+				Object.DestroyImmediate(Global.instance.gameObject);
+				UnityEngine.SceneManagement.SceneManager.LoadScene(0);
+				Engine.Steps(2);
 				Assert.True(IronSource.Agent.initialized);
 
 				// None available: the show is refused and the 8 s time-out closes it without a reward.

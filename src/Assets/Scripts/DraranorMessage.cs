@@ -509,6 +509,7 @@ public class DraranorMessages
             delegateLookup.Add( "Deeplink", Deeplink );
 
             delegateLookup.Add( "Notification", AddNotification );
+            delegateLookup.Add( "RemoveNotification", RemoveNotification );
 
             delegateLookup.Add( "Popup", ShowPopup );
 

@@ -707,7 +707,7 @@ public class GameData
 			if(GetCostumePurchased(i)) continue;
 			if(i == GetCostume(GetDriver())) continue;
 			// exclude specials
-			if(costume.specialAbility != CostumeItemInfo.Special.None) continue;
+			if(costume.specialAbility != CrashEffect.Effect.None) continue;
 			// only opt in, everything else excluded by default
 			if(!costume.available_prizepool) continue;
 			// Costume promos are tied to purchases of vehicles

@@ -17,6 +17,10 @@ public class Global : MonoBehaviour
 	public string[] additionalTranslationFiles = new string[0];
 	public string[] additionalCommonTranslationFiles = new string[0];
 
+	// The ad networks' keys for this edition, set in scene 0.
+	public string supersonicAppKey = "";
+	public string admobBannerAdUnit = "";
+
 	public string[] GetAdditionalTranslationFiles()
 	{
 		return additionalTranslationFiles;
@@ -36,6 +40,9 @@ public class Global : MonoBehaviour
 		}
 		instance = this;
 		DontDestroyOnLoad(gameObject);
+		AdMediation.supersonicAppKey = supersonicAppKey;
+		BannerAd.admobBannerAdUnit = admobBannerAdUnit;
+		AdConfiguration.Setup();
 	}
 
 	void OnDestroy()

@@ -53,7 +53,7 @@ public class PickupManager : MonoBehaviour
 			switch (type)
 			{
 				case PickupType.CrashEffectPickup:
-					if (GameManager.instance.currentCrashEffect != CrashEffect.CrashEffectType.None)
+					if (GameManager.instance.currentCrashEffect != CrashEffect.Effect.None)
 					{
 						return false;
 					}

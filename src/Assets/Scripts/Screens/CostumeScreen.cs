@@ -163,7 +163,7 @@ public class CostumeScreen : TabSelectionScreen
 
     private int TierIndexOf(CostumeItemInfo data)
     {
-        return data.specialAbility > CrashEffect.None ? 2 : (data.premium ? 1 : 0);
+        return data.specialAbility > CrashEffect.Effect.None ? 2 : (data.premium ? 1 : 0);
     }
 
     protected override void CreateSets()

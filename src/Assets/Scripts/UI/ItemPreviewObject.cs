@@ -6,9 +6,6 @@ public class ItemPreviewObject : MonoBehaviour
 {
 	public Behaviour[] interactionControls = new Behaviour[0];
 
-	public ItemPreviewSystem.ItemType type;
-	public int index = -1;
-
 	public bool interactible { get; private set; }
 
 	public void SetInteractible(bool on)

@@ -75,8 +75,6 @@ public class ItemPreviewSystem : MonoBehaviour
 		}
 
 		ItemPreviewObject preview = Instantiate(Resources.Load<GameObject>(Global.ResourceRoot + PREVIEW_PATH + previewName)).GetComponent<ItemPreviewObject>();
-		preview.type = type;
-		preview.index = index;
 		preview.name = previewName + "_" + index;
 		item.transform.SetParent(preview.transform, false);
 

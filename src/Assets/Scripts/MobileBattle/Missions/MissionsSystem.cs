@@ -1597,11 +1597,11 @@ public class MissionsSystem : MonoBehaviour
             }
 
             if(userAchSet.missions_.Count >= set.activeCount_)
-                return;
+                continue;
 
             // Assign new missions
             if(!shouldAssignNewMissions)
-                return;
+                continue;
 
             List<Achievement> potentialMissions = new List<Achievement>(set.achievements_.Count);
 
@@ -2028,7 +2028,7 @@ public class MissionsSystem : MonoBehaviour
         }
         else
         {
-            if (statMods_.Count > 0 && (System.DateTime.Now - user_.lastProcessed_).Seconds > 3)
+            if (statMods_.Count > 0 && (System.DateTime.UtcNow - user_.lastProcessed_).TotalSeconds > 3)
             {
                 ApplyStatMods();
 
@@ -2154,7 +2154,7 @@ public class MissionsSystem : MonoBehaviour
                 // the for-days streak stat
                 if (forDaysStreak.roundDay_ == day - 1)
                     forDaysStreak.value_ += 1;
-                else if (forDaysStreak.roundDay_ > day - 1)
+                else if (forDaysStreak.roundDay_ < day - 1)
                     forDaysStreak.value_ = 1;
 
                 // remember the round this was last applied
@@ -2361,7 +2361,7 @@ public class MissionsSystem : MonoBehaviour
                                         case Comparison.GreaterEqual: ratios.Add((float)value / (float)c.value_); break;
                                         case Comparison.Less: 
                                         case Comparison.LessEqual: ratios.Add(value < c.value_ ? 1 : 0); break;
-                                        case Comparison.NotEqual: ratios.Add(value == c.value_ ? 1 : 0); break;
+                                        case Comparison.NotEqual: ratios.Add(value != c.value_ ? 1 : 0); break;
                                     }
                                 }
                                 else
