@@ -71,7 +71,7 @@ public class DynamicDialog
         var header = dialog.Find( "Header" );
         if( header != null ) {
             headerObj = header.gameObject;
-            headerTxt = headerObj.GetComponentInChildren<Text>();
+            headerTxt = headerObj.GetComponentInChildren<Text>(true);
         } else {
             headerObj = null;
         }
@@ -82,14 +82,14 @@ public class DynamicDialog
         messageImg = new ImageField( dialog.Find( "Content/ImageField" ) );
 
         var options = dialog.Find( "Options" );
-        buttonBtns = options.GetComponentsInChildren<Button>();
+        buttonBtns = options.GetComponentsInChildren<Button>(true);
 
         buttonObjs = new GameObject[ buttonBtns.Length ];
         buttonTxts = new Text[ buttonBtns.Length ];
         buttonImgs = new ImageField[ buttonBtns.Length ];
 
         for( int i = 0; i < buttonBtns.Length; ++i ) {
-            buttonTxts[i] = buttonBtns[i].GetComponentInChildren<Text>();
+            buttonTxts[i] = buttonBtns[i].GetComponentInChildren<Text>(true);
             buttonObjs[i] = buttonBtns[i].gameObject;
 
             var iField = buttonBtns[i].transform.Find( "ImageField" );

@@ -27,8 +27,13 @@ namespace Brakes.Tests
 			CopyFolder(Path.Combine(AppContext.BaseDirectory, "Data", "Server"), served);
 			server = GameServer.Start(served);
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, server);
+			// A fresh app process: XPromo has made no notification yet.
+			typeof(XPromo).GetField("xpromoNotification", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			typeof(XPromo).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			SceneManager.LoadScene(0);
 			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
+			// The start fetches the settings, then the messages they name.
+			StepUntil(() => CloudSettings.GetString("messages", "") != "");
 		}
 
 		// What the server gave stays in the game's statics: leave them as a run without a server has them.
@@ -106,8 +111,6 @@ namespace Brakes.Tests
 			CloudSettings.onRefresh += onRefresh;
 			try
 			{
-				CloudSettings.Refresh();
-				StepUntil(() => refreshed == 1);
 				Assert.Equal(1.5f, CloudSettings.GetFloat("powerups-chance-scaler", 1f));
 				Assert.False(CloudSettings.GetBoolean("gameover-banner-watchad", true));
 				Assert.True(CloudSettings.GetBoolean("gameover-banner-coins", true));
@@ -116,7 +119,7 @@ namespace Brakes.Tests
 				// No server set: the callers' own defaults.
 				Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
 				CloudSettings.Refresh();
-				Assert.Equal(2, refreshed);
+				Assert.Equal(1, refreshed);
 				Assert.Equal(1f, CloudSettings.GetFloat("powerups-chance-scaler", 1f));
 				Assert.Equal("default", CloudSettings.GetString("messages", "default"));
 			}
@@ -227,12 +230,12 @@ namespace Brakes.Tests
 			DraranorMessages.showPopup += onPopup;
 			try
 			{
-				XPromo.SetupXPromoNotification();
 				StepUntil(() => Note("PLAY_XPROMO") != null);
 				var note = Note("PLAY_XPROMO");
 				Assert.Equal("Other Game", note.GetTitle());
 				Assert.NotNull(XPromo.instance.xPromoSprite);
 
+				popups.Clear();
 				note.onTap();
 				var popup = Assert.Single(popups);
 				Assert.Equal("Try Other Game, from the makers of Brakes.", popup.GetBody());

@@ -800,7 +800,7 @@ public class GameData
 		int owned = 0;
 		for(int i = 0; i < vehicles.Length; ++i)
 		{
-			if(GetVehicleAvailable(i))
+			if(GetVehicleAvailable(vehicles[i].index))
 			{
 				owned++;
 			}
@@ -817,7 +817,7 @@ public class GameData
 		int owned = 0;
 		for(int i = 0; i < costumes.Length; ++i)
 		{
-			if(GetCostumeAvailable(i))
+			if(GetCostumeAvailable(costumes[i].index))
 			{
 				owned++;
 			}
@@ -1194,10 +1194,15 @@ public class GameData
 	}
 	private void BufferRead(BinaryReader bin, byte [] buffer, int count)
 	{
-		int read = bin.Read(buffer, 0, count);
-		if(read < count)
+		int read = 0;
+		while(read < count)
 		{
-			throw new IOException();
+			int chunk = bin.Read(buffer, read, count - read);
+			if(chunk <= 0)
+			{
+				throw new IOException();
+			}
+			read += chunk;
 		}
 	}
 	private bool Load_v_0_X(BinaryReader bin, ushort versionMajor, ushort versionMinor)
@@ -1393,7 +1398,7 @@ public class GameData
 			bool bCostumeSetUnlocked = (current.costumeSetsUnlocked[i / 8] >> (i & 0x7) & 1) != 0x0;
 			if(bCostumeSetUnlocked) continue;
 			
-			VehicleInfo [] availablePrizeCar = GetEligiblePrizeCars(i);
+			CostumeItemInfo [] availablePrizeCar = GetEligiblePrizeCostumes(i);
 			if(availablePrizeCar.Length > 0) continue;
 			Analytics.UnlockedAllCostumesInTheme(maps[i].theme.themeUIname);
 			current.costumeSetsUnlocked[i / 8] |= (byte)(1 << (i & 0x7));
@@ -1404,7 +1409,7 @@ public class GameData
 			bool bVehicleSetUnlocked = (current.vehicleSetsUnlocked[i / 8] >> (i & 0x7) & 1) != 0x0;
 			if(bVehicleSetUnlocked) continue;
 			
-			CostumeItemInfo [] availablePrizeCar = GetEligiblePrizeCostumes(i);
+			VehicleInfo [] availablePrizeCar = GetEligiblePrizeCars(i);
 			if(availablePrizeCar.Length > 0) continue;
 			Analytics.UnlockedAllVehiclesInTheme(maps[i].theme.themeUIname);
 			current.vehicleSetsUnlocked[i / 8] |= (byte)(1 << (i & 0x7));

@@ -45,6 +45,12 @@ public class Global : MonoBehaviour
 		AdConfiguration.Setup();
 	}
 
+	void Start()
+	{
+		CloudSettings.Refresh(DraranorMessages.GetMessagesFromServer);
+		XPromo.SetupXPromoNotification();
+	}
+
 	void OnDestroy()
 	{
 		if (instance == this)

@@ -45,7 +45,7 @@ public class PurchasePacks {
 
 	
 	static Dictionary<string, Pack> packs = new Dictionary<string, Pack>();
-	static Dictionary<string, Dictionary<string, Pack>> itemsInPacks;
+	static Dictionary<string, Dictionary<string, Pack>> itemsInPacks = new Dictionary<string, Dictionary<string, Pack>>();
 	static Pack[] _cachedList = null;
 
 	public static Pack[] GetAllPacks() {
