@@ -27,13 +27,12 @@ namespace Brakes.Tests
 		// The game scene from the start, with the run's singletons (each from its prefab if the scene has none).
 		static Vehicle ShowVehicle()
 		{
-			SceneManager.LoadScene(0);
-			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
-			// The save game and missions, as Global starts them.
-			GameData.Load();
-			if (MissionsSystem.instance == null) BrakesMissions.Create();
 			// Vehicle.Awake loads its paint untyped; the stand-in's loader finds art only by type (for now).
 			Resources.Load<Material>("Materials/CarPaint");
+			GameData.Load(); // the save game and (below) the missions, as Global starts them
+			SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
+			if (MissionsSystem.instance == null) BrakesMissions.Create();
 			if (TimeScaleController.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/World/TimeScaleController"));
 			if (AudioManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/Audio/AudioManager"));
 			if (FXManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/FX/FXManager"));
@@ -114,7 +113,9 @@ namespace Brakes.Tests
 		public void AGroundContactCrashesTheVehicleAndThrowsTheDriver()
 		{
 			var vehicle = ShowVehicle();
+			var cameras = CameraManager.instance ?? GameObject.Find("CameraRig").AddComponent<CameraManager>();
 			Start(vehicle);
+			Assert.Equal(vehicle.rBody.position.z - 8f, cameras.activeCamera.transform.position.z, 1);
 			int crashes = 0, rests = 0;
 			System.Action crashed = () => crashes++, rested = () => rests++;
 			Vehicle.onVehicleCrashed += crashed;
@@ -137,6 +138,12 @@ namespace Brakes.Tests
 				Assert.NotEmpty(driver.limbs);
 				Assert.All(driver.limbs, limb => Assert.Equal(thrown, limb.velocity));
 				Assert.Equal(DriverHead.Expression.Shock, driver.head.currentExpression);
+
+				// The camera follows the thrown driver.
+				driver.pelvis.position += new Vector3(0f, 3f, 20f);
+				Engine.Step(0.02f);
+				Assert.Equal(CameraManager.CameraState.Crashed, cameras.state);
+				Assert.Equal(driver.pelvis.position.z - 8f, cameras.activeCamera.transform.position.z, 1);
 
 				// The ragdoll lands and lies still: the driver has come to rest.
 				driver.pelvis.velocity = Vector3.zero;

@@ -52,6 +52,17 @@ public class CameraManager : MonoBehaviour
 		instance = this;
 		activeCamera = GetComponentInChildren<Camera>();
 		camXForm = activeCamera.transform;
+
+		// Unset, the camera follows with CameraSettings' defaults and stays put over a cliff.
+		if (settings == null || settings.Length == 0)
+		{
+			CameraSettings cliffed = new CameraSettings();
+			cliffed.state = CameraState.Cliffed;
+			cliffed.doTrack = false;
+			CameraSettings crashed = new CameraSettings();
+			crashed.state = CameraState.Crashed;
+			settings = new CameraSettings[] { new CameraSettings(), crashed, cliffed };
+		}
 	}
 
 	void OnEnable()
