@@ -1,5 +1,5 @@
 // Stand-in for the Google Play Games plugin's PlayGamesPlatform (namespace GooglePlayGames), written from
-// its callers GameCenter_GPGSManager.cs, PlayGamesScreen.cs and PlayGamesWidget.cs. No Google account is
+// its callers GameCenter_GPGSManager.cs, PlayGamesScreen.cs, PlayGamesWidget.cs and Leaderboards.cs. No Google account is
 // on the phone: sign-in fails unless a test lets a user sign in (LetTestUserSignIn). What a signed-in
 // player reports (achievement progress, scores) and the Play Games screens opened are kept in memory for
 // tests to read. Answers come back at once, on the caller's thread.
@@ -119,6 +119,18 @@ namespace GooglePlayGames
 			callback?.Invoke(true);
 		}
 
+		// The board as this phone knows it: only the signed-in player's own best score (no other players here).
+		public void LoadScores(string leaderboardID, Action<IScore[]> callback)
+		{
+			long best;
+			if (signedInUser == null || !reportedScores.TryGetValue(leaderboardID, out best))
+			{
+				callback?.Invoke(new IScore[0]);
+				return;
+			}
+			callback?.Invoke(new IScore[] { new PlayGamesScore(leaderboardID, best, signedInUser, 1) });
+		}
+
 		public void ShowAchievementsUI(Action<UIStatus> callback)
 		{
 			ShowScreen("achievements", callback);
@@ -140,6 +152,22 @@ namespace GooglePlayGames
 			screensOpened.Add(screen);
 			callback?.Invoke(UIStatus.Valid);
 		}
+	}
+
+	public class PlayGamesScore : IScore
+	{
+		public PlayGamesScore(string leaderboardID, long value, string userID, int rank)
+		{
+			this.leaderboardID = leaderboardID;
+			this.value = value;
+			this.userID = userID;
+			this.rank = rank;
+		}
+
+		public string leaderboardID { get; private set; }
+		public long value { get; private set; }
+		public string userID { get; private set; }
+		public int rank { get; private set; }
 	}
 
 	public class PlayGamesLocalUser : ILocalUser

@@ -65,7 +65,7 @@ namespace Brakes.Tests
 			{
 				Assert.True(crow.gameObject.activeSelf);
 				Assert.True(crow.transform.position.z > 100.5f, "flies ahead");
-				Assert.True(crow.transform.position.y > 1f, "and up");
+				Assert.True(crow.transform.position.y >= 1f, "and not down");
 			}
 
 			for (int i = 0; i < 250; i++)

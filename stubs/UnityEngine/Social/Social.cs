@@ -1,6 +1,6 @@
 // Stand-in for Unity's social API (UnityEngine.Social and UnityEngine.SocialPlatforms), written from its
-// callers GameCenter_GPGSManager.cs (Social.localUser.authenticated / Authenticate) and the imports of
-// AdMediation.cs and GameCenter_GPGSConfig.cs. Until a platform is activated (PlayGamesPlatform.Activate)
+// callers GameCenter_GPGSManager.cs (Social.localUser.authenticated / Authenticate), Leaderboards.cs
+// (Social.LoadScores) and the imports of AdMediation.cs and GameCenter_GPGSConfig.cs. Until a platform is activated (PlayGamesPlatform.Activate)
 // the active platform is the phone's own, where no user can sign in.
 using System;
 
@@ -13,11 +13,21 @@ namespace UnityEngine.SocialPlatforms
 		void Authenticate(Action<bool> callback);
 	}
 
+	// A score on a leaderboard: who (the player's id), how much and the place on the board (1 = best).
+	public interface IScore
+	{
+		string leaderboardID { get; }
+		long value { get; }
+		string userID { get; }
+		int rank { get; }
+	}
+
 	public interface ISocialPlatform
 	{
 		ILocalUser localUser { get; }
 		void ReportProgress(string achievementID, double progress, Action<bool> callback);
 		void ReportScore(long score, string board, Action<bool> callback);
+		void LoadScores(string leaderboardID, Action<IScore[]> callback);
 	}
 
 	// The platform Unity has when none is activated: sign-in is not supported, so it always fails.
@@ -35,6 +45,7 @@ namespace UnityEngine.SocialPlatforms
 
 		public void ReportProgress(string achievementID, double progress, Action<bool> callback) { callback?.Invoke(false); }
 		public void ReportScore(long score, string board, Action<bool> callback) { callback?.Invoke(false); }
+		public void LoadScores(string leaderboardID, Action<IScore[]> callback) { callback?.Invoke(new IScore[0]); }
 	}
 }
 
@@ -62,6 +73,11 @@ namespace UnityEngine
 		public static void ReportScore(long score, string board, Action<bool> callback)
 		{
 			Active.ReportScore(score, board, callback);
+		}
+
+		public static void LoadScores(string leaderboardID, Action<IScore[]> callback)
+		{
+			Active.LoadScores(leaderboardID, callback);
 		}
 	}
 }

@@ -2,13 +2,23 @@ using System;
 using UnityEngine;
 
 // The end-of-run screen (HUDManager's "GameOverScreen" child). Showing it tells whoever listens that
-// the run is over: props fall silent, the costume trail stops, the score animates.
-public class GameOverScreen : MonoBehaviour
+// the run is over: props fall silent, the costume trail stops, the score animates. What the screen does
+// with the run (its stats, its buttons) is in GameOverScreen.Flow.cs.
+public partial class GameOverScreen : MonoBehaviour
 {
 	public static event Action onDisplayed;
 
+	partial void BindButtons();
+	partial void ShowRunResult();
+
+	void Awake()
+	{
+		BindButtons();
+	}
+
 	void OnEnable()
 	{
+		ShowRunResult();
 		if (onDisplayed != null)
 		{
 			onDisplayed();

@@ -65,7 +65,7 @@ public class ReplayFunctions {
 
     public static void WriteFixedPoint( float v, BinaryWriter bin ) {
         v *= 1 << 15;
-        short s = (short)v;
+        short s = (short)Mathf.Clamp( v, short.MinValue, short.MaxValue ); // 1.0 is the top of the range, not -1
         bin.Write( s );
     }
 
@@ -77,7 +77,7 @@ public class ReplayFunctions {
 
     public static void WriteUnsignedFixedPoint( float v, BinaryWriter bin ) {
         v *= 1 << 16;
-        ushort u = (ushort)v;
+        ushort u = (ushort)Mathf.Clamp( v, 0, ushort.MaxValue ); // 1.0 is the top of the range, not 0
         bin.Write( u );
     }
 
@@ -311,6 +311,30 @@ public class ReplayFunctions {
             }
         }
         bin.Write( b );
+    }
+    
+    public static void DecodeRotAndAngVel( BinaryReader bin, out Quaternion rot, out Vector3 angVel, Vector3 minAngVel, Vector3 maxAngVel ) { //decode rotation and angular velocity from 9 bytes
+        
+        byte[] b = bin.ReadBytes( 9 );
+        uint[] packed = new uint[3];
+        for ( int i = 0; i < 3; ++i ) {
+            for ( int j = 0; j < 3; ++j ) {
+                packed[i] |= (uint)b[i * 3 + j] << ( j * 8 );
+            }
+        }
+        
+        Vector3 qv;
+        qv.x = ( (float)( ( packed[0] >> ( 12 * 0 ) ) & 0xFFF ) - 0x800 ) / 0x7FF;
+        qv.y = ( (float)( ( packed[0] >> ( 12 * 1 ) ) & 0xFFF ) - 0x800 ) / 0x7FF;
+        qv.z = ( (float)( ( packed[1] >> ( 12 * 0 ) ) & 0xFFF ) - 0x800 ) / 0x7FF;
+        rot = FixedToQuaternion( qv );
+        
+        angVel.x = (float)( ( packed[1] >> ( 12 * 1 ) ) & 0xFFF ) / 0xFFF;
+        angVel.y = (float)( ( packed[2] >> ( 12 * 0 ) ) & 0xFFF ) / 0xFFF;
+        angVel.z = (float)( ( packed[2] >> ( 12 * 1 ) ) & 0xFFF ) / 0xFFF;
+        for ( int i = 0; i < 3; ++i ) { //remap angular velocity
+            angVel[i] = angVel[i] * ( maxAngVel[i] - minAngVel[i] ) + minAngVel[i];
+        }
     }
     
     public static void EncodePositions( BinaryWriter bin, float[] timestamps, Vector3[] positions ) { //encode an array of positions relative to an interpolated line

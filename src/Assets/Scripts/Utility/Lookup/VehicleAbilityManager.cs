@@ -242,7 +242,6 @@ public class VehicleAbilityManager : MonoBehaviour
 
 	void AddArmor(int points)
 	{
-		bool wasOn = armorPoints > 0;
 		armorPoints = Mathf.Min(maxArmorPoints, armorPoints + points);
 		durations[(int)Vehicle.Ability.Armor] = armorPoints;
 		if (armorPoints > 0)
