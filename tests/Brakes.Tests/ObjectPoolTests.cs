@@ -38,6 +38,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void CrowsFromATriggerFlyOffAndReturnToThePool()
 		{
+			UnityEngine.Random.InitState(7);
 			var spawner = Spawn("Brakes/Hazards/CrowSpawner");
 			var trigger = Spawn("Brakes/Hazards/CrowTrigger");
 			trigger.transform.position = new Vector3(0f, 0f, 100f);
