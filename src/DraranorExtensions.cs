@@ -32,6 +32,12 @@ public static class DraranorExtensions
 		return children.ToArray();
 	}
 
+	// The objects of the direct children of an object, in order, the inactive ones too.
+	public static GameObject[] GetChildren(this GameObject parent)
+	{
+		return System.Array.ConvertAll(parent.transform.GetChildren(true), child => child.gameObject);
+	}
+
 	// The component T on the object at a path under a transform ("Item/Text"); null, with an error
 	// in the log, when the path or the component is missing.
 	public static T Get<T>(this Transform root, string path) where T : Component

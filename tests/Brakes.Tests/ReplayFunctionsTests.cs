@@ -65,8 +65,8 @@ namespace Brakes.Tests
 		[Fact]
 		public void FixedPointValuesVectorsAndQuaternionsComeBack()
 		{
-			var signed = new[] { -1f, -0.5f, 0f, 0.3f, 0.99f };
-			var unsigned = new[] { 0f, 0.25f, 0.999f };
+			var signed = new[] { -1f, -0.5f, 0f, 0.3f, 0.99f, 1f };
+			var unsigned = new[] { 0f, 0.25f, 0.999f, 1f };
 			var min = new Vector3(-10, 0, 5);
 			var max = new Vector3(10, 2, 6);
 			var inRange = new Vector3(3.3f, 1.5f, 5.2f);
@@ -95,6 +95,29 @@ namespace Brakes.Tests
 			Near(rotation, ReplayFunctions.ReadQuaternion(bin, true, false), 1f / 32768);
 			Assert.Equal(rotation, ReplayFunctions.ReadQuaternion(bin, false, false));
 			Near(rotation, ReplayFunctions.ReadQuaternion(bin, false, true), 1e-6f);
+		}
+
+		[Fact]
+		public void RotationsAndAngularVelocitiesPackedInNineBytesComeBack()
+		{
+			var min = new Vector3(-4, -1, 0);
+			var max = new Vector3(4, 3, 2);
+			var rotations = new[] { Quaternion.identity, Quaternion.Euler(30, -70, 15), new Quaternion(-0.2f, -0.4f, -0.1f, -0.8888194f) };
+			var angVels = new[] { min, max, new Vector3(1.5f, 0.2f, 1.9f) };
+
+			var bin = RoundTrip(b =>
+			{
+				for (int i = 0; i < rotations.Length; i++)
+					ReplayFunctions.EncodeRotAndAngVel(b, rotations[i], angVels[i], min, max);
+			});
+
+			Assert.Equal(27, bin.BaseStream.Length);
+			for (int i = 0; i < rotations.Length; i++)
+			{
+				ReplayFunctions.DecodeRotAndAngVel(bin, out Quaternion rotation, out Vector3 angVel, min, max);
+				Near(rotations[i], rotation, 1e-3f);
+				Near(angVels[i], angVel, 8f / 0xFFF);
+			}
 		}
 
 		[Fact]

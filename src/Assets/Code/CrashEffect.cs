@@ -12,4 +12,14 @@ public class CrashEffect : ScriptableObject
 		Rocket,
 		Bomb
 	}
+
+	public Sprite icon;
+	// The translation key of the message shown when the effect is picked up.
+	public string pickupMessage;
+
+	// The data of an effect (Resources: CrashEffects/Data/<effect>).
+	public static CrashEffect GetEffectData(Effect effect)
+	{
+		return Resources.Load<CrashEffect>(Global.ResourceRoot + "/CrashEffects/Data/" + effect);
+	}
 }

@@ -178,7 +178,7 @@ public abstract class BaseReplay {
         ReplayFunctions.WriteInt16List( fxItems.ConvertAll( fx => fx.type ), bin );
         foreach ( FxItem fx in fxItems ) {
             ReplayFunctions.WriteVector3( fx.position, bin );
-            ReplayFunctions.WriteQuaternion( fx.rotation, bin, true, false );
+            ReplayFunctions.WriteQuaternion( fx.rotation, bin, false );
         }
     }
 
@@ -193,7 +193,7 @@ public abstract class BaseReplay {
             fx.time = times[i];
             fx.type = types[i];
             fx.position = ReplayFunctions.ReadVector3( bin );
-            fx.rotation = ReplayFunctions.ReadQuaternion( bin, true, false );
+            fx.rotation = ReplayFunctions.ReadQuaternion( bin, false );
             fxItems.Add( fx );
         }
     }

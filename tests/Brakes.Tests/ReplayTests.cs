@@ -1,0 +1,299 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace Brakes.Tests
+{
+	// J30 replays through BaseReplay, with its streams set up as BrakesReplay sets them up: a rigid body,
+	// a steering value through a GenericRecordingStream, a ragdoll from the crash on, effects and pick-ups.
+	public class ReplayTests : EngineTest
+	{
+		public class Wheel { public float input; }
+
+		class TestReplay : BaseReplay
+		{
+			const uint NONCE = 0xF017FAFF;
+			const ushort VERSION_MINOR = 1;
+			public ushort versionMinor = VERSION_MINOR;
+			public float distance;
+			public RigidBodyRecordingStream body;
+			public RagdollRecordingStream ragdoll;
+			public GenericRecordingStream<float, Wheel> steering;
+			public readonly List<string> played = new List<string>();
+			public Vector3 fxPosition;
+			public Quaternion fxRotation;
+
+			public TestReplay()
+			{
+				Reset();
+				onAfterPlayFrame += UpdateClaimedPickups;
+			}
+
+			public int frames { get { return frameCount; } }
+
+			public void Setup(bool isRecording, Rigidbody car, Rigidbody pelvis, Rigidbody[] limbs, Wheel wheel)
+			{
+				Reset();
+				if (isRecording)
+				{
+					frameCount = 0;
+					state = State.RECORDING;
+					CreateRecorders(600);
+				}
+				else
+					state = State.PLAYBACK;
+				body.SetTargets(car);
+				ragdoll.SetTargets(pelvis, limbs);
+				steering.SetTargets(wheel);
+			}
+
+			void CreateRecorders(int numFrames)
+			{
+				body = numFrames == 0 ? new RigidBodyRecordingStream() : new RigidBodyRecordingStream(numFrames);
+				body.OnFinishedPlayback = () => played.Add("finished");
+				AddRecorder(body);
+				ragdoll = new RagdollRecordingStream();
+				ragdoll.OnStartedPlayback = () => played.Add("crash");
+				AddRecorder(ragdoll);
+				steering = new GenericRecordingStream<float, Wheel>(numFrames,
+					(float d1, float d2, float interpolation, float time) => steering.target.input = Mathf.Lerp(d1, d2, interpolation),
+					() => steering.target.input,
+					(BinaryReader bin) =>
+					{
+						for (int i = 0; i < frameCount; i++)
+							steering.frames.Add(new GenericRecordingStream<float, Wheel>.GenericRecordingFrame { data = ReplayFunctions.ReadFixedPoint(bin) });
+					},
+					(BinaryWriter bin) =>
+					{
+						foreach (GenericRecordingStream<float, Wheel>.GenericRecordingFrame frame in steering.frames)
+							ReplayFunctions.WriteFixedPoint(frame.data, bin);
+					});
+				AddRecorder(steering);
+				AddFxRecordingSystem((type, position, rotation) =>
+				{
+					played.Add("fx " + type);
+					fxPosition = position;
+					fxRotation = rotation;
+				});
+				AddPickupRecordingSystem((pickup, duration) => played.Add("pickup " + pickup + " " + duration));
+			}
+
+			protected override void SaveHeader(Stream output)
+			{
+				var bout = new BinaryWriter(output);
+				bout.Write(NONCE);
+				bout.Write((ushort)2);
+				bout.Write(versionMinor);
+				bout.Write(distance);
+			}
+
+			protected override void SaveData(Stream output)
+			{
+				var bout = new BinaryWriter(output);
+				bout.Write((ushort)frameCount);
+				WriteTimeStamps(bout);
+				body.Write(bout);
+				steering.Write(bout);
+				ragdoll.Write(bout);
+				WriteFxSystem(bout);
+				WritePickupSystem(bout);
+			}
+
+			protected override void SaveFooter(Stream output)
+			{
+				new BinaryWriter(output).Write(NONCE);
+			}
+
+			protected override bool LoadHeader(BinaryReader bin, out ushort versionMajor, out ushort versionMinor)
+			{
+				versionMajor = versionMinor = 0;
+				if (bin.ReadUInt32() != NONCE)
+					return false;
+				versionMajor = bin.ReadUInt16();
+				versionMinor = bin.ReadUInt16();
+				if (versionMinor > VERSION_MINOR)
+				{
+					lastError = Error.NewerVersion;
+					return false;
+				}
+				distance = bin.ReadSingle();
+				return true;
+			}
+
+			protected override bool LoadData(BinaryReader bin, ushort versionMajor, ushort versionMinor)
+			{
+				frameCount = bin.ReadUInt16();
+				ReadTimeStamps(bin);
+				CreateRecorders(0);
+				body.Read(bin);
+				steering.Read(bin);
+				ragdoll.Read(bin);
+				ReadFxSystem(bin);
+				ReadPickupSystem(bin);
+				return true;
+			}
+
+			protected override bool LoadFooter(BinaryReader bin, ushort versionMajor, ushort versionMinor)
+			{
+				return bin.ReadUInt32() == NONCE;
+			}
+		}
+
+		const int Frames = 90;
+		Rigidbody car, pelvis;
+		Rigidbody[] limbs;
+		Wheel wheel = new Wheel();
+
+		void MakeCar()
+		{
+			car = new GameObject("Car").AddComponent<Rigidbody>();
+			pelvis = new GameObject("Pelvis").AddComponent<Rigidbody>();
+			limbs = new[] { new GameObject("Arm").AddComponent<Rigidbody>(), new GameObject("Leg").AddComponent<Rigidbody>() };
+		}
+
+		static Vector3 PathAt(float t) { return new Vector3(20f * t, 2f + Mathf.Sin(3f * t), t * t); }
+
+		static Quaternion TurnAt(float t) { return Quaternion.Euler(0f, 90f * t, 10f * t); }
+
+		static float SteerAt(float t) { return Mathf.Clamp(1.5f * Mathf.Sin(4f * t), -1f, 1f); }
+
+		// A run of Frames frames: the car follows the path, the driver is thrown at frame 40, an effect at 30, a pick-up claimed at 60.
+		TestReplay Record()
+		{
+			MakeCar();
+			var replay = new TestReplay();
+			replay.Setup(true, car, pelvis, limbs, wheel);
+			replay.AddPickup(2);
+			replay.AddPickup(0);
+			replay.Start(0f);
+			replay.body.StartRecording();
+			replay.steering.StartRecording();
+			for (int i = 0; i < Frames; i++)
+			{
+				Engine.Step(1f / 60f);
+				float t = Time.time - replay.timestampAtStart;
+				car.position = PathAt(t);
+				car.rotation = TurnAt(t);
+				car.velocity = new Vector3(20f, 3f * Mathf.Cos(3f * t), 2f * t);
+				car.angularVelocity = new Vector3(0f, 1.5f, 0.2f);
+				wheel.input = SteerAt(t);
+				pelvis.position = PathAt(t) + Vector3.up;
+				foreach (var limb in limbs)
+				{
+					limb.rotation = Quaternion.Euler(20f * t, -30f * t, 5f);
+					limb.angularVelocity = new Vector3(1f, -2f, t);
+					limb.velocity = new Vector3(4f, t, -1f);
+				}
+				if (i == 30)
+					replay.AddFxItem(3, car.position, Quaternion.identity);
+				if (i == 40)
+				{
+					// the crash, as BrakesReplayManager.RecordPlayerCrash records it
+					replay.ragdoll.StartRecording();
+					replay.RecordFrame();
+				}
+				if (i == 60)
+					replay.AddClaimedPickup(4, 5f);
+				replay.Update();
+			}
+			replay.ragdoll.EndRecording();
+			replay.body.EndRecording();
+			replay.steering.EndRecording();
+			replay.Stop();
+			replay.distance = 123.5f;
+			return replay;
+		}
+
+		[Fact]
+		public void ARecordedReplaySavedToBytesLoadsBackWithTheSameHeaderAndFrames()
+		{
+			var recorded = Record();
+			byte[] bytes = recorded.SaveDataToMemory();
+
+			var loaded = new TestReplay();
+			Assert.True(loaded.LoadDataFromMemory(bytes, false));
+			Assert.Equal(BaseReplay.Error.None, loaded.GetError());
+			Assert.Equal(123.5f, loaded.distance);
+			Assert.Equal(Frames + 1, recorded.frames);
+			Assert.Equal(recorded.frames, loaded.frames);
+			Assert.Equal(recorded.body.frames.Count, loaded.body.frames.Count);
+			for (int i = 0; i < recorded.body.frames.Count; i++)
+			{
+				var a = (RigidBodyRecordingStream.RigidBodyFrame)recorded.body.frames[i];
+				var b = (RigidBodyRecordingStream.RigidBodyFrame)loaded.body.frames[i];
+				Assert.True(Vector3.Distance(a.position, b.position) < 1e-3f, i + ": " + a.position + " " + b.position);
+				Assert.True(Quaternion.Angle(a.rotation, b.rotation) < 0.1f);
+				Assert.True(Vector3.Distance(a.velocity, b.velocity) < 1e-3f);
+				float steer = ((GenericRecordingStream<float, Wheel>.GenericRecordingFrame)loaded.steering.frames[i]).data;
+				Assert.InRange(steer, ((GenericRecordingStream<float, Wheel>.GenericRecordingFrame)recorded.steering.frames[i]).data - 1f / 32768, ((GenericRecordingStream<float, Wheel>.GenericRecordingFrame)recorded.steering.frames[i]).data + 1f / 32768);
+			}
+			Assert.Equal(Frames - 40 + 1, loaded.ragdoll.frames.Count);
+			var limb = ((RagdollRecordingStream.RagdollFrame)loaded.ragdoll.frames[10]).limbs[1];
+			var recordedLimb = ((RagdollRecordingStream.RagdollFrame)recorded.ragdoll.frames[10]).limbs[1];
+			Assert.True(Quaternion.Angle(recordedLimb.rotation, limb.rotation) < 0.2f);
+			Assert.True(Vector3.Distance(recordedLimb.angularVelocity, limb.angularVelocity) < 3e-3f);
+			Assert.Equal(2, loaded.GetNextPickup());
+			Assert.Equal(0, loaded.GetNextPickup());
+			Assert.Equal(-1, loaded.GetNextPickup());
+
+			// the header alone, as a shared replay's details are fetched
+			var header = new TestReplay();
+			Assert.True(header.LoadDataFromMemory(new ArraySegment<byte>(bytes, 0, 12).ToArray(), true));
+			Assert.Equal(123.5f, header.distance);
+		}
+
+		[Fact]
+		public void PlayedBackTheTargetFollowsTheRecordedPathAndItsEvents()
+		{
+			byte[] bytes = Record().SaveDataToMemory();
+			var replay = new TestReplay();
+			Assert.True(replay.LoadDataFromMemory(bytes, false));
+			MakeCar();
+			car.isKinematic = true;
+			replay.Setup(false, car, pelvis, limbs, wheel);
+			replay.Start(0f);
+			for (int i = 0; i < Frames; i++)
+			{
+				Engine.Step(1f / 60f);
+				replay.Update();
+				float t = Time.time - replay.timestampAtStart;
+				Assert.True(Vector3.Distance(PathAt(t), car.position) < 1e-2f, i + ": " + car.position + " at " + t);
+				Assert.True(Quaternion.Angle(TurnAt(t), car.rotation) < 0.5f);
+				Assert.InRange(wheel.input, SteerAt(t) - 0.02f, SteerAt(t) + 0.02f);
+				if (i != 40)
+					Assert.Equal(i > 40, replay.played.Contains("crash"));
+				if (i != 60)
+					Assert.Equal(i > 60, replay.played.Contains("pickup 4 5"));
+			}
+			Engine.Steps(2);
+			replay.Update();
+
+			Assert.Equal(new[] { "fx 3", "crash", "pickup 4 5", "finished" }, replay.played);
+			Assert.True(Vector3.Distance(PathAt(31f / 60f), replay.fxPosition) < 1e-3f);
+			Assert.True(Quaternion.Angle(Quaternion.identity, replay.fxRotation) < 0.1f);
+			// given back to physics with its last velocity
+			Assert.False(car.isKinematic);
+			Assert.True(Vector3.Distance(new Vector3(20f, 3f * Mathf.Cos(4.5f), 3f), car.velocity) < 1e-2f);
+			Assert.False(limbs[0].isKinematic);
+			Assert.True(Vector3.Distance(new Vector3(4f, 1.5f, -1f), limbs[0].velocity) < 1e-2f);
+		}
+
+		[Fact]
+		public void AReplayOfANewerVersionOrCutShortIsRefusedWithItsError()
+		{
+			var recorded = Record();
+			recorded.versionMinor = 2;
+			var newer = new TestReplay();
+			Assert.False(newer.LoadDataFromMemory(recorded.SaveDataToMemory(), false));
+			Assert.Equal(BaseReplay.Error.NewerVersion, newer.GetError());
+
+			recorded.versionMinor = 1;
+			byte[] bytes = recorded.SaveDataToMemory();
+			var cut = new TestReplay();
+			Assert.False(cut.LoadDataFromMemory(new ArraySegment<byte>(bytes, 0, bytes.Length - 20).ToArray(), false));
+			Assert.Equal(BaseReplay.Error.Unknown, cut.GetError());
+		}
+	}
+}
