@@ -60,7 +60,7 @@ public class Missile : MonoBehaviour
     private void OnEnable()
     {
         // If we've not started the game, don't do anything.
-        if (GameManager.gameStarted)
+        if (GameManager.gameStarted && parentXForm != null)
             DelayLaunch();
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Physics, RaycastHit and QueryTriggerInteraction, written from the project's
-// callers: no world is simulated, so every ray and line misses and every overlap is empty; gravity and
-// the ignored pairs are kept as set.
+// callers: no world is simulated, so every ray and line misses; an overlap answers the colliders whose
+// bounds come within reach; gravity and the ignored pairs are kept as set.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -87,11 +87,24 @@ namespace UnityEngine
 
 		public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { return Miss(out hitInfo); }
 
-		public static Collider[] OverlapSphere(Vector3 position, float radius) { return new Collider[0]; }
+		public static Collider[] OverlapSphere(Vector3 position, float radius) { return OverlapSphere(position, radius, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal); }
 
-		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) { return new Collider[0]; }
+		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) { return OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal); }
 
-		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { return new Collider[0]; }
+		/// <summary>The enabled colliders of active objects on the mask whose bounds come within the radius.</summary>
+		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+		{
+			bool triggers = queryTriggerInteraction == QueryTriggerInteraction.Collide || (queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+			var found = new List<Collider>();
+			foreach (var collider in Object.FindObjectsOfType<Collider>())
+			{
+				if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0 || (collider.isTrigger && !triggers))
+					continue;
+				if ((collider.ClosestPointOnBounds(position) - position).sqrMagnitude <= radius * radius)
+					found.Add(collider);
+			}
+			return found.ToArray();
+		}
 
 		static bool Miss(out RaycastHit hitInfo)
 		{

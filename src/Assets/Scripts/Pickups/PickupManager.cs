@@ -249,7 +249,7 @@ public class PickupManager : MonoBehaviour
 			{
 				if (elligibleForRoll[i])
 				{
-					sum += pickups[i].chance;
+					sum += spawnChances[i];
 				}
 			}
 
