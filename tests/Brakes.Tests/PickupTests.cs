@@ -94,6 +94,11 @@ namespace Brakes.Tests
 			Assert.Same(coin, again); // the pooled coin comes out again
 			again.SendMessage("OnTriggerEnter", Body(vehicle));
 			Assert.Equal(coins + 3, GameData.coinsCollected);
+			// The hamster ball (a crash effect the driver sets off) collects coins too.
+			var ball = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/CrashEffects/HamsterBall"), vehicle.myDriver.pelvis.position, Quaternion.identity);
+			Assert.False(ball.GetComponent<HamsterBall>().wasDriverGhost);
+			SpawnAt(vehicle.rBody.position + Vector3.forward * 10f, PickupManager.PickupType.CoinPickup).SendMessage("OnTriggerEnter", ball.GetComponent<Collider>());
+			Assert.Equal(coins + 5, GameData.coinsCollected);
 
 			// A shield pick-up starts the shield.
 			DriveOn();
