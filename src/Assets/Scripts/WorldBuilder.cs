@@ -131,9 +131,10 @@ public class WorldBuilder : MonoBehaviour
 		return props;
 	}
 
+	// 32 hex characters: the length a replay header keeps for a rules hash.
 	static string Hash(string text)
 	{
-		using (var sha = SHA1.Create())
+		using (var sha = MD5.Create())
 		{
 			var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(text));
 			var hex = new StringBuilder();
