@@ -67,13 +67,20 @@ public static class Achievements
 		}
 	}
 
-	// A player signed in: send all the progress again.
+	// A player signed in: send all progress again, taken afresh from the save game when one is loaded.
 	public static void Refresh()
 	{
 		foreach (Progress entry in progress.Values)
 		{
 			entry.reported = false;
 		}
-		ReportAll();
+		if (GameData.IsLoaded())
+		{
+			GameData.ApplyAchievements(); // ends with ReportAll
+		}
+		else
+		{
+			ReportAll();
+		}
 	}
 }

@@ -14,6 +14,12 @@ public static class DraranorExtensions
 		return default(T);
 	}
 
+	// Whether two identifiers are the same, ignoring case (product IDs from the store).
+	public static bool Compare(this string a, string b)
+	{
+		return string.Equals(a, b, System.StringComparison.OrdinalIgnoreCase);
+	}
+
 	// The horizontal part of a vector: (x, z).
 	public static Vector2 xz(this Vector3 v)
 	{

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using GooglePlayGames;
+using System.Reflection;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -18,6 +20,18 @@ namespace Brakes.Tests
 		{
 			PlayGamesPlatform.ResetTestState();
 			base.Dispose();
+		}
+
+		// Scene 0 → game scene, as the player starts; the HUD prefab's screens are HUDManager's.
+		static GameManager StartGameScene()
+		{
+			// Handlers left on SpecialPrize's events by earlier tests' engines (their replay managers are gone).
+			foreach (var name in new[] { "onGetEligibility", "onSetEligibility" })
+				typeof(SpecialPrize).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && HUDManager.instance != null));
+			Engine.Step();
+			return GameManager.instance;
 		}
 
 		static LeaderboardScore[] Scores()
@@ -80,11 +94,13 @@ namespace Brakes.Tests
 		[Fact]
 		public void SpecialPrizeEligibilityComesFromTheReplayOrIsDrawnAndReported()
 		{
+			GameManager gm = StartGameScene();
 			var reported = new List<bool>();
 			System.Action<bool> report = reported.Add;
 			SpecialPrize.onSetEligibility += report;
 			try
 			{
+				// No replay playing: the replay manager has no answer, chance draws and the outcome is reported.
 				GameObject box;
 				Prize(1f, out box).gameObject.SetActive(true);
 				Assert.True(box.activeSelf);
@@ -92,36 +108,30 @@ namespace Brakes.Tests
 				Assert.False(box.activeSelf);
 				Assert.Equal(new[] { true, false }, reported);
 
-				// A replay answers: its answer stands and nothing is reported again.
-				int answer = 1;
-				System.Func<int> replay = () => answer;
-				SpecialPrize.onGetEligibility += replay;
-				try
-				{
-					Prize(0f, out box).gameObject.SetActive(true);
-					Assert.True(box.activeSelf);
-					answer = 0;
-					Prize(1f, out box).gameObject.SetActive(true);
-					Assert.False(box.activeSelf);
-					Assert.Equal(2, reported.Count);
-				}
-				finally
-				{
-					SpecialPrize.onGetEligibility -= replay;
-				}
-
-				// Only the player collects an eligible prize; the gift screen hands it over.
+				// Only the player's vehicle collects an eligible prize; the end of the run hands it over.
 				SpecialPrize prize = Prize(1f, out box);
 				prize.gameObject.SetActive(true);
-				var traffic = new GameObject("Car").AddComponent<BoxCollider>();
-				var player = new GameObject("Vehicle") { tag = "Player" }.AddComponent<BoxCollider>();
-				prize.SendMessage("OnTriggerEnter", traffic);
+				var road = Object.FindObjectsOfType<WorldSection>()[0].transform.Find("Road").GetComponent<Collider>();
+				var player = System.Array.Find(gm.playerVehicle.GetComponentsInChildren<Collider>(), c => c.tag == "Player");
+				prize.SendMessage("OnTriggerEnter", road);
 				Assert.False(SpecialPrize.GetCollectedPrize());
 				prize.SendMessage("OnTriggerEnter", player);
 				Assert.True(SpecialPrize.GetCollectedPrize());
 				Assert.False(box.activeSelf);
 				SpecialPrize.PrizeGiven();
 				Assert.False(SpecialPrize.GetCollectedPrize());
+
+				// A replay watched next answers through the replay manager: its answers stand, nothing is reported.
+				var replay = new BrakesReplay();
+				replay.AddSpecialPrizeEligibility(true);
+				replay.AddSpecialPrizeEligibility(false);
+				BrakesReplayManager.ViewThisReplayNext(replay);
+				Prize(0f, out box).gameObject.SetActive(true);
+				Assert.True(box.activeSelf);
+				Prize(1f, out box).gameObject.SetActive(true);
+				Assert.False(box.activeSelf);
+				Assert.Equal(3, reported.Count);
+				NoExceptionsLogged();
 			}
 			finally
 			{
@@ -159,6 +169,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void GameOverScreenShownSilencesTheProps()
 		{
+			StartGameScene();
 			var prop = new GameObject("Prop");
 			var source = prop.AddComponent<AudioSource>();
 			source.volume = 0.8f;
@@ -166,9 +177,6 @@ namespace Brakes.Tests
 			prop.AddComponent<PropAudioSource>();
 			prop.SetActive(true);
 
-			var screen = new GameObject("GameOverScreen");
-			screen.SetActive(false);
-			screen.AddComponent<GameOverScreen>();
 			int displayed = 0;
 			System.Action onDisplayed = () => displayed++;
 			GameOverScreen.onDisplayed += onDisplayed;
@@ -176,17 +184,84 @@ namespace Brakes.Tests
 			{
 				Engine.Steps(10);
 				Assert.Equal(0.8f, source.volume);
-				screen.SetActive(true);
+				HUDManager.instance.GoToScreen(HUDManager.Screen.GameOver);
+				Transform screen = HUDManager.instance.transform.Find("GameOverScreen");
+				Assert.True(screen.gameObject.activeSelf);
 				Assert.Equal(1, displayed);
+				Assert.Equal("0", screen.Find("Distance").GetComponent<Text>().text);
 				Engine.Steps(15);
 				Assert.InRange(source.volume, 0.1f, 0.7f);
 				Engine.Steps(30);
 				Assert.Equal(0f, source.volume);
+				NoExceptionsLogged();
 			}
 			finally
 			{
 				GameOverScreen.onDisplayed -= onDisplayed;
 			}
+		}
+
+		[Fact]
+		public void J15_ACrashShowsTheCrashScreenTheEndOfTheRunGameOverAndTheCoinsFlyIn()
+		{
+			GameManager gm = StartGameScene();
+			HUDManager hud = HUDManager.instance;
+			gm.StartGameIntro();
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			Assert.Equal(HUDManager.Screen.Game, hud.GetCurrentScreen());
+
+			Vehicle vehicle = gm.playerVehicle;
+			for (int i = 0; i < 40; i++)
+			{
+				vehicle.rBody.velocity = Vector3.forward * 25f;
+				vehicle.rBody.position += Vector3.forward * 2.5f;
+				Engine.Step(0.1f);
+			}
+			var road = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").GetComponent<Collider>();
+			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road);
+			Assert.Equal(HUDManager.Screen.Crashed, hud.GetCurrentScreen());
+
+			// The thrown driver comes to rest: the run is over and the crash screen waits for the player.
+			vehicle.myDriver.pelvis.velocity = Vector3.zero;
+			Assert.True(Engine.StepUntil(() => GameManager.gameOver, 120, 0.1f));
+			hud.transform.Find("CrashScreen/EndButton").GetComponent<Button>().onClick.Invoke();
+
+			// A present is due on a new save: its screen opens, and opening it flies the coins in with the
+			// HUD's coin blinger, which reports when the last one has landed on the counter.
+			Assert.True(Engine.StepUntil(() => hud.GetCurrentScreen() == HUDManager.Screen.PresentCollect, 120, 0.1f));
+			Transform present = hud.transform.Find("PresentCollectScreen");
+			Text counter = hud.transform.Find("CommonScreen/CoinRoot/Coin/Text").GetComponent<Text>();
+			int totalBefore = GameData.GetTotalCoinCount();
+			int finished = 0;
+			System.Action done = () => finished++;
+			CoinBlinger.onFinishedBling += done;
+			try
+			{
+				// The present draws its coins; a seed that draws 75 (50 flying coins carry them).
+				int seed = 0;
+				do Random.InitState(++seed); while (Random.Range(0, 5) != 3);
+				Random.InitState(seed);
+				present.Find("OpenButton").GetComponent<Button>().onClick.Invoke();
+				int coins = int.Parse(present.Find("Amount").GetComponent<Text>().text.TrimStart('+'));
+				Assert.Equal(totalBefore + coins, GameData.GetTotalCoinCount());
+				Assert.True(CoinBlinger.instance.gameObject.activeSelf);
+				Assert.Equal(50, CoinBlinger.instance.activeCoins);
+				Engine.Step();
+				Assert.Equal(0, finished);
+				Assert.True(Engine.StepUntil(() => finished == 1, 300));
+				Assert.Equal(0, CoinBlinger.instance.activeCoins);
+				Assert.Equal(GameData.GetTotalCoinCount().ToString(), counter.text);
+				Assert.Equal(75, coins);
+			}
+			finally
+			{
+				CoinBlinger.onFinishedBling -= done;
+			}
+
+			present.Find("ContinueButton").GetComponent<Button>().onClick.Invoke();
+			Assert.Equal(HUDManager.Screen.GameOver, hud.GetCurrentScreen());
+			Assert.Equal(GameData.travelledDistance.ToString("F0"), hud.transform.Find("GameOverScreen/Distance").GetComponent<Text>().text);
+			NoExceptionsLogged();
 		}
 	}
 }

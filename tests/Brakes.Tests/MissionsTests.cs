@@ -12,53 +12,44 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// Hosts MissionsSystem's virtual hooks as BrakesMissions does (BrakesMissions waits for GameData and Vehicle):
-	// a run's stats go in through ApplySessionStats, rewards come out through GrantDigitalProduct.
-	public class TestMissions : MissionsSystem
-	{
-		public static readonly Dictionary<string, int> session = new Dictionary<string, int>();
-		public static readonly List<string> granted = new List<string>();
-
-		protected override bool ApplySessionStats()
-		{
-			foreach (var stat in session)
-				IncrementStat(stat.Key, stat.Value);
-			session.Clear();
-			return true;
-		}
-
-		protected override void GrantDigitalProduct(string product, int quantity) { granted.Add(product + ":" + quantity); }
-	}
-
 	public class MissionsTests : EngineTest
 	{
 		const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-		public MissionsTests() { LoadScene0(); }
+		// BrakesMissions' payouts, as "coins:250".
+		readonly List<string> granted = new List<string>();
+		readonly Action<int> coins, miles;
 
-		static void LoadScene0()
+		public MissionsTests()
 		{
-			SceneManager.LoadScene(0);
-			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
+			BrakesMissions.onAddMissionCoins += coins = qty => granted.Add("coins:" + qty);
+			BrakesMissions.onAddMissionMiles += miles = qty => granted.Add("miles:" + qty);
 		}
 
-		// A fresh process: MissionsSystem's statics as they start, then BrakesMissions.Create()'s AddComponent.
+		public override void Dispose()
+		{
+			BrakesMissions.onAddMissionCoins -= coins;
+			BrakesMissions.onAddMissionMiles -= miles;
+			base.Dispose();
+		}
+
+		// A fresh process (MissionsSystem's statics reset), then the start: Global.Awake creates BrakesMissions.
 		static void Start()
 		{
 			foreach (var field in typeof(MissionsSystem).GetFields(Any).Where(f => f.IsStatic && !f.IsInitOnly && !f.IsLiteral && f.FieldType != typeof(Semaphore)))
 			{
-				var value = field.GetValue(null);
-				if (value is IList list)
+				if (field.GetValue(null) is IList list)
 					list.Clear();
-				else if (value is IDictionary dictionary)
-					dictionary.Clear();
+				else if (field.GetValue(null) is IDictionary map)
+					map.Clear();
 				else
 					field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
 			}
-			TestMissions.session.Clear();
-			TestMissions.granted.Clear();
 			UnityEngine.Random.InitState(18);
-			Global.instance.gameObject.AddComponent<TestMissions>();
+			SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
+			Assert.IsType<BrakesMissions>(MissionsSystem.instance);
+			Assert.Single(UnityEngine.Object.FindObjectsOfType<MissionsSystem>());
 		}
 
 		void Restart()
@@ -68,21 +59,37 @@ namespace Brakes.Tests
 			MissionsSystem.Save();
 			Assert.True(Engine.StepUntil(() => { Thread.Sleep(5); return File.Exists(dat) && File.GetLastWriteTimeUtc(dat) > before && !File.Exists(Path.ChangeExtension(dat, ".tmp")); }, 1000));
 			Engine.Reset();
-			LoadScene0();
 			Start();
 		}
 
-		// A run: its stats are applied when it ends.
+		// A run, begun and ended as GameManager.StartGame and HUDManager.GoToEndScreen do: BrakesMissions hands on
+		// GameData's session stats (distances ×1000) at its end; power-ups count as used.
 		static void Run(Dictionary<string, int> stats = null)
 		{
+			GameData.ResetSessionStats();
 			MissionsSystem.StartRound();
 			foreach (var stat in stats ?? new Dictionary<string, int>())
-				TestMissions.session[stat.Key] = stat.Value;
+			{
+				float units = (stat.Value + 0.5f) / 1000f;
+				switch (stat.Key)
+				{
+					case "distance_travelled": GameData.travelledDistance = units; break;
+					case "distance_thrown": GameData.thrownDistance = units; break;
+					case "height_thrown": GameData.thrownHeight = units; break;
+					case "car_flips": GameData.carFlips = stat.Value; break;
+					case "trees_hit": GameData.treesHit = stat.Value; break;
+					case "coins_collected": GameData.coinsCollected = stat.Value; break;
+					default:
+						for (int i = 0; i < stat.Value; i++)
+							BrakesMissions.UseAbility(Enum.Parse<Vehicle.Ability>(stat.Key.Replace("used_powerup_", ""), true));
+						break;
+				}
+			}
 			MissionsSystem.EndRound();
 		}
 
-		// What the missions screen does on opening (MissionScreen.ProcessMissions/RefreshMissions/ClaimReward; it
-		// waits for HUDManager): pay an owed reward, or hand out missions to a new player and once a day has passed.
+		// What MissionScreen (left out, waits for WorldMap) does on opening: pay an owed reward, or hand out
+		// missions to a new player and once a day has passed.
 		static void OpenScreen()
 		{
 			bool refresh = !MissionsSystem.HasHadMissionsAssignedBefore() || MissionsSystem.GetTimeSinceAssignedMissionsLast().Days >= 1;
@@ -98,7 +105,7 @@ namespace Brakes.Tests
 			MissionsSystem.Save();
 		}
 
-		// The missions listed on the screen, with their progress.
+		// The missions listed, with their progress.
 		static Dictionary<string, float> Missions()
 		{
 			var missions = new Dictionary<string, float>();
@@ -113,7 +120,7 @@ namespace Brakes.Tests
 			return rank;
 		}
 
-		// The bundled missions' condition: stat and value.
+		// Each bundled mission's stat and value.
 		static Dictionary<string, (string stat, int value)> Bundled()
 		{
 			var json = (Dictionary<string, object>)MiniJSON.Json.Deserialize(File.ReadAllText(Path.Combine(Engine.resourcesPath, "Brakes", "missions.json.txt")));
@@ -133,7 +140,7 @@ namespace Brakes.Tests
 				o.GetType().GetField(field, Any).SetValue(o, (DateTime)Get(o, field) - by);
 		}
 
-		// Moves the player's saved progress back in time, as if it had been made that long ago.
+		// Moves the player's progress back in time, as if made that long ago.
 		static void Backdate(TimeSpan by)
 		{
 			var user = User;
@@ -182,7 +189,7 @@ namespace Brakes.Tests
 			Assert.Equal("3", Badge(button));
 			Assert.InRange(MissionsSystem.GetTimeTillAssignedMissionsRefresh().TotalHours, 23.9, 24);
 
-			// A run doing half of what each asks (a "rounds" mission counts the run itself).
+			// A run doing half of what each asks ("rounds" counts the run itself).
 			var half = new Dictionary<string, int>();
 			var full = new Dictionary<string, int>();
 			foreach (var id in missions.Keys.Where(id => conditions[id].stat != "rounds"))
@@ -200,7 +207,7 @@ namespace Brakes.Tests
 				Assert.Equal(done >= value ? 1f : stat.EndsWith("_per_round") ? 0f : done / value, pair.Value, 3);
 			}
 
-			// Runs that finish them: the set is done and its reward owed.
+			// Runs that finish them: the set is done, its reward owed.
 			Run(full);
 			for (int runs = 0; runs < 5 && Missions().Values.Any(r => r < 1f); runs++)
 				Run();
@@ -209,16 +216,16 @@ namespace Brakes.Tests
 			Assert.True(MissionsSystem.RewardOwed());
 			Assert.Equal("Prize", Badge(button));
 
-			// Back in the menu the three completions count: the rank rises and pays its reward.
+			// Back in the menu the three completions raise the rank, which pays.
 			Assert.Equal(0, Rank());
 			Assert.True(Engine.StepUntil(() => { Thread.Sleep(10); return Rank() == 1; }, 800));
-			Assert.Equal(new[] { "coins:250" }, TestMissions.granted);
+			Assert.Equal(new[] { "coins:250" }, granted);
 
-			// The screen, shown in the menu's place, pays the set's coins and miles.
+			// The screen, shown in the menu's place, pays the set's reward.
 			button.SetActive(false);
 			OpenScreen();
 			button.SetActive(true);
-			Assert.Equal(new[] { "coins:250", "coins:100", "miles:50" }, TestMissions.granted);
+			Assert.Equal(new[] { "coins:250", "coins:100", "miles:50" }, granted);
 			Assert.False(MissionsSystem.RewardOwed());
 			Assert.Equal("", Badge(button));
 			NoExceptionsLogged();
@@ -240,7 +247,7 @@ namespace Brakes.Tests
 			Assert.Equal(before, Missions());
 			Assert.True(File.Exists(Path.Combine(dataFolder, "user-missions.dat")));
 
-			// Saved a day ago: the old missions are dropped and the screen hands out new ones.
+			// Saved a day ago: old missions are dropped, the screen hands out new ones.
 			Backdate(TimeSpan.FromHours(25));
 			Restart();
 			Assert.All(Missions().Values, ratio => Assert.Equal(1f, ratio));
@@ -286,12 +293,18 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
-		// ---- Rules, on a config of the test's own ----------------------------------------------------
+		// ---- Rules, on a config of the test's own ----
 
+		// The shipped resources with the test's missions config, before the start.
 		void UseRulesConfig()
 		{
 			var resources = Path.Combine(dataFolder, "resources");
-			Directory.CreateDirectory(Path.Combine(resources, "Brakes"));
+			foreach (var file in Directory.GetFiles(Engine.resourcesPath, "*", SearchOption.AllDirectories))
+			{
+				var copy = Path.Combine(resources, Path.GetRelativePath(Engine.resourcesPath, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(copy));
+				File.Copy(file, copy);
+			}
 			Func<string, string, string, int, string> ach = (id, stat, comparison, value) =>
 				$"{{'id': '{id}', 'title': '{id}', 'desc': '', 'conditions': [{{'stat': '{stat}', 'comparison': '{comparison}', 'value': {value}}}]}}";
 			File.WriteAllText(Path.Combine(resources, "Brakes", "missions.json.txt"), ("{'stats': ['rounds', 'trees_hit'], 'achSets': [" +
@@ -342,7 +355,7 @@ namespace Brakes.Tests
 			Run();
 			Assert.Equal(1f, Missions()[second]);
 
-			// The first set is full; the second gets a mission for its completed one.
+			// The first set is full; the second replaces its completed one.
 			MissionsSystem.RefreshActiveMissions(true);
 			Assert.Equal(2, refreshed);
 			Assert.Equal(2, MissionsSystem.GetAssignedMissionsRemaining());
@@ -357,16 +370,16 @@ namespace Brakes.Tests
 			var zone = Environment.GetEnvironmentVariable("TZ");
 			try
 			{
-				// Ten minutes since the last processing.
-				MissionsSystem.Stats.Add("trees_hit", 1);
+				// Ten minutes since last processed.
+				BrakesMissions.AddStat("trees_hit");
 				lastProcessed.SetValue(User, DateTime.UtcNow.AddMinutes(-10));
 				Engine.Steps(2);
 				Assert.Equal(0.25f, Missions()["trees"], 3);
 
-				// Ten seconds, on a phone set to New York.
+				// Ten seconds, on a phone in New York.
 				Environment.SetEnvironmentVariable("TZ", "America/New_York");
 				TimeZoneInfo.ClearCachedData();
-				MissionsSystem.Stats.Add("trees_hit", 1);
+				BrakesMissions.AddStat("trees_hit");
 				lastProcessed.SetValue(User, DateTime.UtcNow.AddSeconds(-10));
 				Engine.Steps(2);
 				Assert.Equal(0.5f, Missions()["trees"], 3);

@@ -4,6 +4,7 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Brakes.Tests
 {
@@ -24,6 +25,12 @@ namespace Brakes.Tests
 			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"),
 				"{\"currency\": \"EUR\", \"products\": {\"" + car + "\": {\"price\": 1.99, \"title\": \"Rocket car\"}}}");
 			new GameObject("Global").AddComponent<Global>();
+			// The start may have opened the store with the game's products already; this test's store sells its own.
+			if (StoreManager.instance != null)
+			{
+				Object.DestroyImmediate(StoreManager.instance);
+				StoreManager.instance = null;
+			}
 			StoreManager.Create(() => new[] { car }, () => new[] { coins });
 		}
 

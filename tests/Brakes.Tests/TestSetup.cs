@@ -19,6 +19,11 @@ namespace Brakes.Tests
 			Engine.resourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
 			dataFolder = Path.Combine(Path.GetTempPath(), "brakes-tests", Guid.NewGuid().ToString("N"));
 			Engine.dataPath = dataFolder;
+			GameData.androidSavePath = null; // the phone's files folder is under this test's data folder
+			// A fresh start: no controller in use, nothing pressed.
+			typeof(Gamepad).GetField("usingGamepad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+			Input.ResetInputAxes();
+			Input.SetTouches();
 		}
 
 		public virtual void Dispose()

@@ -583,7 +583,7 @@ public class VehicleShopUI : MonoBehaviour
 		EnableInteraction(false);
 	}
 
-	void OnCoinBuyClicked()
+	public void OnCoinBuyClicked()
 	{
 		VehicleInfo vehicle = SelectedVehicle;
 

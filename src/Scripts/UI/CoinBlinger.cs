@@ -166,10 +166,8 @@ public class CoinBlinger : MonoBehaviour {
             coin.gameObject.SetActive(true);
             activeCoins++;
             if(amount > 50) {
-                coin.coinValue = 2;
-                if(activeCoins == 75) {
-                    coin.coinValue = 1;
-                }
+                // The 50 coins carry the whole amount between them (75: 25 twos and 25 ones; 200: fours).
+                coin.coinValue = amount / spawnCount + (i < amount % spawnCount ? 1 : 0);
             }
         }
     }

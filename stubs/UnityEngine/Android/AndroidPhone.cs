@@ -6,6 +6,7 @@
 // answers the default value.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 
@@ -28,8 +29,14 @@ namespace UnityEngine
 		{
 			public string action;
 			public string package;
+			public string type;
 			public readonly List<string> categories = new List<string>();
-			public override string ToString() { return action + (package != null ? " " + package : "") + (categories.Count > 0 ? " " + string.Join(",", categories) : ""); }
+			public readonly Dictionary<string, object> extras = new Dictionary<string, object>();
+			public override string ToString()
+			{
+				return action + (package != null ? " " + package : "") + (type != null ? " " + type : "") + (categories.Count > 0 ? " " + string.Join(",", categories) : "")
+					+ (extras.Count > 0 ? " {" + string.Join(", ", extras.Select(e => e.Key + "=" + e.Value)) + "}" : "");
+			}
 		}
 
 		class Parcel
@@ -85,6 +92,9 @@ namespace UnityEngine
 			{ "android.content.pm.PackageManager#queryIntentServices", (s, a) => new AndroidJavaObject("java.util.ArrayList", new List<object>(), false) },
 			{ "android.content.Intent#setPackage", (s, a) => { ((Intent)s.state).package = a[0] as string; return s; } },
 			{ "android.content.Intent#addCategory", (s, a) => { ((Intent)s.state).categories.Add(a[0] as string); return s; } },
+			{ "android.content.Intent#setType", (s, a) => { ((Intent)s.state).type = a[0] as string; return s; } },
+			{ "android.content.Intent#putExtra", (s, a) => { ((Intent)s.state).extras[(string)a[0]] = Unwrap(a[1]); return s; } },
+			{ "android.net.Uri#parse", (s, a) => new AndroidJavaObject("android.net.Uri", a[0] as string, false) },
 			{ "android.widget.Toast#show", (s, a) => { Debug.Log("Toast: " + s.state); return null; } },
 
 			// java.lang and java.util.

@@ -34,7 +34,7 @@ namespace UnityEngine.Events
 				var ps = method.GetParameters();
 				object[] callArgs = null;
 				if (ps.Length == 1)
-					callArgs = new[] { argument != null ? Convert.ChangeType(argument, ps[0].ParameterType) : args.Length > 0 ? args[0] : null };
+					callArgs = new[] { argument != null ? (ps[0].ParameterType.IsEnum ? Enum.Parse(ps[0].ParameterType, argument) : Convert.ChangeType(argument, ps[0].ParameterType)) : args.Length > 0 ? args[0] : null };
 				try
 				{
 					method.Invoke(t, callArgs);

@@ -164,6 +164,8 @@ public partial class GameManager : MonoBehaviour
 
 		if (onGameStarted != null)
 			onGameStarted();
+		if (HUDManager.instance != null)
+			HUDManager.instance.GoToScreen(HUDManager.Screen.Game);
 	}
 
 	void Update()
@@ -238,6 +240,8 @@ public partial class GameManager : MonoBehaviour
 	{
 		MeasureRun();
 		gameOver = true;
+		if (HUDManager.instance != null)
+			HUDManager.instance.ShowDelayedGameOverScreen();
 
 		if (!GameData.HasPaidToRemoveAds() && Time.realtimeSinceStartup >= interstitialAllowedAt && InterstitialAd.IsReady())
 		{

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 
@@ -43,6 +44,27 @@ public class Global : MonoBehaviour
 		AdMediation.supersonicAppKey = supersonicAppKey;
 		BannerAd.admobBannerAdUnit = admobBannerAdUnit;
 		AdConfiguration.Setup();
+		GameData.Load();
+		BrakesMissions.Create();
+		PurchasePacks.LoadAllFromCache();
+		PurchasePacks.LoadAllFromResources();
+		StoreManager.Create(GetNonConsumableProductIds, GetConsumableProductIds);
+		GameCenter_GPGSManager.Create();
+	}
+
+	// What the store sells for money: the shop's non-consumables, the packs, and the vehicles and costumes in the store.
+	static string[] GetNonConsumableProductIds()
+	{
+		return ShopItemDataSet.instance.data.Where(item => !item.consumable).Select(item => item.ID)
+			.Concat(PurchasePacks.GetPackIDs())
+			.Concat(VehicleInfoSet.instance.data.Where(vehicle => vehicle.available_store).Select(vehicle => vehicle.id))
+			.Concat(CostumeInfoSet.instance.data.Where(costume => costume.available_store).Select(costume => costume.GetId()))
+			.ToArray();
+	}
+
+	static string[] GetConsumableProductIds()
+	{
+		return ShopItemDataSet.instance.data.Where(item => item.consumable).Select(item => item.ID).ToArray();
 	}
 
 	void Start()
@@ -66,6 +88,28 @@ public class Global : MonoBehaviour
 	public static void After(CustomYieldInstruction wait, Action action)
 	{
 		instance.StartCoroutine(AfterWait(wait, action));
+	}
+
+	// Hands a message (and an image, if any) to the phone's share sheet; tform is where a tablet anchors the sheet.
+	public static void Share(Transform tform, string subject, string message, string imagePath)
+	{
+		var intent = new AndroidJavaObject("android.content.Intent", "android.intent.action.SEND");
+		intent.Call<AndroidJavaObject>("setType", string.IsNullOrEmpty(imagePath) ? "text/plain" : "image/png");
+		intent.Call<AndroidJavaObject>("putExtra", "android.intent.extra.SUBJECT", subject);
+		intent.Call<AndroidJavaObject>("putExtra", "android.intent.extra.TEXT", message);
+		if (!string.IsNullOrEmpty(imagePath))
+		{
+			var uri = new AndroidJavaClass("android.net.Uri").CallStatic<AndroidJavaObject>("parse", "file://" + imagePath);
+			intent.Call<AndroidJavaObject>("putExtra", "android.intent.extra.STREAM", uri);
+		}
+		var activity = new AndroidJavaClass("com.unity3d.player.UnityPlayer").GetStatic<AndroidJavaObject>("currentActivity");
+		activity.Call("startActivity", intent);
+	}
+
+	// Opens the store page of an app: this game's when none is named.
+	public static void GoToStore(string appId)
+	{
+		Application.OpenURL("market://details?id=" + (string.IsNullOrEmpty(appId) ? Application.identifier : appId));
 	}
 
 	static IEnumerator AfterWait(object wait, Action action)

@@ -276,7 +276,7 @@ public class CostumeScreen : TabSelectionScreen
 
         purchaseStatus.SetActive(false);
 
-        bool costumeOwned = GameData.GetVehicleAvailable(dataIndex);
+        bool costumeOwned = GameData.GetCostumeAvailable(dataIndex);
         if (!costumeOwned && StoreManager.IsTransactionDeferred(dataID))
         {
             purchaseStatus.Show(Translation.Get("iap.transactiondeferred"));

@@ -161,6 +161,10 @@ public class HUDManager : MonoBehaviour
                 HUDManager.instance.GoToScreen(global::HUDManager.Screen.PresentCollect);
             });
         }
+        else if (GameData.IsTrialAvailable() && VehicleTrialScreen.SetupTrialOffer())
+        {
+            GoToScreen(Screen.VehicleTrial);
+        }
         else
         {
             GoToScreen(Screen.GameOver);

@@ -103,6 +103,7 @@ public class VehicleTrialScreen : MonoBehaviour
         GameData.Save(false);
 
         GetComponent<Animator>().SetTrigger("OnExit");
+        if (onTrialClosed != null) { onTrialClosed(); }
 
         GameManager.instance.Restart(false, true, false);
 

@@ -513,7 +513,7 @@ public abstract class TabSelectionScreen : MonoBehaviour {
 
     protected void ToHome() {
         StartScreen.bShowPackOnOpen = true;
-        CustomizationManager.instance.Exit();
+        CustomizationManager.instance.Exit(false);
     }
 
     protected void EnableInteraction(bool on) {

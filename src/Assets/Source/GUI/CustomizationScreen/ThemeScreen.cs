@@ -83,7 +83,7 @@ public class ThemeScreen : MonoBehaviour
     }
 
     void ToHome() {
-        CustomizationManager.instance.Exit();
+        CustomizationManager.instance.Exit(false);
     }
 
     void OnEnable()

@@ -529,7 +529,7 @@ public class CostumeShopUI : MonoBehaviour
 		StartTransaction(productId);
 	}
 
-	void OnCoinBuyClicked()
+	public void OnCoinBuyClicked()
 	{
 		var costume = SelectedCostume;
 		var costumeIndex = costume.index;
@@ -573,7 +573,7 @@ public class CostumeShopUI : MonoBehaviour
 			{
 				ToggleInspection(false);
 				VehicleShopUI.showThisVehicle = bundledVehicle.index;
-				ShopManager.instance.SetState(ShopManager.State.Vehicle);
+				ShopManager.instance.SetState((int)ShopManager.State.Vehicles);
 			}, viewPack);
 		}
 

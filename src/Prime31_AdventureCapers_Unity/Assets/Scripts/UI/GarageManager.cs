@@ -138,7 +138,7 @@ public class GarageManager : MonoBehaviour
         exiting = false;
 
         if (!GameData.HasInAppPurchasedAnything())
-            BannerAd.ShowBanner();
+            BannerAd.ShowBanner(0, 0);
 
         SetState(state);
     }

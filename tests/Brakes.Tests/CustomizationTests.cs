@@ -1,0 +1,205 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Brakes.Tests
+{
+	// Issue 12: the customisation scene (J22), the garage (J23) and the vehicle trials (J24).
+	public class CustomizationTests : EngineTest
+	{
+		// The customisation scene's scripts are left out of the build until GameManager.Menus.cs comes in.
+		const string Scene2 = "waits for GameManager.Menus.cs (ShopManager): CustomizationManager, Costume/Vehicle/ThemeScreen are left out";
+
+		public CustomizationTests()
+		{
+			IronSource.ResetTestState();
+		}
+
+		public override void Dispose()
+		{
+			IronSource.ResetTestState();
+			base.Dispose();
+		}
+
+		static void StartGameScene()
+		{
+			SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && HUDManager.instance != null));
+			Engine.Step();
+		}
+
+		// The game's way into the customisation scene, on its costume page (GameManager.LoadCostumeSelectionScene).
+		static void OpenCustomization()
+		{
+			GameManager.instance.SendMessage("LoadCostumeSelectionScene", false);
+			Assert.True(Engine.StepUntil(() => GameObject.Find("Customization") != null && GameManager.instance == null));
+			Engine.Steps(3);
+		}
+
+		static string Label(string path)
+		{
+			return GameObject.Find(path).GetComponent<Text>().text;
+		}
+
+		static void Click(string path)
+		{
+			Assert.True(PointerInput.Click(path), path);
+			Engine.Step();
+		}
+
+		// The set tabs a screen made from its template (child 0).
+		static void ClickTab(string row, int index)
+		{
+			Assert.True(PointerInput.Click(GameObject.Find(row).transform.GetChild(index + 1).gameObject));
+			Engine.Step();
+		}
+
+		// Browses a screen's set tabs and each set's items (Next) until the item of that label shows.
+		static void Seek(string screen, string label)
+		{
+			int tabs = GameObject.Find(screen + "/Tabs").transform.childCount - 1;
+			for (int tab = 0; tab < tabs; tab++)
+			{
+				ClickTab(screen + "/Tabs", tab);
+				string first = Label(screen + "/Item/IndexText");
+				for (int item = 0; item < 50; item++)
+				{
+					if (Label(screen + "/Item/Text") == label)
+						return;
+					Click(screen + "/Item/Next");
+					if (Label(screen + "/Item/IndexText") == first)
+						break;
+				}
+			}
+			Assert.Fail(label + " not found on " + screen);
+		}
+
+		[Fact(Skip = Scene2)]
+		public void CostumesBrowseBySetEquipSavedWithPropsAndUsedByTheNextRun()
+		{
+			StartGameScene();
+			GameData.SetCostumeUnlocked(10); // Phil's hamster-ball costume, set 9
+			OpenCustomization();
+
+			Assert.True(GameObject.Find("Canvas/CostumeScreen").activeInHierarchy);
+			CostumeItemInfo[] costumes = CostumeInfoSet.instance.data;
+			Assert.Equal(costumes[0].label, Label("Canvas/CostumeScreen/Item/Text"));
+			Assert.Equal("1/2", Label("Canvas/CostumeScreen/Item/IndexText"));
+
+			// Browse the first set: Anita's default costume; equip it (saved).
+			Click("Canvas/CostumeScreen/Item/Next");
+			Assert.Equal(costumes[1].label, Label("Canvas/CostumeScreen/Item/Text"));
+			Click("Canvas/CostumeScreen/Selection/Actions/Equip");
+			Assert.Equal(1, GameData.GetDriver());
+			Assert.True(GameObject.Find("Canvas/CostumeScreen/Selection/Actions/Play") != null);
+
+			// The second set's tab: the hamster-ball costume and its crash-effect preview.
+			Seek("Canvas/CostumeScreen", costumes[10].label);
+			Transform previews = GameObject.Find("Props/Costumes/CostumeProps/CrashEffectsPreview").transform;
+			Assert.True(previews.Find("HamsterBall").gameObject.activeSelf);
+			Assert.False(previews.Find("Bomb").gameObject.activeSelf);
+
+			NoExceptionsLogged();
+
+			// Play: equipped, saved, back to the game scene where the run uses it.
+			Click("Canvas/CostumeScreen/Selection/Actions/Equip");
+			Click("Canvas/CostumeScreen/Selection/Actions/Play");
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
+			Assert.Equal(CrashEffect.Effect.HamsterBall, GameManager.instance.currentCrashEffect);
+			Assert.True(GameData.Load());
+			Assert.Equal(0, GameData.GetDriver());
+			Assert.Equal(10, GameData.GetCostume(0));
+		}
+
+		[Fact(Skip = Scene2)]
+		public void VehiclesTabBrowsesOwnedCarsEquipsAndHomeLeavesWithIt()
+		{
+			VehicleInfo[] vehicles = VehicleInfoSet.instance.data;
+			VehicleInfo other = vehicles.First(v => v.index != 0 && v.set == vehicles[0].set && !v.special && !v.premium);
+			StartGameScene();
+			GameData.SetVehicleUnlocked(other.index);
+			OpenCustomization();
+
+			Click("Canvas/Main/TabAnchor0/Vehicles");
+			Assert.True(GameObject.Find("Canvas/VehicleScreen").activeInHierarchy);
+			Assert.False(GameObject.Find("Canvas/CostumeScreen") != null);
+			Assert.Equal(vehicles[0].label, Label("Canvas/VehicleScreen/Item/Text"));
+			Assert.NotNull(GameObject.Find("Canvas/VehicleScreen/Selection/Actions/Play"));
+
+			Seek("Canvas/VehicleScreen", other.label);
+			Assert.NotNull(GameObject.Find("Canvas/VehicleScreen/Selection/Actions/Equip"));
+			Assert.NotNull(GameObject.Find("Plinths/Vehicle/Car").GetComponentInChildren<Vehicle>(true));
+			Click("Canvas/VehicleScreen/Selection/Actions/Equip");
+			Assert.Equal(other.index, GameData.GetVehicle());
+
+			Click("Canvas/Main/Home");
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
+			Assert.Same(other, GameManager.instance.playerVehicle.vehicleInfo);
+			NoExceptionsLogged();
+		}
+
+		// J24: GameData's trial bookkeeping: three runs on the trial car, then back to the player's own.
+		[Fact]
+		public void TrialRunsAreCountedAndTheTrialEnds()
+		{
+			GameData.Load();
+			Assert.False(GameData.IsTrial());
+			GameData.ActivateTrial(7);
+			Assert.True(GameData.IsTrial());
+			Assert.Equal(7, GameData.GetVehicle());
+			Assert.Equal(3, GameData.GetTrialRunsRemaining());
+			for (int run = 0; run < 3; run++)
+				GameData.ApplySessionStats();
+			Assert.False(GameData.IsTrial());
+			Assert.True(GameData.IsTrialComplete());
+			Assert.Equal(GameData.DEFAULT_VEHICLE, GameData.GetVehicle());
+			GameData.ClearTrialVehicle();
+			Assert.False(GameData.IsTrialComplete());
+		}
+
+		// J24: the in-game offer picks an unowned store car, but the code keeps trials switched off: the end of
+		// a run goes to the game-over screen, not the trial screen.
+		[Fact]
+		public void InGameTrialOfferStaysOff()
+		{
+			StartGameScene();
+			Assert.True(VehicleTrialScreen.SetupTrialOffer());
+			Assert.False(GameData.IsTrialAvailable());
+
+			HUDManager.instance.GoToEndScreen();
+			Engine.Steps(30);
+			Assert.NotEqual(HUDManager.Screen.VehicleTrial, HUDManager.instance.GetCurrentScreen());
+			Assert.False(GameData.IsTrial());
+		}
+
+		// J24: the trial screen, when shown: accepting starts the trial runs and closes the offer.
+		[Fact]
+		public void TrialScreenAcceptStartsTheTrialAndRaisesClosed()
+		{
+			StartGameScene();
+			int closed = 0;
+			System.Action onClosed = () => closed++;
+			VehicleTrialScreen.onTrialClosed += onClosed;
+			try
+			{
+				Assert.True(VehicleTrialScreen.SetupTrialOffer());
+				HUDManager.instance.GoToScreen(HUDManager.Screen.VehicleTrial);
+				Engine.Step();
+				string car = Label("HUD/VehicleTrialScreen/Footer/Text");
+				Click("HUD/VehicleTrialScreen/Accept");
+				Assert.Equal(1, closed);
+				Assert.True(GameData.IsTrial());
+				Assert.Equal(car, VehicleInfoSet.instance.data[GameData.GetTrialVehicle()].label.ToUpper());
+				Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
+				Assert.Equal(GameData.GetTrialVehicle(), GameManager.instance.playerVehicle.vehicleInfo.index);
+			}
+			finally
+			{
+				VehicleTrialScreen.onTrialClosed -= onClosed;
+			}
+		}
+	}
+}
