@@ -13,6 +13,9 @@ namespace Brakes.Tests
 		// The customisation scene's scripts are left out of the build until GameManager.Menus.cs comes in.
 		const string Scene2 = "waits for GameManager.Menus.cs (ShopManager): CustomizationManager, Costume/Vehicle/ThemeScreen are left out";
 
+		// GarageManager turns the game scene's front-end camera off through Cutscene.instance, which scene 1 lacks.
+		const string Garage = "waits for a Cutscene (frontendCamera) in the game scene; nothing in the code opens HUD/GaragePanel";
+
 		public CustomizationTests()
 		{
 			IronSource.ResetTestState();
@@ -139,6 +142,37 @@ namespace Brakes.Tests
 			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
 			Assert.Same(other, GameManager.instance.playerVehicle.vehicleInfo);
 			NoExceptionsLogged();
+		}
+
+		// J23: the garage's vehicle and costume tabs: browse (drag), equip, play.
+		[Fact(Skip = Garage)]
+		public void GarageTabsBrowseEquipAndPlay()
+		{
+			VehicleInfo[] vehicles = VehicleInfoSet.instance.data;
+			StartGameScene();
+			VehicleInfo other = vehicles.First(v => v.index != 0 && v.set == vehicles[0].set);
+			GameData.SetVehicleUnlocked(other.index);
+			GameObject.Find("HUD").transform.Find("GaragePanel").gameObject.SetActive(true);
+			Engine.Steps(2);
+
+			Click("HUD/GaragePanel/Main/Screens/Vehicles");
+			Assert.True(GameObject.Find("HUD/GaragePanel/Vehicles").activeInHierarchy);
+			Assert.Equal(vehicles[0].label, Label("HUD/GaragePanel/Vehicles/Item/Text"));
+			Assert.NotNull(GameObject.Find("HUD/GaragePanel/Vehicles/Actions/Play"));
+			for (int i = 0; i < vehicles.Length && Label("HUD/GaragePanel/Vehicles/Item/Text") != other.label; i++)
+				PointerInput.Drag("HUD/GaragePanel/Vehicles/DragInput", new Vector2(-450f, 0f));
+			Assert.Equal(other.label, Label("HUD/GaragePanel/Vehicles/Item/Text"));
+			Click("HUD/GaragePanel/Vehicles/Actions/Equip");
+			Assert.Equal(other.index, GameData.GetVehicle());
+
+			Click("HUD/GaragePanel/Main/Screens/Costumes");
+			Assert.False(GameObject.Find("HUD/GaragePanel/Vehicles") != null);
+			CostumeItemInfo worn = CostumeInfoSet.instance.data[GameData.GetCostume(GameData.GetDriver())];
+			Assert.Equal(worn.label, Label("HUD/GaragePanel/Costumes/Item/Text"));
+			NoExceptionsLogged();
+			Click("HUD/GaragePanel/Costumes/Actions/Play");
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted && GameManager.instance.playerVehicle != null));
+			Assert.Same(other, GameManager.instance.playerVehicle.vehicleInfo);
 		}
 
 		// J24: GameData's trial bookkeeping: three runs on the trial car, then back to the player's own.

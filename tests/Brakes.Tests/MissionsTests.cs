@@ -220,6 +220,10 @@ namespace Brakes.Tests
 			Assert.Equal(0, Rank());
 			Assert.True(Engine.StepUntil(() => { Thread.Sleep(10); return Rank() == 1; }, 800));
 			Assert.Equal(new[] { "coins:250" }, granted);
+			// The payout is saved at once: the save file read back holds the coins.
+			Engine.Step();
+			int coins = GameData.GetTotalCoinCount();
+			Assert.True(Engine.StepUntil(() => { Thread.Sleep(10); return GameData.Load() && GameData.GetTotalCoinCount() == coins; }, 100));
 
 			// The screen, shown in the menu's place, pays the set's reward.
 			button.SetActive(false);

@@ -1,7 +1,8 @@
 // Stand-in for Unity's UnityWebRequest and DownloadHandler (UnityEngine.Networking): real HTTP through
 // HttpClient, to loopback addresses only (any other host answers a connection error), and file:// through
-// File. SendWebRequest gives a UnityWebRequestAsyncOperation that a coroutine can yield on; it is done when
-// the answer has come in.
+// File. Facebook's Graph address (graph.facebook.com) is answered in process by the FacebookGraph stand-in
+// (stubs/Facebook/). Post sends a WWWForm's fields url-encoded. SendWebRequest gives a
+// UnityWebRequestAsyncOperation that a coroutine can yield on; it is done when the answer has come in.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,6 +54,8 @@ namespace UnityEngine.Networking
 		readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		Dictionary<string, string> responseHeaders;
 		Task<Answer> pending;
+		// The body sent (Unity's upload handler), null for none.
+		byte[] uploadData;
 		UnityWebRequestAsyncOperation operation;
 
 		public string url { get; set; }
@@ -92,6 +95,17 @@ namespace UnityEngine.Networking
 		public static UnityWebRequest Get(string uri)
 		{
 			return new UnityWebRequest(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() };
+		}
+
+		/// <summary>A POST of the form's fields, url-encoded, with the form's headers.</summary>
+		public static UnityWebRequest Post(string uri, WWWForm formData)
+		{
+			var request = new UnityWebRequest(uri, "POST") { downloadHandler = new DownloadHandlerBuffer() };
+			var data = formData.data;
+			request.uploadData = data.Length > 0 ? data : null;
+			foreach (var header in formData.headers)
+				request.SetRequestHeader(header.Key, header.Value);
+			return request;
 		}
 
 		public void SetRequestHeader(string name, string value) { requestHeaders[name] = value; }
@@ -150,6 +164,8 @@ namespace UnityEngine.Networking
 				return SendFile(uri);
 			if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
 				return new Answer { error = "Unsupported protocol", result = Result.ConnectionError };
+			if (FacebookGraph.Serves(uri))
+				return SendToGraph(uri);
 			if (!uri.IsLoopback)
 				return new Answer { error = "Cannot connect to destination host (only loopback addresses here)", result = Result.ConnectionError };
 			return SendHttp(uri);
@@ -171,11 +187,32 @@ namespace UnityEngine.Networking
 			}
 		}
 
+		Answer SendToGraph(Uri uri)
+		{
+			string contentType;
+			requestHeaders.TryGetValue("Content-Type", out contentType);
+			var reply = FacebookGraph.Answer(method ?? kHttpVerbGET, uri, contentType, uploadData);
+			var answer = new Answer { code = reply.code, data = reply.body };
+			answer.headers["Content-Type"] = reply.contentType;
+			if (answer.code >= 400)
+			{
+				answer.result = Result.ProtocolError;
+				answer.error = "HTTP/1.1 " + answer.code + " " + reply.reason;
+			}
+			else
+			{
+				answer.result = Result.Success;
+			}
+			return answer;
+		}
+
 		Answer SendHttp(Uri uri)
 		{
 			using (var cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource())
 			using (var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), uri))
 			{
+				if (uploadData != null)
+					message.Content = new ByteArrayContent(uploadData);
 				foreach (var header in requestHeaders)
 					if (!message.Headers.TryAddWithoutValidation(header.Key, header.Value))
 					{

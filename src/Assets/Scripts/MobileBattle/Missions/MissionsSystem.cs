@@ -1150,6 +1150,7 @@ public class MissionsSystem : MonoBehaviour
                     continue;
 
                 instance.GrantDigitalProduct(rewardData.rewardId_, (int)rewardData.qty_);
+                needsGrantDigitalProductItemFinalize = true;
             }
         });
     }
@@ -1158,6 +1159,7 @@ public class MissionsSystem : MonoBehaviour
     {
         return new CompletionStubContainer(rank.id_, GetText(rank.title_), GetText(rank.desc_), rank.image_, () => {
             instance.GrantDigitalProduct(rank.rewardId_, (int)rank.qty_);
+            needsGrantDigitalProductItemFinalize = true;
         });
     }
 
@@ -1488,6 +1490,7 @@ public class MissionsSystem : MonoBehaviour
                 if(reward.qty_ > 0 && !string.IsNullOrEmpty(reward.rewardId_))
                     instance.GrantDigitalProduct(reward.rewardId_, (int)reward.qty_);
             }
+            needsGrantDigitalProductItemFinalize = true;
 
             if(onRewardOwedAwarded != null)
                 onRewardOwedAwarded();
