@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -100,8 +101,15 @@ public partial class GameManager : MonoBehaviour
 		{
 			StartScreen.quickStart = false;
 			StartScreen.quickRestart = false;
-			StartGameIntro();
+			StartCoroutine(QuickStart());
 		}
+	}
+
+	// The run starts once every object of the scene has started.
+	IEnumerator QuickStart()
+	{
+		yield return null;
+		StartGameIntro();
 	}
 
 	static ScreenOrientation CurrentOrientation()
