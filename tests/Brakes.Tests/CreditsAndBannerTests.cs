@@ -27,6 +27,11 @@ namespace Brakes.Tests
 			Assert.True(Engine.StepUntil(() => { Thread.Sleep(2); return done(); }, 5000));
 		}
 
+		static void ClearMessageBanners()
+		{
+			typeof(DraranorMessages).GetField("banners", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		}
+
 		[Fact]
 		public void J34_CreditsOpenFromTheSettingsScreenAndBackOrTheControllersBackReturnsToIt()
 		{
@@ -68,6 +73,8 @@ namespace Brakes.Tests
 				File.Copy(file, target);
 			}
 			string server = GameServer.Start(served);
+			// A fresh app process: no banners from earlier messages.
+			ClearMessageBanners();
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, server);
 			try
 			{
@@ -106,7 +113,7 @@ namespace Brakes.Tests
 				Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
 				CloudSettings.Refresh();
 				// The messages' banners stay in DraranorMessages' statics: leave none for later runs.
-				typeof(DraranorMessages).GetField("banners", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+				ClearMessageBanners();
 			}
 		}
 	}

@@ -11,7 +11,6 @@ namespace Brakes.Tests
 	public class CustomizationTests : EngineTest
 	{
 		// The customisation scene's scripts are left out of the build until GameManager.Menus.cs comes in.
-		const string Scene2 = "waits for GameManager.Menus.cs (ShopManager): CustomizationManager, Costume/Vehicle/ThemeScreen are left out";
 
 		// GarageManager turns the game scene's front-end camera off through Cutscene.instance, which scene 1 lacks.
 		const string Garage = "waits for a Cutscene (frontendCamera) in the game scene; nothing in the code opens HUD/GaragePanel";
@@ -80,7 +79,7 @@ namespace Brakes.Tests
 			Assert.Fail(label + " not found on " + screen);
 		}
 
-		[Fact(Skip = Scene2)]
+		[Fact]
 		public void CostumesBrowseBySetEquipSavedWithPropsAndUsedByTheNextRun()
 		{
 			StartGameScene();
@@ -117,7 +116,7 @@ namespace Brakes.Tests
 			Assert.Equal(10, GameData.GetCostume(0));
 		}
 
-		[Fact(Skip = Scene2)]
+		[Fact]
 		public void VehiclesTabBrowsesOwnedCarsEquipsAndHomeLeavesWithIt()
 		{
 			VehicleInfo[] vehicles = VehicleInfoSet.instance.data;

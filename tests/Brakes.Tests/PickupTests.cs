@@ -41,6 +41,7 @@ namespace Brakes.Tests
 				WorldBuilder.instance.OnLevelLoadedSpawn(); // the road again, now with pick-ups to place
 			}
 			Engine.Steps(2);
+			Cutscene.instance.gameObject.SetActive(false); // a run without the intro (CutsceneTests plays it)
 			return GameManager.instance.playerVehicle;
 		}
 

@@ -39,6 +39,7 @@ namespace Brakes.Tests
 			if (InputManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/World/InputManager"));
 			if (GameManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/World/GameManager"));
 			Engine.Steps(2);
+			Cutscene.instance.gameObject.SetActive(false); // a run without the intro (CutsceneTests plays it)
 			return GameManager.instance.playerVehicle;
 		}
 

@@ -243,6 +243,7 @@ public class Cutscene : MonoBehaviour
 
 	void CutsceneOver()
 	{
+		checkForSkip = false;
 		if (onCutSceneEnded != null && !testing)
 			onCutSceneEnded();
 		PlayerPrefs.SetInt("CutsceneSkippable", 1);
@@ -271,6 +272,7 @@ public class Cutscene : MonoBehaviour
 			{
 				shots[i].set.SetActive(false);
 			}
+			StopAllCoroutines();
 			CutsceneOver();
 			AudioManager.instance.StartMusic(0);
 		}

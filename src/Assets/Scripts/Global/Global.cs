@@ -21,6 +21,7 @@ public class Global : MonoBehaviour
 	// The ad networks' keys for this edition, set in scene 0.
 	public string supersonicAppKey = "";
 	public string admobBannerAdUnit = "";
+	public string facebookAppId = "";
 
 	public string[] GetAdditionalTranslationFiles()
 	{
@@ -50,6 +51,10 @@ public class Global : MonoBehaviour
 		PurchasePacks.LoadAllFromResources();
 		StoreManager.Create(GetNonConsumableProductIds, GetConsumableProductIds);
 		GameCenter_GPGSManager.Create();
+		Facebook.RegisterDeeplinkHandlers();
+		ChallengeScreen.RegisterDeeplinkHandlers();
+		VehicleShopUI.RegisterDeeplinkHandlers();
+		CostumeShopUI.RegisterDeeplinkHandlers();
 	}
 
 	// What the store sells for money: the shop's non-consumables, the packs, and the vehicles and costumes in the store.
@@ -71,6 +76,7 @@ public class Global : MonoBehaviour
 	{
 		CloudSettings.Refresh(DraranorMessages.GetMessagesFromServer);
 		XPromo.SetupXPromoNotification();
+		Facebook.OnLaunch(facebookAppId);
 	}
 
 	void OnDestroy()

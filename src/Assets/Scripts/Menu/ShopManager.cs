@@ -364,7 +364,7 @@ public class ShopManager : MonoBehaviour
         costumeShop.gameObject.SetActive(false);
         packShop.gameObject.SetActive(false);
 
-        if (Cutscene.instance != null) Cutscene.instance.frontendCamera.SetActive(frontEndOn);
+        Cutscene.instance.frontendCamera.SetActive(frontEndOn);
     }
 
     void GoToPrizeScreen()

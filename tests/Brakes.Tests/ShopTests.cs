@@ -1,0 +1,176 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Brakes.Tests
+{
+	// Issue 10 (J21): the shop hub of the game scene (the HUD's ShopPanel), its costume and vehicle pages, from the start.
+	public class ShopTests : EngineTest
+	{
+		const string Shop = "HUD/ShopPanel";
+		const string Page = Shop + "/VehicleShop";
+
+		public ShopTests()
+		{
+			// The theme is kept in a static: a new phone starts on the forest, whatever earlier tests chose.
+			ThemeInfo.SetTheme(0);
+			// The store's price list: the forest's vehicles sell for money too.
+			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"),
+				"{\"currency\": \"EUR\", \"products\": {\"vehicle_028\": {\"price\": 1.99}, \"vehicle_042\": {\"price\": 2.99}, \"vehicle_056\": {\"price\": 0.99}}}");
+		}
+
+		static void NoErrors()
+		{
+			string error = Engine.log.FirstOrDefault(line => line.StartsWith("Exception") || line.StartsWith("Error"));
+			Assert.True(error == null, error);
+		}
+
+		static void StartGameScene()
+		{
+			SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && HUDManager.instance != null));
+			Engine.Step();
+		}
+
+		static void OpenShop()
+		{
+			GameManager.instance.LoadShop(ShopManager.State.Vehicles);
+			Engine.Step();
+			Assert.True(GameObject.Find(Page) != null);
+		}
+
+		static string ItemName() { return GameObject.Find(Page + "/Item/Text").GetComponent<Text>().text; }
+		static bool Showing(string action) { var go = GameObject.Find(Page + "/Actions/" + action); return go != null && go.activeInHierarchy; }
+		static void Swipe(int direction)
+		{
+			string before = ItemName();
+			PointerInput.Drag(Page + "/DragInput", new Vector2(-direction * 250f, 0f), 10);
+			Assert.True(Engine.StepUntil(() => ItemName() != before, 60));
+			Engine.Steps(30);
+		}
+		static void StepSeconds(float seconds) { Engine.Steps(Mathf.CeilToInt(seconds * 60f) + 2); }
+
+		[Fact]
+		public void OpensSwipesBuysWithCoinsEquipsAndGoesBack()
+		{
+			StartGameScene();
+			OpenShop();
+			NoErrors();
+
+			// The costume tab (on the left while the vehicles show): the forest's costumes, swiped; then back.
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/TabLeft/Costumes"));
+			Engine.Steps(3);
+			Assert.Null(GameObject.Find(Page));
+			Text costume = GameObject.Find(Shop + "/CostumeShop/Item/Text").GetComponent<Text>();
+			string first = costume.text;
+			PointerInput.Drag(Shop + "/CostumeShop/DragInput", new Vector2(-250f, 0f), 10);
+			Engine.Steps(30);
+			Assert.NotEqual(first, costume.text);
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/TabLeft/Vehicles"));
+			Engine.Steps(3);
+
+			// Inspecting a vehicle hides the shop's controls until its back button.
+			Assert.True(PointerInput.Click(Page + "/Inspection/Inspect"));
+			Assert.Null(GameObject.Find(Shop + "/Main/Screens"));
+			Assert.True(PointerInput.Click(Page + "/Inspection/Back"));
+			Assert.True(GameObject.Find(Shop + "/Main/Screens") != null);
+
+			// The forest's free vehicle first, owned; a swipe shows the next, for sale.
+			Assert.Equal(VehicleInfoSet.instance.GetData(0).label, ItemName());
+			Assert.True(Showing("Equip"));
+			Swipe(1);
+			VehicleInfo car = VehicleInfoSet.instance.data[28];
+			Assert.Equal(car.label, ItemName());
+			Assert.True(Showing("CashBuy"));
+			Assert.False(GameData.GetVehicleAvailable(28));
+
+			// Not enough coins: the shop says so and nothing is bought.
+			Assert.True(GameData.GetTotalCoinCount() < car.GetCoinsCost());
+			PointerInput.Click(Page + "/Item/CoinBuy");
+			Engine.Step();
+			Assert.True(GameObject.Find(Shop + "/InfoPopup").activeInHierarchy);
+			PointerInput.Click(Shop + "/InfoPopup/Dialog/Options/Ok");
+			Engine.Step();
+			Assert.False(GameData.GetVehicleAvailable(28));
+
+			// With the coins: confirm, wait for the purchase; coins fall, the vehicle is owned and saved.
+			GameData.AddMissionCoins(500);
+			int coins = GameData.GetTotalCoinCount();
+			PointerInput.Click(Page + "/Item/CoinBuy");
+			Engine.Step();
+			Assert.True(PointerInput.Click(Shop + "/ConfirmPopup/Dialog/Options/Yes"));
+			StepSeconds(3.5f);
+			Assert.Equal(coins - car.GetCoinsCost() + car.bonusCoins, GameData.GetTotalCoinCount());
+			Assert.True(GameData.GetVehicleAvailable(28));
+			Assert.True(Showing("Equip"));
+			// The save is written off the main thread: read it back until it holds the purchase.
+			Assert.True(System.Threading.SpinWait.SpinUntil(() => GameData.Load() && GameData.GetVehicleAvailable(28), 5000));
+			Assert.Equal(coins - car.GetCoinsCost(), GameData.GetTotalCoinCount());
+
+			// A money item goes to the store, which answers unpaid: still locked.
+			Swipe(1);
+			Assert.Equal(VehicleInfoSet.instance.data[42].label, ItemName());
+			Assert.Equal("2.99 EUR", GameObject.Find(Page + "/Actions/CashBuy/Text").GetComponent<Text>().text);
+			PointerInput.Click(Page + "/Actions/CashBuy");
+			StepSeconds(0.5f);
+			Assert.False(GameData.GetVehicleAvailable(42));
+			Assert.True(Showing("CashBuy"));
+			Assert.Contains(UnityEngine.Analytics.Analytics.events, e => e.ToString().Contains("vehicle_042"));
+
+			// Back to the bought one and equip it: the selection changed, so the game scene loads again with it.
+			Swipe(-1);
+			Assert.Equal(car.label, ItemName());
+			Assert.True(Showing("Equip"));
+			var oldManager = GameManager.instance;
+			Assert.True(PointerInput.Click(Page + "/Actions/Equip"));
+			Assert.Equal(28, GameData.GetVehicle());
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance != oldManager && GameManager.instance.playerVehicle != null, 300));
+			Engine.Step();
+			Assert.False(GameObject.Find(Shop) != null);
+			NoErrors();
+
+			// Open again and go back: the shop closes onto the start screen, the vehicle waits again.
+			OpenShop();
+			Assert.Equal(VehicleInfoSet.instance.GetData(0).label, ItemName());
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
+			Engine.Step();
+			Assert.Null(GameObject.Find(Shop));
+			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
+			Assert.True(GameManager.instance.playerVehicle.gameObject.activeSelf);
+			NoErrors();
+		}
+
+		[Fact]
+		public void MilesFromAPurchaseShowOnTheWorldMapAndUnlockTheLocationsTheyReach()
+		{
+			StartGameScene();
+			float reach = ThemeMapDatabase.instance.content[1].unlockDistance;
+			GameData.AddDistanceFromPurchase(reach);
+			WorldMap.instance.ShowDistanceFromPurchase(reach);
+			Assert.Same(WorldMap.instance, GameManager.instance.worldMap);
+			Assert.True(GameObject.Find("GameManager/WorldMap/Map") != null);
+			Assert.Equal(ThemeMapDatabase.instance.GetIndexOfLastUnlockedTheme(), GameManager.instance.worldMap.themeOnOpen);
+			Assert.True(GameManager.instance.worldMap.themeOnOpen >= 1);
+			Engine.Steps(120);
+			Assert.Equal(Mathf.FloorToInt(GameData.GetTravelledDistanceTotal()).ToString(), GameObject.Find("GameManager/WorldMap/Map/Distance").GetComponent<Text>().text);
+			Assert.True(GameData.GetVehicleAvailable(VehicleInfoSet.instance.GetThemeLocationVehicles(1)[0].index));
+			NoErrors();
+		}
+
+		[Fact]
+		public void DeepLinksOpenTheShopAtTheNamedItem()
+		{
+			StartGameScene();
+
+			Assert.True(DeepLinks.ExecuteDeeplink("vehicle", "vehicle_042", null));
+			Engine.Step();
+			Assert.True(GameObject.Find(Page) != null);
+			Assert.Equal(VehicleInfoSet.instance.data[42].label, ItemName());
+			NoErrors();
+		}
+	}
+}
