@@ -72,6 +72,11 @@ namespace Brakes.Tests
 		[Fact]
 		public void BannerFailsToLoadAndRetriesUntilBannersLoad()
 		{
+			// A fresh process: BannerAd has made no banner yet.
+			var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+			typeof(BannerAd).GetField("bannerView", flags).SetValue(null, null);
+			typeof(BannerAd).GetField("bActive", flags).SetValue(null, false);
+			typeof(BannerAd).GetField("position", flags).SetValue(null, -1);
 			AdConfiguration.banners = true;
 			BannerAd.admobBannerAdUnit = "test-banner-unit";
 			BannerAd.ShowBanner(BannerAd.TYPE_STANDARD, BannerAd.POSITION_BOTTOM);

@@ -10,11 +10,6 @@ namespace Brakes.Tests
 	// Issue 12: the customisation scene (J22), the garage (J23) and the vehicle trials (J24).
 	public class CustomizationTests : EngineTest
 	{
-		// The customisation scene's scripts are left out of the build until GameManager.Menus.cs comes in.
-
-		// GarageManager turns the game scene's front-end camera off through Cutscene.instance, which scene 1 lacks.
-		const string Garage = "waits for a Cutscene (frontendCamera) in the game scene; nothing in the code opens HUD/GaragePanel";
-
 		public CustomizationTests()
 		{
 			IronSource.ResetTestState();
@@ -144,7 +139,7 @@ namespace Brakes.Tests
 		}
 
 		// J23: the garage's vehicle and costume tabs: browse (drag), equip, play.
-		[Fact(Skip = Garage)]
+		[Fact]
 		public void GarageTabsBrowseEquipAndPlay()
 		{
 			VehicleInfo[] vehicles = VehicleInfoSet.instance.data;
