@@ -120,6 +120,8 @@ namespace UnityEngine
 					mb.CallMessage("Start", null);
 				}
 
+			// Only behaviours started by now get this frame's calls, so one list serves them all.
+			var started = Live().Where(mb => mb.started).ToArray();
 			fixedAccumulator += Time.frameDelta;
 			for (int steps = 0; fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f && steps < 10; steps++)
 			{
@@ -128,7 +130,7 @@ namespace UnityEngine
 				Time.inFixedUpdate = true;
 				try
 				{
-					CallAll("FixedUpdate");
+					CallAll(started, "FixedUpdate");
 				}
 				finally
 				{
@@ -156,9 +158,9 @@ namespace UnityEngine
 					i.target.CallMessage(i.method, null);
 			}
 
-			CallAll("Update");
+			CallAll(started, "Update");
 			RunCoroutines(false);
-			CallAll("LateUpdate");
+			CallAll(started, "LateUpdate");
 			RunCoroutines(true);
 			FlushDestroyed();
 		}
@@ -188,10 +190,10 @@ namespace UnityEngine
 			return behaviours.ToArray();
 		}
 
-		static void CallAll(string message)
+		static void CallAll(MonoBehaviour[] started, string message)
 		{
-			foreach (var mb in Live())
-				if (mb.started && mb.isActiveAndEnabled && mb.HasMessage(message))
+			foreach (var mb in started)
+				if (mb.isActiveAndEnabled && mb.HasMessage(message))
 					mb.CallMessage(message, null);
 		}
 

@@ -342,8 +342,19 @@ namespace UnityEngine
 			Engine.RemoveRoot(this);
 		}
 
+		// A copy of this hierarchy with its components' serialized fields (no lifecycle calls yet);
+		// references to objects inside the hierarchy point at their copies.
+		internal GameObject Copy(Dictionary<object, object> map)
+		{
+			var copy = CopyTree(map);
+			foreach (var pair in map.ToList())
+				if (pair.Key is Component src && pair.Value is Component dst && !(src is Transform))
+					Serialization.CopyFields(src, dst, map);
+			return copy;
+		}
+
 		// A copy of this hierarchy (no lifecycle calls yet); map receives every original -> copy.
-		internal GameObject CopyTree(Dictionary<object, object> map)
+		GameObject CopyTree(Dictionary<object, object> map)
 		{
 			var copy = new GameObject(name, false, transform is RectTransform);
 			copy.m_Active = m_Active;

@@ -148,16 +148,10 @@ namespace UnityEngine
 				return copy;
 			}
 			var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-			var newGo = sourceGo.CopyTree(map);
+			var newGo = sourceGo.Copy(map);
 			newGo.name = sourceGo.name + "(Clone)";
-			foreach (var pair in map.ToList())
-			{
-				if (pair.Key is Component src && pair.Value is Component dst && !(src is Transform))
-				{
-					Serialization.CopyFields(src, dst, map);
-					(dst as ISerializationCallbackReceiver)?.OnAfterDeserialize();
-				}
-			}
+			foreach (var copy in map.Values)
+				(copy as ISerializationCallbackReceiver)?.OnAfterDeserialize();
 			var t = newGo.transform;
 			var srcT = sourceGo.transform;
 			if (position.HasValue)
