@@ -19,33 +19,15 @@ namespace Brakes.Tests
 			base.Dispose();
 		}
 
-		// The game scene from the start, with the run's singletons (each from its prefab if the scene has none).
+		// The game scene from the start: scene 1 holds the run's singletons and the road with its pick-ups.
 		static Vehicle ShowRun()
 		{
-			Resources.Load<Material>("Materials/CarPaint");
-			GameData.Load();
 			SceneManager.LoadScene(0);
 			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
-			if (MissionsSystem.instance == null) BrakesMissions.Create();
-			if (TimeScaleController.instance == null) Make("World/TimeScaleController");
-			if (AudioManager.instance == null) Make("Audio/AudioManager");
-			if (FXManager.instance == null) Make("FX/FXManager");
-			if (InputManager.instance == null) Make("World/InputManager");
-			if (GameManager.instance == null) Make("World/GameManager");
-			if (HUDManager.instance == null) Make("UI/HUD");
-			if (CameraManager.instance == null) GameObject.Find("CameraRig").AddComponent<CameraManager>();
-			if (PickupPool.instance == null)
-			{
-				Make("World/Pickups");
-				Engine.Step();
-				WorldBuilder.instance.OnLevelLoadedSpawn(); // the road again, now with pick-ups to place
-			}
 			Engine.Steps(2);
 			Cutscene.instance.gameObject.SetActive(false); // a run without the intro (CutsceneTests plays it)
 			return GameManager.instance.playerVehicle;
 		}
-
-		static void Make(string prefab) { UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/" + prefab)); }
 
 		static GameObject[] OnRoad()
 		{

@@ -24,20 +24,11 @@ namespace Brakes.Tests
 			base.Dispose();
 		}
 
-		// The game scene from the start, with the run's singletons (each from its prefab if the scene has none).
+		// The game scene from the start: scene 1 holds the run's singletons.
 		static Vehicle ShowVehicle()
 		{
-			// Vehicle.Awake loads its paint untyped; the stand-in's loader finds art only by type (for now).
-			Resources.Load<Material>("Materials/CarPaint");
-			GameData.Load(); // the save game and (below) the missions, as Global starts them
 			SceneManager.LoadScene(0);
 			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
-			if (MissionsSystem.instance == null) BrakesMissions.Create();
-			if (TimeScaleController.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/World/TimeScaleController"));
-			if (AudioManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/Audio/AudioManager"));
-			if (FXManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/FX/FXManager"));
-			if (InputManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/World/InputManager"));
-			if (GameManager.instance == null) Object.Instantiate(Resources.Load<GameObject>("Brakes/World/GameManager"));
 			Engine.Steps(2);
 			Cutscene.instance.gameObject.SetActive(false); // a run without the intro (CutsceneTests plays it)
 			return GameManager.instance.playerVehicle;
