@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 // keeps it in attract mode until the intro starts the run, launches it from startPos, measures the run
 // into GameData's session stats (distance travelled, the driver's throw: distance and height) and ends
 // the run once the thrown driver has come to rest.
-public partial class GameManager : MonoBehaviour
+public class GameManager : MonoBehaviour
 {
 	public static GameManager instance;
 
@@ -369,5 +369,35 @@ public partial class GameManager : MonoBehaviour
 	public static void DelayInterstitialAd()
 	{
 		interstitialAllowedAt = Time.realtimeSinceStartup + INTERSTITIAL_DELAY;
+	}
+
+	// GameManager's ways out of the game scene to the menus: the shop hub, on the world map's theme, and the
+	// customisation scene on its vehicle or costume page.
+	const int CUSTOMIZATION_SCENE = 2;
+
+	public WorldMap worldMap;
+
+	public void LoadShop(ShopManager.State state)
+	{
+		ShopManager.state = state;
+		HUDManager.instance.GoToScreen(HUDManager.Screen.ShopPanel);
+		if (playerVehicle != null)
+			playerVehicle.gameObject.SetActive(false);
+	}
+
+	public void LoadVehicleSelectionScene(bool fade, bool quickStart)
+	{
+		LoadCustomization(CustomizationManager.State.Vehicles, fade, quickStart);
+	}
+
+	public void LoadCostumeSelectionScene(bool fade)
+	{
+		LoadCustomization(CustomizationManager.State.Costumes, fade, false);
+	}
+
+	void LoadCustomization(CustomizationManager.State page, bool fade, bool quickStart)
+	{
+		CustomizationManager.openTo = page;
+		GoToScene(CUSTOMIZATION_SCENE, fade, true, quickStart);
 	}
 }

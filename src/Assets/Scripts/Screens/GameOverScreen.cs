@@ -1,15 +1,12 @@
 using System;
 using UnityEngine;
+using UnityEngine.UI;
 
 // The end-of-run screen (HUDManager's "GameOverScreen" child). Showing it tells whoever listens that
-// the run is over: props fall silent, the costume trail stops, the score animates. What the screen does
-// with the run (its stats, its buttons) is in GameOverScreen.Flow.cs, its banner slots in GameOverScreen.Banners.cs.
-public partial class GameOverScreen : MonoBehaviour
+// the run is over: props fall silent, the costume trail stops, the score animates.
+public class GameOverScreen : MonoBehaviour
 {
 	public static event Action onDisplayed;
-
-	partial void BindButtons();
-	partial void ShowRunResult();
 
 	void Awake()
 	{
@@ -25,5 +22,128 @@ public partial class GameOverScreen : MonoBehaviour
 		{
 			onDisplayed();
 		}
+	}
+
+	// The game-over screen's part in the run: the first time it shows in a run it adds the run to the save
+	// game's stats (GameData.ApplySessionStats) and saves; it shows the distance ("Distance"), the best
+	// ("Best") and whether this run beat it ("NewBest"). "RestartButton" starts a new run, "MenuButton" goes
+	// back to the start screen, "ReviveButton" (shown when the player has the coins) spends REVIVE_COST coins
+	// to go on with this run: the run's distance is taken back out of the totals (GameData.Revive), the game
+	// scene reloads with the run's world, and the HUD opens on the revive countdown.
+	public const int REVIVE_COST = 100;
+
+	Text distanceText;
+	Text bestText;
+	GameObject newBest;
+	Button restartButton;
+	Button menuButton;
+	Button reviveButton;
+	bool runApplied;
+
+	void BindButtons()
+	{
+		distanceText = transform.Find("Distance").GetComponent<Text>();
+		bestText = transform.Find("Best").GetComponent<Text>();
+		newBest = transform.Find("NewBest").gameObject;
+		restartButton = transform.Find("RestartButton").GetComponent<Button>();
+		menuButton = transform.Find("MenuButton").GetComponent<Button>();
+		reviveButton = transform.Find("ReviveButton").GetComponent<Button>();
+
+		restartButton.onClick.AddListener(OnRestartClicked);
+		menuButton.onClick.AddListener(OnMenuClicked);
+		reviveButton.onClick.AddListener(OnReviveClicked);
+	}
+
+	void ShowRunResult()
+	{
+		if (!runApplied)
+		{
+			runApplied = true;
+			GameData.ApplySessionStats();
+			GameData.Save();
+		}
+
+		float best = GameData.GetTravelledDistanceMax();
+		distanceText.text = GameData.travelledDistance.ToString("F0");
+		bestText.text = best.ToString("F0");
+		newBest.SetActive(GameManager.instance != null && GameData.travelledDistance > GameManager.instance.bestDistanceAtStart);
+		reviveButton.gameObject.SetActive(!BrakesReplayManager.PlayingReplay() && GameData.GetTotalCoinCount() >= REVIVE_COST);
+		Gamepad.SetFirstButtonForNavigation(restartButton);
+	}
+
+	void OnRestartClicked()
+	{
+		AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_Select);
+		GameManager.instance.Restart(removeUI: false, removeVehicle: true, removeVehicleChaches: false);
+	}
+
+	void OnMenuClicked()
+	{
+		AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_Select);
+		GameManager.instance.Restart(removeUI: true, removeVehicle: true, removeVehicleChaches: false);
+	}
+
+	void OnReviveClicked()
+	{
+		if (GameData.GetTotalCoinCount() < REVIVE_COST)
+			return;
+		AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_Select);
+
+		GameData.SpendCoinsOnRevive(REVIVE_COST);
+		GameData.Revive(GameData.travelledDistance);
+		GameData.Save();
+
+		BrakesReplayManager.DisableRecordingNextRun();
+		GameManager.reviving = true;
+		HUDManager.goToScreen = HUDManager.Screen.ReviveStart;
+		GameManager.instance.Restart(removeUI: false, removeVehicle: true, removeVehicleChaches: false);
+	}
+
+	// The game-over screen's banner slots: its "BannerSystem" child. The first time the screen shows in a run
+	// the system is filled (BannerSystem.FillComplete): the banners of the server's messages
+	// (DraranorMessages.GetBanners) are made from the system's "Templates" by their template's handler and the
+	// eligible ones go into the slots. A "Promo" banner taps through to its message's action, takes the
+	// message's "background" colour and shows its "icon" image, fetched from the server.
+	static bool templateHandlersAdded;
+
+	BannerSystem bannerSystem;
+	bool bannersFilled;
+
+	void BindBanners()
+	{
+		bannerSystem = transform.Find("BannerSystem").GetComponent<BannerSystem>();
+		// The child wakes after this screen's OnEnable, which fills it: set it up first.
+		bannerSystem.Awake();
+		if (!templateHandlersAdded)
+		{
+			templateHandlersAdded = true;
+			BannerSystem.AddTemplateHandler("Promo", AddPromoBanner);
+		}
+	}
+
+	void FillBanners()
+	{
+		if (bannersFilled)
+			return;
+		bannersFilled = true;
+		bannerSystem.FillComplete();
+	}
+
+	static BannerSystem.Banner AddPromoBanner(DraranorMessages.Banner message, BannerSystem system)
+	{
+		BannerSystem.Banner banner = system.AddBanner(BannerSystem.BannerType.Promo, message.id, message.action);
+		Color background;
+		if (message.colors.TryGetValue("background", out background))
+			banner.SetBannerColor(background);
+		DraranorMessages.ImageInfo icon;
+		if (message.images.TryGetValue("icon", out icon) && !string.IsNullOrEmpty(icon.url))
+		{
+			DraranorMessages.imageCache.FetchSprite(icon.url, sprite =>
+			{
+				if (sprite != null && banner.root != null)
+					banner.SetButtonIcon(sprite, icon.color);
+			});
+		}
+		return banner;
 	}
 }
