@@ -146,7 +146,7 @@ namespace Brakes.Tests
 			StartGameScene();
 			VehicleInfo other = vehicles.First(v => v.index != 0 && v.set == vehicles[0].set);
 			GameData.SetVehicleUnlocked(other.index);
-			GameObject.Find("HUD").transform.Find("GaragePanel").gameObject.SetActive(true);
+			Click("HUD/StartScreen/Garage");
 			Engine.Steps(2);
 
 			Click("HUD/GaragePanel/Main/Screens/Vehicles");

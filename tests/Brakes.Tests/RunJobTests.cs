@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -38,7 +39,7 @@ namespace Brakes.Tests
 			Assert.True(GameManager.introMode);
 			Assert.False(GameManager.gameStarted);
 
-			gm.StartGameIntro();
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 			Assert.False(GameManager.introMode);
 			Assert.Equal(vehicle.startVelocity, vehicle.rBody.velocity.magnitude, 1);
@@ -79,7 +80,7 @@ namespace Brakes.Tests
 		public void J10_TheRespawnPointFollowsTheVehicle()
 		{
 			var gm = StartGameScene();
-			gm.StartGameIntro();
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 
 			var body = gm.playerVehicle.rBody;

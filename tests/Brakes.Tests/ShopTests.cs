@@ -38,7 +38,7 @@ namespace Brakes.Tests
 
 		static void OpenShop()
 		{
-			GameManager.instance.LoadShop(ShopManager.State.Vehicles);
+			Assert.True(PointerInput.Click("HUD/StartScreen/Shop"));
 			Engine.Step();
 			Assert.True(GameObject.Find(Page) != null);
 		}

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 // The start screen of the HUD ("StartScreen"). Other screens tell it through these statics
-// how the next start should go.
+// how the next start should go; its buttons start the run or open the shop and the customisation scene.
 public class StartScreen : MonoBehaviour
 {
 	// Start the next run straight away instead of waiting on the start screen.
@@ -13,4 +13,19 @@ public class StartScreen : MonoBehaviour
 	// Open a pack's page when the start screen comes back, and which one.
 	public static bool bShowPackOnOpen;
 	public static string showThisPackOnOpen;
+
+	public void Play()
+	{
+		GameManager.instance.StartGameIntro();
+	}
+
+	public void OpenShop()
+	{
+		GameManager.instance.LoadShop(ShopManager.State.Vehicles);
+	}
+
+	public void OpenCustomization()
+	{
+		GameManager.instance.LoadVehicleSelectionScene(true, false);
+	}
 }
