@@ -5,6 +5,9 @@ using GoogleMobileAds.Api;
 using GooglePlayGames;
 using GooglePlayGames.BasicApi;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Brakes.Tests
@@ -20,6 +23,13 @@ namespace Brakes.Tests
 			BannerView.MakeBannersLoad(false);
 			PlayGamesPlatform.ResetTestState();
 			new GameObject("Global").AddComponent<Global>();
+		}
+
+		// A test user let in stays on the stand-in's phone: leave none for later tests.
+		public override void Dispose()
+		{
+			PlayGamesPlatform.ResetTestState();
+			base.Dispose();
 		}
 
 		[Fact]
@@ -193,6 +203,129 @@ namespace Brakes.Tests
 
 			// The achievement and leaderboard ids come from <ResourceRoot>/config; with none there are none.
 			Assert.NotNull(GameCenter_GPGSConfig.instance.achievements);
+		}
+
+		// A fresh start of the app from scene 0 up to the game scene: its Global sets the ad key and its AdMediation
+		// starts the SDK; no post-run popup counted yet.
+		static void StartGame()
+		{
+			AdMediation.bSupersonicStarted = false;
+			GameManager.popupTracker = null;
+			Object.DestroyImmediate(Global.instance.gameObject);
+			ForgetHandlersOfDestroyedObjects();
+			SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && HUDManager.instance != null && WorldBuilder.instance != null));
+			Engine.Step();
+		}
+
+		// A started run, played as the engine would: 100 m, head first into the road, the driver lies still;
+		// then the crash screen's end button, on to the game-over screen (through a present that is due).
+		static void RunToGameOver()
+		{
+			DriveAndCrash(40);
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			HUDManager hud = HUDManager.instance;
+			Assert.True(Engine.StepUntil(() => hud.GetCurrentScreen() == HUDManager.Screen.GameOver || hud.GetCurrentScreen() == HUDManager.Screen.PresentCollect, 120, 0.1f));
+			if (hud.GetCurrentScreen() == HUDManager.Screen.PresentCollect)
+			{
+				Assert.True(PointerInput.Click("HUD/PresentCollectScreen/OpenButton"));
+				Engine.Steps(300);
+				Assert.True(PointerInput.Click("HUD/PresentCollectScreen/ContinueButton"));
+			}
+			Assert.Equal(HUDManager.Screen.GameOver, hud.GetCurrentScreen());
+		}
+
+		[Fact]
+		public void J31_SignInFromTheWidgetOpensThePlayGamesScreenItsAchievementsAndLeaderboardsAndARunReportsAchievements()
+		{
+			StartGame();
+			// Nobody on the phone: the sign-in button stays.
+			Assert.True(PointerInput.Click("HUD/StartScreen/PlayGames/SignInButton"));
+			Assert.False(GameCenter_GPGSManager.UserSignedIn);
+			Assert.NotNull(PointerInput.Find("HUD/StartScreen/PlayGames/SignInButton"));
+			Assert.Null(PointerInput.Find("HUD/StartScreen/PlayGames/UserButton"));
+
+			// A test user on the phone: signed in, the user button shows and opens the Play Games screen.
+			PlayGamesPlatform.LetTestUserSignIn("Tester");
+			Assert.True(PointerInput.Click("HUD/StartScreen/PlayGames/SignInButton"));
+			Assert.True(GameCenter_GPGSManager.UserSignedIn);
+			Assert.Null(PointerInput.Find("HUD/StartScreen/PlayGames/SignInButton"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/PlayGames/UserButton"));
+			Assert.Equal(HUDManager.Screen.PlayGames, HUDManager.instance.GetCurrentScreen());
+			Assert.True(PointerInput.Click("HUD/PlayGamesScreen/Body/Achievements"));
+			Assert.True(PointerInput.Click("HUD/PlayGamesScreen/Body/Leaderboards"));
+			Assert.Equal(new[] { "achievements", "leaderboards" }, PlayGamesPlatform.screensOpened);
+			Assert.True(PointerInput.Click("HUD/PlayGamesScreen/Body/Back"));
+			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
+
+			// A run: the game-over screen sets the achievements from the save game's stats and they are reported.
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			RunToGameOver();
+			Assert.Equal(GameData.GetTravelledDistanceMax() / 500.0 * 100.0, PlayGamesPlatform.reportedProgress["achievement_runbronze"], 3);
+
+			// Signed out from the Play Games screen: back to the start screen and its sign-in button.
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/MenuButton"));
+			Assert.True(Engine.StepUntil(() => PointerInput.Find("HUD/StartScreen/PlayGames/UserButton") != null));
+			Assert.True(PointerInput.Click("HUD/StartScreen/PlayGames/UserButton"));
+			Assert.True(PointerInput.Click("HUD/PlayGamesScreen/Body/SignOut"));
+			Assert.False(Social.localUser.authenticated);
+			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
+			Assert.NotNull(PointerInput.Find("HUD/StartScreen/PlayGames/SignInButton"));
+			NoExceptionsLogged();
+		}
+
+		[Fact]
+		public void J27_AfterTheRunsItsDataNamesTheGameOverScreenOffersThePopupAndItsVideoGrantsTheReward()
+		{
+			StartGame();
+			IronSource.MakeVideoAvailable("Popup", 1);
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			RunToGameOver();
+			// The coins popup comes every second run: not after the first.
+			Assert.Null(PointerInput.Find("HUD/DynamicDialog"));
+
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/RestartButton"));
+			RunToGameOver();
+			Assert.NotNull(PointerInput.Find("HUD/DynamicDialog"));
+			Assert.Equal("Free coins!", PointerInput.Find("HUD/DynamicDialog/Dialog/Header/Text").GetComponent<Text>().text);
+			Assert.Equal("Watch a video for 50 coins and a shield on your next run.", PointerInput.Find("HUD/DynamicDialog/Dialog/Content/Text").GetComponent<Text>().text);
+			Assert.Equal("Watch", PointerInput.Find("HUD/DynamicDialog/Dialog/Options/Button1/Text").GetComponent<Text>().text);
+
+			// Watched to the end: 50 coins by ad and a shield stored for the next run, saved.
+			int coins = GameData.GetTotalCoinCount();
+			Assert.True(PointerInput.Click("HUD/DynamicDialog/Dialog/Options/Button1"));
+			Assert.Null(PointerInput.Find("HUD/DynamicDialog"));
+			var stored = (float[])typeof(VehicleAbilityManager).GetField("storedDurations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			try
+			{
+				Engine.Steps(20, 0.25f);
+				Assert.Equal(coins + 50, GameData.GetTotalCoinCount());
+				Assert.Equal(20f, stored[(int)Vehicle.Ability.Shield]);
+				GameData.Load();
+				Assert.Equal(coins + 50, GameData.GetTotalCoinCount());
+				NoExceptionsLogged();
+			}
+			finally
+			{
+				// The stored shield would outlive this test's app process: leave none for later runs.
+				System.Array.Clear(stored, 0, stored.Length);
+			}
+		}
+
+		[Fact]
+		public void PostRunPopupsComeAfterTheirRunCountsInARowWhenAskedAndByPriority()
+		{
+			GameManager.popupTracker = null;
+			PopUpBannerDatabase database = PopUpBannerDatabase.instance;
+			// Double distance: every second run of 250 m or more in a row; coins: every second run.
+			var shown = new[] { 300f, 100f, 300f, 300f, 300f, 100f }.Select(d => database.GetEligiblePopup(d)?.label).ToArray();
+			Assert.Equal(new[] { null, "Coins every other run", null, "Double distance after long runs", null, "Coins every other run" }, shown);
+
+			// Double distance adds the run's distance again to the distance driven.
+			GameData.travelledDistance = 300f;
+			float total = GameData.GetTravelledDistanceTotal();
+			database.ProcessReward(database.data[0]);
+			Assert.Equal(total + 300f, GameData.GetTravelledDistanceTotal());
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 using Xunit;
 
@@ -37,18 +38,13 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_DefaultsFreeAndBundledItemsAreOwnedAndSelectionFallsBack()
+		public void J3_DefaultsFreeAndBundledItemsAreOwned()
 		{
 			Assert.True(GameData.GetVehicleAvailable(GameData.DEFAULT_VEHICLE));
 			Assert.True(GameData.GetCostumeAvailable(GameData.DEFAULT_COSTUME_PHIL) && GameData.GetCostumeAvailable(GameData.DEFAULT_COSTUME_ANITA));
 			foreach (int free in new[] { 45, 66, 77 })
 				Assert.True(GameData.GetCostumeAvailable(free));
 			Assert.False(GameData.GetCostumeAvailable(21));
-
-			GameData.SetVehicle(GameData.DRAGULA_VEHICLE);
-			Assert.Equal(GameData.DEFAULT_VEHICLE, GameData.GetPrimaryVehicle());
-			GameData.SetCostume(1, 21);
-			Assert.Equal(GameData.DEFAULT_COSTUME_ANITA, GameData.GetCostume(1));
 
 			// Owning the vehicle owns its costume.
 			GameData.SetVehicleUnlocked(20);
@@ -61,6 +57,25 @@ namespace Brakes.Tests
 			Assert.NotEmpty(pool);
 			Assert.DoesNotContain(pool, v => v.index == 9 || v.index == 23 || v.index == GameData.PIGGYBANK_VEHICLE);
 			Assert.All(pool, v => Assert.Equal(9, v.set));
+		}
+
+		// From the start: a save whose chosen vehicle and costume are not owned starts the game on the defaults.
+		[Fact]
+		public void J3_AnUnownedSelectionInTheSaveStartsTheGameOnTheDefaults()
+		{
+			GameData.SetVehicle(GameData.DRAGULA_VEHICLE);
+			GameData.SetDriver(1);
+			GameData.SetCostume(1, 21);
+			Assert.True(GameData.Save(true));
+
+			SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
+			Engine.Step();
+			var vehicle = GameManager.instance.playerVehicle;
+			Assert.Equal(GameData.DEFAULT_VEHICLE, vehicle.vehicleInfo.index);
+			Assert.Equal(1, vehicle.GetDriverIndex());
+			Assert.Equal(GameData.DEFAULT_COSTUME_ANITA, vehicle.myDriver.GetComponent<Costume>().GetCostume());
+			NoExceptionsLogged();
 		}
 
 		[Fact]

@@ -28,12 +28,19 @@ namespace Brakes.Tests
 			Engine.Step();
 		}
 
-		// The game's way into the customisation scene, on its costume page (GameManager.LoadCostumeSelectionScene).
+		// The start screen's Customize button: the customisation scene, on its vehicle page.
 		static void OpenCustomization()
 		{
-			GameManager.instance.SendMessage("LoadCostumeSelectionScene", false);
+			Click("HUD/StartScreen/Customize");
 			Assert.True(Engine.StepUntil(() => GameObject.Find("Customization") != null && GameManager.instance == null));
 			Engine.Steps(3);
+			Assert.True(GameObject.Find("Canvas/VehicleScreen").activeInHierarchy);
+		}
+
+		// The save is written off the main thread: read it back once it holds the expected state.
+		static void SavedWith(System.Func<bool> holds)
+		{
+			Assert.True(System.Threading.SpinWait.SpinUntil(() => GameData.Load() && holds(), 5000));
 		}
 
 		static string Label(string path)
@@ -64,6 +71,10 @@ namespace Brakes.Tests
 				string first = Label(screen + "/Item/IndexText");
 				for (int item = 0; item < 50; item++)
 				{
+					// Only owned items are listed: never a buy or trial action.
+					Assert.Null(GameObject.Find(screen + "/Selection/Actions/CoinBuy"));
+					Assert.Null(GameObject.Find(screen + "/Selection/Actions/CashBuy"));
+					Assert.Null(GameObject.Find(screen + "/Selection/Actions/Trial"));
 					if (Label(screen + "/Item/Text") == label)
 						return;
 					Click(screen + "/Item/Next");
@@ -74,6 +85,7 @@ namespace Brakes.Tests
 			Assert.Fail(label + " not found on " + screen);
 		}
 
+		// J22: Customize, the costume tab: browse by set, equip (saved), the crash-effect prop, Play: the run uses it.
 		[Fact]
 		public void CostumesBrowseBySetEquipSavedWithPropsAndUsedByTheNextRun()
 		{
@@ -81,7 +93,9 @@ namespace Brakes.Tests
 			GameData.SetCostumeUnlocked(10); // Phil's hamster-ball costume, set 9
 			OpenCustomization();
 
+			Click("Canvas/Main/TabAnchor0/Costumes");
 			Assert.True(GameObject.Find("Canvas/CostumeScreen").activeInHierarchy);
+			Assert.Null(GameObject.Find("Canvas/VehicleScreen"));
 			CostumeItemInfo[] costumes = CostumeInfoSet.instance.data;
 			Assert.Equal(costumes[0].label, Label("Canvas/CostumeScreen/Item/Text"));
 			Assert.Equal("1/2", Label("Canvas/CostumeScreen/Item/IndexText"));
@@ -91,26 +105,24 @@ namespace Brakes.Tests
 			Assert.Equal(costumes[1].label, Label("Canvas/CostumeScreen/Item/Text"));
 			Click("Canvas/CostumeScreen/Selection/Actions/Equip");
 			Assert.Equal(1, GameData.GetDriver());
-			Assert.True(GameObject.Find("Canvas/CostumeScreen/Selection/Actions/Play") != null);
+			Assert.NotNull(GameObject.Find("Canvas/CostumeScreen/Selection/Actions/Play"));
 
 			// The second set's tab: the hamster-ball costume and its crash-effect preview.
 			Seek("Canvas/CostumeScreen", costumes[10].label);
 			Transform previews = GameObject.Find("Props/Costumes/CostumeProps/CrashEffectsPreview").transform;
 			Assert.True(previews.Find("HamsterBall").gameObject.activeSelf);
 			Assert.False(previews.Find("Bomb").gameObject.activeSelf);
-
 			NoExceptionsLogged();
 
-			// Play: equipped, saved, back to the game scene where the run uses it.
+			// Equip and Play: back to the game scene, where the run starts with it.
 			Click("Canvas/CostumeScreen/Selection/Actions/Equip");
 			Click("Canvas/CostumeScreen/Selection/Actions/Play");
-			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.gameStarted));
 			Assert.Equal(CrashEffect.Effect.HamsterBall, GameManager.instance.currentCrashEffect);
-			Assert.True(GameData.Load());
-			Assert.Equal(0, GameData.GetDriver());
-			Assert.Equal(10, GameData.GetCostume(0));
+			SavedWith(() => GameData.GetDriver() == 0 && GameData.GetCostume(0) == 10);
 		}
 
+		// J22: Customize opens on the vehicle tab: browse the owned cars by set, equip one; Home leaves with it.
 		[Fact]
 		public void VehiclesTabBrowsesOwnedCarsEquipsAndHomeLeavesWithIt()
 		{
@@ -118,16 +130,12 @@ namespace Brakes.Tests
 			VehicleInfo other = vehicles.First(v => v.index != 0 && v.set == vehicles[0].set && !v.special && !v.premium);
 			StartGameScene();
 			GameData.SetVehicleUnlocked(other.index);
+			IronSource.MakeVideoAvailable("Trial", 1); // an ad is there, yet no listed car offers a trial
 			OpenCustomization();
 
-			Click("Canvas/Main/TabAnchor0/Vehicles");
-			Assert.True(GameObject.Find("Canvas/VehicleScreen").activeInHierarchy);
-			Assert.False(GameObject.Find("Canvas/CostumeScreen") != null);
 			Assert.Equal(vehicles[0].label, Label("Canvas/VehicleScreen/Item/Text"));
 			Assert.NotNull(GameObject.Find("Canvas/VehicleScreen/Selection/Actions/Play"));
-
 			Seek("Canvas/VehicleScreen", other.label);
-			Assert.NotNull(GameObject.Find("Canvas/VehicleScreen/Selection/Actions/Equip"));
 			Assert.NotNull(GameObject.Find("Plinths/Vehicle/Car").GetComponentInChildren<Vehicle>(true));
 			Click("Canvas/VehicleScreen/Selection/Actions/Equip");
 			Assert.Equal(other.index, GameData.GetVehicle());
@@ -135,7 +143,9 @@ namespace Brakes.Tests
 			Click("Canvas/Main/Home");
 			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
 			Assert.Same(other, GameManager.instance.playerVehicle.vehicleInfo);
+			Assert.False(GameManager.gameStarted);
 			NoExceptionsLogged();
+			SavedWith(() => GameData.GetVehicle() == other.index);
 		}
 
 		// J23: the garage's vehicle and costume tabs: browse (drag), equip, play.
@@ -188,19 +198,21 @@ namespace Brakes.Tests
 			Assert.False(GameData.IsTrialComplete());
 		}
 
-		// J24: the in-game offer picks an unowned store car, but the code keeps trials switched off: the end of
-		// a run goes to the game-over screen, not the trial screen.
+		// J24: the in-game offer would pick an unowned store car, but the code keeps trials switched off: a run
+		// from the start screen crashes, ends, and the end of the run goes to game over, not the trial screen.
 		[Fact]
-		public void InGameTrialOfferStaysOff()
+		public void InGameTrialOfferStaysOffAtTheEndOfARun()
 		{
 			StartGameScene();
-			Assert.True(VehicleTrialScreen.SetupTrialOffer());
-			Assert.False(GameData.IsTrialAvailable());
+			GameData.SetPresentCollected(); // no present due: the end of the run reaches the trial offer's turn
+			Click("HUD/StartScreen/Play");
+			DriveAndCrash(40);
+			Click("HUD/CrashScreen/EndButton");
 
-			HUDManager.instance.GoToEndScreen();
-			Engine.Steps(30);
-			Assert.NotEqual(HUDManager.Screen.VehicleTrial, HUDManager.instance.GetCurrentScreen());
+			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.GameOver, 60, 0.1f));
+			Assert.True(VehicleTrialScreen.SetupTrialOffer());
 			Assert.False(GameData.IsTrial());
+			NoExceptionsLogged();
 		}
 
 		// J24: the trial screen, when shown: accepting starts the trial runs and closes the offer.

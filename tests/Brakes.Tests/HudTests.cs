@@ -1,14 +1,21 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using GooglePlayGames;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace Brakes.Tests
 {
-	// Issue 6 pieces that run now: leaderboards, the special prize, the game screen's pickup text, game over.
+	// Issue 6 pieces that run now: leaderboards, the special prize, the game screen's pickup text, game over,
+	// the end of a run (J15) and its presents (J16).
 	public class HudTests : EngineTest
 	{
 		public HudTests()
@@ -198,6 +205,119 @@ namespace Brakes.Tests
 			finally
 			{
 				GameOverScreen.onDisplayed -= onDisplayed;
+			}
+		}
+
+		// One run from the screen the game scene opens on (the start screen's Play, or the quick restart):
+		// the vehicle drives on and crashes, the driver comes to rest, the crash screen's end button is pressed.
+		// Answers the screen the end of the run goes to.
+		static HUDManager.Screen RunToTheEnd()
+		{
+			if (PointerInput.Find("HUD/StartScreen/Play") != null)
+				Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			DriveAndCrash(10);
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() != HUDManager.Screen.Crashed, 60, 0.1f));
+			return HUDManager.instance.GetCurrentScreen();
+		}
+
+		// Opens the gift on the screen shown; answers the coins it gave.
+		static int OpenGift(string screen)
+		{
+			int before = GameData.GetTotalCoinCount();
+			Assert.True(PointerInput.Click("HUD/" + screen + "/OpenButton"));
+			int coins = int.Parse(GameObject.Find("HUD/" + screen + "/Amount").GetComponent<Text>().text.TrimStart('+'));
+			Assert.Equal(before + coins, GameData.GetTotalCoinCount());
+			return coins;
+		}
+
+		// The player closes the game and comes back later: GameData keeps the times the presents were given in
+		// the save (as ticks, after the header, flags, creation date and counts: GameData.SaveData), so the
+		// save the game reads at its start has them moved back by that much. Then the game starts again.
+		void ComeBackLater(TimeSpan later)
+		{
+			Engine.Reset();
+			string save = Path.Combine(dataFolder, "files", "savegame");
+			// The game saves on worker threads: let the last of them finish first.
+			int quiet = 0;
+			Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(30); quiet = ThreadPool.PendingWorkItemCount == 0 && !File.Exists(save + ".tmp") ? quiet + 1 : 0; return quiet == 3; }, 5000));
+			var read = new MemoryStream();
+			Assert.True(Persist.LoadDataFromPath(save + ".dat", s => { s.CopyTo(read); return true; }, true));
+			byte[] bytes = read.ToArray();
+			foreach (int at in new[] { 28, 40 }) // presentLastAwardedTime, presentForSeasonLastAwardedTime
+				BitConverter.GetBytes(BitConverter.ToInt64(bytes, at) - later.Ticks).CopyTo(bytes, at);
+			Assert.True(Persist.WriteAllBytes(save + ".dat", bytes, true));
+			Engine.dataPath = dataFolder;
+			StartGameScene();
+		}
+
+		[Fact]
+		public void J16_TheSixHourPresentIsGivenAtTheEndOfARunOnceItIsDue()
+		{
+			StartGameScene();
+			// A new save: the first run's end gives the present.
+			Assert.Equal(HUDManager.Screen.PresentCollect, RunToTheEnd());
+			Assert.Contains(OpenGift("PresentCollectScreen"), new[] { 20, 25, 50, 75, 100 });
+			Assert.Equal(1, GameData.GetPresentsCollected());
+
+			// Back 5 h 50 min later: the next one is not due yet, the run ends on game over.
+			ComeBackLater(new TimeSpan(5, 50, 0));
+			Assert.InRange(GameData.TimeToNextPresent(), TimeSpan.FromMinutes(9), TimeSpan.FromMinutes(10));
+			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd());
+
+			// Ten minutes on, six hours have passed: the end of the run gives it.
+			ComeBackLater(TimeSpan.FromMinutes(10));
+			Assert.Equal(HUDManager.Screen.PresentCollect, RunToTheEnd());
+			OpenGift("PresentCollectScreen");
+			Assert.Equal(2, GameData.GetPresentsCollected());
+			Assert.True(GameData.TimeToNextPresent() > TimeSpan.FromHours(5.9));
+			Assert.True(PointerInput.Click("HUD/PresentCollectScreen/ContinueButton"));
+			Assert.Equal(HUDManager.Screen.GameOver, HUDManager.instance.GetCurrentScreen());
+			NoExceptionsLogged();
+		}
+
+		[Fact]
+		public void J16_TheSeasonalPresentIsDailyAndGrowsWithTheStreak()
+		{
+			// The game's server runs a season with daily presents.
+			string served = Path.Combine(dataFolder, "server");
+			Directory.CreateDirectory(served);
+			File.WriteAllText(Path.Combine(served, "config.json"), "{\"settingsUri\": \"settings.json\"}");
+			File.WriteAllText(Path.Combine(served, "settings.json"), "{\"season-presents\": true, \"season-id\": 7}");
+			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, GameServer.Start(served));
+			try
+			{
+				StartGameScene();
+				Assert.True(Engine.StepUntil(() => { Thread.Sleep(2); return SeasonsBase.usingPresents; }, 5000));
+
+				// Day one: the daily gift comes first, the first of the streak.
+				Assert.Equal(HUDManager.Screen.GiftCollect, RunToTheEnd());
+				Assert.Equal(Translation.Get("gift.daily"), GameObject.Find("HUD/GiftCollectScreen/Title").GetComponent<Text>().text);
+				Assert.Equal(20, OpenGift("GiftCollectScreen"));
+				Assert.Equal(1, GameData.GetPresentsForSeasonCollectedStreak());
+				Assert.True(PointerInput.Click("HUD/GiftCollectScreen/ContinueButton"));
+				Assert.True(PointerInput.Click("HUD/GameOverScreen/RestartButton"));
+
+				// The same day: no second daily gift (the 6-hour present of a new save instead).
+				Assert.Equal(HUDManager.Screen.PresentCollect, RunToTheEnd());
+				Assert.False(GameData.EligibleForPresentForSeason());
+
+				// The next day the streak goes on and the gift grows; days missed start it again.
+				ComeBackLater(TimeSpan.FromDays(1));
+				Assert.Equal(HUDManager.Screen.GiftCollect, RunToTheEnd());
+				Assert.Equal(25, OpenGift("GiftCollectScreen"));
+				Assert.Equal(2, GameData.GetPresentsForSeasonCollectedStreak());
+				ComeBackLater(TimeSpan.FromDays(3));
+				Assert.Equal(HUDManager.Screen.GiftCollect, RunToTheEnd());
+				Assert.Equal(20, OpenGift("GiftCollectScreen"));
+				Assert.Equal(3, GameData.GetPresentsForSeasonCollected());
+				NoExceptionsLogged();
+			}
+			finally
+			{
+				GameServer.Stop();
+				Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
+				CloudSettings.Refresh();
 			}
 		}
 

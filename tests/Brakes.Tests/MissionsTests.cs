@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -45,6 +46,7 @@ namespace Brakes.Tests
 				else
 					field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
 			}
+			ForgetHandlersOfDestroyedObjects();
 			UnityEngine.Random.InitState(18);
 			SceneManager.LoadScene(0);
 			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
@@ -88,21 +90,92 @@ namespace Brakes.Tests
 			MissionsSystem.EndRound();
 		}
 
-		// What MissionScreen (left out, waits for WorldMap) does on opening: pay an owed reward, or hand out
-		// missions to a new player and once a day has passed.
+		const string Screen = "HUD/Missions";
+
+		// The start screen's Missions button opens the screen (Random seeded: the missions handed out are known).
+		static void OpenScreen(int seed)
+		{
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.Start));
+			UnityEngine.Random.InitState(seed);
+			Assert.True(PointerInput.Click("HUD/StartScreen/Missions"));
+			Engine.Step();
+		}
+
+		static void LeaveScreen()
+		{
+			Assert.True(PointerInput.Click(Screen + "/Back"));
+			Engine.Step();
+			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
+		}
+
+		// Opened and left: missions handed out to a new player and once a day has passed.
 		static void OpenScreen()
 		{
-			bool refresh = !MissionsSystem.HasHadMissionsAssignedBefore() || MissionsSystem.GetTimeSinceAssignedMissionsLast().Days >= 1;
-			if (MissionsSystem.RewardOwed())
-				MissionsSystem.AwardOwedReward();
-			else if (refresh && MissionsSystem.HasHadMissionsAssignedBefore())
-				MissionsSystem.CancelAllMissions();
-			if (refresh)
+			OpenScreen(18);
+			LeaveScreen();
+		}
+
+		static string Text(string path) { return GameObject.Find(path).GetComponent<Text>().text; }
+
+		// The missions the screen lists, with the percentage each shows.
+		static Dictionary<string, int> Listed()
+		{
+			return GameObject.Find(Screen + "/Scrollview/Viewport/Content").GetComponentsInChildren<MissionStub>()
+				.ToDictionary(m => m.id_, m => int.Parse(m.transform.Find("Progress/Text").GetComponent<Text>().text.TrimEnd('%')));
+		}
+
+		// A run as the player plays it (RunJobTests): Play, drive, head first into the road, the driver thrown
+		// on and up; from the crash to the game-over screen and back to the menu. The run's stats, as handed on.
+		static Dictionary<string, int> PlayARun(float drive, float thrown, float high)
+		{
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			var vehicle = GameManager.instance.playerVehicle;
+			for (float done = 0f; done < drive; done += 2.5f)
 			{
-				MissionsSystem.RefreshActiveMissions(true);
-				MissionsSystem.SetOfferedReward("ver1.1");
+				vehicle.rBody.velocity = Vector3.forward * 25f;
+				vehicle.rBody.position += Vector3.forward * 2.5f;
+				Engine.Step(0.1f);
 			}
-			MissionsSystem.Save();
+			var road = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").gameObject;
+			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road.GetComponent<Collider>());
+			var pelvis = vehicle.myDriver.pelvis;
+			Vector3 from = pelvis.position;
+			for (int i = 1; i <= 10; i++)
+			{
+				pelvis.velocity = new Vector3(0f, high, thrown);
+				pelvis.position = from + new Vector3(0f, high * Mathf.Sin(i * Mathf.PI / 10f), thrown * i / 10f);
+				Engine.Step(0.1f);
+			}
+			pelvis.velocity = Vector3.zero;
+			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.Crashed, 120, 0.1f));
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.GameOver || HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.PresentCollect, 120, 0.1f));
+			if (HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.PresentCollect)
+			{
+				Assert.True(PointerInput.Click("HUD/PresentCollectScreen/OpenButton"));
+				Engine.Steps(300);
+				Assert.True(PointerInput.Click("HUD/PresentCollectScreen/ContinueButton"));
+			}
+			Assert.Equal(HUDManager.Screen.GameOver, HUDManager.instance.GetCurrentScreen());
+			var stats = new Dictionary<string, int> { ["distance_travelled"] = (int)(GameData.travelledDistance * 1000f), ["distance_thrown"] = (int)(GameData.thrownDistance * 1000f), ["height_thrown"] = (int)(GameData.thrownHeight * 1000f) };
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/MenuButton"));
+			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.Start));
+			Engine.Step();
+			return stats;
+		}
+
+		// The reward dialogs the screen shows, each okayed; their texts.
+		static List<string> OkayRewards()
+		{
+			var texts = new List<string>();
+			for (int frames = 0; frames < 5; frames++, Engine.Step())
+				while (GameObject.Find(Screen + "/MissionRewardPopup") != null)
+				{
+					texts.Add(Text(Screen + "/MissionRewardPopup/Dialog/Content/Text"));
+					Assert.True(PointerInput.Click(Screen + "/MissionRewardPopup/Dialog/Options/Button0"));
+				}
+			return texts;
 		}
 
 		// The missions listed, with their progress.
@@ -158,80 +231,123 @@ namespace Brakes.Tests
 					stat.Value.roundDay_ -= by.Days;
 		}
 
-		static GameObject MissionButton()
+		// What the start screen's Missions button shows: the count of missions left, "Prize", "New" or nothing.
+		static string Badge()
 		{
-			var button = new GameObject("Missions");
-			foreach (var name in new[] { "Counter", "Prize", "New" })
-				new GameObject(name).transform.SetParent(button.transform, false);
-			button.transform.Find("Counter").gameObject.AddComponent<Text>();
-			button.AddComponent<MissionButton>();
-			return button;
+			var button = GameObject.Find("HUD/StartScreen/Missions").transform;
+			var shown = new[] { "Counter", "Prize", "New" }.Where(n => button.Find(n).gameObject.activeSelf).ToArray();
+			return shown.Length == 0 ? "" : shown[0] == "Counter" ? button.Find("Counter").GetComponentInChildren<Text>(true).text : shown.Single();
 		}
 
-		static string Badge(GameObject button)
+		// Random's seed for which the screen hands a new player missions of distance, throw and height.
+		const int RunMissions = 245;
+
+		[Fact]
+		public void J18_ANewPlayersMissionsAreMovedByRunsAndTheSetsRewardIsPaidOnLeavingTheScreen()
 		{
-			var shown = new[] { "Counter", "Prize", "New" }.Where(n => button.transform.Find(n).gameObject.activeSelf).ToArray();
-			return shown.Length == 0 ? "" : shown[0] == "Counter" ? button.GetComponentInChildren<Text>(true).text : shown.Single();
+			Start();
+			Assert.Equal("New", Badge());
+			OpenScreen(RunMissions);
+			var conditions = Bundled();
+			var listed = Listed();
+			Assert.Equal(new[] { "distance_thrown", "distance_travelled", "height_thrown" }, listed.Keys.Select(id => conditions[id].stat).OrderBy(s => s));
+			Assert.All(listed.Values, percent => Assert.Equal(0, percent));
+			Assert.Equal("0/3", Text(Screen + "/Header/Info/Progress/Text"));
+			Assert.Equal("100 coins", Text(Screen + "/Header/Rewards/Coins/Text"));
+			Assert.Equal("50 miles", Text(Screen + "/Header/Rewards/Miles/Text"));
+			Assert.StartsWith("23:59:", Text(Screen + "/Header/Info/Timer/Time"));
+			LeaveScreen();
+			Assert.Equal("3", Badge());
+
+			// A run does part of each.
+			var done = PlayARun(250f, 20f, 5f);
+			OpenScreen(RunMissions);
+			foreach (var pair in Listed())
+				Assert.Equal(done[conditions[pair.Key].stat] * 100 / conditions[pair.Key].value, pair.Value, 1f);
+			Assert.InRange(Listed().Values.Min(), 1, 99);
+			LeaveScreen();
+
+			// One more finishes the set: its reward is owed, and the three completions raise the rank, which pays.
+			PlayARun(300f, 100f, 50f);
+			Assert.Equal("Prize", Badge());
+			Assert.True(Engine.StepUntil(() => { Thread.Sleep(10); return Rank() == 1; }, 800));
+			Assert.Equal(new[] { "coins:250" }, granted);
+			int coins = GameData.GetTotalCoinCount();
+			float miles = GameData.GetTravelledDistanceTotal();
+
+			// The screen asks to claim it; claimed, each reward is shown and okayed.
+			OpenScreen(RunMissions);
+			Assert.True(GameObject.Find(Screen + "/MissionsCompleteDialog") != null);
+			Assert.True(PointerInput.Click(Screen + "/MissionsCompleteDialog/Dialog/Options/Claim"));
+			Assert.Equal(new[] { "100 coins", "50 miles" }, OkayRewards());
+			Assert.Equal(coins + 100, GameData.GetTotalCoinCount());
+			Assert.Equal("3/3", Text(Screen + "/Header/Info/Progress/Text"));
+			Assert.Equal(100, Listed().Values.Min());
+			Assert.Equal("New missions in", Text(Screen + "/Header/Info/Timer/Title"));
+
+			// Leaving: the coins fly in, then the world map counts the miles up.
+			LeaveScreen();
+			Assert.Equal("", Badge());
+			Engine.Steps(30);
+			Assert.Equal(100, CoinBlinger.instance.currentReward);
+			Assert.True(Engine.StepUntil(() => GameObject.Find("GameManager/WorldMap/Map") != null, 300));
+			var distance = GameObject.Find("GameManager/WorldMap/Map/Distance").GetComponent<Text>();
+			Assert.InRange(int.Parse(distance.text), 0, Mathf.FloorToInt(miles));
+			Engine.Steps(120);
+			Assert.Equal(Mathf.FloorToInt(miles + 50).ToString(), distance.text);
+			int coinsAfter = GameData.GetTotalCoinCount();
+
+			// A restart keeps the rank and the set done and paid.
+			Restart();
+			Assert.Equal(1, Rank());
+			Assert.Equal(coinsAfter, GameData.GetTotalCoinCount());
+			OpenScreen(RunMissions);
+			Assert.Equal(listed.Keys.OrderBy(k => k), Listed().Keys.OrderBy(k => k));
+			Assert.Equal("3/3", Text(Screen + "/Header/Info/Progress/Text"));
+			Assert.Null(GameObject.Find(Screen + "/MissionsCompleteDialog"));
+			Assert.Equal(new[] { "coins:250", "coins:100", "miles:50" }, granted);
+			NoExceptionsLogged();
 		}
 
 		[Fact]
-		public void ANewPlayerGetsMissionsThatRunsMoveAndACompletedSetPaysAndRanksUp()
+		public void J20_MissionMilesThatReachALocationUnlockItsVehicleCostumeAndTheMilestonesOnTheWay()
 		{
 			Start();
-			var button = MissionButton();
-			Assert.Equal("New", Badge(button));
+			var map = ThemeMapDatabase.instance;
+			var desert = map.content[1];
+			int vehicle = VehicleInfoSet.instance.GetThemeLocationVehicles(1)[0].index;
+			int costume = CostumeInfoSet.instance.GetThemeLocationCostumes(1)[0].index;
+			OpenScreen(RunMissions);
+			LeaveScreen();
 
-			OpenScreen();
-			var conditions = Bundled();
-			var missions = Missions();
-			Assert.Equal(3, missions.Count);
-			Assert.All(missions.Values, ratio => Assert.Equal(0f, ratio));
-			Assert.Equal("3", Badge(button));
-			Assert.InRange(MissionsSystem.GetTimeTillAssignedMissionsRefresh().TotalHours, 23.9, 24);
+			// A long run that ends short of the desert completes the missions.
+			PlayARun(850f, 100f, 50f);
+			float travelled = GameData.GetTravelledDistanceTotal();
+			Assert.InRange(travelled, desert.unlockDistance - 50f, desert.unlockDistance - 1f);
+			Assert.False(GameData.GetVehicleUnlocked(vehicle) || GameData.GetCostumeUnlocked(costume));
+			Assert.Equal(0, map.GetIndexOfLastUnlockedTheme());
 
-			// A run doing half of what each asks ("rounds" counts the run itself).
-			var half = new Dictionary<string, int>();
-			var full = new Dictionary<string, int>();
-			foreach (var id in missions.Keys.Where(id => conditions[id].stat != "rounds"))
-			{
-				var stat = conditions[id].stat.Replace(MissionsSystem.UserStat.PER_ROUND_SUFFIX, "");
-				half[stat] = half.GetValueOrDefault(stat) + conditions[id].value / 2;
-				full[stat] = full.GetValueOrDefault(stat) + conditions[id].value;
-			}
-			Run(half);
-			foreach (var pair in Missions())
-			{
-				var (stat, value) = conditions[pair.Key];
-				float done = stat == "rounds" ? 1 : half.GetValueOrDefault(stat.Replace(MissionsSystem.UserStat.PER_ROUND_SUFFIX, ""));
-				// A one-run mission shows no progress until done.
-				Assert.Equal(done >= value ? 1f : stat.EndsWith("_per_round") ? 0f : done / value, pair.Value, 3);
-			}
-
-			// Runs that finish them: the set is done, its reward owed.
-			Run(full);
-			for (int runs = 0; runs < 5 && Missions().Values.Any(r => r < 1f); runs++)
-				Run();
-			Assert.All(Missions().Values, ratio => Assert.Equal(1f, ratio));
-			Assert.Equal(0, MissionsSystem.GetAssignedMissionsRemaining());
-			Assert.True(MissionsSystem.RewardOwed());
-			Assert.Equal("Prize", Badge(button));
-
-			// Back in the menu the three completions raise the rank, which pays.
-			Assert.Equal(0, Rank());
-			Assert.True(Engine.StepUntil(() => { Thread.Sleep(10); return Rank() == 1; }, 800));
-			Assert.Equal(new[] { "coins:250" }, granted);
-			// The payout is saved at once: the save file read back holds the coins.
-			Engine.Step();
-			int coins = GameData.GetTotalCoinCount();
-			Assert.True(Engine.StepUntil(() => { Thread.Sleep(10); return GameData.Load() && GameData.GetTotalCoinCount() == coins; }, 100));
-
-			// The screen, shown in the menu's place, pays the set's reward.
-			button.SetActive(false);
-			OpenScreen();
-			button.SetActive(true);
-			Assert.Equal(new[] { "coins:250", "coins:100", "miles:50" }, granted);
-			Assert.False(MissionsSystem.RewardOwed());
-			Assert.Equal("", Badge(button));
+			// Their 50 miles, paid on leaving the screen, take the map there.
+			OpenScreen(RunMissions);
+			Assert.True(PointerInput.Click(Screen + "/MissionsCompleteDialog/Dialog/Options/Claim"));
+			OkayRewards();
+			// Coins other than the missions' own.
+			Func<int> earned = () => GameData.GetTotalCoinCount() - granted.Where(g => g.StartsWith("coins:")).Sum(g => int.Parse(g.Substring(6)));
+			int coins = earned();
+			LeaveScreen();
+			Assert.True(Engine.StepUntil(() => GameObject.Find("GameManager/WorldMap/Map") != null, 300));
+			Assert.Equal(1, WorldMap.instance.themeOnOpen);
+			Assert.Equal(Translation.Get(desert.theme.themeUIname), Text("GameManager/WorldMap/Map/Location"));
+			Engine.Steps(120);
+			Assert.Equal(Mathf.FloorToInt(travelled + 50f).ToString(), Text("GameManager/WorldMap/Map/Distance"));
+			Assert.Contains(ThemeInfoSet.instance.data.ToList().IndexOf(desert.theme), map.GetUnlockedThemes());
+			Assert.True(GameData.GetVehicleUnlocked(vehicle) && GameData.GetCostumeUnlocked(costume));
+			// The milestone passed on the way (500: 100 coins) is paid, and all is saved.
+			var milestone = MapMilestoneInfoSet.instance.data[0];
+			Assert.Equal(MapMilestone.Type.Coins, milestone.type);
+			Assert.Equal(coins + int.Parse(milestone.value), earned());
+			Assert.False(map.ThemeUnlockReady() || MapMilestoneInfoSet.instance.MileStoneUnlockReady());
+			Assert.True(GameData.Load() && GameData.GetVehicleUnlocked(vehicle) && GameData.GetCostumeUnlocked(costume));
 			NoExceptionsLogged();
 		}
 
@@ -255,7 +371,7 @@ namespace Brakes.Tests
 			Backdate(TimeSpan.FromHours(25));
 			Restart();
 			Assert.All(Missions().Values, ratio => Assert.Equal(1f, ratio));
-			Assert.Equal("New", Badge(MissionButton()));
+			Assert.Equal("New", Badge());
 			OpenScreen();
 			var after = Missions();
 			Assert.Equal(3, after.Count);

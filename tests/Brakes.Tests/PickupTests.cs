@@ -16,6 +16,7 @@ namespace Brakes.Tests
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
 			CloudSettings.Refresh();
 			GameData.travelledDistance = 0f;
+			ThemeInfo.SetTheme(0);
 			base.Dispose();
 		}
 
@@ -58,6 +59,7 @@ namespace Brakes.Tests
 		public void J11_SectionsSpawnPickupsThatAreCollectedAndPooled()
 		{
 			var vehicle = ShowRun();
+			Assert.Empty(WorldBuilder.instance.GetComponentsInChildren<ThrowingHazardProp>(true)); // the forest has no throwers (J13)
 			// Each section after the first has a spawn: at most one power-up (the cooldown), the rest coins.
 			var spawned = OnRoad();
 			Assert.True(spawned.Length >= 2);
@@ -77,11 +79,6 @@ namespace Brakes.Tests
 			Assert.Same(coin, again); // the pooled coin comes out again
 			again.SendMessage("OnTriggerEnter", Body(vehicle));
 			Assert.Equal(coins + 3, GameData.coinsCollected);
-			// The hamster ball (a crash effect the driver sets off) collects coins too.
-			var ball = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/CrashEffects/HamsterBall"), vehicle.myDriver.pelvis.position, Quaternion.identity);
-			Assert.False(ball.GetComponent<HamsterBall>().wasDriverGhost);
-			SpawnAt(vehicle.rBody.position + Vector3.forward * 10f, PickupManager.PickupType.CoinPickup).SendMessage("OnTriggerEnter", ball.GetComponent<Collider>());
-			Assert.Equal(coins + 5, GameData.coinsCollected);
 
 			// A shield pick-up starts the shield.
 			DriveOn();
@@ -133,6 +130,41 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
+		public void ACostumesCrashEffectFiresOnTheCrashAndItsBallCollectsCoins()
+		{
+			// A save game with Phil's hamster-ball costume owned and worn (CustomizationTests equips it on its screen).
+			GameData.Load();
+			GameData.SetCostumeUnlocked(10);
+			GameData.SetCostume(0, 10);
+			Assert.True(GameData.Save(true));
+			var vehicle = ShowRun();
+			Assert.Equal(CrashEffect.Effect.HamsterBall, GameManager.instance.currentCrashEffect);
+			Assert.True(UnityEngine.EventSystems.PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.Null(UnityEngine.Object.FindObjectOfType<HamsterBall>());
+
+			// The crash throws the driver and sets the effect off once: the ball rolls on with the driver in it.
+			vehicle.rBody.velocity = new Vector3(0f, 0f, 24f);
+			Engine.Steps(2, 0.02f);
+			var road = new GameObject("Road") { layer = LayerMask.NameToLayer("Ground") }.AddComponent<BoxCollider>();
+			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road);
+			Assert.True(vehicle.crashed);
+			var ball = UnityEngine.Object.FindObjectOfType<HamsterBall>();
+			Assert.Equal(CrashEffect.Effect.None, GameManager.instance.currentCrashEffect);
+			var driver = vehicle.myDriver.mainBody;
+			Assert.Equal(driver.velocity, ball.GetComponent<Rigidbody>().velocity);
+			ball.GetComponent<Rigidbody>().position = driver.position + new Vector3(0f, 1f, 12f);
+			Engine.Step(0.02f);
+			Assert.Equal(ball.GetComponent<Rigidbody>().position, driver.position);
+
+			// On its way it collects a coin for the player.
+			int coins = GameData.coinsCollected;
+			SpawnAt(driver.position + Vector3.forward * 5f, PickupManager.PickupType.CoinPickup).SendMessage("OnTriggerEnter", ball.GetComponent<Collider>());
+			Assert.Equal(coins + GameData.GetCoinValue(), GameData.coinsCollected);
+			Assert.Single(UnityEngine.Object.FindObjectsOfType<HamsterBall>());
+			NoExceptionsLogged();
+		}
+
+		[Fact]
 		public void J12_TheMissileLauncherFiresAndTheBlastBreaksAProp()
 		{
 			var vehicle = ShowRun();
@@ -171,19 +203,30 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J13_AThrowingPropThrowsAtTheVehicleAndItsProjectileHits()
+		public void J13_AThrowerTheSnowyRoadPlacesThrowsAtTheVehicleAndItsProjectileHits()
 		{
+			// The Christmas theme, equipped as the theme screen does: its sections stand snowball throwers.
+			ThemeInfo.SetTheme(6);
+			ThemeInfo.SetThemePreference(6);
 			var vehicle = ShowRun();
-			GameManager.instance.StartGameIntro();
-			// Past the start (throwers keep still before z -1800), one stands up the road.
-			vehicle.MoveVehicle(new Vector3(0f, 0f, -1500f), Quaternion.identity);
-			var thrower = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/Hazards/SnowballThrower"),
-				new Vector3(6f, 0f, -1470f), Quaternion.Euler(0f, 180f, 0f));
+			Assert.True(UnityEngine.EventSystems.PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(GameManager.gameStarted);
+
+			// Driving on at 20 m/s (the engine's part: the vehicle is moved) until a thrower throws.
 			vehicle.rBody.velocity = new Vector3(0f, 0f, 20f);
 			ThrowingHazardPropProjectile ball = null;
-			Assert.True(Engine.StepUntil(() => (ball = thrower.GetComponentInChildren<ThrowingHazardPropProjectile>()) != null, 200, 0.02f));
+			for (int i = 0; i < 3000 && ball == null; i++)
+			{
+				vehicle.MoveVehicle(vehicle.transform.position + new Vector3(0f, 0f, 0.4f), Quaternion.identity);
+				Engine.Step(0.02f);
+				ball = WorldBuilder.instance.GetComponentInChildren<ThrowingHazardPropProjectile>();
+			}
+			Assert.NotNull(ball);
+			var thrower = ball.GetComponentInParent<ThrowingHazardProp>();
+			Assert.Equal("Thrower", thrower.transform.parent.name); // stood on a section by its theme spot
+			Assert.True(thrower.transform.position.z > vehicle.rBody.position.z);
 			Vector3 toward = ball.GetComponent<Rigidbody>().velocity;
-			Assert.True(toward.z < 0f && toward.x < 0f); // back along the road, at the vehicle
+			Assert.True(Vector3.Angle(toward, vehicle.comXForm.position - ball.transform.position) < 30f); // at the vehicle
 
 			// It hits a crate on its way: the crate breaks, the ball bursts and goes back to the pool.
 			var crate = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"));

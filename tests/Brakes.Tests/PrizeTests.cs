@@ -8,9 +8,9 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J19 the prize draw, from the start (scene 0 → game scene). The HUD's prize screen is opened as the
-	// shop's prize-wheel button opens it (HUDManager.GoToScreen(Prize)); a crate is picked with the
-	// controller (the stand-in's raycast never hits, so a touch can't pick one).
+	// J19 the prize draw, from the start (scene 0 → game scene → the start screen's shop → its prize button).
+	// The refusals open the prize screen as that button does (HUDManager.GoToScreen(Prize)); a crate is picked
+	// with the controller (the stand-in's raycast never hits, so a touch can't pick one).
 	public class PrizeTests : EngineTest
 	{
 		public override void Dispose()
@@ -61,7 +61,11 @@ namespace Brakes.Tests
 			var eligibleCostumes = GameData.GetEligiblePrizeCostumes().Select(c => c.index).ToArray();
 			Assert.NotEmpty(eligibleCars.Concat(eligibleCostumes));
 
-			OpenPrizeScreen();
+			// From the start screen's shop: with 200 coins or more and prizes left, its prize button leads to the draw.
+			Assert.True(PointerInput.Click("HUD/StartScreen/Shop"));
+			Engine.Step();
+			Assert.True(PointerInput.Click("HUD/ShopPanel/Main/PrizeWheelButton"));
+			Engine.Step();
 			Assert.Equal(HUDManager.Screen.Prize, HUDManager.instance.GetCurrentScreen());
 			Assert.Equal("250", GameObject.Find("HUD/PrizeScreen/Coin/Text").GetComponent<UnityEngine.UI.Text>().text);
 			var system = PrizeScreenCameraController.instance;
@@ -114,8 +118,13 @@ namespace Brakes.Tests
 		{
 			StartGameScene();
 			GameData.AddMissionCoins(150);
-			var before = HUDManager.instance.GetCurrentScreen();
 
+			// The shop shows no prize button; the prize screen, opened anyway, refuses too.
+			Assert.True(PointerInput.Click("HUD/StartScreen/Shop"));
+			Engine.Step();
+			Assert.Null(GameObject.Find("HUD/ShopPanel/Main/PrizeWheelButton"));
+			Assert.True(PointerInput.Click("HUD/ShopPanel/Main/Screens/Return"));
+			Engine.Step();
 			OpenPrizeScreen();
 			Assert.NotEqual(HUDManager.Screen.Prize, HUDManager.instance.GetCurrentScreen());
 			Assert.Equal(150, GameData.GetTotalCoinCount());

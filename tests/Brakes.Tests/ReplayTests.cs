@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Brakes.Tests
@@ -294,6 +298,177 @@ namespace Brakes.Tests
 			var cut = new TestReplay();
 			Assert.False(cut.LoadDataFromMemory(new ArraySegment<byte>(bytes, 0, bytes.Length - 20).ToArray(), false));
 			Assert.Equal(BaseReplay.Error.Unknown, cut.GetError());
+		}
+
+		// ---- J30 from the start: a run recorded, shared through the server stand-in, opened by its link and raced ----
+
+		static void StepUntil(Func<bool> done, int frames = 3000)
+		{
+			Assert.True(Engine.StepUntil(() => { Thread.Sleep(1); return done(); }, frames));
+		}
+
+		public override void Dispose()
+		{
+			GameServer.Stop();
+			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
+			base.Dispose();
+		}
+
+		// The server stand-in serving this test's folder of shared replays, the game pointed at it.
+		string ServeReplays()
+		{
+			string served = Path.Combine(dataFolder, "server");
+			Directory.CreateDirectory(Path.Combine(served, "replays"));
+			File.WriteAllText(Path.Combine(served, "config.json"), "{\"replayFetchUri\": \"replays/{0}.replay\", \"replaySubmitUri\": \"replays/\"}");
+			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, GameServer.Start(served));
+			return Path.Combine(served, "replays");
+		}
+
+		static void StartGameScene()
+		{
+			SceneManager.LoadScene(0);
+			StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && WorldBuilder.instance != null);
+			Engine.Step();
+		}
+
+		static string TextAt(string path)
+		{
+			return GameObject.Find(path).GetComponent<Text>().text;
+		}
+
+		// The player's car driven down the road by the test, as the engine would move it: (run time, position) of each frame.
+		static List<KeyValuePair<float, Vector3>> Drive(Rigidbody body, float metres, float timestampAtStart)
+		{
+			var path = new List<KeyValuePair<float, Vector3>>();
+			for (float done = 0f; done < metres; done += 2.5f)
+			{
+				body.velocity = Vector3.forward * 25f;
+				body.position += new Vector3(0.1f, 0f, 2.5f);
+				Engine.Step(0.1f);
+				path.Add(new KeyValuePair<float, Vector3>(Time.time - timestampAtStart, body.position));
+			}
+			return path;
+		}
+
+		[Fact]
+		public void J30_ARunIsRecordedSharedFetchedByItsLinkAndRacedAsAGhost()
+		{
+			string replays = ServeReplays();
+			StartGameScene();
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			StepUntil(() => GameManager.gameStarted);
+			Assert.True(BrakesReplayManager.RecordingReplay());
+			var recording = BrakesReplayManager.currentReplay;
+
+			// 200 m, then head first into the road; the driver is thrown and comes to rest.
+			var vehicle = GameManager.instance.playerVehicle;
+			var path = Drive(vehicle.rBody, 200f, recording.timestampAtStart);
+			var road = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").gameObject;
+			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road.GetComponent<Collider>());
+			var pelvis = vehicle.myDriver.pelvis;
+			for (int i = 1; i <= 10; i++)
+			{
+				pelvis.velocity = new Vector3(0f, 2f, 20f);
+				pelvis.position += new Vector3(0f, 0f, 2f);
+				Engine.Step(0.1f);
+			}
+			pelvis.velocity = Vector3.zero;
+			StepUntil(() => GameManager.gameOver, 200);
+			Assert.True(BrakesReplayManager.SystemIdle());
+			Assert.Equal(GameData.travelledDistance, recording.distance, 1);
+
+			// Saved to bytes and put on the server, as a player sharing the run would.
+			byte[] saved = recording.SaveDataToMemory();
+			File.WriteAllBytes(Path.Combine(replays, "run1.replay"), saved);
+
+			// The link fetches the header and the screen shows the run's details.
+			DeepLinks.ExecuteDeeplink("replay", "run1", null);
+			StepUntil(() => GameObject.Find("HUD/ChallengeScreen/Root") != null);
+			const string details = "HUD/ChallengeScreen/Root/Dialog/";
+			Assert.Equal(VehicleInfoSet.instance.GetData(recording.vehicleID).label, TextAt(details + "Equipped/Vehicle/Text"));
+			Assert.Equal(CostumeInfoSet.instance.GetCostume(recording.costumeID).label, TextAt(details + "Equipped/Costume/Text"));
+			Assert.Equal(string.Format("{0:00}m", recording.distance), TextAt(details + "Info/Distance/Text"));
+			Assert.Equal(recording.GetThemeName(), TextAt(details + "Info/Theme/Text"));
+			Assert.NotNull(GameObject.Find(details + "Equipped/Vehicle/Image").GetComponent<Image>().sprite);
+
+			// Challenge: the whole replay is fetched and the run starts again against its ghost.
+			Assert.True(PointerInput.Click(details + "Options/Challenge"));
+			StepUntil(() => GameManager.gameStarted && BrakesReplayManager.ChallengingReplay());
+			var ghost = BrakesReplayManager.ghostReplay;
+			Assert.True(ghost.WasDownloaded);
+			// kept on the phone under its id
+			Assert.Equal(saved, File.ReadAllBytes(Path.Combine(dataFolder, "DownloadCache", "replays", "files", "run1")));
+			Assert.Equal(recording.distance, ghost.distance);
+			Assert.True(ghost.ghostVehicle.bGhost);
+			Assert.NotSame(GameManager.instance.playerVehicle, ghost.ghostVehicle);
+			Engine.Step(0.1f);
+			Assert.Equal("Race against your ghost", TextAt("HUD/CommonScreen/Feedback/Text"));
+
+			// The player goes slower: the ghost follows the recorded path and stays ahead.
+			var player = GameManager.instance.playerVehicle.rBody;
+			var ghostBody = ghost.ghostVehicle.rBody;
+			int followed = 0;
+			for (int i = 0; i < 40; i++)
+			{
+				player.velocity = Vector3.forward * 12f;
+				player.position += Vector3.forward * 1.2f;
+				Engine.Step(0.1f);
+				float t = Time.time - ghost.timestampAtStart;
+				if (t < path[0].Key || t >= path[path.Count - 1].Key)
+					continue;
+				int k = path.FindLastIndex(p => p.Key <= t);
+				var at = Vector3.Lerp(path[k].Value, path[k + 1].Value, (t - path[k].Key) / (path[k + 1].Key - path[k].Key));
+				Assert.True(Vector3.Distance(at, ghostBody.position) < 0.05f, t + ": " + at + " " + ghostBody.position);
+				followed++;
+			}
+			Assert.True(followed > 30);
+			Assert.True(ghostBody.position.z > player.position.z + 20f);
+			Assert.EndsWith("m behind", TextAt("HUD/CommonScreen/ChallengeDistance"));
+
+			// Past the ghost's distance: ahead, and the ghost beaten.
+			Drive(player, ghost.distance + 20f, 0f);
+			Assert.EndsWith("m ahead", TextAt("HUD/CommonScreen/ChallengeDistance"));
+			Assert.Equal("You beat your ghost!", TextAt("HUD/CommonScreen/Feedback/Text"));
+			NoExceptionsLogged();
+		}
+			// A shared replay's header as BrakesReplay writes it (version 2.minor), with the world rules it was made with.
+		static byte[] ReplayHeader(ushort versionMinor, string rulesHash)
+		{
+			var data = new MemoryStream();
+			var bout = new BinaryWriter(data);
+			bout.Write(0xF017FAFF);
+			bout.Write((ushort)2);
+			bout.Write(versionMinor);
+			bout.Write(0u);
+			bout.Write(150f);
+			bout.Write((ushort)0);
+			bout.Write((ushort)0);
+			bout.Write((ushort)0);
+			bout.Write((short)0);
+			new WorldBuilderRecordingInfo { seed = 7, rulesHash = rulesHash, propRulesHash = WorldBuilder.GetPropRules().hash }.Write(bout);
+			return data.ToArray();
+		}
+
+		[Fact]
+		public void J30_ALinkedReplayOfOtherRulesOrANewerVersionIsRefusedWithItsMessage()
+		{
+			string replays = ServeReplays();
+			StartGameScene();
+			File.WriteAllBytes(Path.Combine(replays, "other.replay"), ReplayHeader(1, "0123456789abcdef0123456789abcdef"));
+			File.WriteAllBytes(Path.Combine(replays, "newer.replay"), ReplayHeader(2, WorldBuilder.GetRules().hash));
+
+			DeepLinks.ExecuteDeeplink("replay", "other", null);
+			StepUntil(() => GameObject.Find("HUD/DynamicDialog") != null);
+			Assert.Equal(Translation.Get("onlinereplays.RulesHashError"), TextAt("HUD/DynamicDialog/Dialog/Content/Text"));
+			Assert.Null(GameObject.Find("HUD/ChallengeScreen/Root"));
+			Assert.True(PointerInput.Click("HUD/DynamicDialog/Dialog/Options/Button1"));
+			Assert.Null(GameObject.Find("HUD/DynamicDialog"));
+
+			DeepLinks.ExecuteDeeplink("replay", "newer", null);
+			StepUntil(() => GameObject.Find("HUD/DynamicDialog") != null);
+			Assert.Equal(Translation.Get("onlinereplays.NewerVersion"), TextAt("HUD/DynamicDialog/Dialog/Content/Text"));
+			Assert.Null(GameObject.Find("HUD/ChallengeScreen/Root"));
+			NoExceptionsLogged();
 		}
 	}
 }

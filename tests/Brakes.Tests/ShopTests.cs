@@ -23,6 +23,12 @@ namespace Brakes.Tests
 				"{\"currency\": \"EUR\", \"products\": {\"vehicle_028\": {\"price\": 1.99}, \"vehicle_042\": {\"price\": 2.99}, \"vehicle_056\": {\"price\": 0.99}}}");
 		}
 
+		public override void Dispose()
+		{
+			ThemeInfo.SetTheme(0);
+			base.Dispose();
+		}
+
 		static void NoErrors()
 		{
 			string error = Engine.log.FirstOrDefault(line => line.StartsWith("Exception") || line.StartsWith("Error"));
@@ -141,6 +147,53 @@ namespace Brakes.Tests
 			Assert.Null(GameObject.Find(Shop));
 			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
 			Assert.True(GameManager.instance.playerVehicle.gameObject.activeSelf);
+			NoErrors();
+		}
+
+		// The costume side, from a save in which a vehicle trial runs: a costume bought with coins and worn; then equipping
+		// an owned vehicle asks to end the trial and, confirmed, ends it.
+		[Fact]
+		public void BuysAndWearsACostumeAndEquippingAVehicleEndsARunningTrialOnceConfirmed()
+		{
+			// The player chose the acid location (as the theme screen does), owns its vehicle and tries the forest's 28.
+			ThemeInfo.SetTheme(3);
+			GameData.Load();
+			GameData.SetVehicleUnlocked(3);
+			GameData.ActivateTrial(28);
+			GameData.AddMissionCoins(400);
+			Assert.True(GameData.Save(true));
+			StartGameScene();
+			Assert.Equal(28, GameManager.instance.playerVehicle.vehicleInfo.index);
+			OpenShop();
+
+			// The location's first costume sells for 300 coins: bought, it is owned and worn.
+			const string Costumes = Shop + "/CostumeShop";
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/TabLeft/Costumes"));
+			Engine.Steps(3);
+			Assert.Equal(CostumeInfoSet.instance.GetCostume(4).label, GameObject.Find(Costumes + "/Item/Text").GetComponent<Text>().text);
+			Assert.False(GameData.GetCostumeAvailable(4));
+			PointerInput.Click(Costumes + "/Item/CoinBuy");
+			StepSeconds(3.5f);
+			Assert.Equal(100, GameData.GetTotalCoinCount());
+			Assert.True(GameData.GetCostumeAvailable(4));
+			var oldManager = GameManager.instance;
+			Assert.True(PointerInput.Click(Costumes + "/Actions/Equip"));
+			Assert.True(Engine.StepUntil(() => GameManager.instance != oldManager && GameManager.instance != null && GameManager.instance.playerVehicle != null, 300));
+			Engine.Step();
+			Assert.Equal(4, GameManager.instance.playerVehicle.myDriver.GetComponent<Costume>().GetCostume());
+			Assert.Equal(28, GameManager.instance.playerVehicle.vehicleInfo.index);
+
+			// Equip the owned vehicle: the shop asks first; yes ends the trial and the game scene loads with it.
+			OpenShop();
+			Assert.Equal(VehicleInfoSet.instance.GetData(3).label, ItemName());
+			oldManager = GameManager.instance;
+			Assert.True(PointerInput.Click(Page + "/Actions/Equip"));
+			Assert.True(GameData.IsTrial());
+			Assert.Equal(Translation.Get("vehicles.confirmcanceltrial"), GameObject.Find(Shop + "/ConfirmPopup/Dialog/Message").GetComponent<Text>().text);
+			Assert.True(PointerInput.Click(Shop + "/ConfirmPopup/Dialog/Options/Yes"));
+			Assert.False(GameData.IsTrial());
+			Assert.True(Engine.StepUntil(() => GameManager.instance != oldManager && GameManager.instance != null && GameManager.instance.playerVehicle != null, 300));
+			Assert.Equal(3, GameManager.instance.playerVehicle.vehicleInfo.index);
 			NoErrors();
 		}
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -24,6 +26,35 @@ namespace Brakes.Tests
 			typeof(Gamepad).GetField("usingGamepad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
 			Input.ResetInputAxes();
 			Input.SetTouches();
+			ForgetHandlersOfDestroyedObjects();
+		}
+
+		// A fresh start: the game's static events keep no handler of an object that went with an earlier
+		// start (in the game, Global and its replay manager live as long as the app).
+		protected static void ForgetHandlersOfDestroyedObjects()
+		{
+			foreach (Type type in typeof(GameManager).Assembly.GetTypes())
+				foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+					if (!type.ContainsGenericParameters && !field.IsInitOnly && field.GetValue(null) is Delegate handlers)
+						field.SetValue(null, Delegate.Combine(handlers.GetInvocationList().Where(h => !(h.Target is UnityEngine.Object o) || o != null).ToArray()));
+		}
+
+		// A started run played as the engine would: the vehicle driven on at 25 m/s for the given frames of
+		// 0.1 s, head first into the road, the thrown driver at rest, until the run is over.
+		protected static void DriveAndCrash(int frames)
+		{
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			Vehicle vehicle = GameManager.instance.playerVehicle;
+			for (int i = 0; i < frames; i++)
+			{
+				vehicle.rBody.velocity = Vector3.forward * 25f;
+				vehicle.rBody.position += Vector3.forward * 2.5f;
+				Engine.Step(0.1f);
+			}
+			var road = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").GetComponent<Collider>();
+			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road);
+			vehicle.myDriver.pelvis.velocity = Vector3.zero;
+			Assert.True(Engine.StepUntil(() => GameManager.gameOver, 120, 0.1f));
 		}
 
 		public virtual void Dispose()

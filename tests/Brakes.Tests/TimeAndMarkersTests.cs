@@ -60,16 +60,23 @@ namespace Brakes.Tests
 			Drive(vehicle.rBody, 10);
 			Assert.Equal(1f, Time.timeScale);
 
-			// The phone goes to the background mid-run: paused, time stops; the back key resumes.
+			// The phone goes to the background mid-run: paused, time stops; the pause screen's Resume goes on.
 			Engine.ApplicationPause(true);
 			Assert.True(gm.paused && tsc.isPaused());
 			Assert.Equal(HUDManager.Screen.Pause, hud.GetCurrentScreen());
 			Engine.Steps(10);
 			Assert.Equal(0f, Time.timeScale);
+			Assert.True(PointerInput.Click("HUD/PauseScreen/Resume"));
+			Assert.False(gm.paused || tsc.isPaused());
+			Assert.Equal(HUDManager.Screen.Game, hud.GetCurrentScreen());
+			Assert.Equal(1f, Time.timeScale);
+			// The back key pauses and resumes as well.
+			Input.TapKey(KeyCode.Escape);
+			Engine.Step();
+			Assert.Equal(HUDManager.Screen.Pause, hud.GetCurrentScreen());
 			Input.TapKey(KeyCode.Escape);
 			Engine.Step();
 			Assert.False(gm.paused || tsc.isPaused());
-			Assert.Equal(HUDManager.Screen.Game, hud.GetCurrentScreen());
 			Assert.Equal(1f, Time.timeScale);
 
 			// A crash: the crash screen, a moment of slow motion, then full speed again.
@@ -100,8 +107,8 @@ namespace Brakes.Tests
 			Assert.InRange(slow, tsc.minScale, tsc.minScale + 0.04f);
 			Assert.Equal(0f, Time.timeScale);
 
-			// Leaving screenshot mode restores the crash screen and full speed.
-			gm.ScreenshotMode();
+			// Its Back button leaves screenshot mode: the crash screen and full speed again.
+			Assert.True(PointerInput.Click("HUD/ScreenshotScreen/Back"));
 			Assert.False(gm.screenshotMode);
 			Assert.Equal(HUDManager.Screen.Crashed, hud.GetCurrentScreen());
 			Engine.Steps(5);

@@ -528,7 +528,8 @@ public class VehicleShopUI : MonoBehaviour
 	{
 		OnEquipClicked();
 		AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_Select);
-		OnExit();
+		if(!PopupDialog.anInstanceIsActive) // a trial's confirm answers first
+			OnExit();
 	}
 
 	void OnEquipClicked()
@@ -545,7 +546,10 @@ public class VehicleShopUI : MonoBehaviour
 			confirmPopup.Show(Translation.Get("vehicles.confirmcanceltrial"), (result)=>
 			{
 				if(result == 1)
+				{
 					EquipVehicle(vehicle);
+					OnExit();
+				}
 			});
 		}
 		else

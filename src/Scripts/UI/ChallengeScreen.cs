@@ -273,7 +273,8 @@ private void DismissAll() {
 private void PendDeeplinkCheck() {
     if(null == onLoad) { return; }
 
-    CloudConfig.GetReplaySubmitAvailable(delegate(bool canSubmit) { if(canSubmit) { onLoad(this); } });
+    System.Action<ChallengeScreen> load = onLoad; // the answer may come after onLoad is cleared
+    CloudConfig.GetReplaySubmitAvailable(delegate(bool canSubmit) { if(canSubmit) { load(this); } });
     onLoad = null;
 }
 

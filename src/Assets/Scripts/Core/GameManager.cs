@@ -63,6 +63,10 @@ public class GameManager : MonoBehaviour
 		orientation = CurrentOrientation();
 		// Placed at once: the scene's other objects (the cutscene) find it as they come alive.
 		ShowVehicle();
+		// A replay to race or watch next is run in the theme it was recorded in.
+		int replayTheme = BrakesReplayManager.GetThemeForGhost();
+		if (replayTheme >= 0)
+			ThemeInfo.SetTheme(replayTheme);
 	}
 
 	void OnEnable()
@@ -142,6 +146,8 @@ public class GameManager : MonoBehaviour
 	{
 		if (gameStarted)
 			return;
+		// Record this run, or play back or race the replay chosen for it (its ghost waits at the start).
+		BrakesReplayManager.StartRun();
 		if (onStartCutScene != null)
 			onStartCutScene();
 		else
@@ -170,10 +176,12 @@ public class GameManager : MonoBehaviour
 
 		reviving = false;
 
+		// A replay being watched shows the crash screen (StartRun). The game screen is up before the
+		// listeners hear of the start (CommonScreen shows a worn crash effect on it).
+		if (HUDManager.instance != null && !BrakesReplayManager.PlayingReplay())
+			HUDManager.instance.GoToScreen(HUDManager.Screen.Game);
 		if (onGameStarted != null)
 			onGameStarted();
-		if (HUDManager.instance != null)
-			HUDManager.instance.GoToScreen(HUDManager.Screen.Game);
 	}
 
 	void Update()
@@ -204,7 +212,7 @@ public class GameManager : MonoBehaviour
 			SetPaused(true);
 	}
 
-	void SetPaused(bool pause)
+	public void SetPaused(bool pause)
 	{
 		if (paused == pause)
 			return;
@@ -248,6 +256,7 @@ public class GameManager : MonoBehaviour
 	{
 		MeasureRun();
 		gameOver = true;
+		BrakesReplayManager.NotifyOnGameEnd();
 		if (HUDManager.instance != null)
 			HUDManager.instance.ShowDelayedGameOverScreen();
 

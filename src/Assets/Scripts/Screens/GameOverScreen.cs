@@ -12,12 +12,14 @@ public class GameOverScreen : MonoBehaviour
 	{
 		BindButtons();
 		BindBanners();
+		popupDialog = new DynamicDialog(transform.parent.Find("DynamicDialog"));
 	}
 
 	void OnEnable()
 	{
 		ShowRunResult();
 		FillBanners();
+		OfferPopup();
 		if (onDisplayed != null)
 		{
 			onDisplayed();
@@ -25,7 +27,8 @@ public class GameOverScreen : MonoBehaviour
 	}
 
 	// The game-over screen's part in the run: the first time it shows in a run it adds the run to the save
-	// game's stats (GameData.ApplySessionStats) and saves; it shows the distance ("Distance"), the best
+	// game's stats (GameData.ApplySessionStats), sets the achievements from them (reported while a player is
+	// signed in) and saves; it shows the distance ("Distance"), the best
 	// ("Best") and whether this run beat it ("NewBest"). "RestartButton" starts a new run, "MenuButton" goes
 	// back to the start screen, "ReviveButton" (shown when the player has the coins) spends REVIVE_COST coins
 	// to go on with this run: the run's distance is taken back out of the totals (GameData.Revive), the game
@@ -60,6 +63,7 @@ public class GameOverScreen : MonoBehaviour
 		{
 			runApplied = true;
 			GameData.ApplySessionStats();
+			GameData.ApplyAchievements();
 			GameData.Save();
 		}
 
@@ -145,5 +149,47 @@ public class GameOverScreen : MonoBehaviour
 			});
 		}
 		return banner;
+	}
+
+	// The post-run popup (PopUpBannerDatabase): the first time the screen shows in a run, the popup that the
+	// database finds due after this run is offered in the HUD's "DynamicDialog" while a rewarded video is
+	// available. Its rewards are an ad's (coins by ad, the run's distance again, power-ups for the next run):
+	// watching the video grants them.
+	DynamicDialog popupDialog;
+	bool popupChecked;
+
+	void OfferPopup()
+	{
+		PopUpBannerDatabase database = PopUpBannerDatabase.instance;
+		if (popupChecked || database == null)
+			return;
+		popupChecked = true;
+		PopUpBannerDatabase.PopupBanner banner = database.GetEligiblePopup(GameData.travelledDistance);
+		if (banner == null || !AdMediation.IsRewardedVideoAvailable())
+			return;
+
+		DraranorMessages.Popup popup = new DraranorMessages.Popup();
+		popup.head = banner.title; // picks the text; description follows it
+		popup.body = banner.description;
+		popup.icon.url = banner.iconURL;
+		popup.buttons = new DraranorMessages.Popup.ButtonInfo[] {
+			new DraranorMessages.Popup.ButtonInfo("t9n:startscreen.xPromotion.no"),
+			new DraranorMessages.Popup.ButtonInfo("t9n:popup.watchvideo", () => WatchPopupVideo(database, banner)),
+		};
+		popupDialog.Show(popup);
+	}
+
+	static void WatchPopupVideo(PopUpBannerDatabase database, PopUpBannerDatabase.PopupBanner banner)
+	{
+		if (!AdMediation.IsRewardedVideoAvailable())
+			return;
+		GameManager.MuteGame();
+		AdMediation.ShowRewardedVideo((name, amount) =>
+		{
+			if (amount <= 0)
+				return;
+			database.ProcessReward(banner);
+			GameData.Save();
+		}, GameManager.UnmuteGame, null, banner.label, 1);
 	}
 }

@@ -14,6 +14,27 @@ public class StartScreen : MonoBehaviour
 	public static bool bShowPackOnOpen;
 	public static string showThisPackOnOpen;
 
+	void OnEnable()
+	{
+		if (bShowPackOnOpen) StartCoroutine(ShowPack());
+	}
+
+	// Back from a pack's item (ShopManager.OpenPackItem): the shop opens on the packs and the pack's page.
+	System.Collections.IEnumerator ShowPack()
+	{
+		bShowPackOnOpen = false;
+		string packID = showThisPackOnOpen;
+		showThisPackOnOpen = null;
+		PurchasePacks.Pack pack = string.IsNullOrEmpty(packID) ? null : PurchasePacks.GetPackFromPackProductID(packID);
+		if (pack == null || !pack.isValid()) yield break;
+
+		// A frame later, once the screen that brought us here has finished with the HUD
+		yield return null;
+		GameManager.instance.LoadShop(ShopManager.State.Neutral);
+		ShopManager.instance.packShop.gameObject.SetActive(true);
+		ShopManager.instance.packShop.allPacksScreen.GoToPack(packID);
+	}
+
 	public void Play()
 	{
 		GameManager.instance.StartGameIntro();

@@ -36,10 +36,8 @@ public class Fader : MonoBehaviour
 
 	static void Create()
 	{
+		// No Canvas of its own: CustomizationManager and GarageManager take FindObjectOfType<Canvas>() as their scene's.
 		var root = new GameObject("Fader", typeof(RectTransform));
-		var canvas = root.AddComponent<Canvas>();
-		canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-		canvas.sortingOrder = short.MaxValue;
 
 		var panel = new GameObject("Curtain", typeof(RectTransform));
 		var rect = (RectTransform)panel.transform;

@@ -59,6 +59,12 @@ public class GiftScreen : MonoBehaviour
 			Fader.instance.FadeIn(0.2f, true);
 	}
 
+	// Left (or the game closed on it): the next gift is the present unless HUDManager says otherwise.
+	void OnDisable()
+	{
+		mode = Mode.GSM_PRESENT;
+	}
+
 	// Hands the gift over: the coins are the player's from now on, whatever happens to the animation.
 	int Give()
 	{
@@ -102,7 +108,6 @@ public class GiftScreen : MonoBehaviour
 
 	void Continue()
 	{
-		mode = Mode.GSM_PRESENT;
 		AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_Select);
 		HUDManager.instance.GoToScreen(HUDManager.Screen.GameOver);
 	}
