@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -170,9 +171,8 @@ namespace Brakes.Tests
 			var vehicle = ShowRun();
 			// Before the run: two purchased missile packs; one is equipped on the power-up screen.
 			GameData.AddRocketsFromPurchases(2);
-			var screen = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/UI/PowerupSelectScreen"));
-			screen.SetActive(true);
-			var missiles = screen.transform.Find("Panel/Items/Missiles");
+			Assert.True(PointerInput.Click("HUD/StartScreen/Powerups"));
+			var missiles = GameObject.Find("HUD/PowerupSelectScreen/Panel/Items/Missiles").transform;
 			Assert.Equal("x2", missiles.Find("Icon/Count/Text").GetComponent<UnityEngine.UI.Text>().text);
 			missiles.Find("Options/Use").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 			Assert.Equal("x1", missiles.Find("Icon/Count/Text").GetComponent<UnityEngine.UI.Text>().text);
@@ -180,8 +180,9 @@ namespace Brakes.Tests
 			var launcher = vehicle.GetComponentInChildren<MissileLauncher>(true);
 			Assert.False(launcher.transform.Find("Launcher_Base").gameObject.activeSelf);
 
-			// The run starts: the stock is spent, the launcher comes up, the missile flies off after its delay.
-			GameManager.instance.StartGameIntro();
+			// Done, then Play: the stock is spent, the launcher comes up, the missile flies off after its delay.
+			Assert.True(PointerInput.Click("HUD/PowerupSelectScreen/Done"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
 			Assert.Equal(1, GameData.GetTotalRocketCount());
 			Assert.True(vehicle.abilityManager.IsAbilityActive(Vehicle.Ability.Missiles));
 			Assert.True(launcher.transform.Find("Launcher_Base").gameObject.activeSelf);

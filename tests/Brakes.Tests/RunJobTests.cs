@@ -77,6 +77,29 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
+		public void J9_ATreeTheVehicleTouchesIsCountedOnceAndAddedToTheTotalsAtTheEnd()
+		{
+			StartGameScene();
+			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
+			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			var tree = Object.FindObjectsOfType<MessageTrigger>().First(t => t.message == "HitTree" && t.gameObject.activeInHierarchy);
+			var body = GameManager.instance.playerVehicle.transform.Find("Body/Collision/COL_Body").GetComponent<Collider>();
+
+			// The engine's contacts with the tree's hit zone: twice at once counts once.
+			tree.SendMessage("OnTriggerEnter", body);
+			tree.SendMessage("OnTriggerEnter", body);
+			Assert.Equal(1, GameData.treesHit);
+			Engine.Steps(60);
+			tree.SendMessage("OnTriggerEnter", body);
+			Assert.Equal(2, GameData.treesHit);
+
+			DriveAndCrash(10);
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			Assert.True(Engine.StepUntil(() => GameData.GetTreesHitTotal() == 2, 120, 0.1f));
+		}
+
+		[Fact]
 		public void J10_TheRespawnPointFollowsTheVehicle()
 		{
 			var gm = StartGameScene();

@@ -236,6 +236,13 @@ public class GameManager : MonoBehaviour
 		GameData.travelledDistance = Mathf.Max(GameData.travelledDistance, pos.z - startPos.z);
 	}
 
+	// A tree's hit zone (MessageTrigger) touched by the vehicle or its driver during the run.
+	void HitTree()
+	{
+		if (gameStarted && !gameOver)
+			GameData.HitTree();
+	}
+
 	// A crash, or the vehicle going over a cliff with the driver in it: the end of the run is near.
 	void OnVehicleCrashed()
 	{

@@ -354,6 +354,7 @@ public class VehicleAbilityManager : MonoBehaviour
 			GameData.SpendLMG();
 			break;
 		}
+		BrakesMissions.UseAbility(ability);
 	}
 
 	void ShowShield(Vehicle.Ability ability, bool on)
