@@ -322,6 +322,30 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
+		public void J15_ReviveSpendsItsCoinsCountsDownAndGoesOnWithTheRun()
+		{
+			StartGameScene();
+			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
+			GameData.AddMissionCoins(GameOverScreen.REVIVE_COST);
+			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd());
+			int coins = GameData.GetTotalCoinCount();
+			float run = GameData.travelledDistance;
+
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/ReviveButton"));
+			Assert.True(Engine.StepUntil(() => HUDManager.instance != null && HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.ReviveStart));
+			Assert.Equal(coins - GameOverScreen.REVIVE_COST, GameData.GetTotalCoinCount());
+			Engine.Steps(2);
+			Assert.Equal(0f, Time.timeScale);
+			Assert.Equal("3", GameObject.Find("HUD/ReviveStartScreen/Count").GetComponent<Text>().text);
+
+			// The count ends: the game screen, time runs again and the run goes on from its distance.
+			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.Game && GameManager.gameStarted, 1200));
+			Assert.Equal(1f, Time.timeScale);
+			Assert.Equal(run, GameData.travelledDistance);
+			NoExceptionsLogged();
+		}
+
+		[Fact]
 		public void J15_ACrashShowsTheCrashScreenTheEndOfTheRunGameOverAndTheCoinsFlyIn()
 		{
 			GameManager gm = StartGameScene();

@@ -24,6 +24,8 @@ namespace Brakes.Tests
 			GameData.androidSavePath = null; // the phone's files folder is under this test's data folder
 			// A fresh start: no controller in use, nothing pressed.
 			typeof(Gamepad).GetField("usingGamepad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+			// The engine's clock starts again at 0: so does GameData's last tree hit, taken from it at the app's start.
+			typeof(GameData).GetField("lastTreeHit", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
 			Input.ResetInputAxes();
 			Input.SetTouches();
 			ForgetHandlersOfDestroyedObjects();
