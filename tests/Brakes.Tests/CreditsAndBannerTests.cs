@@ -38,7 +38,7 @@ namespace Brakes.Tests
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
 			StartGame();
 			HUDManager hud = HUDManager.instance;
-			hud.GoToScreen(HUDManager.Screen.Settings);
+			Assert.True(PointerInput.Click("HUD/StartScreen/Settings"));
 
 			Assert.True(PointerInput.Click("HUD/SettingsScreen/CreditsButton"));
 			Assert.Equal(HUDManager.Screen.Credits, hud.GetCurrentScreen());
@@ -58,6 +58,8 @@ namespace Brakes.Tests
 			Engine.Step();
 			Assert.Equal(HUDManager.Screen.Settings, hud.GetCurrentScreen());
 			Assert.True(hud.transform.Find("SettingsScreen").gameObject.activeSelf);
+			Assert.True(PointerInput.Click("HUD/SettingsScreen/Back"));
+			Assert.Equal(HUDManager.Screen.Start, hud.GetCurrentScreen());
 			NoExceptionsLogged();
 		}
 
@@ -82,8 +84,13 @@ namespace Brakes.Tests
 				// The start fetches the settings, then the messages they name: one of them is a Promo banner.
 				StepUntil(() => (DraranorMessages.GetBanners() ?? new DraranorMessages.Banner[0]).Any(b => b.id == "season-banner"));
 
+				// A run to its end.
 				HUDManager hud = HUDManager.instance;
-				hud.GoToScreen(HUDManager.Screen.GameOver);
+				GameData.SetPresentCollected();
+				Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+				DriveAndCrash(10);
+				Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+				StepUntil(() => hud.GetCurrentScreen() == HUDManager.Screen.GameOver);
 				Transform system = hud.transform.Find("GameOverScreen/BannerSystem");
 				Transform slot = system.GetChild(0);
 				Assert.Equal(1, slot.childCount);
