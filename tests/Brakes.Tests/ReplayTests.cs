@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -336,8 +337,19 @@ namespace Brakes.Tests
 			return GameObject.Find(path).GetComponent<Text>().text;
 		}
 
+		// What the road showed, pick-up by pick-up (where it lay: its kind), and the pick-ups the recorded run collected.
+		readonly SortedDictionary<float, PickupManager.PickupType> road = new SortedDictionary<float, PickupManager.PickupType>();
+		readonly List<(float time, Vector3 at, PickupManager.PickupType type)> collected = new List<(float, Vector3, PickupManager.PickupType)>();
+
+		void LookAtRoad()
+		{
+			foreach (var pickup in UnityEngine.Object.FindObjectsOfType<Pickup>())
+				road[pickup.transform.position.z] = pickup.type;
+		}
+
 		// The player's car driven down the road by the test, as the engine would move it: (run time, position) of each frame.
-		static List<KeyValuePair<float, Vector3>> Drive(Rigidbody body, float metres, float timestampAtStart)
+		// With a collider, the pick-ups it reaches are touched by it.
+		List<KeyValuePair<float, Vector3>> Drive(Rigidbody body, float metres, float timestampAtStart, Collider collector = null)
 		{
 			var path = new List<KeyValuePair<float, Vector3>>();
 			for (float done = 0f; done < metres; done += 2.5f)
@@ -346,25 +358,44 @@ namespace Brakes.Tests
 				body.position += new Vector3(0.1f, 0f, 2.5f);
 				Engine.Step(0.1f);
 				path.Add(new KeyValuePair<float, Vector3>(Time.time - timestampAtStart, body.position));
+				LookAtRoad();
+				foreach (var pickup in UnityEngine.Object.FindObjectsOfType<Pickup>())
+					if (collector != null && Mathf.Abs(pickup.transform.position.z - body.position.z) < 1.25f)
+					{
+						collected.Add((path[path.Count - 1].Key, pickup.transform.position, pickup.type));
+						pickup.SendMessage("OnTriggerEnter", collector);
+					}
 			}
 			return path;
 		}
 
-		[Fact]
-		public void J30_ARunIsRecordedSharedFetchedByItsLinkAndRacedAsAGhost()
+		static Vector3 On(List<KeyValuePair<float, Vector3>> path, float t)
 		{
-			string replays = ServeReplays();
+			int k = path.FindLastIndex(p => p.Key <= t);
+			return Vector3.Lerp(path[k].Value, path[k + 1].Value, (t - path[k].Key) / (path[k + 1].Key - path[k].Key));
+		}
+
+		string replays;
+		List<KeyValuePair<float, Vector3>> path;
+		float restedAt;
+		const string details = "HUD/ChallengeScreen/Root/Dialog/";
+
+		// From the start: a run recorded, 200 m collecting the pick-ups on its way, then head first into the road; the
+		// driver is thrown and comes to rest. Saved to bytes and put on the server, as a player sharing the run would.
+		BrakesReplay RecordAndShare()
+		{
+			UnityEngine.Random.InitState(1); // the road's first pick-up is a power-up
+			replays = ServeReplays();
 			StartGameScene();
 			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
 			StepUntil(() => GameManager.gameStarted);
 			Assert.True(BrakesReplayManager.RecordingReplay());
 			var recording = BrakesReplayManager.currentReplay;
 
-			// 200 m, then head first into the road; the driver is thrown and comes to rest.
 			var vehicle = GameManager.instance.playerVehicle;
-			var path = Drive(vehicle.rBody, 200f, recording.timestampAtStart);
-			var road = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").gameObject;
-			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road.GetComponent<Collider>());
+			path = Drive(vehicle.rBody, 200f, recording.timestampAtStart, vehicle.transform.Find("Body/Collision/COL_Body").GetComponent<Collider>());
+			var ground = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").gameObject;
+			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", ground.GetComponent<Collider>());
 			var pelvis = vehicle.myDriver.pelvis;
 			for (int i = 1; i <= 10; i++)
 			{
@@ -374,22 +405,32 @@ namespace Brakes.Tests
 			}
 			pelvis.velocity = Vector3.zero;
 			StepUntil(() => GameManager.gameOver, 200);
+			restedAt = Time.time - recording.timestampAtStart;
+			Assert.Equal(restedAt, recording.torsoRestedTimestamp, 1);
 			Assert.True(BrakesReplayManager.SystemIdle());
 			Assert.Equal(GameData.travelledDistance, recording.distance, 1);
+			File.WriteAllBytes(Path.Combine(replays, "run1.replay"), recording.SaveDataToMemory());
+			return recording;
+		}
 
-			// Saved to bytes and put on the server, as a player sharing the run would.
-			byte[] saved = recording.SaveDataToMemory();
-			File.WriteAllBytes(Path.Combine(replays, "run1.replay"), saved);
-
-			// The link fetches the header and the screen shows the run's details.
+		// The link fetches the header and the screen shows the run's details.
+		static void OpenLink(BrakesReplay recording)
+		{
 			DeepLinks.ExecuteDeeplink("replay", "run1", null);
 			StepUntil(() => GameObject.Find("HUD/ChallengeScreen/Root") != null);
-			const string details = "HUD/ChallengeScreen/Root/Dialog/";
 			Assert.Equal(VehicleInfoSet.instance.GetData(recording.vehicleID).label, TextAt(details + "Equipped/Vehicle/Text"));
 			Assert.Equal(CostumeInfoSet.instance.GetCostume(recording.costumeID).label, TextAt(details + "Equipped/Costume/Text"));
 			Assert.Equal(string.Format("{0:00}m", recording.distance), TextAt(details + "Info/Distance/Text"));
 			Assert.Equal(recording.GetThemeName(), TextAt(details + "Info/Theme/Text"));
 			Assert.NotNull(GameObject.Find(details + "Equipped/Vehicle/Image").GetComponent<Image>().sprite);
+		}
+
+		[Fact]
+		public void J30_ARunIsRecordedSharedFetchedByItsLinkAndRacedAsAGhost()
+		{
+			var recording = RecordAndShare();
+			var recordedRoad = new SortedDictionary<float, PickupManager.PickupType>(road);
+			OpenLink(recording);
 
 			// Challenge: the whole replay is fetched and the run starts again against its ghost.
 			Assert.True(PointerInput.Click(details + "Options/Challenge"));
@@ -397,41 +438,106 @@ namespace Brakes.Tests
 			var ghost = BrakesReplayManager.ghostReplay;
 			Assert.True(ghost.WasDownloaded);
 			// kept on the phone under its id
-			Assert.Equal(saved, File.ReadAllBytes(Path.Combine(dataFolder, "DownloadCache", "replays", "files", "run1")));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(replays, "run1.replay")), File.ReadAllBytes(Path.Combine(dataFolder, "DownloadCache", "replays", "files", "run1")));
 			Assert.Equal(recording.distance, ghost.distance);
 			Assert.True(ghost.ghostVehicle.bGhost);
 			Assert.NotSame(GameManager.instance.playerVehicle, ghost.ghostVehicle);
 			Engine.Step(0.1f);
 			Assert.Equal("Race against your ghost", TextAt("HUD/CommonScreen/Feedback/Text"));
 
-			// The player goes slower: the ghost follows the recorded path and stays ahead.
-			var player = GameManager.instance.playerVehicle.rBody;
+			// The player goes slower: the ghost follows the recorded path and stays ahead. The pick-ups it reaches,
+			// those the recorded run collected, it leaves on the road for the player.
+			var player = GameManager.instance.playerVehicle;
 			var ghostBody = ghost.ghostVehicle.rBody;
-			int followed = 0;
-			for (int i = 0; i < 40; i++)
+			var powerup = collected.Find(c => c.type != PickupManager.PickupType.CoinPickup);
+			road.Clear();
+			int followed = 0, passed = 0;
+			for (int i = 0; i < 50; i++)
 			{
-				player.velocity = Vector3.forward * 12f;
-				player.position += Vector3.forward * 1.2f;
+				player.rBody.velocity = Vector3.forward * 12f;
+				player.rBody.position += Vector3.forward * 1.2f;
 				Engine.Step(0.1f);
+				LookAtRoad();
 				float t = Time.time - ghost.timestampAtStart;
+				foreach (var pickup in UnityEngine.Object.FindObjectsOfType<Pickup>())
+					if (Mathf.Abs(pickup.transform.position.z - ghostBody.position.z) < 1.25f)
+					{
+						pickup.SendMessage("OnTriggerEnter", ghost.ghostVehicle.GetComponentInChildren<WheelCollider>());
+						Assert.True(pickup.gameObject.activeSelf);
+						passed++;
+					}
 				if (t < path[0].Key || t >= path[path.Count - 1].Key)
 					continue;
-				int k = path.FindLastIndex(p => p.Key <= t);
-				var at = Vector3.Lerp(path[k].Value, path[k + 1].Value, (t - path[k].Key) / (path[k + 1].Key - path[k].Key));
-				Assert.True(Vector3.Distance(at, ghostBody.position) < 0.05f, t + ": " + at + " " + ghostBody.position);
+				Assert.True(Vector3.Distance(On(path, t), ghostBody.position) < 0.05f, t + ": " + On(path, t) + " " + ghostBody.position);
 				followed++;
 			}
 			Assert.True(followed > 30);
-			Assert.True(ghostBody.position.z > player.position.z + 20f);
+			Assert.True(passed > 0 && Time.time - ghost.timestampAtStart > powerup.time);
+			Assert.False(player.abilityManager.IsAbilityActive(PickupManager.VehicleAbilityByPickupType(powerup.type)));
+			Assert.True(ghostBody.position.z > player.rBody.position.z + 20f);
 			Assert.EndsWith("m behind", TextAt("HUD/CommonScreen/ChallengeDistance"));
 
-			// Past the ghost's distance: ahead, and the ghost beaten.
-			Drive(player, ghost.distance + 20f, 0f);
+			// Past the ghost's distance: ahead, and the ghost beaten. The road was the recorded one, pick-up for pick-up.
+			Drive(player.rBody, ghost.distance + 20f, 0f);
 			Assert.EndsWith("m ahead", TextAt("HUD/CommonScreen/ChallengeDistance"));
 			Assert.Equal("You beat your ghost!", TextAt("HUD/CommonScreen/Feedback/Text"));
+			Assert.Equal(recordedRoad, road.Where(p => p.Key <= recordedRoad.Keys.Last()));
 			NoExceptionsLogged();
 		}
-			// A shared replay's header as BrakesReplay writes it (version 2.minor), with the world rules it was made with.
+
+		[Fact]
+		public void J30_ALinkedReplayIsWatchedWithItsPickupsToItsEnd()
+		{
+			var recording = RecordAndShare();
+			var recordedRoad = new SortedDictionary<float, PickupManager.PickupType>(road);
+			var powerup = collected.Find(c => c.type != PickupManager.PickupType.CoinPickup);
+			var coin = collected.Find(c => c.type == PickupManager.PickupType.CoinPickup);
+			var ability = PickupManager.VehicleAbilityByPickupType(powerup.type);
+			Assert.NotEqual(Vehicle.Ability.None, ability);
+			GameData.SetPresentCollected(); // no present due: the watched run ends on the game-over screen
+			OpenLink(recording);
+
+			// Watch: the whole replay is fetched and the run is played again on the crash screen, the player's car a puppet.
+			Assert.True(PointerInput.Click(details + "Options/View"));
+			StepUntil(() => GameManager.gameStarted && BrakesReplayManager.PlayingReplay());
+			var watched = BrakesReplayManager.currentReplay;
+			Assert.True(watched.WasDownloaded);
+			Assert.Equal(HUDManager.Screen.Crashed, HUDManager.instance.GetCurrentScreen());
+			var vehicle = GameManager.instance.playerVehicle;
+			Assert.True(vehicle.bGhost && vehicle.rBody.isKinematic);
+
+			// The car follows the recorded path over the recorded road; what the run collected is collected at its time:
+			// the power-up's ability starts, the coin bursts where it lay. Then the crash, and the driver rests.
+			road.Clear();
+			int burst = 0;
+			while (!GameManager.gameOver)
+			{
+				Engine.Step(0.1f);
+				LookAtRoad();
+				float t = Time.time - watched.timestampAtStart;
+				if (Mathf.Abs(t - powerup.time) > 0.05f && t < powerup.time + 1f)
+					Assert.Equal(t > powerup.time, vehicle.abilityManager.IsAbilityActive(ability));
+				if (t > coin.time + 0.05f && t < coin.time + 1f)
+				{
+					Assert.Contains(UnityEngine.Object.FindObjectsOfType<TimedDisableOnEnable>(), fx => fx.gameObject.activeSelf && fx.transform.position == coin.at);
+					burst++;
+				}
+				if (t >= path[0].Key && t < path[path.Count - 1].Key)
+					Assert.True(Vector3.Distance(On(path, t), vehicle.rBody.position) < 0.05f, t + ": " + On(path, t) + " " + vehicle.rBody.position);
+				// the recording over, its end stops the driver: at rest as the recorded one came to rest
+				if (Mathf.Abs(t - restedAt) > 0.15f)
+					Assert.Equal(t > restedAt, vehicle.myDriver.starsCreated);
+			}
+			Assert.True(burst > 0);
+			Assert.Equal(recordedRoad, road);
+			Assert.True(vehicle.crashed);
+			Assert.True(BrakesReplayManager.SystemIdle());
+			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() != HUDManager.Screen.Crashed, 100, 0.1f));
+			Assert.Equal(HUDManager.Screen.GameOver, HUDManager.instance.GetCurrentScreen());
+			NoExceptionsLogged();
+		}
+
+		// A shared replay's header as BrakesReplay writes it (version 2.minor), with the world rules it was made with.
 		static byte[] ReplayHeader(ushort versionMinor, string rulesHash)
 		{
 			var data = new MemoryStream();

@@ -83,7 +83,11 @@ namespace Brakes.Tests
 			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
 			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
-			var tree = Object.FindObjectsOfType<MessageTrigger>().First(t => t.message == "HitTree" && t.gameObject.activeInHierarchy);
+			// Down the road until a section has a tree.
+			System.Func<MessageTrigger> anyTree = () => Object.FindObjectsOfType<MessageTrigger>().FirstOrDefault(t => t.message == "HitTree" && t.gameObject.activeInHierarchy);
+			for (int i = 0; i < 20 && anyTree() == null; i++)
+				Drive(GameManager.instance.playerVehicle.rBody, 100f);
+			var tree = anyTree();
 			var body = GameManager.instance.playerVehicle.transform.Find("Body/Collision/COL_Body").GetComponent<Collider>();
 
 			// The engine's contacts with the tree's hit zone: twice at once counts once.

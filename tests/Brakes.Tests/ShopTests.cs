@@ -223,6 +223,32 @@ namespace Brakes.Tests
 			Engine.Step();
 			Assert.True(GameObject.Find(Page) != null);
 			Assert.Equal(VehicleInfoSet.instance.data[42].label, ItemName());
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
+			Engine.Step();
+
+			// A vehicle of the desert, not owned: the shop opens on the desert's page at it; back returns to the forest.
+			Assert.True(DeepLinks.ExecuteDeeplink("vehicle", "vehicle_029", null));
+			Engine.Step();
+			Assert.Equal(VehicleInfoSet.instance.data[29].label, ItemName());
+			Assert.Equal(1, ShopManager.selectedTheme);
+			Assert.True(Showing("Unavailable"));
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
+			Engine.Step();
+			Assert.Equal(0, ThemeInfo.currentIndex);
+
+			// A costume of the acid location, by its index: the costume page of that location, at it.
+			Assert.True(DeepLinks.ExecuteDeeplink("costume", "18", null));
+			Engine.Step();
+			Assert.Equal(CostumeInfoSet.instance.GetCostume(18).label, GameObject.Find(Shop + "/CostumeShop/Item/Text").GetComponent<Text>().text);
+			Assert.Equal(3, ShopManager.selectedTheme);
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
+			Engine.Step();
+
+			// An unknown name: the handler leaves the start screen as it is.
+			Assert.True(DeepLinks.ExecuteDeeplink("vehicle", "vehicle_999", null));
+			Engine.Step();
+			Assert.Null(GameObject.Find(Shop));
+			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
 			NoErrors();
 		}
 	}

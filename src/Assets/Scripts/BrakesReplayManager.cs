@@ -5,6 +5,8 @@ public class BrakesReplayManager : MonoBehaviour {
 	private BrakesReplay current;
 	private BrakesReplay ghost;
 	private static WorldBuilderRecordingInfo reviveWorldBuilderInfo = null;
+	// The pick-ups the level has rolled since it was loaded: a run's recording starts with them.
+	private System.Collections.Generic.List<int> levelPickups = new System.Collections.Generic.List<int>();
 
 	private bool bShouldUpdate = false;
 	private enum State { Idle, Recording, Playing, Challenging };
@@ -185,6 +187,8 @@ public class BrakesReplayManager : MonoBehaviour {
 		if (!GameManager.reviving)
 			instance.current = new BrakesReplay();
 		instance.current.SetupPlayerVehicle(true, false);
+		foreach (int id in instance.levelPickups)
+			instance.current.AddPickup(BrakesReplay.InternalPickupIndexFromPickupTypeAsInt(id));
 	}
 
 	public static void SetupPlayMode()
@@ -377,6 +381,7 @@ public class BrakesReplayManager : MonoBehaviour {
 
 	void AddPickupToCurrent(int id)
 	{
+		levelPickups.Add(id);
 		if (!CurrentIsRecorder())
 			return;
 
@@ -530,6 +535,7 @@ public class BrakesReplayManager : MonoBehaviour {
 			info = reviveWorldBuilderInfo;
 
 		reviveWorldBuilderInfo = null;
+		instance.levelPickups.Clear();
 
 		if (info != null)
         {

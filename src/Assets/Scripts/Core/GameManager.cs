@@ -395,8 +395,15 @@ public class GameManager : MonoBehaviour
 
 	public void LoadShop(ShopManager.State state)
 	{
-		ShopManager.state = state;
-		HUDManager.instance.GoToScreen(HUDManager.Screen.ShopPanel);
+		// A deep link's item (any location's) opens as ShopManager.OpenPackItem opens one: on its location, theme restored on back
+		int item = state == ShopManager.State.Vehicles ? VehicleShopUI.showThisVehicle : state == ShopManager.State.Costume ? CostumeShopUI.showThisCostume : -1;
+		if (item > -1)
+			ShopManager.OpenPackItem(state == ShopManager.State.Vehicles ? 0 : 1, item, null, true);
+		else
+		{
+			ShopManager.state = state;
+			HUDManager.instance.GoToScreen(HUDManager.Screen.ShopPanel);
+		}
 		if (playerVehicle != null)
 			playerVehicle.gameObject.SetActive(false);
 	}

@@ -62,13 +62,13 @@ public abstract class BaseReplay {
     protected abstract bool LoadFooter( BinaryReader bin, ushort versionMajor, ushort versionMinor );
     protected abstract bool LoadData( BinaryReader bin, ushort versionMajor, ushort versionMinor );
 
-    // Back to the start of the replay, keeping what was recorded or loaded.
+    // Back to the start of the replay, keeping what was recorded or loaded. The pick-ups already handed
+    // to the level stay handed out: the level takes them as it is built, from its load on, before a run's start.
     public virtual void Reset() {
         state = State.IDLE;
         lastError = Error.None;
         running = false;
         fxCurrent = 0;
-        pickupCurrent = 0;
         claimedPickupCurrent = 0;
     }
 

@@ -323,13 +323,14 @@ public class Driver : MonoBehaviour
 
 		if (isGhost)
 		{
-			if (onGhostRested != null)
-			{
-				onGhostRested();
-			}
 			return;
 		}
 
+		// The player's run is recorded as a ghost: its rest time goes into the recording, which then stops.
+		if (onGhostRested != null)
+		{
+			onGhostRested();
+		}
 		if (onStopRecordingGhost != null)
 		{
 			onStopRecordingGhost();
