@@ -301,8 +301,7 @@ namespace Brakes.Tests
 				Engine.Steps(20, 0.25f);
 				Assert.Equal(coins + 50, GameData.GetTotalCoinCount());
 				Assert.Equal(20f, stored[(int)Vehicle.Ability.Shield]);
-				GameData.Load();
-				Assert.Equal(coins + 50, GameData.GetTotalCoinCount());
+				SavedWith(() => GameData.GetTotalCoinCount() == coins + 50);
 				NoExceptionsLogged();
 			}
 			finally

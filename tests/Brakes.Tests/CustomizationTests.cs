@@ -38,11 +38,6 @@ namespace Brakes.Tests
 		}
 
 		// The save is written off the main thread: read it back once it holds the expected state.
-		static void SavedWith(System.Func<bool> holds)
-		{
-			Assert.True(System.Threading.SpinWait.SpinUntil(() => GameData.Load() && holds(), 5000));
-		}
-
 		static string Label(string path)
 		{
 			return GameObject.Find(path).GetComponent<Text>().text;

@@ -347,7 +347,7 @@ namespace Brakes.Tests
 			Assert.Equal(MapMilestone.Type.Coins, milestone.type);
 			Assert.Equal(coins + int.Parse(milestone.value), earned());
 			Assert.False(map.ThemeUnlockReady() || MapMilestoneInfoSet.instance.MileStoneUnlockReady());
-			Assert.True(GameData.Load() && GameData.GetVehicleUnlocked(vehicle) && GameData.GetCostumeUnlocked(costume));
+			SavedWith(() => GameData.GetVehicleUnlocked(vehicle) && GameData.GetCostumeUnlocked(costume));
 			NoExceptionsLogged();
 		}
 

@@ -88,8 +88,7 @@ namespace Brakes.Tests
 			Assert.True(PointerInput.Click(Row("0.99 EUR")));
 			Assert.True(Engine.StepUntil(() => GameData.GetTotalCoinCount() == coins + 1000, 20));
 			Assert.True(screen.interactable);
-			Assert.True(GameData.Load());
-			Assert.Equal(coins + 1000, GameData.GetTotalCoinCount());
+			SavedWith(() => GameData.GetTotalCoinCount() == coins + 1000);
 
 			// Ad removal bought: its row goes.
 			UnityPurchasing.ApproveNextPurchaseForTest(GameData.UNLOCK_ADS_PRODUCT_ID);

@@ -17,7 +17,6 @@ namespace Brakes.Tests
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
 			CloudSettings.Refresh();
 			GameData.travelledDistance = 0f;
-			ThemeInfo.SetTheme(0);
 			base.Dispose();
 		}
 

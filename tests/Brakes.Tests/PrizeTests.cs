@@ -106,9 +106,9 @@ namespace Brakes.Tests
 			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance != oldManager && GameManager.instance.playerVehicle != null));
 
 			// Saved: a fresh load of the save game has the prize, the spent coins and the choice.
-			Assert.True(SpinWait.SpinUntil(() => GameData.Load() && Owned(won) && GameData.GetTotalCoinCount() == 50
+			SavedWith(() => Owned(won) && GameData.GetTotalCoinCount() == 50
 				&& (won.vehicle == null || GameData.GetVehicle() == won.vehicle.index)
-				&& (won.costume == null || GameData.GetCostume(won.costume.driver) == won.costume.index), 5000));
+				&& (won.costume == null || GameData.GetCostume(won.costume.driver) == won.costume.index));
 			// The quick restart's run start meets ArmorEffectsController before its Start (not the prize screen's part).
 			Assert.DoesNotContain(Engine.log, line => (line.StartsWith("Exception") || line.StartsWith("Error")) && !line.Contains("ArmorEffectsController.UpdateState"));
 		}

@@ -13,7 +13,6 @@ namespace Brakes.Tests
 		public override void Dispose()
 		{
 			WorldBuilder.GetRNGSeed = null;
-			ThemeInfo.SetTheme(0);
 			base.Dispose();
 		}
 

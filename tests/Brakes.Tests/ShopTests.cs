@@ -16,17 +16,9 @@ namespace Brakes.Tests
 
 		public ShopTests()
 		{
-			// The theme is kept in a static: a new phone starts on the forest, whatever earlier tests chose.
-			ThemeInfo.SetTheme(0);
 			// The store's price list: the forest's vehicles sell for money too.
 			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"),
 				"{\"currency\": \"EUR\", \"products\": {\"vehicle_028\": {\"price\": 1.99}, \"vehicle_042\": {\"price\": 2.99}, \"vehicle_056\": {\"price\": 0.99}}}");
-		}
-
-		public override void Dispose()
-		{
-			ThemeInfo.SetTheme(0);
-			base.Dispose();
 		}
 
 		static void NoErrors()
@@ -113,8 +105,7 @@ namespace Brakes.Tests
 			Assert.Equal(coins - car.GetCoinsCost() + car.bonusCoins, GameData.GetTotalCoinCount());
 			Assert.True(GameData.GetVehicleAvailable(28));
 			Assert.True(Showing("Equip"));
-			// The save is written off the main thread: read it back until it holds the purchase.
-			Assert.True(System.Threading.SpinWait.SpinUntil(() => GameData.Load() && GameData.GetVehicleAvailable(28), 5000));
+			SavedWith(() => GameData.GetVehicleAvailable(28));
 			Assert.Equal(coins - car.GetCoinsCost(), GameData.GetTotalCoinCount());
 
 			// A money item goes to the store, which answers unpaid: still locked.

@@ -26,6 +26,8 @@ namespace Brakes.Tests
 			typeof(Gamepad).GetField("usingGamepad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
 			// The engine's clock starts again at 0: so does GameData's last tree hit, taken from it at the app's start.
 			typeof(GameData).GetField("lastTreeHit", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+			// The theme comes from this phone's preference again (a new phone: the forest).
+			typeof(ThemeInfo).GetField("_currentIndex", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
 			Input.ResetInputAxes();
 			Input.SetTouches();
 			ForgetHandlersOfDestroyedObjects();
@@ -57,6 +59,23 @@ namespace Brakes.Tests
 			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road);
 			vehicle.myDriver.pelvis.velocity = Vector3.zero;
 			Assert.True(Engine.StepUntil(() => GameManager.gameOver, 120, 0.1f));
+		}
+
+		// The game saves off the main thread: the save game read back until it holds what the test expects
+		// (a read while the file is being replaced fails and is tried again).
+		protected static void SavedWith(Func<bool> holds)
+		{
+			Assert.True(System.Threading.SpinWait.SpinUntil(() =>
+			{
+				try
+				{
+					return GameData.Load() && holds();
+				}
+				catch (IOException)
+				{
+					return false;
+				}
+			}, 5000));
 		}
 
 		public virtual void Dispose()
