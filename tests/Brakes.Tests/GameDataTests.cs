@@ -20,29 +20,14 @@ namespace Brakes.Tests
 
 		public GameDataTests()
 		{
-			ForgetPurchases();
 			GameData.ResetSessionStats();
 			PlayGamesPlatform.ResetTestState();
 		}
 
 		public override void Dispose()
 		{
-			ForgetPurchases();
 			PlayGamesPlatform.ResetTestState();
 			base.Dispose();
-		}
-
-		// Store ownership lives for the process (the store gives it back at each start); forget it between tests.
-		static void ForgetPurchases()
-		{
-			var flags = BindingFlags.NonPublic | BindingFlags.Static;
-			foreach (string name in new[] { "costumesIAP", "vehiclesIAP" })
-				Array.Clear((byte[])typeof(GameData).GetField(name, flags).GetValue(null));
-			foreach (string name in new[] { "adsRemoved", "piggybankOwned", "distanceDoublerOwned" })
-				typeof(GameData).GetField(name, flags).SetValue(null, false);
-			typeof(GameData).GetField("coinsFromIAP", flags).SetValue(null, 0);
-			GameData.SetVehiclePromo(-1);
-			GameData.SetCostumePromo(-1);
 		}
 
 		string SaveFile(string extension) { return Path.Combine(dataFolder, "files", "savegame" + extension); }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Purchasing;
@@ -21,18 +20,6 @@ namespace Brakes.Tests
 			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"),
 				"{\"currency\": \"EUR\", \"products\": {\"pack.starter\": {\"price\": 4.99, \"title\": \"Starter Pack\"}, " +
 				"\"fb.coins.1\": {\"price\": 0.99}, \"brakes.removeads\": {\"price\": 2.99}}}");
-		}
-
-		public override void Dispose()
-		{
-			// Store ownership lives for the process; forget what this test bought.
-			var flags = BindingFlags.NonPublic | BindingFlags.Static;
-			foreach (string name in new[] { "costumesIAP", "vehiclesIAP" })
-				Array.Clear((byte[])typeof(GameData).GetField(name, flags).GetValue(null));
-			foreach (string name in new[] { "adsRemoved", "piggybankOwned", "distanceDoublerOwned" })
-				typeof(GameData).GetField(name, flags).SetValue(null, false);
-			typeof(GameData).GetField("coinsFromIAP", flags).SetValue(null, 0);
-			base.Dispose();
 		}
 
 		const string Carousel = "HUD/ShopPanel/PackShop";

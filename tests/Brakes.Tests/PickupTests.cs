@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Brakes.Tests
@@ -18,16 +17,6 @@ namespace Brakes.Tests
 			CloudSettings.Refresh();
 			GameData.travelledDistance = 0f;
 			base.Dispose();
-		}
-
-		// The game scene from the start: scene 1 holds the run's singletons and the road with its pick-ups.
-		static Vehicle ShowRun()
-		{
-			SceneManager.LoadScene(0);
-			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
-			Engine.Steps(2);
-			Cutscene.instance.gameObject.SetActive(false); // a run without the intro (CutsceneTests plays it)
-			return GameManager.instance.playerVehicle;
 		}
 
 		static GameObject[] OnRoad()

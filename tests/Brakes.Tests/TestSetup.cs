@@ -31,6 +31,32 @@ namespace Brakes.Tests
 			Input.ResetInputAxes();
 			Input.SetTouches();
 			ForgetHandlersOfDestroyedObjects();
+			ForgetPurchases();
+		}
+
+		// Store ownership and promos live for the process (the store gives ownership back at each start):
+		// a fresh start has none.
+		protected static void ForgetPurchases()
+		{
+			var flags = BindingFlags.NonPublic | BindingFlags.Static;
+			foreach (string name in new[] { "costumesIAP", "vehiclesIAP" })
+				Array.Clear((byte[])typeof(GameData).GetField(name, flags).GetValue(null));
+			foreach (string name in new[] { "adsRemoved", "piggybankOwned", "distanceDoublerOwned" })
+				typeof(GameData).GetField(name, flags).SetValue(null, false);
+			typeof(GameData).GetField("coinsFromIAP", flags).SetValue(null, 0);
+			GameData.SetVehiclePromo(-1);
+			GameData.SetCostumePromo(-1);
+		}
+
+		// The game scene from the start, for a run without the intro (CutsceneTests plays it): scene 1 holds
+		// the run's singletons and the road with its pick-ups.
+		protected static Vehicle ShowRun()
+		{
+			UnityEngine.SceneManagement.SceneManager.LoadScene(0);
+			Assert.True(Engine.StepUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex == 1));
+			Engine.Steps(2);
+			Cutscene.instance.gameObject.SetActive(false);
+			return GameManager.instance.playerVehicle;
 		}
 
 		// A fresh start: the game's static events keep no handler of an object that went with an earlier

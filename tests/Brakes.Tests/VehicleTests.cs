@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Brakes.Tests
@@ -22,16 +21,6 @@ namespace Brakes.Tests
 			FlipCarTrigger.inRoll = false;
 			Input.SetTouches();
 			base.Dispose();
-		}
-
-		// The game scene from the start: scene 1 holds the run's singletons.
-		static Vehicle ShowVehicle()
-		{
-			SceneManager.LoadScene(0);
-			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
-			Engine.Steps(2);
-			Cutscene.instance.gameObject.SetActive(false); // a run without the intro (CutsceneTests plays it)
-			return GameManager.instance.playerVehicle;
 		}
 
 		static void Start(Vehicle vehicle)
@@ -61,7 +50,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void TheVehicleIsStartedAndSteeredByInput()
 		{
-			var vehicle = ShowVehicle();
+			var vehicle = ShowRun();
 			Assert.Equal("Car", vehicle.vehicleInfo.LoadPrefab().name);
 			Assert.Equal(4, vehicle.wheels.Length);
 			var driver = vehicle.myDriver;
@@ -104,7 +93,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void AGroundContactCrashesTheVehicleAndThrowsTheDriver()
 		{
-			var vehicle = ShowVehicle();
+			var vehicle = ShowRun();
 			var cameras = CameraManager.instance ?? GameObject.Find("CameraRig").AddComponent<CameraManager>();
 			Start(vehicle);
 			Assert.Equal(vehicle.rBody.position.z - 8f, cameras.activeCamera.transform.position.z, 1);
@@ -166,7 +155,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void ArmourAndShieldAbsorbHits()
 		{
-			var vehicle = ShowVehicle();
+			var vehicle = ShowRun();
 			var abilities = vehicle.abilityManager;
 
 			// A purchased armour equipped before the run: the stock is spent as the run starts.
