@@ -17,9 +17,15 @@ public class GameOverScreen : MonoBehaviour
 
 	void OnEnable()
 	{
+		// The first time the screen shows in a run (a new run reloads the scene, and this screen with it).
+		if (!runApplied)
+		{
+			runApplied = true;
+			ApplyRun();
+			bannerSystem.FillComplete();
+			OfferPopup();
+		}
 		ShowRunResult();
-		FillBanners();
-		OfferPopup();
 		if (onDisplayed != null)
 		{
 			onDisplayed();
@@ -57,16 +63,15 @@ public class GameOverScreen : MonoBehaviour
 		reviveButton.onClick.AddListener(OnReviveClicked);
 	}
 
+	void ApplyRun()
+	{
+		GameData.ApplySessionStats();
+		GameData.ApplyAchievements();
+		GameData.Save();
+	}
+
 	void ShowRunResult()
 	{
-		if (!runApplied)
-		{
-			runApplied = true;
-			GameData.ApplySessionStats();
-			GameData.ApplyAchievements();
-			GameData.Save();
-		}
-
 		float best = GameData.GetTravelledDistanceMax();
 		distanceText.text = GameData.travelledDistance.ToString("F0");
 		bestText.text = best.ToString("F0");
@@ -111,7 +116,6 @@ public class GameOverScreen : MonoBehaviour
 	static bool templateHandlersAdded;
 
 	BannerSystem bannerSystem;
-	bool bannersFilled;
 
 	void BindBanners()
 	{
@@ -123,14 +127,6 @@ public class GameOverScreen : MonoBehaviour
 			templateHandlersAdded = true;
 			BannerSystem.AddTemplateHandler("Promo", AddPromoBanner);
 		}
-	}
-
-	void FillBanners()
-	{
-		if (bannersFilled)
-			return;
-		bannersFilled = true;
-		bannerSystem.FillComplete();
 	}
 
 	static BannerSystem.Banner AddPromoBanner(DraranorMessages.Banner message, BannerSystem system)
@@ -156,14 +152,12 @@ public class GameOverScreen : MonoBehaviour
 	// available. Its rewards are an ad's (coins by ad, the run's distance again, power-ups for the next run):
 	// watching the video grants them.
 	DynamicDialog popupDialog;
-	bool popupChecked;
 
 	void OfferPopup()
 	{
 		PopUpBannerDatabase database = PopUpBannerDatabase.instance;
-		if (popupChecked || database == null)
+		if (database == null)
 			return;
-		popupChecked = true;
 		PopUpBannerDatabase.PopupBanner banner = database.GetEligiblePopup(GameData.travelledDistance);
 		if (banner == null || !AdMediation.IsRewardedVideoAvailable())
 			return;
