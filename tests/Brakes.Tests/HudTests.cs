@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using GooglePlayGames;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -32,9 +31,8 @@ namespace Brakes.Tests
 		// Scene 0 → game scene, as the player starts; the HUD prefab's screens are HUDManager's.
 		static GameManager StartGameScene()
 		{
-			// Handlers left on SpecialPrize's events by earlier tests' engines (their replay managers are gone).
-			foreach (var name in new[] { "onGetEligibility", "onSetEligibility" })
-				typeof(SpecialPrize).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			// Handlers left on static events by the objects of an earlier start in this test (its replay manager).
+			ForgetHandlersOfDestroyedObjects();
 			SceneManager.LoadScene(0);
 			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null && HUDManager.instance != null));
 			Engine.Step();
