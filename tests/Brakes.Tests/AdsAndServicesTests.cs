@@ -259,7 +259,7 @@ namespace Brakes.Tests
 			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
 
 			// A run: the game-over screen sets the achievements from the save game's stats and they are reported.
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			RunToGameOver();
 			Assert.Equal(GameData.GetTravelledDistanceMax() / 500.0 * 100.0, PlayGamesPlatform.reportedProgress["achievement_runbronze"], 3);
 
@@ -279,7 +279,7 @@ namespace Brakes.Tests
 		{
 			StartGame();
 			IronSource.MakeVideoAvailable("Popup", 1);
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			RunToGameOver();
 			// The coins popup comes every second run: not after the first.
 			Assert.Null(PointerInput.Find("HUD/DynamicDialog"));

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -196,6 +197,47 @@ namespace Brakes.Tests
 				DraranorMessages.showPopup -= onPopup;
 			}
 			NoExceptionsLogged();
+		}
+
+		// J28 on the start screen: a returning player sees the server's notifications; tapping one opens its popup
+		// in the HUD's dialog, whose button follows the message's deep link, and the tapped notification goes;
+		// another's close button takes it away.
+		[Fact]
+		public void J28_TheStartScreenShowsTheNotificationsAndATapOpensItsPopup()
+		{
+			var links = new List<string>();
+			DeepLinks.RegisterDeeplinkHandler("shop", (path, args) => links.Add(path));
+			StepUntil(() => Note("SEASON_SALE") != null && Note("PLAY_XPROMO") != null);
+			// Back on the start screen after a run: the game scene comes again, with miles travelled.
+			GameData.AddDistanceFromReward(100);
+			HUDManager firstLanding = HUDManager.instance;
+			SceneManager.LoadScene(1);
+			StepUntil(() => HUDManager.instance != firstLanding && Stub("Season sale") != null && Stub("Other Game") != null);
+
+			var dbg = Stub("Season sale");
+			Assert.True(PointerInput.Click(Stub("Season sale").Find("Root").gameObject));
+			Assert.Equal("Season sale", GameObject.Find("HUD/DynamicDialog/Dialog/Header/Text").GetComponent<Text>().text);
+			Assert.True(PointerInput.Click("HUD/DynamicDialog/Dialog/Options/Button0"));
+			Assert.Equal("vehicles", links.Last());
+			Assert.Null(Note("SEASON_SALE"));
+			Assert.Null(Stub("Season sale"));
+
+			Assert.True(PointerInput.Click(Stub("Other Game").Find("Root/Close").gameObject));
+			Assert.Null(Note("PLAY_XPROMO"));
+			Assert.Null(Stub("Other Game"));
+			NoExceptionsLogged();
+		}
+
+		// The start screen's notification showing that title.
+		static Transform Stub(string title)
+		{
+			var area = GameObject.Find("HUD/StartScreen/NotificationArea/Root");
+			if (area == null)
+				return null;
+			foreach (Transform stub in area.transform)
+				if (stub.gameObject.activeSelf && stub.Find("Root/Text").GetComponent<Text>().text == title)
+					return stub;
+			return null;
 		}
 
 		// A popup dialog laid out as DynamicDialog reads it.

@@ -87,7 +87,7 @@ namespace Brakes.Tests
 				// A run to its end.
 				HUDManager hud = HUDManager.instance;
 				GameData.SetPresentCollected();
-				Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+				Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 				DriveAndCrash(10);
 				Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
 				StepUntil(() => hud.GetCurrentScreen() == HUDManager.Screen.GameOver);

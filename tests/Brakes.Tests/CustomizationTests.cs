@@ -31,7 +31,7 @@ namespace Brakes.Tests
 		// The start screen's Customize button: the customisation scene, on its vehicle page.
 		static void OpenCustomization()
 		{
-			Click("HUD/StartScreen/Customize");
+			Click("HUD/StartScreen/ButtonRow/Customization");
 			Assert.True(Engine.StepUntil(() => GameObject.Find("Customization") != null && GameManager.instance == null));
 			Engine.Steps(3);
 			Assert.True(GameObject.Find("Canvas/VehicleScreen").activeInHierarchy);
@@ -84,6 +84,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void CostumesBrowseBySetEquipSavedWithPropsAndUsedByTheNextRun()
 		{
+			ReturningPlayer();
 			StartGameScene();
 			GameData.SetCostumeUnlocked(10); // Phil's hamster-ball costume, set 9
 			OpenCustomization();
@@ -121,6 +122,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void VehiclesTabBrowsesOwnedCarsEquipsAndHomeLeavesWithIt()
 		{
+			ReturningPlayer();
 			VehicleInfo[] vehicles = VehicleInfoSet.instance.data;
 			VehicleInfo other = vehicles.First(v => v.index != 0 && v.set == vehicles[0].set && !v.special && !v.premium);
 			StartGameScene();
@@ -200,7 +202,7 @@ namespace Brakes.Tests
 		{
 			StartGameScene();
 			GameData.SetPresentCollected(); // no present due: the end of the run reaches the trial offer's turn
-			Click("HUD/StartScreen/Play");
+			Click("HUD/StartScreen/ButtonRow/Start/Play");
 			DriveAndCrash(40);
 			Click("HUD/CrashScreen/EndButton");
 

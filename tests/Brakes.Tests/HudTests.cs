@@ -211,12 +211,36 @@ namespace Brakes.Tests
 		// Answers the screen the end of the run goes to.
 		static HUDManager.Screen RunToTheEnd()
 		{
-			if (PointerInput.Find("HUD/StartScreen/Play") != null)
-				Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			if (PointerInput.Find("HUD/StartScreen/ButtonRow/Start/Play") != null)
+				Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			DriveAndCrash(10);
 			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
 			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() != HUDManager.Screen.Crashed, 60, 0.1f));
 			return HUDManager.instance.GetCurrentScreen();
+		}
+
+		// The first landing (no miles yet) points the tutorial hand at Play and holds back Customize, the start
+		// row's other buttons and the notifications; back from the first run, the start screen has them all.
+		[Fact]
+		public void TheFirstLandingLeadsToPlayAndTheStartScreenOpensUpAfterTheFirstRun()
+		{
+			StartGameScene();
+			Transform start = HUDManager.instance.transform.Find("StartScreen");
+			Assert.True(start.Find("ButtonRow/Start/Play/TutorialHand").gameObject.activeSelf);
+			Assert.False(start.Find("ButtonRow/Customization").gameObject.activeSelf);
+			Assert.False(start.Find("ButtonRow/Start/Empty").GetComponent<Button>().interactable);
+			Assert.False(start.Find("ButtonRow/Start/Add").GetComponent<Button>().interactable);
+			Assert.False(start.Find("NotificationArea/Root/Stub0/Root").GetComponent<Button>().interactable);
+
+			GameData.SetPresentCollected(); // no present due: the run ends on game over
+			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd());
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/MenuButton"));
+			Assert.True(Engine.StepUntil(() => PointerInput.Find("HUD/StartScreen/ButtonRow/Customization") != null, 120, 0.1f));
+			start = HUDManager.instance.transform.Find("StartScreen");
+			Assert.False(start.Find("ButtonRow/Start/Play/TutorialHand").gameObject.activeSelf);
+			Assert.True(start.Find("ButtonRow/Start/Empty").GetComponent<Button>().interactable);
+			Assert.True(start.Find("NotificationArea/Root/Stub0/Root").GetComponent<Button>().interactable);
+			NoExceptionsLogged();
 		}
 
 		// Opens the gift on the screen shown; answers the coins it gave.

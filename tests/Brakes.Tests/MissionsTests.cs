@@ -128,7 +128,7 @@ namespace Brakes.Tests
 		// on and up; from the crash to the game-over screen and back to the menu. The run's stats, as handed on.
 		static Dictionary<string, int> PlayARun(float drive, float thrown, float high)
 		{
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 			var vehicle = GameManager.instance.playerVehicle;
 			for (float done = 0f; done < drive; done += 2.5f)

@@ -128,7 +128,7 @@ namespace Brakes.Tests
 			Assert.True(GameData.Save(true));
 			var vehicle = ShowRun();
 			Assert.Equal(CrashEffect.Effect.HamsterBall, GameManager.instance.currentCrashEffect);
-			Assert.True(UnityEngine.EventSystems.PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(UnityEngine.EventSystems.PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.Null(UnityEngine.Object.FindObjectOfType<HamsterBall>());
 
 			// The crash throws the driver and sets the effect off once: the ball rolls on with the driver in it.
@@ -170,7 +170,7 @@ namespace Brakes.Tests
 
 			// Done, then Play: the stock is spent, the launcher comes up, the missile flies off after its delay.
 			Assert.True(PointerInput.Click("HUD/PowerupSelectScreen/Done"));
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.Equal(1, GameData.GetTotalRocketCount());
 			Assert.True(vehicle.abilityManager.IsAbilityActive(Vehicle.Ability.Missiles));
 			Assert.True(launcher.transform.Find("Launcher_Base").gameObject.activeSelf);
@@ -198,7 +198,7 @@ namespace Brakes.Tests
 			ThemeInfo.SetTheme(6);
 			ThemeInfo.SetThemePreference(6);
 			var vehicle = ShowRun();
-			Assert.True(UnityEngine.EventSystems.PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(UnityEngine.EventSystems.PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.True(GameManager.gameStarted);
 
 			// Driving on at 20 m/s (the engine's part: the vehicle is moved) until a thrower throws.

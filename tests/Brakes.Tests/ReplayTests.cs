@@ -387,7 +387,7 @@ namespace Brakes.Tests
 			UnityEngine.Random.InitState(1); // the road's first pick-up is a power-up
 			replays = ServeReplays();
 			StartGameScene();
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			StepUntil(() => GameManager.gameStarted);
 			Assert.True(BrakesReplayManager.RecordingReplay());
 			var recording = BrakesReplayManager.currentReplay;

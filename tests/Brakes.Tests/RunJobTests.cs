@@ -39,7 +39,7 @@ namespace Brakes.Tests
 			Assert.True(GameManager.introMode);
 			Assert.False(GameManager.gameStarted);
 
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 			Assert.False(GameManager.introMode);
 			Assert.Equal(vehicle.startVelocity, vehicle.rBody.velocity.magnitude, 1);
@@ -81,7 +81,7 @@ namespace Brakes.Tests
 		{
 			StartGameScene();
 			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 			// Down the road until a section has a tree.
 			System.Func<MessageTrigger> anyTree = () => Object.FindObjectsOfType<MessageTrigger>().FirstOrDefault(t => t.message == "HitTree" && t.gameObject.activeInHierarchy);
@@ -107,7 +107,7 @@ namespace Brakes.Tests
 		public void J10_TheRespawnPointFollowsTheVehicle()
 		{
 			var gm = StartGameScene();
-			Assert.True(PointerInput.Click("HUD/StartScreen/Play"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 
 			var body = gm.playerVehicle.rBody;

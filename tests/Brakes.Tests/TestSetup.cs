@@ -87,6 +87,16 @@ namespace Brakes.Tests
 			Assert.True(Engine.StepUntil(() => GameManager.gameOver, 120, 0.1f));
 		}
 
+		// A returning player's save game, before the start: some miles travelled (a first landing holds
+		// Customize and the notifications back).
+		protected static void ReturningPlayer()
+		{
+			GameData.Load();
+			GameData.AddDistanceFromReward(100);
+			GameData.Save();
+			SavedWith(() => GameData.GetTravelledDistanceTotal() > 0);
+		}
+
 		// The game saves off the main thread: the save game read back until it holds what the test expects
 		// (a read while the file is being replaced fails and is tried again).
 		protected static void SavedWith(Func<bool> holds)

@@ -1,5 +1,5 @@
 // Stand-in for the attributes the game's scripts carry; the serializer reads SerializeField and
-// GameObject.AddComponent reads RequireComponent, the others only mark fields for the editor.
+// GameObject.AddComponent reads RequireComponent, activation DefaultExecutionOrder, the others only mark fields for the editor.
 using System;
 
 namespace UnityEngine
@@ -21,6 +21,14 @@ namespace UnityEngine
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ExecuteInEditMode : Attribute { }
+
+	// The script execution order: GameObject.Activate brings components of a lower order alive first.
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class DefaultExecutionOrder : Attribute
+	{
+		public DefaultExecutionOrder(int order) { this.order = order; }
+		public int order { get; private set; }
+	}
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class DisallowMultipleComponent : Attribute { }

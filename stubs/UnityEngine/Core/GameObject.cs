@@ -305,13 +305,20 @@ namespace UnityEngine
 
 		// ---- Lifecycle -----------------------------------------------------------------------------
 
-		// Awake and OnEnable for every component that has come alive in this subtree, parents first.
+		// Awake and OnEnable for every component that has come alive in this subtree, parents first within
+		// one execution order (DefaultExecutionOrder, lower first).
 		internal void Activate()
 		{
-			foreach (var go in Tree(false).ToArray())
-				foreach (var c in go.components.ToArray())
-					if (go.alive && !c.destroyed)
-						c.ComeAlive();
+			var coming = Tree(false).SelectMany(go => go.components.ToArray().Select(c => (go, c))).ToArray();
+			foreach (var (go, c) in coming.OrderBy(p => ExecutionOrder(p.c.GetType())))
+				if (go.alive && !c.destroyed)
+					c.ComeAlive();
+		}
+
+		static int ExecutionOrder(Type type)
+		{
+			var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder));
+			return order != null ? order.order : 0;
 		}
 
 		internal void Deactivate()

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Animator, AnimatorStateInfo, RuntimeAnimatorController and AnimationClip, written from the
 // project's callers: the animator records what it is told (states played, triggers, parameters) and
-// answers from that; nothing is animated.
+// answers from that; nothing is animated, but a trigger named in triggersEndingInactive switches its object off.
 using System;
 using System.Collections.Generic;
 
@@ -66,6 +66,10 @@ namespace UnityEngine
 
 		/// <summary>Every call made on this animator, in order, e.g. "Play Active", "SetTrigger Open", "SetBool Active True".</summary>
 		[NonSerialized] public List<string> calls = new List<string>();
+
+		/// <summary>Stands in for the controller's clips that end with their object switched off (a clip keying the
+		/// object's active state): setting one of these triggers deactivates the object.</summary>
+		public string[] triggersEndingInactive;
 
 		public RuntimeAnimatorController runtimeAnimatorController
 		{
@@ -165,6 +169,8 @@ namespace UnityEngine
 		{
 			calls.Add("SetTrigger " + name);
 			m_Triggers.Add(name);
+			if (triggersEndingInactive != null && Array.IndexOf(triggersEndingInactive, name) >= 0)
+				gameObject.SetActive(false);
 		}
 
 		public void SetTrigger(int id) { SetTrigger(NameOf(id)); }

@@ -14,9 +14,24 @@ public class StartScreen : MonoBehaviour
 	public static bool bShowPackOnOpen;
 	public static string showThisPackOnOpen;
 
+	// The popups of the notifications and messages (DraranorMessages.ShowPopup) show in the HUD's dialog
+	// while the start screen is up.
+	DynamicDialog popupDialog;
+
+	void Awake()
+	{
+		popupDialog = new DynamicDialog(transform.parent.Find("DynamicDialog"));
+	}
+
 	void OnEnable()
 	{
+		DraranorMessages.showPopup += popupDialog.Show;
 		if (bShowPackOnOpen) StartCoroutine(ShowPack());
+	}
+
+	void OnDisable()
+	{
+		DraranorMessages.showPopup -= popupDialog.Show;
 	}
 
 	// Back from a pack's item (ShopManager.OpenPackItem): the shop opens on the packs and the pack's page.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Notification = DraranorMessages.Notification;
 
+[DefaultExecutionOrder(-1)]
 public class NotificationArea : MonoBehaviour {
 	private NotificationStub[] notifications;
 	private List<NotificationStub> stubsShown;

@@ -4,6 +4,7 @@ using System;
 
 using Notification = DraranorMessages.Notification;
 
+[DefaultExecutionOrder(-2)]
 public class NotificationStub : MonoBehaviour {
 	private Image image;
 	private Image sdfImage;
