@@ -101,9 +101,9 @@ public static class GameServer
 			{
 				Answer(context);
 			}
-			catch (Exception e) when (e is IOException || e is HttpListenerException || e is UnauthorizedAccessException)
+			catch (Exception e) when (e is IOException || e is HttpListenerException || e is UnauthorizedAccessException || e is ObjectDisposedException || e is InvalidOperationException)
 			{
-				// The client went away, or the file could not be had: nothing more to tell it.
+				// The client went away, the file could not be had or the server was stopped: nothing more to tell it.
 				try { context.Response.Abort(); } catch (Exception) { }
 			}
 		}
