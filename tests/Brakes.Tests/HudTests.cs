@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using GooglePlayGames;
 using UnityEngine;
@@ -207,13 +208,13 @@ namespace Brakes.Tests
 		}
 
 		// One run from the screen the game scene opens on (the start screen's Play, or the quick restart):
-		// the vehicle drives on and crashes, the driver comes to rest, the crash screen's end button is pressed.
-		// Answers the screen the end of the run goes to.
-		static HUDManager.Screen RunToTheEnd()
+		// the vehicle drives on for the given frames and crashes, the driver comes to rest, the crash screen's end
+		// button is pressed. Answers the screen the end of the run goes to.
+		static HUDManager.Screen RunToTheEnd(int frames = 10)
 		{
 			if (PointerInput.Find("HUD/StartScreen/ButtonRow/Start/Play") != null)
 				Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
-			DriveAndCrash(10);
+			DriveAndCrash(frames);
 			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
 			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() != HUDManager.Screen.Crashed, 60, 0.1f));
 			return HUDManager.instance.GetCurrentScreen();
@@ -349,9 +350,10 @@ namespace Brakes.Tests
 			StartGameScene();
 			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
 			GameData.AddMissionCoins(GameOverScreen.REVIVE_COST);
-			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd());
+			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd(40));
 			int coins = GameData.GetTotalCoinCount();
 			float run = GameData.travelledDistance;
+			float crashedAt = GameManager.instance.playerVehicle.rBody.position.z;
 
 			Assert.True(PointerInput.Click("HUD/GameOverScreen/ReviveButton"));
 			Assert.True(Engine.StepUntil(() => HUDManager.instance != null && HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.ReviveStart));
@@ -360,10 +362,14 @@ namespace Brakes.Tests
 			Assert.Equal(0f, Time.timeScale);
 			Assert.Equal("3", GameObject.Find("HUD/ReviveStartScreen/Count").GetComponent<Text>().text);
 
-			// The count ends: the game screen, time runs again and the run goes on from its distance.
+			// The count ends: the game screen, time runs again and the run goes on from its distance, at the
+			// last respawn point of the same road before the crash.
 			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.Game && GameManager.gameStarted, 1200));
 			Assert.Equal(1f, Time.timeScale);
 			Assert.Equal(run, GameData.travelledDistance);
+			float respawn = Object.FindObjectsOfType<RespawnPoint>().Select(r => r.transform.position.z).Where(z => z <= crashedAt).Max();
+			Assert.Equal(respawn, GameManager.instance.playerVehicle.rBody.position.z, 1);
+			Assert.True(respawn > GameManager.instance.startPos.z);
 			NoExceptionsLogged();
 		}
 

@@ -14,6 +14,9 @@ public class GameManager : MonoBehaviour
 	public static bool gameStarted;
 	public static bool gameOver;
 	public static bool reviving;
+	// Where a revived run goes on: the last respawn point the vehicle passed before its crash.
+	public static Vector3 revivePosition;
+	public static Quaternion reviveRotation;
 	public static bool introMode;
 
 	// Runs left until each post-run popup may show again (PopUpBannerDatabase).
@@ -75,6 +78,7 @@ public class GameManager : MonoBehaviour
 		Vehicle.onVehicleCliffed += OnVehicleCrashed;
 		Driver.onDriverRested += OnDriverRested;
 		Cutscene.onCutSceneEnded += StartGame;
+		ReviveStartScreen.onCompleted += OnReviveCompleted;
 	}
 
 	void OnDisable()
@@ -83,6 +87,7 @@ public class GameManager : MonoBehaviour
 		Vehicle.onVehicleCliffed -= OnVehicleCrashed;
 		Driver.onDriverRested -= OnDriverRested;
 		Cutscene.onCutSceneEnded -= StartGame;
+		ReviveStartScreen.onCompleted -= OnReviveCompleted;
 	}
 
 	void OnDestroy()
@@ -166,7 +171,10 @@ public class GameManager : MonoBehaviour
 		if (playerVehicle.attractMode)
 		{
 			playerVehicle.attractMode = false;
-			playerVehicle.MoveVehicle(startPos, Quaternion.identity);
+			if (reviving)
+				playerVehicle.MoveVehicle(revivePosition, reviveRotation);
+			else
+				playerVehicle.MoveVehicle(startPos, Quaternion.identity);
 			playerVehicle.rBody.velocity = playerVehicle.transform.forward * playerVehicle.startVelocity;
 		}
 		playerVehicle.GameStarted();
@@ -182,6 +190,13 @@ public class GameManager : MonoBehaviour
 			HUDManager.instance.GoToScreen(HUDManager.Screen.Game);
 		if (onGameStarted != null)
 			onGameStarted();
+	}
+
+	// The revive countdown is over: the run goes on, without the intro.
+	void OnReviveCompleted()
+	{
+		BrakesReplayManager.StartRun();
+		StartGame();
 	}
 
 	void Update()
@@ -297,7 +312,8 @@ public class GameManager : MonoBehaviour
 		HideUIVehicle();
 		gameStarted = false;
 		gameOver = false;
-		StartScreen.quickRestart = !removeUI;
+		// A revived run is started by the revive countdown.
+		StartScreen.quickRestart = !removeUI && !reviving;
 		SceneManager.LoadScene(1);
 	}
 

@@ -38,7 +38,8 @@ public class GameOverScreen : MonoBehaviour
 	// ("Best") and whether this run beat it ("NewBest"). "RestartButton" starts a new run, "MenuButton" goes
 	// back to the start screen, "ReviveButton" (shown when the player has the coins) spends REVIVE_COST coins
 	// to go on with this run: the run's distance is taken back out of the totals (GameData.Revive), the game
-	// scene reloads with the run's world, and the HUD opens on the revive countdown.
+	// scene reloads with the run's world, and the HUD opens on the revive countdown; the run goes on from the
+	// last respawn point the vehicle passed.
 	public const int REVIVE_COST = 100;
 
 	Text distanceText;
@@ -104,6 +105,8 @@ public class GameOverScreen : MonoBehaviour
 
 		BrakesReplayManager.DisableRecordingNextRun();
 		GameManager.reviving = true;
+		GameManager.revivePosition = RespawnPoint.GetLastPosition();
+		GameManager.reviveRotation = RespawnPoint.GetLastRotation();
 		HUDManager.goToScreen = HUDManager.Screen.ReviveStart;
 		GameManager.instance.Restart(removeUI: false, removeVehicle: true, removeVehicleChaches: false);
 	}
