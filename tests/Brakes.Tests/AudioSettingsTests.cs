@@ -1,42 +1,53 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Brakes.Tests
 {
-	// J5: the sound and music settings of the game scene's AudioManager, kept in PlayerPrefs across starts.
+	// J5: the sound and music settings of the game scene's AudioManager, switched on the settings screen and kept
+	// in PlayerPrefs across starts.
 	public class AudioSettingsTests : EngineTest
 	{
-		static AudioManager StartGame()
+		// From the start to the start screen's Settings button.
+		static AudioManager OpenSettings()
 		{
 			SceneManager.LoadScene(0);
-			Assert.True(Engine.StepUntil(() => SceneManager.GetActiveScene().buildIndex == 1 && AudioManager.instance != null));
+			Assert.True(Engine.StepUntil(() => PointerInput.Find("HUD/StartScreen/Settings") != null && AudioManager.instance != null));
+			Assert.True(PointerInput.Click("HUD/StartScreen/Settings"));
 			Engine.Step();
 			return AudioManager.instance;
+		}
+
+		static bool IsOn(string toggle)
+		{
+			return PointerInput.Find("HUD/SettingsScreen/" + toggle).GetComponent<Toggle>().isOn;
 		}
 
 		[Fact]
 		public void SoundAndMusicSettingsSurviveARestart()
 		{
-			var audio = StartGame();
-			Assert.True(audio.IsSoundEnabled());
-			Assert.True(audio.IsMusicEnabled());
+			var audio = OpenSettings();
+			Assert.True(IsOn("Sound") && IsOn("Music"));
 			Assert.Equal(1f, AudioListener.volume);
 
-			Assert.False(audio.ToggleMusic());
-			audio.EnableSound(false);
+			Assert.True(PointerInput.Click("HUD/SettingsScreen/Music"));
+			Assert.True(PointerInput.Click("HUD/SettingsScreen/Sound"));
+			Assert.False(audio.IsMusicEnabled());
+			Assert.False(audio.IsSoundEnabled());
 			Assert.Equal(0f, AudioListener.volume);
 
 			// The next start of the app reads the settings back.
 			Engine.Reset();
 			Engine.dataPath = dataFolder;
-			audio = StartGame();
+			audio = OpenSettings();
+			Assert.False(IsOn("Sound") || IsOn("Music"));
 			Assert.False(audio.IsMusicEnabled());
-			Assert.False(audio.IsSoundEnabled());
 			Assert.Equal(0f, AudioListener.volume);
 
-			Assert.True(audio.ToggleMusic());
-			audio.EnableSound(true);
+			Assert.True(PointerInput.Click("HUD/SettingsScreen/Music"));
+			Assert.True(PointerInput.Click("HUD/SettingsScreen/Sound"));
 			Assert.False(PlayerPrefs.HasKey("Music"));
 			Assert.False(PlayerPrefs.HasKey("sound_off"));
 			Assert.Equal(1f, AudioListener.volume);
