@@ -370,6 +370,7 @@ namespace Brakes.Tests
 			float respawn = Object.FindObjectsOfType<RespawnPoint>().Select(r => r.transform.position.z).Where(z => z <= crashedAt).Max();
 			Assert.Equal(respawn, GameManager.instance.playerVehicle.rBody.position.z, 1);
 			Assert.True(respawn > GameManager.instance.startPos.z);
+			Assert.False(Cutscene.instance.frontendCamera.activeSelf);
 			NoExceptionsLogged();
 		}
 

@@ -192,9 +192,11 @@ public class GameManager : MonoBehaviour
 			onGameStarted();
 	}
 
-	// The revive countdown is over: the run goes on, without the intro.
+	// The revive countdown is over: the run goes on without the intro (which would put the menu camera away).
 	void OnReviveCompleted()
 	{
+		if (Cutscene.instance != null)
+			Cutscene.instance.frontendCamera.SetActive(false);
 		BrakesReplayManager.StartRun();
 		StartGame();
 	}
