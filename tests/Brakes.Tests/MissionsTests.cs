@@ -416,7 +416,7 @@ namespace Brakes.Tests
 		// ---- Rules, on a config of the test's own ----
 
 		// The shipped resources with the test's missions config, before the start.
-		void UseRulesConfig()
+		void UseRulesConfig(string ranks = "")
 		{
 			var resources = Path.Combine(dataFolder, "resources");
 			foreach (var file in Directory.GetFiles(Engine.resourcesPath, "*", SearchOption.AllDirectories))
@@ -430,9 +430,27 @@ namespace Brakes.Tests
 			File.WriteAllText(Path.Combine(resources, "Brakes", "missions.json.txt"), ("{'stats': ['rounds', 'trees_hit'], 'achSets': [" +
 				"{'id': 'rules', 'achievements': [" + ach("not_one_run", "rounds", "NotEqual", 1) + "," + ach("streak", "rounds_day_streak", "GreaterEqual", 5) + "," + ach("trees", "trees_hit", "GreaterEqual", 4) + "]}," +
 				"{'id': 'first', 'number-active': 1, 'achievements': [" + ach("first_a", "rounds", "GreaterEqual", 100) + "," + ach("first_b", "rounds", "GreaterEqual", 100) + "]}," +
-				"{'id': 'second', 'number-active': 1, 'achievements': [" + ach("second_a", "rounds", "GreaterEqual", 1) + "," + ach("second_b", "rounds", "GreaterEqual", 1) + "]}]}").Replace('\'', '"'));
+				"{'id': 'second', 'number-active': 1, 'achievements': [" + ach("second_a", "rounds", "GreaterEqual", 1) + "," + ach("second_b", "rounds", "GreaterEqual", 1) + "]}]" + ranks + "}").Replace('\'', '"'));
 			Engine.resourcesPath = resources;
 			Start();
+		}
+
+		// A rank reached during a run waits for the end of the run and is paid then, as one reached between runs
+		// is paid at once.
+		[Fact]
+		public void ARankReachedDuringARunIsPaidWhenTheRunEnds()
+		{
+			UseRulesConfig(", 'ranks': [{'id': 'rookie', 'stat': 'trees_hit', 'value': 0}, {'id': 'woodsman', 'stat': 'trees_hit', 'value': 2, 'rewardId': 'coins', 'qty': 250}]");
+			MissionsSystem.StartRound();
+			BrakesMissions.AddStat("trees_hit");
+			BrakesMissions.AddStat("trees_hit");
+			User.GetType().GetField("lastProcessed_", Any).SetValue(User, DateTime.UtcNow.AddMinutes(-1));
+			Engine.Steps(2);
+			Assert.Equal(1, Rank());
+			Assert.Empty(granted);
+
+			MissionsSystem.EndRound();
+			Assert.Equal(new[] { "coins:250" }, granted);
 		}
 
 		[Fact]

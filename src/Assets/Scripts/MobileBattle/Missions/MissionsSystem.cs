@@ -1231,6 +1231,13 @@ public class MissionsSystem : MonoBehaviour
 
             pendingRankUps.Clear();
         }
+        else
+        {
+            // as RankUp does when nobody shows it
+            for (int index = 0; index < pendingRankUps.Count; index++)
+                pendingRankUps[index].onComplete();
+            pendingRankUps.Clear();
+        }
     }
 
     //// Rounds
