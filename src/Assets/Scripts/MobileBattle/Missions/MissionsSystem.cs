@@ -1233,9 +1233,12 @@ public class MissionsSystem : MonoBehaviour
         }
         else
         {
-            // as RankUp does when nobody shows it
+            // nobody shows rank-ups: granted as RankUp grants them
             for (int index = 0; index < pendingRankUps.Count; index++)
+            {
                 pendingRankUps[index].onComplete();
+            }
+
             pendingRankUps.Clear();
         }
     }
