@@ -153,6 +153,37 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
+		// A save game with Anita wearing her Christmas costume: from the crash her trail is thrown after her (the
+		// stand-in's rays find no ground, so each piece is dropped on landing), until she comes to rest.
+		[Fact]
+		public void ACostumesObjectTrailFollowsTheThrownDriverUntilSheRests()
+		{
+			GameData.Load();
+			GameData.SetCostumeUnlocked(7);
+			GameData.SetDriver(1);
+			GameData.SetCostume(1, 7);
+			Assert.True(GameData.Save(true));
+			var vehicle = ShowRun();
+			Assert.True(UnityEngine.EventSystems.PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			var trail = ObjectTrail.instance;
+			Engine.Steps(10, 0.1f);
+			Assert.Null(trail.GetComponent<AudioSource>().clip);
+
+			var road = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").GetComponent<Collider>();
+			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road);
+			var pelvis = vehicle.myDriver.pelvis;
+			pelvis.velocity = new Vector3(0f, 2f, 20f);
+			Engine.Steps(10, 0.1f);
+			Assert.Equal("SleighBells", trail.GetComponent<AudioSource>().clip.name);
+			Assert.NotEmpty(trail.GetComponentsInChildren<ObjectTrailObject>(true));
+
+			pelvis.velocity = Vector3.zero;
+			Assert.True(Engine.StepUntil(() => GameManager.gameOver, 120, 0.1f));
+			Assert.False(trail.gameObject.activeSelf);
+			NoExceptionsLogged();
+		}
+
 		[Fact]
 		public void J12_TheMissileLauncherFiresAndTheBlastBreaksAProp()
 		{
