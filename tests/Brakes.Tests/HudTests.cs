@@ -208,13 +208,13 @@ namespace Brakes.Tests
 		}
 
 		// One run from the screen the game scene opens on (the start screen's Play, or the quick restart):
-		// the vehicle drives on for the given frames and crashes, the driver comes to rest, the crash screen's end
-		// button is pressed. Answers the screen the end of the run goes to.
-		static HUDManager.Screen RunToTheEnd(int frames = 10)
+		// the vehicle drives on for the given frames and crashes, the driver is thrown and comes to rest, the crash
+		// screen's end button is pressed. Answers the screen the end of the run goes to.
+		static HUDManager.Screen RunToTheEnd(int frames = 10, float thrown = 0f)
 		{
 			if (PointerInput.Find("HUD/StartScreen/ButtonRow/Start/Play") != null)
 				Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
-			DriveAndCrash(frames);
+			DriveAndCrash(frames, thrown);
 			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
 			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() != HUDManager.Screen.Crashed, 60, 0.1f));
 			return HUDManager.instance.GetCurrentScreen();
@@ -350,7 +350,11 @@ namespace Brakes.Tests
 			StartGameScene();
 			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
 			GameData.AddMissionCoins(GameOverScreen.REVIVE_COST);
-			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd(40));
+			GameData.ApplyNonConsumable(GameData.DISTANCE_DOUBLER_ID); // the player's runs count twice in the totals
+			float totalBefore = GameData.GetTravelledDistanceTotal();
+			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd(40, 20f));
+			float thrown = GameData.GetThrownDistanceTotal();
+			Assert.True(thrown >= 20f);
 			int coins = GameData.GetTotalCoinCount();
 			float run = GameData.travelledDistance;
 			float crashedAt = GameManager.instance.playerVehicle.rBody.position.z;
@@ -371,6 +375,12 @@ namespace Brakes.Tests
 			Assert.Equal(respawn, GameManager.instance.playerVehicle.rBody.position.z, 1);
 			Assert.True(respawn > GameManager.instance.startPos.z);
 			Assert.False(Cutscene.instance.frontendCamera.activeSelf);
+
+			// The revived run ends: its distance counts once in the totals (twice for the doubler's owner), and the
+			// throw before the revive is not counted again.
+			Assert.Equal(HUDManager.Screen.GameOver, RunToTheEnd());
+			Assert.Equal(totalBefore + 2 * GameData.travelledDistance, GameData.GetTravelledDistanceTotal(), 1);
+			Assert.InRange(GameData.GetThrownDistanceTotal() - thrown, 0f, 10f);
 			NoExceptionsLogged();
 		}
 

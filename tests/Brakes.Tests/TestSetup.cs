@@ -70,8 +70,9 @@ namespace Brakes.Tests
 		}
 
 		// A started run played as the engine would: the vehicle driven on at 25 m/s for the given frames of
-		// 0.1 s, head first into the road, the thrown driver at rest, until the run is over.
-		protected static void DriveAndCrash(int frames)
+		// 0.1 s, head first into the road, the driver thrown on by the given metres and at rest, until the run
+		// is over.
+		protected static void DriveAndCrash(int frames, float thrown = 0f)
 		{
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 			Vehicle vehicle = GameManager.instance.playerVehicle;
@@ -83,6 +84,7 @@ namespace Brakes.Tests
 			}
 			var road = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("Road").GetComponent<Collider>();
 			vehicle.GetComponentInChildren<CrashTrigger>().SendMessage("OnTriggerEnter", road);
+			vehicle.myDriver.pelvis.position += Vector3.forward * thrown;
 			vehicle.myDriver.pelvis.velocity = Vector3.zero;
 			Assert.True(Engine.StepUntil(() => GameManager.gameOver, 120, 0.1f));
 		}

@@ -858,7 +858,7 @@ public class GameData
 		travelledDistance = previousTravelledDistance;
 		
 		// subtract total
-		current.travelledDistanceTotal -= previousTravelledDistance;
+		current.travelledDistanceTotal -= previousTravelledDistance * (distanceDoublerOwned ? 2 : 1);
 	}
 	
 	// Add achievements progress

@@ -100,7 +100,10 @@ public class GameOverScreen : MonoBehaviour
 		AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_Select);
 
 		GameData.SpendCoinsOnRevive(REVIVE_COST);
-		GameData.Revive(GameData.travelledDistance);
+		// The run's other stats are in the totals already: the revived part counts its own.
+		float distance = GameData.travelledDistance;
+		GameData.ResetSessionStats();
+		GameData.Revive(distance);
 		GameData.Save();
 
 		BrakesReplayManager.DisableRecordingNextRun();
