@@ -176,6 +176,29 @@ namespace Brakes.Tests
 			Assert.Same(other, GameManager.instance.playerVehicle.vehicleInfo);
 		}
 
+		// J23: the garage lists each set's cars by tier: the plain ones, then the premium, then the special ones.
+		[Fact]
+		public void TheGarageListsEachSetsCarsByTier()
+		{
+			VehicleInfo[] vehicles = VehicleInfoSet.instance.data;
+			VehicleInfo premium = vehicles.First(v => v.premium && !v.special);
+			VehicleInfo plain = vehicles.First(v => v.set == premium.set && !v.premium && !v.special && v.index > premium.index);
+			StartGameScene();
+			GameData.SetVehicleUnlocked(premium.index);
+			GameData.SetVehicleUnlocked(plain.index);
+			Click("HUD/StartScreen/Garage");
+			Engine.Steps(2);
+			Click("HUD/GaragePanel/Main/Screens/Vehicles");
+
+			var listed = new System.Collections.Generic.List<string> { Label("HUD/GaragePanel/Vehicles/Item/Text") };
+			for (int i = 0; i < 3; i++)
+			{
+				PointerInput.Drag("HUD/GaragePanel/Vehicles/DragInput", new Vector2(-450f, 0f));
+				listed.Add(Label("HUD/GaragePanel/Vehicles/Item/Text"));
+			}
+			Assert.Equal(new[] { vehicles[0].label, plain.label, premium.label }, listed.Distinct().Take(3));
+		}
+
 		// J24: GameData's trial bookkeeping: three runs on the trial car, then back to the player's own.
 		[Fact]
 		public void TrialRunsAreCountedAndTheTrialEnds()

@@ -149,7 +149,7 @@ public class VehicleGarage : MonoBehaviour
         {
             VehicleInfo[] sortedSetResult = Array.FindAll(set, data => data.set == i);
             Array.Sort(sortedSetResult, (a, b) => a.index.CompareTo(b.index));
-            SortSetByTier(sortedSetResult);
+            sortedSetResult = SortSetByTier(sortedSetResult);
             sortedSet.AddRange(sortedSetResult);
         }
         return sortedSet.ToArray();
