@@ -214,7 +214,6 @@ namespace Brakes.Tests
 			SceneManager.LoadScene(1);
 			StepUntil(() => HUDManager.instance != firstLanding && Stub("Season sale") != null && Stub("Other Game") != null);
 
-			var dbg = Stub("Season sale");
 			Assert.True(PointerInput.Click(Stub("Season sale").Find("Root").gameObject));
 			Assert.Equal("Season sale", GameObject.Find("HUD/DynamicDialog/Dialog/Header/Text").GetComponent<Text>().text);
 			Assert.True(PointerInput.Click("HUD/DynamicDialog/Dialog/Options/Button0"));
