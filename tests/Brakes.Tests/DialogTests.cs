@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -159,15 +160,37 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
+		// J27: offers take turns in the start screen's dialog (OfferPopupController, called as the start screen would):
+		// the least-viewed eligible offer first, the other next; an ineligible one never, one in its cool-off not again.
 		[Fact]
-		public void RatingDialogIsNeverOfferedAndAskingForAReviewDoesNothing()
+		public void OffersTakeTurnsInTheStartScreensDialog()
 		{
-			Assert.False(RatingDialog.available);
-			int logged = Engine.log.Count;
-			RatingDialog.OfferQuickReview();
-			RatingDialog.WriteReview();
-			Engine.Step();
-			Assert.Equal(logged, Engine.log.Count);
+			typeof(OfferPopupController).GetField("_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+			bool saleOn = true;
+			Func<string, DraranorMessages.Popup> offer = head => new DraranorMessages.Popup { head = head, buttons = new[] { new DraranorMessages.Popup.ButtonInfo("OK") } };
+			OfferPopupController.AddOffer("sale", offer("Sale"), () => saleOn);
+			OfferPopupController.AddOffer("coins", offer("Coins"), () => true);
+			OfferPopupController.AddOffer("never", offer("Never"), () => false);
+			Func<Func<bool>, string> shown = show =>
+			{
+				Assert.True(show());
+				string head = GameObject.Find("HUD/DynamicDialog/Dialog/Header/Text").GetComponent<Text>().text;
+				Assert.True(PointerInput.Click("HUD/DynamicDialog/Dialog/Options/Button0"));
+				return head;
+			};
+			Func<bool> showAnOffer = () => OfferPopupController.ShowAnOffer();
+
+			Assert.Equal(new[] { "Coins", "Sale" }, new[] { shown(showAnOffer), shown(showAnOffer) }.OrderBy(h => h));
+			saleOn = false;
+			Assert.Equal("Coins", shown(showAnOffer));
+			saleOn = true;
+			Assert.Equal("Sale", shown(showAnOffer));
+
+			// Shown with its cool-off started, the least-viewed offer waits while the others take their turn.
+			OfferPopupController.AddOffer("daily", offer("Daily"), () => true, 3600f);
+			Assert.Equal("Daily", shown(() => OfferPopupController.ShowAnOffer(o => DraranorMessages.ShowPopup(o.popup))));
+			Assert.NotEqual("Daily", shown(showAnOffer));
+			NoExceptionsLogged();
 		}
 	}
 }
