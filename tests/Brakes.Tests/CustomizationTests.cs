@@ -145,7 +145,8 @@ namespace Brakes.Tests
 			SavedWith(() => GameData.GetVehicle() == other.index);
 		}
 
-		// J23: the garage's vehicle and costume tabs: browse (drag), equip, play.
+		// J23: the garage opens with the player's coins; its vehicle and costume tabs browse (drag) and equip; Home closes
+		// it onto the start screen, which shows the chosen vehicle and costume; its Play drives them.
 		[Fact]
 		public void GarageTabsBrowseEquipAndPlay()
 		{
@@ -153,8 +154,13 @@ namespace Brakes.Tests
 			StartGameScene();
 			VehicleInfo other = vehicles.First(v => v.index != 0 && v.set == vehicles[0].set);
 			GameData.SetVehicleUnlocked(other.index);
+			CostumeItemInfo worn = CostumeInfoSet.instance.data[GameData.GetCostume(GameData.GetDriver())];
+			CostumeItemInfo costume = CostumeInfoSet.instance.data.First(c => c.driver == worn.driver && c.index != worn.index);
+			GameData.SetCostumeUnlocked(costume.index);
+			GameData.AddMissionCoins(120);
 			Click("HUD/StartScreen/Garage");
 			Engine.Steps(2);
+			Assert.Equal(GameData.GetTotalCoinCount().ToString(), Label("HUD/GaragePanel/Main/Coins/Text"));
 
 			Click("HUD/GaragePanel/Main/Screens/Vehicles");
 			Assert.True(GameObject.Find("HUD/GaragePanel/Vehicles").activeInHierarchy);
@@ -168,12 +174,28 @@ namespace Brakes.Tests
 
 			Click("HUD/GaragePanel/Main/Screens/Costumes");
 			Assert.False(GameObject.Find("HUD/GaragePanel/Vehicles") != null);
-			CostumeItemInfo worn = CostumeInfoSet.instance.data[GameData.GetCostume(GameData.GetDriver())];
 			Assert.Equal(worn.label, Label("HUD/GaragePanel/Costumes/Item/Text"));
-			NoExceptionsLogged();
-			Click("HUD/GaragePanel/Costumes/Actions/Play");
-			Assert.True(Engine.StepUntil(() => GameManager.gameStarted && GameManager.instance.playerVehicle != null));
+			for (int i = 0; i < 50 && Label("HUD/GaragePanel/Costumes/Item/Text") != costume.label; i++)
+				PointerInput.Drag("HUD/GaragePanel/Costumes/DragInput", new Vector2(-450f, 0f));
+			Click("HUD/GaragePanel/Costumes/Actions/Equip");
+			var landing = GameManager.instance;
+			Click("HUD/GaragePanel/Main/Screens/Home");
+			Assert.True(Engine.StepUntil(() => GameManager.instance != landing && GameManager.instance != null && GameManager.instance.playerVehicle != null));
+			Engine.Step();
 			Assert.Same(other, GameManager.instance.playerVehicle.vehicleInfo);
+			Assert.Equal(costume.index, GameManager.instance.playerVehicle.myDriver.GetComponent<Costume>().GetCostume());
+
+			// Nothing chosen: Home only closes the garage.
+			landing = GameManager.instance;
+			Click("HUD/StartScreen/Garage");
+			Click("HUD/GaragePanel/Main/Screens/Home");
+			Engine.Steps(2);
+			Assert.Null(GameObject.Find("HUD/GaragePanel"));
+			Assert.Same(landing, GameManager.instance);
+			Click("HUD/StartScreen/ButtonRow/Start/Play");
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			Assert.Same(other, GameManager.instance.playerVehicle.vehicleInfo);
+			NoExceptionsLogged();
 		}
 
 		// J23: the garage lists each set's cars by tier: the plain ones, then the premium, then the special ones.

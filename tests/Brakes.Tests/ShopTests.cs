@@ -53,7 +53,7 @@ namespace Brakes.Tests
 		static void StepSeconds(float seconds) { Engine.Steps(Mathf.CeilToInt(seconds * 60f) + 2); }
 
 		[Fact]
-		public void OpensSwipesBuysWithCoinsEquipsAndGoesBack()
+		public void OpensSwipesBuysWithCoinsAndReturnsWithTheBoughtVehicle()
 		{
 			StartGameScene();
 			OpenShop();
@@ -118,15 +118,13 @@ namespace Brakes.Tests
 			Assert.True(Showing("CashBuy"));
 			Assert.Contains(UnityEngine.Analytics.Analytics.events, e => e.ToString().Contains("vehicle_042"));
 
-			// Back to the bought one and equip it: the selection changed, so the game scene loads again with it.
-			Swipe(-1);
-			Assert.Equal(car.label, ItemName());
-			Assert.True(Showing("Equip"));
+			// Return: the bought one, selected when bought, is shown with the game scene loaded again.
 			var oldManager = GameManager.instance;
-			Assert.True(PointerInput.Click(Page + "/Actions/Equip"));
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
 			Assert.Equal(28, GameData.GetVehicle());
 			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance != oldManager && GameManager.instance.playerVehicle != null, 300));
 			Engine.Step();
+			Assert.Equal(28, GameManager.instance.playerVehicle.vehicleInfo.index);
 			Assert.False(GameObject.Find(Shop) != null);
 			NoErrors();
 

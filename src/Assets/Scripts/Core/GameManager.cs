@@ -54,6 +54,7 @@ public class GameManager : MonoBehaviour
 	public CrashEffect.Effect currentCrashEffect = CrashEffect.Effect.None;
 
 	GameObject uiVehicle;
+	int shownCostume;
 	Vector3 crashPos;
 	float crashTime;
 
@@ -126,12 +127,17 @@ public class GameManager : MonoBehaviour
 		return Screen.width > Screen.height ? ScreenOrientation.LandscapeRight : ScreenOrientation.Portrait;
 	}
 
-	// The player's vehicle, with the selected driver and costume, waiting at the spawn point.
+	// The player's vehicle, with the selected driver and costume, waiting at the spawn point. Another selection
+	// (made in a shop or the garage) comes with the game scene loaded again, as a run's does.
 	public void ShowVehicle()
 	{
 		if (playerVehicle != null)
 		{
-			playerVehicle.gameObject.SetActive(true);
+			if (playerVehicle.vehicleInfo.index != GameData.GetVehicle() || playerVehicle.GetDriverIndex() != GameData.GetDriver()
+				|| shownCostume != GameData.GetCostume(GameData.GetDriver()))
+				GoToScene(1, false, true, false);
+			else
+				playerVehicle.gameObject.SetActive(true);
 			return;
 		}
 
@@ -142,7 +148,8 @@ public class GameManager : MonoBehaviour
 		playerVehicle.SetDriverIndex(GameData.GetDriver());
 		playerVehicle.MoveVehicle(spawnPos, Quaternion.identity);
 
-		CostumeItemInfo costume = CostumeInfoSet.instance.GetCostume(GameData.GetCostume(GameData.GetDriver()));
+		shownCostume = GameData.GetCostume(GameData.GetDriver());
+		CostumeItemInfo costume = CostumeInfoSet.instance.GetCostume(shownCostume);
 		currentCrashEffect = costume != null ? costume.specialAbility : CrashEffect.Effect.None;
 	}
 

@@ -96,6 +96,7 @@ public class GarageManager : MonoBehaviour
         Fader.instance.FadeIn(0.15f, true);
 
         HUDManager.instance.GoToScreen(HUDManager.Screen.Start);
+        GameManager.instance.ShowVehicle();
     }
 
     public void ShowCommonUI(bool show)
