@@ -18,7 +18,7 @@ namespace Brakes.Tests
 		{
 			// The store's price list: the forest's vehicles sell for money too.
 			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"),
-				"{\"currency\": \"EUR\", \"products\": {\"vehicle_028\": {\"price\": 1.99}, \"vehicle_042\": {\"price\": 2.99}, \"vehicle_056\": {\"price\": 0.99}}}");
+				"{\"currency\": \"EUR\", \"products\": {\"vehicle_028\": {\"price\": 1.99}, \"vehicle_042\": {\"price\": 2.99}, \"vehicle_056\": {\"price\": 0.99}, \"brakes.removeads\": {\"price\": 2.99}}}");
 		}
 
 		static void NoErrors()
@@ -185,6 +185,38 @@ namespace Brakes.Tests
 			Assert.False(GameData.IsTrial());
 			Assert.True(Engine.StepUntil(() => GameManager.instance != oldManager && GameManager.instance != null && GameManager.instance.playerVehicle != null, 300));
 			Assert.Equal(3, GameManager.instance.playerVehicle.vehicleInfo.index);
+			NoErrors();
+		}
+
+		// J21, J25: what was paid for is owned by the phone's store account, which gives it back at the next start.
+		[Fact]
+		public void AVehicleAndTheAdRemovalBoughtAreOwnedAgainAfterANewStartARefusedOneNever()
+		{
+			StartGameScene();
+			OpenShop();
+			Swipe(1);
+			Swipe(1);
+			PointerInput.Click(Page + "/Actions/CashBuy");
+			StepSeconds(0.5f);
+			Swipe(1);
+			Assert.Equal(VehicleInfoSet.instance.data[56].label, ItemName());
+			UnityEngine.Purchasing.UnityPurchasing.ApproveNextPurchaseForTest("vehicle_056");
+			PointerInput.Click(Page + "/Actions/CashBuy");
+			Assert.True(Engine.StepUntil(() => GameData.GetVehiclePurchased(56), 30));
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/IAPShop"));
+			Assert.True(Engine.StepUntil(() => GameObject.Find("HUD/IAPShopScreen/Scrollview/Viewport/Content") != null, 20));
+			UnityEngine.Purchasing.UnityPurchasing.ApproveNextPurchaseForTest(GameData.UNLOCK_ADS_PRODUCT_ID);
+			Assert.True(PointerInput.Click(GameObject.Find("HUD/IAPShopScreen/Scrollview/Viewport/Content").transform.GetChildren(false).Single().gameObject));
+			Assert.True(Engine.StepUntil(() => GameData.HasPaidToRemoveAds(), 30));
+
+			// A new start on the same phone: the store hands the owned products back.
+			Engine.Reset();
+			Engine.dataPath = dataFolder;
+			ForgetPurchases();
+			StartGameScene();
+			Assert.True(Engine.StepUntil(() => GameData.GetVehiclePurchased(56) && GameData.HasPaidToRemoveAds(), 30));
+			Assert.False(GameData.GetVehicleAvailable(42));
 			NoErrors();
 		}
 

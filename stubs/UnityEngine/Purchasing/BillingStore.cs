@@ -2,8 +2,9 @@
 // products the game defined, priced from the price list file (UnityPurchasing.priceListPath), and answers
 // asynchronously, on a later frame, as a store does. Every purchase answers unpaid
 // (OnPurchaseFailed(UserCancelled)) unless a test approved it with UnityPurchasing.ApproveNextPurchaseForTest;
-// approved non-consumables are owned for the store's life and RestoreTransactions delivers them again.
-// No product ever has a receipt.
+// an approved non-consumable is owned by the phone's store account (the account file in the data folder): when
+// the store opens it comes with a receipt, as Google Play hands owned products back, and RestoreTransactions
+// delivers it again. Nothing else has a receipt.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,7 +19,6 @@ namespace UnityEngine.Purchasing
 
 		readonly IStoreListener listener;
 		readonly ProductCollection m_Products = new ProductCollection();
-		readonly HashSet<string> owned = new HashSet<string>(StringComparer.Ordinal);
 		readonly List<Product> pending = new List<Product>();
 		Product purchaseInFlight;
 
@@ -52,11 +52,17 @@ namespace UnityEngine.Purchasing
 		void AddProducts(IEnumerable<ProductDefinition> definitions)
 		{
 			var prices = PriceList.Read(UnityPurchasing.PriceListFile);
+			var owned = Account();
 			foreach (var definition in definitions)
 			{
 				var product = m_Products.WithID(definition.id);
 				if (product == null)
-					m_Products.Add(new Product(definition, prices.MetadataFor(definition.id)));
+				{
+					product = new Product(definition, prices.MetadataFor(definition.id));
+					if (definition.type == ProductType.NonConsumable && owned.ContainsKey(definition.id))
+						product.receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"" + owned[definition.id] + "\"}";
+					m_Products.Add(product);
+				}
 				else
 					product.metadata = prices.MetadataFor(definition.id);
 			}
@@ -97,9 +103,14 @@ namespace UnityEngine.Purchasing
 					listener.OnPurchaseFailed(product, PurchaseFailureReason.UserCancelled);
 					return;
 				}
+				string transactionId = Guid.NewGuid().ToString("N");
 				if (product.definition.type == ProductType.NonConsumable)
-					owned.Add(productId);
-				Deliver(product, Guid.NewGuid().ToString("N"));
+				{
+					var owned = Account();
+					owned[productId] = transactionId;
+					File.WriteAllText(AccountFile, JsonSerializer.Serialize(owned));
+				}
+				Deliver(product, transactionId);
 			});
 		}
 
@@ -140,12 +151,24 @@ namespace UnityEngine.Purchasing
 		{
 			BillingPump.Post(() =>
 			{
+				var owned = Account();
 				foreach (var product in m_Products.all)
-					if (owned.Contains(product.definition.id))
-						Deliver(product, Guid.NewGuid().ToString("N"));
+					if (owned.ContainsKey(product.definition.id))
+						Deliver(product, owned[product.definition.id]);
 				if (callback != null)
 					callback(true);
 			});
+		}
+
+		// ---- The phone's store account ---------------------------------------------------------------
+
+		// The non-consumables the account owns, {"<product id>": "<transaction id>"}, in "iap-account.json" in the
+		// data folder; absent: none.
+		static string AccountFile { get { return Path.Combine(Application.persistentDataPath, "iap-account.json"); } }
+
+		static Dictionary<string, string> Account()
+		{
+			return File.Exists(AccountFile) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(AccountFile)) : new Dictionary<string, string>();
 		}
 
 		// ---- The price list --------------------------------------------------------------------------

@@ -64,7 +64,7 @@ namespace UnityEngine.Purchasing
 		public bool availableToPurchase { get; internal set; }
 		/// <summary>The store's id of the transaction being delivered; null when none is.</summary>
 		public string transactionID { get; internal set; }
-		/// <summary>The stand-in's store issues no receipts: always null.</summary>
+		/// <summary>The store's receipt of an owned non-consumable handed back when the store opened; else null.</summary>
 		public string receipt { get; internal set; }
 		public bool hasReceipt { get { return !string.IsNullOrEmpty(receipt); } }
 
