@@ -94,8 +94,10 @@ namespace Brakes.Tests
 			var crate = system.transform.Find("LS_Pos_01/PrizeRoot_01/CarCrate") ?? system.transform.Find("PT_Pos_01/PrizeRoot_01/CarCrate");
 			Assert.Contains("SetTrigger Open", crate.GetComponent<Animator>().calls);
 
-			// The reveal: the name and the "use" button come up with the effects.
+			// The reveal: the opened crate shows the prize, the name and the "use" button come up with the effects.
 			Assert.True(Engine.StepUntil(() => GameObject.Find("HUD/PrizeScreen/Use") != null, 100, 0.1f));
+			Assert.NotEmpty(won.meshes);
+			Assert.All(won.meshes, mesh => Assert.True(mesh.enabled));
 			string name = GameObject.Find("HUD/PrizeScreen/BG/Text_CarName").GetComponent<UnityEngine.UI.Text>().text;
 			Assert.Contains(won.vehicle != null ? won.vehicle.label.ToUpper() : won.costume.label.ToUpper(), name);
 

@@ -1,6 +1,7 @@
 // Stand-in for Unity's Animator, AnimatorStateInfo, RuntimeAnimatorController and AnimationClip, written from the
 // project's callers: the animator records what it is told (states played, triggers, parameters) and
-// answers from that; nothing is animated, but a trigger named in triggersEndingInactive switches its object off.
+// answers from that; nothing is animated, but a trigger named in triggersEndingInactive switches its object off,
+// and a trigger named in clipEvents sends the events of the clip it starts.
 using System;
 using System.Collections.Generic;
 
@@ -70,6 +71,17 @@ namespace UnityEngine
 		/// <summary>Stands in for the controller's clips that end with their object switched off (a clip keying the
 		/// object's active state): setting one of these triggers deactivates the object.</summary>
 		public string[] triggersEndingInactive;
+
+		/// <summary>Stands in for the events of the controller's clips: setting an event's trigger on an active animator
+		/// sends its function from this object up through its parents (SendMessageUpwards).</summary>
+		public ClipEvent[] clipEvents;
+
+		[Serializable]
+		public class ClipEvent
+		{
+			public string trigger;
+			public string functionName;
+		}
 
 		public RuntimeAnimatorController runtimeAnimatorController
 		{
@@ -169,6 +181,10 @@ namespace UnityEngine
 		{
 			calls.Add("SetTrigger " + name);
 			m_Triggers.Add(name);
+			if (clipEvents != null && isActiveAndEnabled)
+				foreach (var clipEvent in clipEvents)
+					if (clipEvent.trigger == name)
+						SendMessageUpwards(clipEvent.functionName);
 			if (triggersEndingInactive != null && Array.IndexOf(triggersEndingInactive, name) >= 0)
 				gameObject.SetActive(false);
 		}
