@@ -130,6 +130,9 @@ public class Translation
             }
         }
 
+        if (lookupTable == null && language != "en")
+        { LoadTranslationTable("en"); return; }
+
         var commonExtraFiles = Global.instance.GetAdditionalCommonTranslationFiles();
         if (commonExtraFiles != null)
         {

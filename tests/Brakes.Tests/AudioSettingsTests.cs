@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -23,6 +24,23 @@ namespace Brakes.Tests
 		static bool IsOn(string toggle)
 		{
 			return PointerInput.Find("HUD/SettingsScreen/" + toggle).GetComponent<Toggle>().isOn;
+		}
+
+		// A button press and a coin picked up play their sounds through the AudioManager's pool of sources.
+		[Fact]
+		public void AButtonPressAndACoinPickedUpPlayTheirSounds()
+		{
+			var vehicle = ShowRun();
+			Assert.True(PointerInput.Click("HUD/StartScreen/Missions"));
+			Engine.Step();
+			Assert.True(PointerInput.Click("HUD/Missions/Back"));
+			GameManager.instance.StartGameIntro();
+			var coin = Object.FindObjectsOfType<CoinPickup>().First(c => c.gameObject.activeInHierarchy);
+			coin.SendMessage("OnTriggerEnter", vehicle.transform.Find("Body/Collision/COL_Body").GetComponent<Collider>());
+			var played = AudioSourcePool.instance.sources.SelectMany(s => s.source.calls).ToList();
+			Assert.Contains("Play UI_Button_Back", played);
+			Assert.Contains("Play CoinPickup", played);
+			NoExceptionsLogged();
 		}
 
 		[Fact]

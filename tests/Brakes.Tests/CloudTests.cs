@@ -50,7 +50,7 @@ namespace Brakes.Tests
 		}
 
 		// Translation builds its table, and fetches the patch, once per run.
-		static void RestartTranslation()
+		internal static void RestartTranslation()
 		{
 			var fields = typeof(Translation).GetFields(BindingFlags.NonPublic | BindingFlags.Static);
 			fields.First(f => f.Name == "_instance").SetValue(null, null);

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.Json;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -11,8 +12,6 @@ namespace Brakes.Tests
 	// answered in process by the FacebookGraph stand-in, which keeps what it was sent.
 	public class FacebookTests : EngineTest
 	{
-		const string AppId = "1234567890";
-
 		public FacebookTests()
 		{
 			FacebookGraph.Reset();
@@ -40,13 +39,16 @@ namespace Brakes.Tests
 		[Fact]
 		public void InstallThenActivationReachTheGraphWithTheAdvertisingIdAndTrackingFlag()
 		{
-			Facebook.OnLaunch(AppId);
+			// A new phone's first start, from scene 0 (its own Global, with the app id set there).
+			Object.DestroyImmediate(Global.instance.gameObject);
+			SceneManager.LoadScene(0);
 			StepUntil(() => FacebookGraph.activity.Count == 2 && PlayerPrefs.HasKey("Installed"));
 			Engine.Steps(3);
+			string appId = Global.instance.facebookAppId;
 
 			var sent = FacebookGraph.activity;
 			Assert.Equal(2, sent.Count);
-			Assert.All(sent, a => Assert.Equal(AppId, a.appId));
+			Assert.All(sent, a => Assert.Equal(appId, a.appId));
 			var install = sent[0].fields;
 			Assert.Equal("MOBILE_APP_INSTALL", install["event"]);
 			Assert.Equal(AdvertisingIdentifier.id, install["advertiser_id"]);
@@ -70,7 +72,7 @@ namespace Brakes.Tests
 
 			// The next launch, with tracking limited by the user: only the activation, and no advertising id.
 			AdvertisingIdentifier.trackingEnabled = false;
-			Facebook.OnLaunch(AppId);
+			Facebook.OnLaunch(appId);
 			StepUntil(() => FacebookGraph.activity.Count == 3);
 			Engine.Steps(3);
 			Assert.Equal(3, FacebookGraph.activity.Count);

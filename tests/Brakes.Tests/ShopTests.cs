@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -186,6 +187,67 @@ namespace Brakes.Tests
 			Assert.True(Engine.StepUntil(() => GameManager.instance != oldManager && GameManager.instance != null && GameManager.instance.playerVehicle != null, 300));
 			Assert.Equal(3, GameManager.instance.playerVehicle.vehicleInfo.index);
 			NoErrors();
+		}
+
+		// J4: a German phone (the game ships no German table) reads the shop in English.
+		[Fact]
+		public void AGermanPhoneReadsTheEnglishTexts()
+		{
+			Application.systemLanguage = SystemLanguage.German;
+			CloudTests.RestartTranslation();
+			try
+			{
+				StartGameScene();
+				OpenShop();
+				Swipe(1);
+				PointerInput.Click(Page + "/Item/CoinBuy");
+				Engine.Step();
+				Assert.Equal("You don't have enough coins.", GameObject.Find(Shop + "/InfoPopup/Dialog/Message").GetComponent<Text>().text);
+			}
+			finally
+			{
+				Application.systemLanguage = SystemLanguage.English;
+				CloudTests.RestartTranslation();
+			}
+		}
+
+		// J29: the shop's sky ring shows the location's backdrop image.
+		[Fact]
+		public void TheSkyRingShowsTheLocationsBackdrop()
+		{
+			StartGameScene();
+			OpenShop();
+			var ring = GameObject.Find(Shop + "/Diorama/SkyRing").GetComponent<MeshRenderer>();
+			Assert.True(Engine.StepUntil(() => ring.enabled, 20));
+			Assert.NotNull(((Texture2D)ring.material.mainTexture).imageData);
+		}
+
+		// No text on show is a translation key or an item's id.
+		static void NoRawKeys()
+		{
+			Assert.Empty(Object.FindObjectsOfType<Text>().Where(t => t.gameObject.activeInHierarchy && Regex.IsMatch(t.text, @"^[a-z]+[._][\w.]+$")).Select(t => t.text));
+		}
+
+		// J4: the shop at a desert vehicle, the coin shop with every product priced and the world map show English texts.
+		[Fact]
+		public void TheShopsAndTheMapShowTextsNotKeys()
+		{
+			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"), "{\"currency\": \"EUR\", \"products\": {"
+				+ string.Join(",", ShopItemDataSet.instance.data.Select(item => "\"" + item.ID + "\": {\"price\": 1}")) + "}}");
+			StartGameScene();
+			Assert.True(DeepLinks.ExecuteDeeplink("vehicle", "vehicle_029", null));
+			Engine.Step();
+			Assert.Equal("Vehicle 29", ItemName());
+			NoRawKeys();
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/IAPShop"));
+			Assert.True(Engine.StepUntil(() => GameObject.Find("HUD/IAPShopScreen/Scrollview/Viewport/Content") != null, 20));
+			Assert.Contains(Object.FindObjectsOfType<Text>(), t => t.text == "1000 Coins");
+			NoRawKeys();
+			GameData.AddDistanceFromPurchase(1000f);
+			WorldMap.instance.ShowDistanceFromPurchase(1000f);
+			Assert.Equal("Desert", GameObject.Find("GameManager/WorldMap/Map/Location").GetComponent<Text>().text);
+			NoRawKeys();
 		}
 
 		[Fact]
