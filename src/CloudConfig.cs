@@ -19,6 +19,7 @@ public class CloudConfig
 	public string settingsUri;
 	// A replay's address, with {0} for its id.
 	public string replayFetchUri;
+	// Where a shared replay is put, with {0} for its new id.
 	public string replaySubmitUri;
 
 	static DownloadCache cache;

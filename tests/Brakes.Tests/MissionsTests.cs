@@ -310,7 +310,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J20_MissionMilesThatReachALocationUnlockItsVehicleCostumeAndTheMilestonesOnTheWay()
+		public void J20_MissionMilesThatReachALocationUnlockItsVehicleAndCostume()
 		{
 			Start();
 			var map = ThemeMapDatabase.instance;
@@ -342,10 +342,8 @@ namespace Brakes.Tests
 			Assert.Equal(Mathf.FloorToInt(travelled + 50f).ToString(), Text("GameManager/WorldMap/Map/Distance"));
 			Assert.Contains(ThemeInfoSet.instance.data.ToList().IndexOf(desert.theme), map.GetUnlockedThemes());
 			Assert.True(GameData.GetVehicleUnlocked(vehicle) && GameData.GetCostumeUnlocked(costume));
-			// The milestone passed on the way (500: 100 coins) is paid, and all is saved.
-			var milestone = MapMilestoneInfoSet.instance.data[0];
-			Assert.Equal(MapMilestone.Type.Coins, milestone.type);
-			Assert.Equal(coins + int.Parse(milestone.value), earned());
+			// The milestone passed on the way (500) was paid at the run's end, not again; all is saved.
+			Assert.Equal(coins, earned());
 			Assert.False(map.ThemeUnlockReady() || MapMilestoneInfoSet.instance.MileStoneUnlockReady());
 			SavedWith(() => GameData.GetVehicleUnlocked(vehicle) && GameData.GetCostumeUnlocked(costume));
 			NoExceptionsLogged();

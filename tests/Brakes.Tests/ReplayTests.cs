@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -320,7 +321,7 @@ namespace Brakes.Tests
 		{
 			string served = Path.Combine(dataFolder, "server");
 			Directory.CreateDirectory(Path.Combine(served, "replays"));
-			File.WriteAllText(Path.Combine(served, "config.json"), "{\"replayFetchUri\": \"replays/{0}.replay\", \"replaySubmitUri\": \"replays/\"}");
+			File.WriteAllText(Path.Combine(served, "config.json"), "{\"replayFetchUri\": \"replays/{0}.replay\", \"replaySubmitUri\": \"replays/{0}.replay\"}");
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, GameServer.Start(served));
 			return Path.Combine(served, "replays");
 		}
@@ -375,18 +376,20 @@ namespace Brakes.Tests
 			return Vector3.Lerp(path[k].Value, path[k + 1].Value, (t - path[k].Key) / (path[k + 1].Key - path[k].Key));
 		}
 
-		string replays;
+		string replays, link;
 		List<KeyValuePair<float, Vector3>> path;
 		float restedAt;
 		const string details = "HUD/ChallengeScreen/Root/Dialog/";
 
 		// From the start: a run recorded, 200 m collecting the pick-ups on its way, then head first into the road; the
-		// driver is thrown and comes to rest. Saved to bytes and put on the server, as a player sharing the run would.
+		// driver is thrown and comes to rest. Shared from the game-over screen: put on the server, its link handed to
+		// the phone's share sheet.
 		BrakesReplay RecordAndShare()
 		{
 			UnityEngine.Random.InitState(1); // the road's first pick-up is a power-up
 			replays = ServeReplays();
 			StartGameScene();
+			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
 			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			StepUntil(() => GameManager.gameStarted);
 			Assert.True(BrakesReplayManager.RecordingReplay());
@@ -409,14 +412,19 @@ namespace Brakes.Tests
 			Assert.Equal(restedAt, recording.torsoRestedTimestamp, 1);
 			Assert.True(BrakesReplayManager.SystemIdle());
 			Assert.Equal(GameData.travelledDistance, recording.distance, 1);
-			File.WriteAllBytes(Path.Combine(replays, "run1.replay"), recording.SaveDataToMemory());
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			StepUntil(() => HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.GameOver);
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/ShareButton"));
+			string shared = null;
+			StepUntil(() => (shared = Engine.log.LastOrDefault(line => line.Contains("action.SEND"))) != null);
+			link = Regex.Match(shared, @"brakes://replay/(\w+)").Groups[1].Value;
 			return recording;
 		}
 
 		// The link fetches the header and the screen shows the run's details.
-		static void OpenLink(BrakesReplay recording)
+		void OpenLink(BrakesReplay recording)
 		{
-			DeepLinks.ExecuteDeeplink("replay", "run1", null);
+			DeepLinks.ExecuteDeeplink("replay", link, null);
 			StepUntil(() => GameObject.Find("HUD/ChallengeScreen/Root") != null);
 			Assert.Equal(VehicleInfoSet.instance.GetData(recording.vehicleID).label, TextAt(details + "Equipped/Vehicle/Text"));
 			Assert.Equal(CostumeInfoSet.instance.GetCostume(recording.costumeID).label, TextAt(details + "Equipped/Costume/Text"));
@@ -426,10 +434,16 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J30_ARunIsRecordedSharedFetchedByItsLinkAndRacedAsAGhost()
+		public void J30_ARunSharedFromTheGameOverScreenIsFetchedByItsLinkOnAnotherPhoneAndRacedAsAGhost()
 		{
 			var recording = RecordAndShare();
 			var recordedRoad = new SortedDictionary<float, PickupManager.PickupType>(road);
+			// Another phone, fresh: the link opens the run there.
+			Engine.Reset();
+			Engine.dataPath = Path.Combine(dataFolder, "phone2");
+			GameData.androidSavePath = null;
+			ForgetHandlersOfDestroyedObjects();
+			StartGameScene();
 			OpenLink(recording);
 
 			// Challenge: the whole replay is fetched and the run starts again against its ghost.
@@ -438,7 +452,7 @@ namespace Brakes.Tests
 			var ghost = BrakesReplayManager.ghostReplay;
 			Assert.True(ghost.WasDownloaded);
 			// kept on the phone under its id
-			Assert.Equal(File.ReadAllBytes(Path.Combine(replays, "run1.replay")), File.ReadAllBytes(Path.Combine(dataFolder, "DownloadCache", "replays", "files", "run1")));
+			Assert.Equal(File.ReadAllBytes(Path.Combine(replays, link + ".replay")), File.ReadAllBytes(Path.Combine(Engine.dataPath, "DownloadCache", "replays", "files", link)));
 			Assert.Equal(recording.distance, ghost.distance);
 			Assert.True(ghost.ghostVehicle.bGhost);
 			Assert.NotSame(GameManager.instance.playerVehicle, ghost.ghostVehicle);
@@ -486,7 +500,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J30_ALinkedReplayIsWatchedWithItsPickupsToItsEnd()
+		public void J30_ALinkedReplayIsWatchedWithItsPickupsToItsEndAndLeavesTheTotals()
 		{
 			var recording = RecordAndShare();
 			var recordedRoad = new SortedDictionary<float, PickupManager.PickupType>(road);
@@ -494,7 +508,7 @@ namespace Brakes.Tests
 			var coin = collected.Find(c => c.type == PickupManager.PickupType.CoinPickup);
 			var ability = PickupManager.VehicleAbilityByPickupType(powerup.type);
 			Assert.NotEqual(Vehicle.Ability.None, ability);
-			GameData.SetPresentCollected(); // no present due: the watched run ends on the game-over screen
+			float total = GameData.GetTravelledDistanceTotal();
 			OpenLink(recording);
 
 			// Watch: the whole replay is fetched and the run is played again on the crash screen, the player's car a puppet.
@@ -534,6 +548,8 @@ namespace Brakes.Tests
 			Assert.True(BrakesReplayManager.SystemIdle());
 			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() != HUDManager.Screen.Crashed, 100, 0.1f));
 			Assert.Equal(HUDManager.Screen.GameOver, HUDManager.instance.GetCurrentScreen());
+			// Not the player's run: the totals stay as they were.
+			Assert.Equal(total, GameData.GetTravelledDistanceTotal());
 			NoExceptionsLogged();
 		}
 

@@ -206,6 +206,27 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
+		public void J20_ARunPastAMilestoneAndALocationShowsTheMapThatPaysAndUnlocksThem()
+		{
+			StartGameScene();
+			GameData.SetPresentCollected();
+			int coins = GameData.GetTotalCoinCount();
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
+			// 1050 m: past the first milestone (500: 100 coins) and the desert; the map counts them up at the end.
+			DriveAndCrash(420);
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			Assert.True(Engine.StepUntil(() => GameObject.Find("GameManager/WorldMap/Map") != null, 120, 0.1f));
+			Assert.Equal(1, WorldMap.instance.themeOnOpen);
+			Text distance = GameObject.Find("GameManager/WorldMap/Map/Distance").GetComponent<Text>();
+			Assert.Equal("0", distance.text);
+			Engine.Steps(120);
+			Assert.Equal(Mathf.FloorToInt(GameData.GetTravelledDistanceTotal()).ToString(), distance.text);
+			int vehicle = VehicleInfoSet.instance.GetThemeLocationVehicles(1)[0].index;
+			SavedWith(() => GameData.GetVehicleUnlocked(vehicle) && GameData.GetTotalCoinCount() == coins + 100);
+			NoErrors();
+		}
+
+		[Fact]
 		public void DeepLinksOpenTheShopAtTheNamedItem()
 		{
 			StartGameScene();

@@ -117,17 +117,24 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J17_TheLeaderboardScoresAreMarkedInTheSectionsAtTheirDistance()
+		public void J17_ASignedInRunsBestIsReportedAndMarkedOnTheNextRunAtItsDistance()
 		{
-			// The player is signed in and has a best of 400 m: its marker stands 400 m from the start line.
+			// The player is signed in and drives 400 m: at its end the best goes to the leaderboard.
 			PlayGamesPlatform.LetTestUserSignIn("Tester");
-			PlayGamesPlatform.Activate();
-			Social.localUser.Authenticate(ok => Assert.True(ok));
-			Social.ReportScore(400000, "failyleaderboard", null);
-
 			GameManager gm = StartRun();
+			GameData.SetPresentCollected();
+			DriveAndCrash(160);
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			Assert.True(Engine.StepUntil(() => HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.GameOver));
+			float best = GameData.GetTravelledDistanceMax();
+			Assert.InRange(best, 400f, 410f);
+
+			// The next run: the best's marker stands that far from the start line.
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/RestartButton"));
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted && GameManager.instance != gm));
+			gm = GameManager.instance;
 			Assert.NotNull(ScoreMarkerManager.instance);
-			float z = gm.startPos.z + 400f;
+			float z = gm.startPos.z + best;
 			// It is placed as the road ahead is laid, before the vehicle gets there.
 			Rigidbody body = gm.playerVehicle.rBody;
 			ScoreMarker marker = Object.FindObjectOfType<ScoreMarker>();
@@ -143,7 +150,7 @@ namespace Brakes.Tests
 			WorldSection section = marker.transform.parent.GetComponent<WorldSection>();
 			Assert.NotNull(section);
 			Assert.InRange(z, section.startPoint.position.z, section.endPoint.position.z);
-			Assert.Equal(z, marker.transform.position.z, 3);
+			Assert.Equal(z, marker.transform.position.z, 2);
 			Assert.Equal("Tester", marker.transform.Find("Canvas/UserMarker/Text").GetComponent<UnityEngine.UI.Text>().text);
 
 			// Driving on past it: the section is torn down and the marker with it.

@@ -1,7 +1,7 @@
 // Stand-in for Unity's UnityWebRequest and DownloadHandler (UnityEngine.Networking): real HTTP through
 // HttpClient, to loopback addresses only (any other host answers a connection error), and file:// through
 // File. Facebook's Graph address (graph.facebook.com) is answered in process by the FacebookGraph stand-in
-// (stubs/Facebook/). Post sends a WWWForm's fields url-encoded. SendWebRequest gives a
+// (stubs/Facebook/). Post sends a WWWForm's fields url-encoded, Put the bytes given. SendWebRequest gives a
 // UnityWebRequestAsyncOperation that a coroutine can yield on; it is done when the answer has come in.
 using System;
 using System.Collections.Generic;
@@ -106,6 +106,12 @@ namespace UnityEngine.Networking
 			foreach (var header in formData.headers)
 				request.SetRequestHeader(header.Key, header.Value);
 			return request;
+		}
+
+		/// <summary>A PUT of the bytes as they are.</summary>
+		public static UnityWebRequest Put(string uri, byte[] bodyData)
+		{
+			return new UnityWebRequest(uri, "PUT") { downloadHandler = new DownloadHandlerBuffer(), uploadData = bodyData };
 		}
 
 		public void SetRequestHeader(string name, string value) { requestHeaders[name] = value; }

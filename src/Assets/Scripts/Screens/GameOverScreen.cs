@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.UI;
 
 // The end-of-run screen (HUDManager's "GameOverScreen" child). Showing it tells whoever listens that
@@ -21,9 +22,14 @@ public class GameOverScreen : MonoBehaviour
 		if (!runApplied)
 		{
 			runApplied = true;
-			ApplyRun();
+			// A watched replay (one downloaded through its link) is not the player's run.
+			watched = BrakesReplayManager.currentReplay != null && BrakesReplayManager.currentReplay.WasDownloaded;
+			if (!watched)
+			{
+				ApplyRun();
+				OfferPopup();
+			}
 			bannerSystem.FillComplete();
-			OfferPopup();
 		}
 		ShowRunResult();
 		if (onDisplayed != null)
@@ -32,11 +38,13 @@ public class GameOverScreen : MonoBehaviour
 		}
 	}
 
-	// The game-over screen's part in the run: the first time it shows in a run it adds the run to the save
-	// game's stats (GameData.ApplySessionStats), sets the achievements from them (reported while a player is
-	// signed in) and saves; it shows the distance ("Distance"), the best
-	// ("Best") and whether this run beat it ("NewBest"). "RestartButton" starts a new run, "MenuButton" goes
-	// back to the start screen, "ReviveButton" (shown when the player has the coins) spends REVIVE_COST coins
+	// The game-over screen's part in the run: the first time it shows in a run (not a watched replay) it adds
+	// the run to the save game's stats (GameData.ApplySessionStats), sets the achievements from them and
+	// reports the best distance (in millimetres) to the leaderboard while a player is signed in, saves, and
+	// shows the world map (as for miles from a purchase) when the totals reach a milestone or a location.
+	// It shows the distance ("Distance"), the best ("Best") and whether this run beat it ("NewBest").
+	// "RestartButton" starts a new run, "MenuButton" goes back to the start screen, "ReviveButton" (shown when
+	// the player has the coins, not after a watched replay) spends REVIVE_COST coins
 	// to go on with this run: the run's distance is taken back out of the totals (GameData.Revive), the game
 	// scene reloads with the run's world, and the HUD opens on the revive countdown; the run goes on from the
 	// last respawn point the vehicle passed.
@@ -48,7 +56,9 @@ public class GameOverScreen : MonoBehaviour
 	Button restartButton;
 	Button menuButton;
 	Button reviveButton;
+	Button shareButton;
 	bool runApplied;
+	bool watched;
 
 	void BindButtons()
 	{
@@ -58,17 +68,24 @@ public class GameOverScreen : MonoBehaviour
 		restartButton = transform.Find("RestartButton").GetComponent<Button>();
 		menuButton = transform.Find("MenuButton").GetComponent<Button>();
 		reviveButton = transform.Find("ReviveButton").GetComponent<Button>();
+		shareButton = transform.Find("ShareButton").GetComponent<Button>();
 
 		restartButton.onClick.AddListener(OnRestartClicked);
 		menuButton.onClick.AddListener(OnMenuClicked);
 		reviveButton.onClick.AddListener(OnReviveClicked);
+		shareButton.onClick.AddListener(OnShareClicked);
 	}
 
 	void ApplyRun()
 	{
 		GameData.ApplySessionStats();
 		GameData.ApplyAchievements();
+		GameCenter_GPGSConfig.Leaderboard board;
+		if (Social.localUser.authenticated && GameCenter_GPGSConfig.instance.leaderboards.TryGetValue("failyleaderboard", out board))
+			Social.ReportScore((long)(GameData.GetTravelledDistanceMax() * 1000f), board.gpgsID, null);
 		GameData.Save();
+		if (ThemeMapDatabase.instance.ThemeUnlockReady() || MapMilestoneInfoSet.instance.MileStoneUnlockReady())
+			WorldMap.instance.ShowDistanceFromPurchase(GameData.travelledDistance);
 	}
 
 	void ShowRunResult()
@@ -77,7 +94,8 @@ public class GameOverScreen : MonoBehaviour
 		distanceText.text = GameData.travelledDistance.ToString("F0");
 		bestText.text = best.ToString("F0");
 		newBest.SetActive(GameManager.instance != null && GameData.travelledDistance > GameManager.instance.bestDistanceAtStart);
-		reviveButton.gameObject.SetActive(!BrakesReplayManager.PlayingReplay() && GameData.GetTotalCoinCount() >= REVIVE_COST);
+		reviveButton.gameObject.SetActive(!watched && GameData.GetTotalCoinCount() >= REVIVE_COST);
+		shareButton.gameObject.SetActive(!watched && BrakesReplayManager.currentReplay != null);
 		Gamepad.SetFirstButtonForNavigation(restartButton);
 	}
 
@@ -112,6 +130,30 @@ public class GameOverScreen : MonoBehaviour
 		GameManager.reviveRotation = RespawnPoint.GetLastRotation();
 		HUDManager.goToScreen = HUDManager.Screen.ReviveStart;
 		GameManager.instance.Restart(removeUI: false, removeVehicle: true, removeVehicleChaches: false);
+	}
+
+	// "ShareButton" (shown when the run was recorded) shares it as a challenge: its replay is put on the game's
+	// server at the replay submit address under a new id, then the link that opens it (ChallengeScreen's
+	// "replay" deep link) goes to the phone's share sheet.
+	const string CHALLENGE_LINK = "brakes://replay/";
+
+	void OnShareClicked()
+	{
+		AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_Select);
+		byte[] data = BrakesReplayManager.currentReplay.SaveDataToMemory();
+		string id = Guid.NewGuid().ToString("N");
+		Transform anchor = shareButton.transform;
+		CloudConfig.GetCurrent(config =>
+		{
+			if (string.IsNullOrEmpty(config.replaySubmitUri))
+				return;
+			UnityWebRequest put = UnityWebRequest.Put(config.replaySubmitUri.Replace("{0}", id), data);
+			Global.After(put.SendWebRequest(), () =>
+			{
+				if (put.result == UnityWebRequest.Result.Success)
+					ChallengeScreen.GenerateAndShareLink(CHALLENGE_LINK + id, Translation.Get("onlinereplays.share.subject"), Translation.Get("onlinereplays.share.message"), anchor);
+			});
+		});
 	}
 
 	// The game-over screen's banner slots: its "BannerSystem" child. The first time the screen shows in a run
