@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// Pick-ups on the generated road, the missile power-up and the throwing hazard, in the game scene from
+	// Pick-ups on the generated road, the missile power-up, the throwing hazard and the crows, in the game scene from
 	// the start. The engine's part is played by hand: contacts are sent, the vehicle is moved.
 	public class PickupTests : EngineTest
 	{
@@ -261,6 +261,45 @@ namespace Brakes.Tests
 			Assert.True(vehicle.rBody.velocity.z < before.z - 1f);
 			Assert.False(ball.gameObject.activeSelf);
 			Assert.Contains(FXManager.instance.GetComponentsInChildren<Transform>(), t => t.name == "SnowballBurst" && t.gameObject.activeSelf);
+			NoExceptionsLogged();
+		}
+
+		// Played from the start screen's Play: the vehicle driven on at 25 m/s until the road holds what is looked for.
+		static T DriveUntil<T>(Vehicle vehicle, Func<T> found) where T : class
+		{
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
+			for (int i = 0; i < 2000 && found() == null; i++)
+			{
+				vehicle.rBody.velocity = Vector3.forward * 25f;
+				vehicle.rBody.position += Vector3.forward * 0.5f;
+				Engine.Step(0.02f);
+			}
+			return found();
+		}
+
+		[Fact]
+		public void J12_AMissileBreaksACrateStandingOnTheRoad()
+		{
+			var vehicle = ShowRun();
+			GameData.AddRocketsFromPurchases(1);
+			Assert.True(PointerInput.Click("HUD/StartScreen/Powerups"));
+			GameObject.Find("HUD/PowerupSelectScreen/Panel/Items/Missiles/Options/Use").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+			Assert.True(PointerInput.Click("HUD/PowerupSelectScreen/Done"));
+			var crate = DriveUntil(vehicle, () => Array.Find(WorldBuilder.instance.GetComponentsInChildren<DestructibleProp>(), p => p.transform.Find("Broken").gameObject.activeSelf));
+			Assert.NotNull(crate);
+			Assert.InRange(crate.transform.position.x, -8f, 8f); // on the road
+			Assert.False(crate.transform.Find("Intact").gameObject.activeSelf);
+			NoExceptionsLogged();
+		}
+
+		[Fact]
+		public void J13_CrowsOnTheRoadFlyUpAsTheVehicleComes()
+		{
+			var vehicle = ShowRun();
+			var trigger = DriveUntil(vehicle, () => Array.Find(WorldBuilder.instance.GetComponentsInChildren<CrowTrigger>(), t => t.GetComponent<Collider>().bounds.Contains(vehicle.rBody.position + Vector3.forward)));
+			trigger.SendMessage("OnTriggerEnter", Body(vehicle)); // the engine's contact
+			Assert.Equal(2, CrowSpawner.instance.GetComponentsInChildren<Crow>().Length);
+			Assert.False(trigger.transform.Find("Mesh").gameObject.activeSelf);
 			NoExceptionsLogged();
 		}
 	}

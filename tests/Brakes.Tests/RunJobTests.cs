@@ -104,6 +104,61 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
+		public void J9_ACarTurnedAcrossTheRoadFlipsAndTheFlipCountsForTheStatsAndTheMission()
+		{
+			StartGameScene();
+			GameData.SetPresentCollected();
+			UnityEngine.Random.InitState(1);
+			Assert.True(PointerInput.Click("HUD/StartScreen/Missions")); // "Flip out" is among the missions handed out
+			Assert.True(PointerInput.Click("HUD/Missions/Back"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			var vehicle = GameManager.instance.playerVehicle;
+			foreach (var wheel in vehicle.wheels)
+				wheel.GetComponent<WheelCollider>().isGrounded = true;
+			Drive(vehicle.rBody, 50f);
+			Assert.False(vehicle.crashed);
+
+			// Steered hard, the car has turned 30° across the road on its wheels: it rolls over.
+			vehicle.rBody.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+			Engine.Step(0.1f);
+			Assert.True(vehicle.flipped && vehicle.crashed);
+			Assert.Equal(1, GameData.carFlips);
+			vehicle.myDriver.pelvis.velocity = Vector3.zero;
+			Assert.True(Engine.StepUntil(() => GameManager.gameOver, 120, 0.1f));
+			Assert.True(PointerInput.Click("HUD/CrashScreen/EndButton"));
+			Assert.True(Engine.StepUntil(() => GameData.GetCarFlipsTotal() == 1, 120, 0.1f));
+			Assert.True(PointerInput.Click("HUD/GameOverScreen/MenuButton"));
+			Assert.True(Engine.StepUntil(() => HUDManager.instance != null && HUDManager.instance.GetCurrentScreen() == HUDManager.Screen.Start));
+			Assert.True(PointerInput.Click("HUD/StartScreen/Missions"));
+			Engine.Step();
+			var flipOut = GameObject.Find("HUD/Missions/Scrollview/Viewport/Content").GetComponentsInChildren<MissionStub>().Single(m => m.id_ == "car_flips");
+			Assert.Equal("20%", flipOut.transform.Find("Progress/Text").GetComponent<UnityEngine.UI.Text>().text);
+		}
+
+		[Fact]
+		public void J9_ACarDrivenOffTheRoadGoesOverTheEdgeAndExplodes()
+		{
+			var vehicle = StartGameScene().playerVehicle;
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
+			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
+			Drive(vehicle.rBody, 100f);
+
+			// Steered off the right edge, it drops beside the road into the edge's zone: the engine's contact.
+			vehicle.rBody.position += new Vector3(12f, -3f, 0f);
+			var edge = WorldBuilder.instance.GetSectionAtWorldZ(vehicle.rBody.position.z).transform.Find("CliffRight").GetComponent<Collider>();
+			Assert.True(edge.bounds.Contains(vehicle.rBody.position));
+			edge.SendMessage("OnTriggerEnter", vehicle.transform.Find("Body/Collision/COL_Body").GetComponent<Collider>());
+			Assert.True(vehicle.cliffed);
+			Assert.Equal(HUDManager.Screen.Crashed, HUDManager.instance.GetCurrentScreen());
+			var explosion = vehicle.transform.Find("Body/FX/Explosion").gameObject;
+			Assert.False(explosion.activeSelf);
+			Engine.Steps((int)(vehicle.cliffedTimeDisable / 0.1f) + 2, 0.1f);
+			Assert.True(explosion.activeSelf);
+			NoExceptionsLogged();
+		}
+
+		[Fact]
 		public void J10_TheRespawnPointFollowsTheVehicle()
 		{
 			var gm = StartGameScene();

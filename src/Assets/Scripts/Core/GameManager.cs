@@ -260,6 +260,13 @@ public class GameManager : MonoBehaviour
 			GameData.HitTree();
 	}
 
+	// A cliff edge's zone (MessageTrigger) entered by the vehicle: it has gone over the edge.
+	void Cliffed()
+	{
+		if (gameStarted && !gameOver)
+			playerVehicle.Cliffed();
+	}
+
 	// A crash, or the vehicle going over a cliff with the driver in it: the end of the run is near.
 	void OnVehicleCrashed()
 	{
