@@ -52,6 +52,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void J25_TheCoinShopListsTheStoresPricesAppliesOnlyApprovedPurchases()
 		{
+			ReturningPlayer();
 			StartGameScene();
 			Assert.True(PointerInput.Click("HUD/StartScreen/IAPShop"));
 			Assert.True(Engine.StepUntil(() => GameObject.Find(IAPShop + "/Scrollview/Viewport/Content") != null, 20));
@@ -88,7 +89,7 @@ namespace Brakes.Tests
 			Assert.NotNull(GameObject.Find("HUD/StartScreen"));
 
 			// The power-ups' shop button leads here too, and Back returns there.
-			Assert.True(PointerInput.Click("HUD/StartScreen/Powerups"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Empty"));
 			Assert.True(PointerInput.Click("HUD/PowerupSelectScreen/Panel/Items/LMG/Options/Shop"));
 			Assert.True(Engine.StepUntil(() => Row("0.99 EUR") != null, 20));
 			Assert.True(PointerInput.Click(IAPShop + "/Back"));

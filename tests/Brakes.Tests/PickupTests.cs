@@ -187,23 +187,36 @@ namespace Brakes.Tests
 		[Fact]
 		public void J12_TheMissileLauncherFiresAndTheBlastBreaksAProp()
 		{
+			ReturningPlayer();
 			var vehicle = ShowRun();
-			// Before the run: two purchased missile packs; one is equipped on the power-up screen.
+			// Beside Play, a returning player has nothing equipped: Empty and Add.
+			const string Row = "HUD/StartScreen/ButtonRow/Start/";
+			Func<string, bool> shown = name => GameObject.Find(Row + name) != null;
+			Assert.True(shown("Empty") && shown("Add") && !shown("Missiles") && !shown("Armor"));
+			// Two purchased missile packs and armour; Empty opens the power-up screen, where both are equipped.
 			GameData.AddRocketsFromPurchases(2);
-			Assert.True(PointerInput.Click("HUD/StartScreen/Powerups"));
+			GameData.AddArmorFromPurchases(1);
+			Assert.True(PointerInput.Click(Row + "Empty"));
 			var missiles = GameObject.Find("HUD/PowerupSelectScreen/Panel/Items/Missiles").transform;
 			Assert.Equal("x2", missiles.Find("Icon/Count/Text").GetComponent<UnityEngine.UI.Text>().text);
 			missiles.Find("Options/Use").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+			GameObject.Find("HUD/PowerupSelectScreen/Panel/Items/Armor/Options/Use").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 			Assert.Equal("x1", missiles.Find("Icon/Count/Text").GetComponent<UnityEngine.UI.Text>().text);
 			Assert.True(missiles.Find("Options/Equipped").gameObject.activeSelf);
 			var launcher = vehicle.GetComponentInChildren<MissileLauncher>(true);
 			Assert.False(launcher.transform.Find("Launcher_Base").gameObject.activeSelf);
 
-			// Done, then Play: the stock is spent, the launcher comes up, the missile flies off after its delay.
+			// Done: both show beside Play, Empty goes, Add stays and opens the screen again.
 			Assert.True(PointerInput.Click("HUD/PowerupSelectScreen/Done"));
-			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
+			Assert.True(shown("Missiles") && shown("Armor") && !shown("LMG") && !shown("Empty") && shown("Add"));
+			Assert.True(PointerInput.Click(Row + "Add"));
+			Assert.True(PointerInput.Click("HUD/PowerupSelectScreen/Done"));
+
+			// Play: the stock is spent, the run starts with both, the launcher comes up, the missile flies off after its delay.
+			Assert.True(PointerInput.Click(Row + "Play"));
 			Assert.Equal(1, GameData.GetTotalRocketCount());
 			Assert.True(vehicle.abilityManager.IsAbilityActive(Vehicle.Ability.Missiles));
+			Assert.True(vehicle.abilityManager.GetCurrentArmorPoints() > 0);
 			Assert.True(launcher.transform.Find("Launcher_Base").gameObject.activeSelf);
 			// A crate by the road and a traffic car, in reach of the blast (the run starts at its start point).
 			var spot = new GameObject("PropSpot").transform;
@@ -219,6 +232,9 @@ namespace Brakes.Tests
 			// A traffic car in reach blows up and is thrown.
 			Assert.False(car.GetComponent<Rigidbody>().isKinematic);
 			Assert.True(car.GetComponent<Rigidbody>().velocity.y > 0f);
+			// The missiles' time over: the launcher goes down (its Disable clip's event hides the base).
+			Assert.True(Engine.StepUntil(() => !vehicle.abilityManager.IsAbilityActive(Vehicle.Ability.Missiles), 400, 0.1f));
+			Assert.False(launcher.transform.Find("Launcher_Base").gameObject.activeSelf);
 			NoExceptionsLogged();
 		}
 
@@ -280,9 +296,10 @@ namespace Brakes.Tests
 		[Fact]
 		public void J12_AMissileBreaksACrateStandingOnTheRoad()
 		{
+			ReturningPlayer();
 			var vehicle = ShowRun();
 			GameData.AddRocketsFromPurchases(1);
-			Assert.True(PointerInput.Click("HUD/StartScreen/Powerups"));
+			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Empty"));
 			GameObject.Find("HUD/PowerupSelectScreen/Panel/Items/Missiles/Options/Use").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 			Assert.True(PointerInput.Click("HUD/PowerupSelectScreen/Done"));
 			var crate = DriveUntil(vehicle, () => Array.Find(WorldBuilder.instance.GetComponentsInChildren<DestructibleProp>(), p => p.transform.Find("Broken").gameObject.activeSelf));

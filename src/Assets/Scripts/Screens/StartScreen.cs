@@ -18,13 +18,18 @@ public class StartScreen : MonoBehaviour
 	// while the start screen is up.
 	DynamicDialog popupDialog;
 
+	// The power-ups equipped for the next run, shown beside Play with its Empty and Add buttons.
+	PowerupSelectScreen.ActivePowerupDisplay activePowerups;
+
 	void Awake()
 	{
 		popupDialog = new DynamicDialog(transform.parent.Find("DynamicDialog"));
+		activePowerups = new PowerupSelectScreen.ActivePowerupDisplay(transform.Find("ButtonRow/Start"));
 	}
 
 	void OnEnable()
 	{
+		activePowerups.Refresh();
 		DraranorMessages.showPopup += popupDialog.Show;
 		if (bShowPackOnOpen) StartCoroutine(ShowPack());
 	}
