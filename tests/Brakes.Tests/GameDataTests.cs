@@ -106,6 +106,14 @@ namespace Brakes.Tests
 				Assert.Equal(571.5f, GameData.GetTravelledDistanceTotal());
 				Assert.Equal(2, GameData.GetCarFlipsTotal());
 				Assert.False(GameData.GetIsVersion1Player());
+
+				// Saves made one after another (a frame often makes several): the file ends with the last.
+				for (int i = 1; i <= 200; i++)
+				{
+					GameData.AddMissionCoins(1);
+					Assert.True(GameData.Save(false));
+				}
+				SavedWith(() => GameData.GetTotalCoinCount() == 300);
 			}
 			finally
 			{

@@ -16,6 +16,9 @@ public static class Persist {
 		return cryptokey;
 	}
 
+	static readonly object saveLock = new object();
+	static System.Threading.Tasks.Task lastSave = System.Threading.Tasks.Task.CompletedTask;
+
 	public delegate bool LoadDataHandler(Stream input);
 	public delegate void SaveDataHandler(Stream output);
 
@@ -55,10 +58,13 @@ public static class Persist {
 		};
 
 		try {
-			bool success = ThreadPool.QueueUserWorkItem(delegate(System.Object state) {
-				SaveDataWithBackupSync(filePath, tempPath, backupPath, saveData, encrypted);
-			}, buffer);
-			return success;
+			// one save after another, in the order they were made: saves running at once drop one another
+			lock (saveLock) {
+				lastSave = lastSave.ContinueWith(delegate {
+					SaveDataWithBackupSync(filePath, tempPath, backupPath, saveData, encrypted);
+				});
+			}
+			return true;
 		} catch (Exception e) {
 		}
 		return false;
