@@ -107,11 +107,12 @@ namespace Brakes.Tests
 				Assert.Equal(2, GameData.GetCarFlipsTotal());
 				Assert.False(GameData.GetIsVersion1Player());
 
-				// Saves made one after another (a frame often makes several): the file ends with the last.
+				// Saves made one after another (a frame often makes several), the last one waited for (as a purchase's
+				// is): the file ends with the last.
 				for (int i = 1; i <= 200; i++)
 				{
 					GameData.AddMissionCoins(1);
-					Assert.True(GameData.Save(false));
+					Assert.True(GameData.Save(i == 200));
 				}
 				SavedWith(() => GameData.GetTotalCoinCount() == 300);
 			}

@@ -16,13 +16,26 @@ public static class Persist {
 		return cryptokey;
 	}
 
-	static readonly object saveLock = new object();
-	static System.Threading.Tasks.Task lastSave = System.Threading.Tasks.Task.CompletedTask;
-
 	public delegate bool LoadDataHandler(Stream input);
 	public delegate void SaveDataHandler(Stream output);
 
+	// Every save, waited for or not, is written one after another in the order it was made: saves running at
+	// once drop one another.
+	static readonly object saveLock = new object();
+	static System.Threading.Tasks.Task<bool> lastSave = System.Threading.Tasks.Task.FromResult(true);
+
+	static System.Threading.Tasks.Task<bool> QueueSave(string filePath, string tempPath, string backupPath, SaveDataHandler saveData, bool encrypted) {
+		lock (saveLock) {
+			lastSave = lastSave.ContinueWith(delegate { return WriteDataWithBackup(filePath, tempPath, backupPath, saveData, encrypted); });
+			return lastSave;
+		}
+	}
+
 	public static bool SaveDataWithBackupSync(string filePath, string tempPath, string backupPath, SaveDataHandler saveData, bool encrypted = false) {
+		return QueueSave(filePath, tempPath, backupPath, saveData, encrypted).Result;
+	}
+
+	static bool WriteDataWithBackup(string filePath, string tempPath, string backupPath, SaveDataHandler saveData, bool encrypted) {
 		try {
 			if (SaveDataToPath(tempPath, saveData, encrypted)) {
 				if (!File.Exists(filePath))
@@ -58,12 +71,7 @@ public static class Persist {
 		};
 
 		try {
-			// one save after another, in the order they were made: saves running at once drop one another
-			lock (saveLock) {
-				lastSave = lastSave.ContinueWith(delegate {
-					SaveDataWithBackupSync(filePath, tempPath, backupPath, saveData, encrypted);
-				});
-			}
+			QueueSave(filePath, tempPath, backupPath, saveData, encrypted);
 			return true;
 		} catch (Exception e) {
 		}
