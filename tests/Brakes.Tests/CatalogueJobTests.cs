@@ -105,6 +105,11 @@ namespace Brakes.Tests
 			Assert.True(GameData.GetCostumeUnlocked(30) && GameData.GetVehicleUnlocked(40));
 			Assert.True(GameData.GetTotalArmorCount() == 2 && GameData.GetTotalLMGCount() == 2 && GameData.GetTotalRocketCount() == 2);
 			Assert.False(ThemeMapDatabase.IsMapCompleteAtDistance(GameData.GetTravelledDistanceTotal()));
+			// The last location (13000) just reached is ready to unlock; once applied, the map is done.
+			GameData.AddDistanceFromPurchase(6000);
+			Assert.True(map.ThemeUnlockReady());
+			ThemeMapDatabase.ApplyDistanceUpdate();
+			Assert.False(map.ThemeUnlockReady());
 		}
 
 		[Fact]

@@ -311,7 +311,7 @@ public class ThemeMapDatabase:ScriptableObject
             float distance = GameData.GetTravelledDistanceTotal();
             float lastCheckedDistance = GameData.GetAppliedDistanceTotal();
             //C'mon We Know you finished the game already
-            if (IsMapCompleteAtDistance(distance))
+            if (IsMapCompleteAtDistance(lastCheckedDistance))
                 return false;
             for (int i = 0; i < content.Length; i++)
             {
