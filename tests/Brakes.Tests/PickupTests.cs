@@ -88,11 +88,11 @@ namespace Brakes.Tests
 		public void J11_TheRollFollowsTheServersOddsAndTheCooldowns()
 		{
 			var vehicle = ShowRun();
-			// The server lowers the power-up odds after the table is made.
+			// The server lowers the power-up odds and distances after the table is made.
 			var served = Path.Combine(dataFolder, "server");
 			Directory.CreateDirectory(served);
 			File.WriteAllText(Path.Combine(served, "config.json"), "{\"settingsUri\": \"settings.json\"}");
-			File.WriteAllText(Path.Combine(served, "settings.json"), "{\"powerups-chance-scaler\": 0.1}");
+			File.WriteAllText(Path.Combine(served, "settings.json"), "{\"powerups-chance-scaler\": 0.1, \"powerups-distance-scaler\": 0.01}");
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, GameServer.Start(served));
 			CloudSettings.Refresh();
 			Assert.True(Engine.StepUntil(() => { System.Threading.Thread.Sleep(2); return CloudSettings.GetFloat("powerups-chance-scaler", 1f) == 0.1f; }, 5000));
@@ -115,6 +115,13 @@ namespace Brakes.Tests
 			var next = SpawnAt(Vector3.forward * 1010f, PickupManager.PickupType.ArmorPickup | PickupManager.PickupType.CoinPickup);
 			Assert.NotNull(first.GetComponent<Pickup>());
 			Assert.NotNull(next.GetComponent<CoinPickup>());
+			// Armour alone allowed while one is on the road: nothing spawns.
+			var spot = new GameObject("Spot").transform;
+			PickupManager.RequestSpawn(spot, true, PickupManager.PickupType.ArmorPickup);
+			Assert.Equal(0, spot.childCount);
+			// The served distances hold (armour's 500 m x 0.01): 10 m on, a shield may come.
+			GameData.travelledDistance += 10f;
+			Assert.Equal(PickupManager.PickupType.ShieldPickup, SpawnAt(Vector3.forward * 1020f, PickupManager.PickupType.ShieldPickup).GetComponent<Pickup>().type);
 			NoExceptionsLogged();
 		}
 

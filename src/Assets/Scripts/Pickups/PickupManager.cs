@@ -88,7 +88,7 @@ public class PickupManager : MonoBehaviour
 		{
 			if (type != PickupType.CoinPickup)
 			{
-				nextDistanceAllowed = GameData.travelledDistance + rangeLimit;
+				nextDistanceAllowed = GameData.travelledDistance + rangeLimits[index];
 			}
 		}
 	}
@@ -255,6 +255,7 @@ public class PickupManager : MonoBehaviour
 
 			// Make the roll
 			float roll = UnityEngine.Random.Range(0.0f, sum);
+			int lastEligible = -1;
 			pullIndex = 0;
 			while (pullIndex < pickups.Length)
 			{
@@ -263,12 +264,19 @@ public class PickupManager : MonoBehaviour
 					pullIndex++;
 					continue;
 				}
+				lastEligible = pullIndex;
 				roll -= spawnChances[pullIndex];
 				if (roll <= 0.0f)
 				{
 					break;
 				}
 				pullIndex++;
+			}
+			// Rounding can leave the roll just above zero: the last eligible one is pulled; none under the mask, nothing spawns
+			pullIndex = pullIndex < pickups.Length ? pullIndex : lastEligible;
+			if (pullIndex < 0)
+			{
+				return;
 			}
 		}
 
