@@ -32,7 +32,7 @@ public class Parabola
         // knowledge from https://en.wikipedia.org/wiki/Projectile_motion
         float cos_ang = Mathf.Cos(angle);
         float sin_ang = Mathf.Sin(angle);
-        return speed * cos_ang / gravity * (speed * sin_ang + Mathf.Sqrt(speed * speed * sin_ang * sin_ang + 2 * gravity * yDisplacement));
+        return speed * cos_ang / -gravity * (speed * sin_ang + Mathf.Sqrt(speed * speed * sin_ang * sin_ang + 2 * gravity * yDisplacement));
     }
 
     public float flightTime
@@ -57,7 +57,7 @@ public class Parabola
         // Time of flight = v sin θ / g + (sqrt((v sin θ)^2 + 2 g h)) / g
 
         float sin_ang = Mathf.Sin(angle);
-        return speed * sin_ang / gravity + Mathf.Sqrt(speed * speed * sin_ang * sin_ang + 2 * gravity * yDisplacement) / gravity;
+        return speed * sin_ang / -gravity + Mathf.Sqrt(speed * speed * sin_ang * sin_ang + 2 * gravity * yDisplacement) / -gravity;
 
     }
 
@@ -107,7 +107,7 @@ public class Parabola
 
     public static float SolveAngle(float speed, float distance)
     {
-        return .5f * Mathf.Asin(gravity * distance / (speed * speed));
+        return .5f * Mathf.Asin(-gravity * distance / (speed * speed));
     }
 
     public float maximumHeight
@@ -129,8 +129,9 @@ public class Parabola
     public static float SolveMaximumHeight(float angle, float speed)
     {
         float sin_ang = Mathf.Sin(angle);
-        return speed * speed * sin_ang * sin_ang / (2f * gravity);
+        return speed * speed * sin_ang * sin_ang / (2f * -gravity);
     }
 
+    // Physics.gravity.y, negative (down): the formulas' g is -gravity and their h is -yDisplacement (the landing's height above the start)
     public static float gravity = Physics.gravity.y;
 }

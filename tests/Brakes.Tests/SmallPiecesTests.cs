@@ -62,6 +62,15 @@ namespace Brakes.Tests
 			var displacement = new Vector3(6f, -3f, 8f);
 			float speed = Parabola.SolveSpeed(0.5f, displacement);
 			Assert.Equal(-3f, HeightAt(10f, speed, 0.5f), 2);
+
+			// The same throw the other way round: where it lands, how long it flies, how high it goes.
+			var thrown = new Parabola(2f) { angle = 0.8f, speed = parabola.speed };
+			Assert.Equal(10f, thrown.distance, 2);
+			Assert.Equal(10f / (parabola.speed * Mathf.Cos(0.8f)), thrown.flightTime, 2);
+			Assert.True(thrown.maximumHeight > 2f);
+			// The angle that lands a throw at this speed 10 m on, on level ground.
+			var level = new Parabola(0f) { speed = 12f, distance = 10f };
+			Assert.Equal(0f, HeightAt(10f, 12f, level.angle), 2);
 		}
 
 		// ---- Grid layout, IgnoreLayout -------------------------------------------------------
