@@ -40,6 +40,14 @@ namespace Brakes.Tests
 			var played = AudioSourcePool.instance.sources.SelectMany(s => s.source.calls).ToList();
 			Assert.Contains("Play UI_Button_Back", played);
 			Assert.Contains("Play CoinPickup", played);
+
+			// A crash sound attached to a wreck that is then destroyed: the pool keeps a source in each slot.
+			var wreck = new GameObject("Wreck");
+			AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.Crash, true, true, wreck.transform);
+			Assert.NotNull(wreck.GetComponentInChildren<AudioSource>());
+			Object.Destroy(wreck);
+			Engine.Step();
+			Assert.All(AudioSourcePool.instance.sources, s => Assert.True(s.source != null));
 			NoExceptionsLogged();
 		}
 

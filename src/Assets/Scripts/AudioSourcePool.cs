@@ -44,6 +44,7 @@ public class AudioSourcePool : MonoBehaviour
 	{
 		for(int i = 0; i < sources.Length; i++)
 		{
+			Reclaim(i);
 			if(sources[i].timeScale && sources[i].source.isPlaying)
 			{
 				sources[i].source.pitch = sources[i].pitch * Time.timeScale;
@@ -60,9 +61,24 @@ public class AudioSourcePool : MonoBehaviour
 		if(instance == this) instance = null;
 	}
 	
+	// A source attached to an object goes back to the pool when it is done, and one destroyed with that object is made again
+	void Reclaim(int i)
+	{
+		if(sources[i].source == null)
+		{
+			sources[i].source = new GameObject("Source_" + i).AddComponent<AudioSource>();
+			sources[i].source.outputAudioMixerGroup = mixerGroup;
+		}
+		if(!sources[i].source.isPlaying && sources[i].source.transform.parent != transform)
+		{
+			sources[i].source.transform.parent = transform;
+		}
+	}
+	
 	public void Play(AudioClip clip, float _volume, float _pitch, bool _spatial3D, 
 		bool _attach, Transform _parentSource, bool _timeScale, bool _important)
 	{
+		Reclaim(nextIndex);
 		// If the next source is currently playing something important, then return
 		if(sources[nextIndex].source.isPlaying && sources[nextIndex].important) 
 		{
@@ -110,6 +126,10 @@ public class AudioSourcePool : MonoBehaviour
 		if(sources[nextIndex].timeScale)
 		{
 			sources[nextIndex].source.pitch = _pitch * Time.timeScale;
+		}
+		else
+		{
+			sources[nextIndex].source.pitch = _pitch;
 		}
 		
 		// Play the sfx
