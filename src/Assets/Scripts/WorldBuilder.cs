@@ -155,12 +155,10 @@ public class WorldBuilder : MonoBehaviour
 	// Lets go of the prop prefabs of a theme, to be loaded again when next needed.
 	public static void UnloadSectionMeshes(int themeIndex)
 	{
-		GameObject[] props;
-		if (themeProps.TryGetValue(themeIndex, out props))
+		if (themeProps.Remove(themeIndex))
 		{
-			foreach (var prop in props)
-				Resources.UnloadAsset(prop);
-			themeProps.Remove(themeIndex);
+			// Prefabs can't go by UnloadAsset (it takes no GameObject): no longer held, they go with the unused assets.
+			Resources.UnloadUnusedAssets();
 		}
 	}
 

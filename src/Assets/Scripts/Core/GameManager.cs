@@ -322,8 +322,8 @@ public class GameManager : MonoBehaviour
 		}
 		if (removeVehicleChaches)
 		{
-			foreach (VehicleInfo info in VehicleInfoSet.instance.data)
-				Resources.UnloadAsset(info.LoadPrefab());
+			// Prefabs can't go by UnloadAsset (it takes no GameObject): those no longer held go with the unused assets.
+			Resources.UnloadUnusedAssets();
 		}
 		HideUIVehicle();
 		gameStarted = false;
