@@ -100,6 +100,12 @@ public static class VertexFilter
 		Color ambient = (flags & Ambient) != 0 ? RenderSettings.ambientLight : Color.black;
 
 		Color[] colors = combined.colors;
+		if (colors.Length == 0)
+		{
+			// No instance has vertex colours: each vertex starts white.
+			colors = new Color[combined.vertexCount];
+			Array.Fill(colors, Color.white);
+		}
 		int v = 0;
 		foreach (CombineInstance ci in instances)
 		{
@@ -128,6 +134,7 @@ public static class VertexFilter
 		baked.uv = (channels & VertexChannels.UV) != 0 ? combined.uv : null;
 		baked.colors = (channels & VertexChannels.Color) != 0 ? colors : null;
 		baked.triangles = combined.triangles;
+		UnityEngine.Object.Destroy(combined);
 		return baked;
 	}
 }
