@@ -74,7 +74,7 @@ namespace Brakes.Tests
 			// The last shot launches the vehicle from its mark, and the end of the intro starts the run.
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 			Assert.Equal(gm.startPos.z, vehicle.transform.position.z, 1);
-			Assert.Equal(vehicle.startVelocity, vehicle.rBody.velocity.magnitude, 1);
+			Assert.Equal(cutscene.shots[2].movedStartVelocity, vehicle.rBody.velocity.magnitude, 1);
 			Assert.False(vehicle.attractMode);
 			Assert.False(cutscene.shots[2].set.activeSelf);
 			Assert.Equal(1, PlayerPrefs.GetInt("CutsceneSkippable"));

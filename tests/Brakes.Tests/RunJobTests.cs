@@ -42,7 +42,7 @@ namespace Brakes.Tests
 			Assert.True(PointerInput.Click("HUD/StartScreen/ButtonRow/Start/Play"));
 			Assert.True(Engine.StepUntil(() => GameManager.gameStarted));
 			Assert.False(GameManager.introMode);
-			Assert.Equal(vehicle.startVelocity, vehicle.rBody.velocity.magnitude, 1);
+			Assert.Equal(Cutscene.instance.shots[2].movedStartVelocity, vehicle.rBody.velocity.magnitude, 1); // launched by the intro's last shot
 
 			var body = vehicle.rBody;
 			Drive(body, 300f);

@@ -197,6 +197,11 @@ public class Cutscene : MonoBehaviour
 			if (onCameraChanged != null)
 				onCameraChanged();
 			currentShotTime = 0;
+			shots[i].vehicleMoved = shots[i].musicPlayed = false;
+			foreach (CutsceneShotSoundFX sound in shots[i].sounds)
+				sound.played = false;
+			foreach (CutsceneShotParticleFX effect in shots[i].effects)
+				effect.played = false;
 			while (currentShotTime < shots[i].duration)
 			{
 				currentShotTime += Time.deltaTime;
@@ -213,7 +218,7 @@ public class Cutscene : MonoBehaviour
 				{
 					playerVehicle.MoveVehicle(shots[i].moveVehicleXForm.position, shots[i].moveVehicleXForm.rotation);
 					playerVehicle.attractMode = false;
-					playerVehicle.rBody.velocity = playerVehicle.transform.forward * playerVehicle.startVelocity;
+					playerVehicle.rBody.velocity = playerVehicle.transform.forward * shots[i].movedStartVelocity;
 					shots[i].vehicleMoved = true;
 				}
 

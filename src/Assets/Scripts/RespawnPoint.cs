@@ -36,7 +36,7 @@ public class RespawnPoint : MonoBehaviour {
 
             if (!wasPast && isPast)
             {
-                if (lastTransform == null || currentPosZ > lastTransform.position.z)
+                if (lastTransform == null || transformPosZ > lastTransform.position.z)
                 {
 					lastTransform = transform;
                     wasPast = true;

@@ -30,7 +30,7 @@ public class SetObjectTransform : MonoBehaviour
 
     private void SetTransform()
     {
-        if (!thisXForm || otherXForm)
+        if (!thisXForm || !otherXForm)
         {
             thisXForm = transform;
             otherXForm = otherObject.transform;

@@ -149,9 +149,9 @@ public class ShopManager : MonoBehaviour
 
     void SetupSkyring()
     {
-        if (SkyRing.materials[0] != null)
+        if (SkyRing.sharedMaterial != null)
         {
-            SkyRing.materials[0] = null;
+            SkyRing.sharedMaterial = null;
             string[] Names = new string[] {"Forest", "Desert", "Snow", "Acid", "Apoc", "Halloween", "Xmas", "China", "Japan", "Noir", "Retro", "Indy", "July", "Outback" };
             DioramaBackgroundLoader bgLoader = SkyRing.GetComponent<DioramaBackgroundLoader>();
             bgLoader.OverrideImageName = "Backdrop_" + Names[ThemeInfo.currentIndex];

@@ -34,6 +34,7 @@ public class ThrowingHazardProp:MonoBehaviour
         if (!GameManager.instance) return;
         vehicle = GameManager.instance.playerVehicle;
         targetXForm = vehicle.comXForm;
+        vehicleCrashed = false;
         xForm.rotation = startRotation;
         fxRoot.gameObject.SetActive(true);
     }

@@ -676,6 +676,9 @@ public class Vehicle : MonoBehaviour
 					fwt.y = 0f;
 
 					float ang = Vector3.Angle(fwt, currentSectionDirection);
+					if (Vector3.Cross(currentSectionDirection, fwt).y < 0f) {
+						ang = 360f - ang; // yawed left: 180..360, as eulerAngles reads it
+					}
 					if (ang > 180f && ang < 360f - maxYawRange)
 					{
 						this.rBody.AddRelativeTorque(-(Vector3.forward * this.flipForce), ForceMode.Impulse);
