@@ -69,6 +69,14 @@ namespace Brakes.Tests
 			Assert.Equal(1, pongBegins);
 			Assert.Equal(0f, pingPong.transform.localPosition.x, 3);
 			Assert.True(pingPong.isPlaying);
+
+			// Reversed, the loop wraps from its beginning to its end.
+			int loopBegins = 0;
+			loop.onBegin.AddListener(() => loopBegins++);
+			loop.ReverseAndPlay();
+			Engine.Steps(3, Frame);
+			Assert.Equal(1, loopBegins);
+			Assert.Equal(2.5f, loop.transform.localPosition.x, 3);
 		}
 
 		[Fact]

@@ -170,7 +170,7 @@ public abstract class BaseTween : MonoBehaviour
 
 					break;
 				case TweenMode.Loop:
-					time = time % duration;
+					time = _isForward ? time % duration : duration + time % duration;
 
 					break;
 				case TweenMode.PingPong:
