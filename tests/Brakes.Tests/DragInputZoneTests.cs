@@ -71,10 +71,22 @@ namespace Brakes.Tests
 			var shifts = new List<int>();
 			zone.onClick = () => clicks++;
 			zone.onShiftClick = shifts.Add;
-			foreach (var x in new[] { -120f, 0f, 120f })
-				ExecuteEvents.Execute(zone.gameObject, new PointerEventData(EventSystem.current) { position = new Vector2(x, 0) }, ExecuteEvents.pointerClickHandler);
+			void Tap(params float[] xs)
+			{
+				foreach (var x in xs)
+					ExecuteEvents.Execute(zone.gameObject, new PointerEventData(EventSystem.current) { position = new Vector2(x, 0) }, ExecuteEvents.pointerClickHandler);
+			}
+			Tap(-120f, 0f, 120f);
 			Assert.Equal(1, clicks);
 			Assert.Equal(new[] { -1, 1 }, shifts);
+
+			// Scaled up twice (a canvas scaler) with its pivot on its left edge, it spans 0 to 600 on the screen.
+			var rect = (RectTransform)zone.transform;
+			rect.pivot = new Vector2(0, 0.5f);
+			rect.localScale = new Vector3(2, 2, 1);
+			Tap(100f, 300f, 500f);
+			Assert.Equal(2, clicks);
+			Assert.Equal(new[] { -1, 1, -1, 1 }, shifts);
 		}
 	}
 }

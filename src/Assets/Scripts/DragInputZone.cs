@@ -6,8 +6,8 @@ using UnityEngine.EventSystems;
 public class DragInputZone : MonoBehaviour, IBeginDragHandler, IEndDragHandler, IDragHandler, IPointerClickHandler
 {
     private int axis => (int)cycleAxis;
-    private float posZero => rect.position[axis] - (rect.sizeDelta[axis] / 2);
-    private float third => rect.sizeDelta[axis] / 3;
+    private float posZero => rect.rect.min[axis];
+    private float third => rect.rect.size[axis] / 3;
 
     public RectTransform.Axis cycleAxis;
     public float incrementSize;
@@ -87,7 +87,7 @@ public class DragInputZone : MonoBehaviour, IBeginDragHandler, IEndDragHandler, 
         {
             return;
         }
-        int margin = Mathf.FloorToInt((e.position[axis] - posZero) / third) - 1;
+        int margin = Mathf.FloorToInt((rect.InverseTransformPoint(e.position)[axis] - posZero) / third) - 1;
 
         if (margin == 0)
         {
