@@ -391,6 +391,16 @@ namespace Brakes.Tests
 			groups[1].color = Color.green;
 			Engine.Step();
 			Assert.Equal(Color.green, icon.color);
+			// A graphic added to a group in sync takes its colour; a UIColorGroup keeps the group it was set up with.
+			var badge = new GameObject("Badge", typeof(RectTransform)).AddComponent<Image>();
+			groups[0].AddElement(badge);
+			Assert.Equal(Color.red, badge.color);
+			var badgeGroup = new GameObject("BadgeGroup");
+			badgeGroup.SetActive(false);
+			SetPrivate(badgeGroup.AddComponent<UIColorGroup>(), "colorGroup", new UIColorGroup.ColorGroup { color = Color.black, elements = { badge } });
+			badgeGroup.SetActive(true);
+			Engine.Step();
+			Assert.Equal(Color.black, badge.color);
 
 			// ColorGraphicGroup colours its graphics when enabled, on Set, and a graphic added later.
 			var graphicGroup = root.AddComponent<ColorGraphicGroup>();
@@ -408,6 +418,10 @@ namespace Brakes.Tests
 			Assert.Single(graphicGroup.elements);
 			graphicGroup.AddGraphic(icon);
 			Assert.Equal(Color.gray, icon.color);
+			graphicGroup.onUpdate = true;
+			graphicGroup.color = Color.blue;
+			Engine.Step();
+			Assert.Equal(Color.blue, icon.color);
 		}
 
 		[Fact]

@@ -9,6 +9,7 @@ public class ColorGraphicGroup : MonoBehaviour {
     public List<Graphic> elements;
 
     private int lastCount;
+    private Color lastColor;
     public bool onUpdate = false;
 
     void Update() {
@@ -23,9 +24,10 @@ public class ColorGraphicGroup : MonoBehaviour {
 
     public void Set(Color color, bool force=false) {
         if(null == elements) { return; }
-        if(!force && color == this.color && elements.Count == lastCount) { return; }
+        if(!force && color == lastColor && elements.Count == lastCount) { return; }
 
         this.color = color;
+        lastColor = color;
         lastCount = elements.Count;
 
         for(int i = 0; i < elements.Count; ++i) {

@@ -11,8 +11,8 @@ public class UIColorGroup : MonoBehaviour {
 		public List<Graphic> elements = new List<Graphic>();
 		public List<Shadow> shadows = new List<Shadow>();
 
-		public void SyncColor() {
-			if (lastColor == color) { return; }
+		public void SyncColor(bool force = false) {
+			if (!force && lastColor == color) { return; }
 
 			for (int i = 0; i < elements.Count; i++) {
 				if (elements[i] == null) { continue; }
@@ -34,12 +34,12 @@ public class UIColorGroup : MonoBehaviour {
 
 		public void AddElement(Graphic element) {
 			elements.Add(element);
-			SyncColor();
+			SyncColor(true);
 		}
 
 		public void AddShadow(Shadow shadow) {
 			shadows.Add(shadow);
-			SyncColor();
+			SyncColor(true);
 		}
 	}
 
@@ -47,7 +47,7 @@ public class UIColorGroup : MonoBehaviour {
 	private ColorGroup colorGroup;
 
 	private void Awake() {
-		colorGroup = new ColorGroup();
+		if (colorGroup == null) { colorGroup = new ColorGroup(); }
 	}
 
 	private void Update() {
