@@ -65,6 +65,18 @@ namespace Brakes.Tests
 				Assert.True(PointerInput.Click("Canvas/InfoPopup/Dialog/Options/Ok"));
 				Assert.Equal(0, result);
 				Assert.False(info.activeSelf);
+
+				// Back pressed while the closing animation plays keeps the chosen result.
+				var animated = View("ConfirmPopup", "Animated");
+				animated.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
+				new InfoPopup(animated.transform).Show("Sure?", r => result = r);
+				Engine.Step();
+				Assert.True(PointerInput.Click("Canvas/Animated/Dialog/Options/Yes"));
+				Input.TapKey(KeyCode.Escape);
+				Engine.Step();
+				animated.SendMessage("DisableSelf");
+				Assert.Equal(1, result);
+				Assert.Equal(1, dismissed);
 			}
 			finally
 			{

@@ -74,6 +74,9 @@ public class PopupDialog : MonoBehaviour {
 
 	// Closes the dialog, the cancel option if there is one (defaults to result index 0)
 	public void Dismiss() {
+		if (closing)
+			return;
+
 		result = 0;
 		closing = true;
 		if (animator != null && animator.runtimeAnimatorController != null) {
