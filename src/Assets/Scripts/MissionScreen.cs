@@ -9,7 +9,7 @@ public class MissionScreen : MonoBehaviour
     public const string MISSION_ICON_PATH = "Common/MissionIcons";
 
     MissionStub[] missions = null;
-    Stack<MissionRewardStub> missionUpdateQueue = new Stack<MissionRewardStub>();
+    Queue<MissionRewardStub> missionUpdateQueue = new Queue<MissionRewardStub>();
 
     DateTime timeTillReset = DateTime.MinValue;
 
@@ -352,7 +352,7 @@ public class MissionScreen : MonoBehaviour
         }
         else
         {
-            missionUpdateQueue.Push(update);
+            missionUpdateQueue.Enqueue(update);
         }
     }
 
@@ -372,7 +372,7 @@ public class MissionScreen : MonoBehaviour
     {
         yield return null;
 
-        ShowMissionSystemUpdate(missionUpdateQueue.Pop());
+        ShowMissionSystemUpdate(missionUpdateQueue.Dequeue());
     }
 
     void ProcessMissionResult(MissionRewardStub stub)
