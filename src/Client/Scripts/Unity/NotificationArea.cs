@@ -131,6 +131,7 @@ public class NotificationArea : MonoBehaviour {
 		}
 
 		if (ns != null) {
+			empty = false;
 			SetStubPosition(ns, stubsShown.Count);
 			stubsShown.Add(ns);
 			ns.Show(notification);

@@ -56,6 +56,7 @@ public class NotificationStub : MonoBehaviour {
 	void OnDestroy() {
 		if (notification != null) {
 			notification.onRemove -= OnNotificationRemoved;
+			notification.onUpdate -= OnNotificationUpdated;
 		}
 	}
 
@@ -118,6 +119,7 @@ public class NotificationStub : MonoBehaviour {
 
 		if (notification != null) {
 			notification.onRemove -= OnNotificationRemoved;
+			notification.onUpdate -= OnNotificationUpdated;
 		}
 
 		notification = null;
