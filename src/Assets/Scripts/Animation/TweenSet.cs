@@ -193,10 +193,8 @@ public class TweenSet : MonoBehaviour
 		isShown = true;
 		if (tweenSet.Count == 0)
 		{
-			if (complete != null)
-			{
-				complete();
-			}
+			completeCallback = complete;
+			FinishTween();
 			return;
 		}
 		completeCallback = complete;
@@ -226,10 +224,8 @@ public class TweenSet : MonoBehaviour
 
 		if (tweenSet.Count == 0)
 		{
-			if (complete != null)
-			{
-				complete();
-			}
+			completeCallback = complete;
+			FinishTween();
 			return;
 		}
 		completeCallback = complete;
