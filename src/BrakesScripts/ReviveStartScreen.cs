@@ -14,7 +14,7 @@ public class ReviveStartScreen : MonoBehaviour
         TimeScaleController.instance.Pause();
 
         timeRemaining = 3f;
-        lastTimeSet = 2;
+        lastTimeSet = 3;
     }
 
     void Update()

@@ -48,7 +48,7 @@ public class ScoreMarkerManager : MonoBehaviour {
 
 		scores = mutable_scores.ToArray();
 		nextScore = scores.Length - 1;
-		Array.Sort(scores, (x, y) => (int)(y.value - x.value));
+		Array.Sort(scores, (x, y) => y.value.CompareTo(x.value));
         WorldBuilder.instance.ForEachActiveSection(AddMarkers);
 	}
 

@@ -218,7 +218,7 @@ public class CommonScreen : MonoBehaviour {
 
     private void Update() {
         if(activatedIcon) {
-            iconFade.a += Time.deltaTime * 3;
+            iconFade.a = Mathf.Min(iconFade.a + Time.deltaTime * 3, 1);
             crashEffectIcon.color = iconFade;
 
             if(iconFade.a == 1) {

@@ -39,7 +39,7 @@ public class DynamicGridLayoutGroup : MonoBehaviour
             return layout == null || !layout.ignoreLayout;
         }).Length;
 
-        int tallRows = Mathf.CeilToInt((float)childCount / constraint);
+        int tallRows = Mathf.Max(1, Mathf.CeilToInt((float)childCount / constraint));
         Vector2 rowsCols = (grid.constraint == GridLayoutGroup.Constraint.FixedColumnCount) ? new Vector2(constraint, tallRows) : new Vector2(tallRows, constraint);
         Vector2 startSize = grid.cellSize;
         if (forceExpandWidth)
