@@ -152,6 +152,7 @@ public class GameOverScreen : MonoBehaviour
 			{
 				if (put.result == UnityWebRequest.Result.Success)
 					ChallengeScreen.GenerateAndShareLink(CHALLENGE_LINK + id, Translation.Get("onlinereplays.share.subject"), Translation.Get("onlinereplays.share.message"), anchor);
+				put.Dispose();
 			});
 		});
 	}

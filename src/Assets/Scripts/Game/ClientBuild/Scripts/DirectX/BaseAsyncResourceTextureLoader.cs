@@ -5,6 +5,7 @@ using UnityEngine;
 public class BaseAsyncResourceTextureLoader : MonoBehaviour
 {
 	private MeshRenderer meshRenderer;
+	private Material loadedMaterial;
 	
 	public string OverrideImageName = string.Empty;
 
@@ -50,6 +51,16 @@ public class BaseAsyncResourceTextureLoader : MonoBehaviour
 
 		meshRenderer.material = mat;
 		meshRenderer.enabled = true;
+		loadedMaterial = mat;
+	}
+
+	void OnDestroy()
+	{
+		if (loadedMaterial != null)
+		{
+			Destroy(loadedMaterial.mainTexture);
+			Destroy(loadedMaterial);
+		}
 	}
 
 	private static IEnumerator LoadTextureAsync( string str, System.Action< byte[] > onLoaded )
