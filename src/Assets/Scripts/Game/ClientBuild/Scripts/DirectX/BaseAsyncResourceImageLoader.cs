@@ -6,6 +6,7 @@ using UnityEngine.UI;
 public class BaseAsyncResourceImageLoader : MonoBehaviour
 {
 	private Image image;
+	private Sprite loadedSprite;
 	
 	public string OverrideImageName = string.Empty;
 
@@ -38,6 +39,16 @@ public class BaseAsyncResourceImageLoader : MonoBehaviour
 		Sprite sprite = Sprite.Create(tex, rec, pivot);
 		image.sprite = sprite;
 		image.enabled = true;
+		loadedSprite = sprite;
+	}
+
+	void OnDestroy()
+	{
+		if (loadedSprite != null)
+		{
+			Destroy(loadedSprite.texture);
+			Destroy(loadedSprite);
+		}
 	}
 
 	private static IEnumerator LoadTextureAsync( string str, System.Action< byte[] > onLoaded )
