@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -84,6 +85,7 @@ namespace Brakes.Tests
 				ReplayFunctions.WriteQuaternion(rotation, b, true, false);
 				ReplayFunctions.WriteQuaternion(rotation, b, false, false);
 				ReplayFunctions.WriteQuaternion(rotation, b, false, true);
+				ReplayFunctions.WriteQuaternion(rotation, b);
 			});
 
 			foreach (var v in signed)
@@ -95,6 +97,7 @@ namespace Brakes.Tests
 			Near(rotation, ReplayFunctions.ReadQuaternion(bin, true, false), 1f / 32768);
 			Assert.Equal(rotation, ReplayFunctions.ReadQuaternion(bin, false, false));
 			Near(rotation, ReplayFunctions.ReadQuaternion(bin, false, true), 1e-6f);
+			Near(rotation, ReplayFunctions.ReadQuaternion(bin), 1e-4f);
 		}
 
 		[Fact]
@@ -129,11 +132,19 @@ namespace Brakes.Tests
 				ReplayFunctions.WriteNibbleArray(odd, b);
 				ReplayFunctions.WriteNibbleArray(new uint[0], b);
 				ReplayFunctions.EncodeTimestamps(b, new[] { 4.5f });
+				ReplayFunctions.EncodePositions(b, new[] { 4.5f }, new[] { new Vector3(1, 2, 3) });
+				ReplayFunctions.EncodeRotations(b, new[] { 4.5f }, new[] { Quaternion.Euler(30, -70, 15) });
+				ReplayFunctions.WriteInt8List(new List<int> { -128, -1, 0, 127 }, b);
 			});
 
 			Assert.Equal(odd, ReplayFunctions.ReadNibbleArray(bin));
 			Assert.Empty(ReplayFunctions.ReadNibbleArray(bin));
 			Assert.Equal(new[] { 4.5f }, ReplayFunctions.DecodeTimestamps(bin, 1));
+			Near(new Vector3(1, 2, 3), ReplayFunctions.DecodePositions(bin, new[] { 4.5f })[0], 1e-6f);
+			Near(Quaternion.Euler(30, -70, 15), ReplayFunctions.DecodeRotations(bin, new[] { 4.5f })[0], 1e-6f);
+			var int8s = new List<int>();
+			ReplayFunctions.ReadInt8List(int8s, bin);
+			Assert.Equal(new[] { -128, -1, 0, 127 }, int8s);
 			Assert.Equal(bin.BaseStream.Length, bin.BaseStream.Position);
 		}
 	}

@@ -116,7 +116,11 @@ public class ReplayFunctions {
 
         if ( compress ) {
             Vector3 v3 = QuaternionToFixed( q );
-            WriteVector3( v3, bin, bFixedPoint );
+            if ( bFixedPoint ) {
+                WriteVector3( v3, -Vector3.one, Vector3.one, bin ); //x, y and z run -1..1: remapped into the unsigned fixed point's 0..1
+            } else {
+                WriteVector3( v3, bin );
+            }
         } else if ( bFixedPoint ) {
             WriteFixedPoint( q.x, bin );
             WriteFixedPoint( q.y, bin );
@@ -134,7 +138,7 @@ public class ReplayFunctions {
         Quaternion q;
 
         if ( compress ) {
-            Vector3 v3 = ReadVector3( bin, bFixedPoint );
+            Vector3 v3 = bFixedPoint ? ReadVector3( bin, -Vector3.one, Vector3.one ) : ReadVector3( bin );
             q = FixedToQuaternion( v3 );
         } else if( bFixedPoint ) {
             float x = ReadFixedPoint( bin );
@@ -171,7 +175,7 @@ public class ReplayFunctions {
     public static void WriteInt8List( System.Collections.Generic.List<int> items, BinaryWriter bin ) {
         bin.Write( (ushort)items.Count );
         foreach( int i in items ) {
-            bin.Write( Convert.ToByte( (short)i ) );
+            bin.Write( Convert.ToSByte( (short)i ) );
         }
     }
 
@@ -179,7 +183,7 @@ public class ReplayFunctions {
         int count = bin.ReadUInt16();
         items.Capacity = count;
         for ( int ind = 0; ind < count; ++ind ) {
-            items.Add( Convert.ToInt16( bin.ReadByte() ) );
+            items.Add( bin.ReadSByte() );
         }
     }
 
@@ -341,7 +345,7 @@ public class ReplayFunctions {
         
         int count = positions.Length;
         int maxInd = count - 1;
-        float duration = timestamps[maxInd] - timestamps[0];
+        float duration = maxInd > 0 ? timestamps[maxInd] - timestamps[0] : 1f; //a single sample sits at t = 0
         
         Vector3 min, max;
         min = max = Vector3.zero;
@@ -379,7 +383,7 @@ public class ReplayFunctions {
         
         int count = timestamps.Length;
         int maxInd = count - 1;
-        float duration = timestamps[maxInd] - timestamps[0];
+        float duration = maxInd > 0 ? timestamps[maxInd] - timestamps[0] : 1f; //a single sample sits at t = 0
         
         Vector3 baseline0 = ReadVector3( bin );
         Vector3 baseline1 = ReadVector3( bin );
