@@ -390,8 +390,8 @@ namespace Brakes.Tests
 			File.WriteAllText(Path.Combine(served, "config.json"), "{\"missionsConfigUri\": \"missions/remote.json\"}");
 			Directory.CreateDirectory(Path.Combine(served, "missions"));
 			File.WriteAllText(Path.Combine(served, "missions", "remote.json"), ("{'updated': '" + updated + "', " + versions +
-				"'stats': ['rounds'], 'rewardSets': [{'id': 'ver1.1', 'rewards': [{'rewardId': 'coins', 'qty': 5}]}], 'achSets': [{'id': 'daily', 'number-active': 2, 'achievements': [" +
-				"{'id': 'remote_a', 'conditions': [{'stat': 'rounds', 'comparison': 'GreaterEqual', 'value': 2}]}," +
+				"'stats': ['rounds'], 'ranks': [{'id': 'rookie', 'stat': 'rounds', 'value': 0, 'multiplier': 2}], 'rewardSets': [{'id': 'ver1.1', 'rewards': [{'rewardId': 'coins', 'qty': 5}]}], 'achSets': [{'id': 'daily', 'number-active': 2, 'achievements': [" +
+				"{'id': 'remote_a', 'reward': {'rewardId': 'coins', 'qty': 5}, 'conditions': [{'stat': 'rounds', 'comparison': 'GreaterEqual', 'value': 2}]}," +
 				"{'id': 'remote_b', 'conditions': [{'stat': 'rounds', 'comparison': 'GreaterEqual', 'value': 3}]}]}]}").Replace('\'', '"'));
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, new Uri(served).AbsoluteUri);
 			Start();
@@ -405,7 +405,13 @@ namespace Brakes.Tests
 			OpenScreen();
 			Assert.Equal(replaces ? 1 : 0, changed);
 			if (replaces)
+			{
 				Assert.Equal(new[] { "remote_a", "remote_b" }, Missions().Keys.OrderBy(k => k));
+				// Its single reward, one for each of its own ranks.
+				int[] paid = null;
+				MissionsSystem.CreateAchievementStubs(count => { }, (id, name, desc, ratio, rewards, qtys, icon) => paid = id == "remote_a" ? qtys : paid);
+				Assert.Equal(new[] { 10 }, paid);
+			}
 			else
 				Assert.Subset(new HashSet<string>(Bundled().Keys), new HashSet<string>(Missions().Keys));
 			NoExceptionsLogged();
@@ -414,7 +420,7 @@ namespace Brakes.Tests
 		// ---- Rules, on a config of the test's own ----
 
 		// The shipped resources with the test's missions config, before the start.
-		void UseRulesConfig(string ranks = "")
+		void UseRulesConfig(string ranks = "", bool withPair = false)
 		{
 			var resources = Path.Combine(dataFolder, "resources");
 			foreach (var file in Directory.GetFiles(Engine.resourcesPath, "*", SearchOption.AllDirectories))
@@ -428,7 +434,8 @@ namespace Brakes.Tests
 			File.WriteAllText(Path.Combine(resources, "Brakes", "missions.json.txt"), ("{'stats': ['rounds', 'trees_hit'], 'achSets': [" +
 				"{'id': 'rules', 'achievements': [" + ach("not_one_run", "rounds", "NotEqual", 1) + "," + ach("streak", "rounds_day_streak", "GreaterEqual", 5) + "," + ach("trees", "trees_hit", "GreaterEqual", 4) + "]}," +
 				"{'id': 'first', 'number-active': 1, 'achievements': [" + ach("first_a", "rounds", "GreaterEqual", 100) + "," + ach("first_b", "rounds", "GreaterEqual", 100) + "]}," +
-				"{'id': 'second', 'number-active': 1, 'achievements': [" + ach("second_a", "rounds", "GreaterEqual", 1) + "," + ach("second_b", "rounds", "GreaterEqual", 1) + "]}]" + ranks + "}").Replace('\'', '"'));
+				"{'id': 'second', 'number-active': 1, 'achievements': [" + ach("second_a", "rounds", "GreaterEqual", 1) + "," + ach("second_b", "rounds", "GreaterEqual", 1) + "]}" +
+				(withPair ? ",{'id': 'pair', 'number-active': 2, 'achievements': [" + ach("pair_a", "rounds", "GreaterEqual", 1) + "," + ach("pair_b", "rounds", "GreaterEqual", 100) + "," + ach("pair_c", "rounds", "GreaterEqual", 100) + "," + ach("pair_d", "rounds", "GreaterEqual", 100) + "]}" : "") + "]" + ranks + "}").Replace('\'', '"'));
 			Engine.resourcesPath = resources;
 			Start();
 		}
@@ -455,6 +462,9 @@ namespace Brakes.Tests
 		public void ANotEqualMissionShowsProgressOnlyOnceItHolds()
 		{
 			UseRulesConfig();
+			// A cancelled round is not counted as played.
+			MissionsSystem.StartRound();
+			MissionsSystem.CancelRound();
 			Run();
 			Assert.Equal(0f, Missions()["not_one_run"]);
 			Run();
@@ -496,6 +506,21 @@ namespace Brakes.Tests
 			Assert.Equal(2, refreshed);
 			Assert.Equal(2, MissionsSystem.GetAssignedMissionsRemaining());
 			Assert.Equal(new[] { first, second == "second_a" ? "second_b" : "second_a" }, Missions().Keys.Where(k => k.StartsWith("first_") || k.StartsWith("second_")).OrderBy(k => k));
+		}
+
+		// A mission done while another of its set is still assigned: its place is filled from the set's fresh
+		// missions and it stays done.
+		[Fact]
+		public void AMissionDoneWhileAnotherOfItsSetIsStillAssignedStaysDone()
+		{
+			UseRulesConfig(withPair: true);
+			UnityEngine.Random.InitState(3);
+			MissionsSystem.RefreshActiveMissions(true);
+			Assert.Contains("pair_a", Missions().Keys);
+			Run();
+			MissionsSystem.RefreshActiveMissions(true);
+			Assert.Equal(2, Missions().Keys.Count(k => k.StartsWith("pair_") && k != "pair_a"));
+			Assert.True(((IDictionary)Get(((IDictionary)Get(User, "achs_"))["pair"], "completedAchs_")).Contains("pair_a"));
 		}
 
 		[Fact]

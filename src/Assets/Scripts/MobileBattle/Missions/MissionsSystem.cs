@@ -134,7 +134,7 @@ public class MissionsSystem : MonoBehaviour
             achievements_ = new List<Achievement>();
         }
 
-        public AchievementSet(IDictionary<string, System.Object> dict)
+        public AchievementSet(IDictionary<string, System.Object> dict, Config config)
         {
             achievements_ = new List<Achievement>();
 
@@ -173,7 +173,7 @@ public class MissionsSystem : MonoBehaviour
             {
                 achievements_ = new List<Achievement>();
                 foreach (Dictionary<string, System.Object> dictAch in (IList<System.Object>)v)
-                    achievements_.Add(new Achievement(dictAch));
+                    achievements_.Add(new Achievement(dictAch, config));
             }
         }
     };
@@ -195,7 +195,7 @@ public class MissionsSystem : MonoBehaviour
             rewards_ = null;
         }
 
-        public Achievement(IDictionary<string, System.Object> dict)
+        public Achievement(IDictionary<string, System.Object> dict, Config config)
         {
             conditions_ = new List<Condition>();
             rewards_ = new List<AchReward>();
@@ -244,11 +244,11 @@ public class MissionsSystem : MonoBehaviour
                 if (map.TryGetValue("rewardId", out whatev))
                     rewardId = (string)whatev;
 
-                if (MissionsSystem.config_.usingRanks)
+                if (config.usingRanks)
                 {
-                    for (int index = 0, count = MissionsSystem.config_.ranks_.Count; index < count; index++)
+                    for (int index = 0, count = config.ranks_.Count; index < count; index++)
                     {
-                        rewards_.Add(new AchReward(MissionsSystem.config_.ranks_[index].id_, rewardId, (long)(qty * MissionsSystem.config_.ranks_[index].multiplier)));
+                        rewards_.Add(new AchReward(config.ranks_[index].id_, rewardId, (long)(qty * config.ranks_[index].multiplier)));
                     }
                 }
             }
@@ -456,7 +456,7 @@ public class MissionsSystem : MonoBehaviour
             if (dict.TryGetValue("achSets", out v))
             {
                 foreach (Dictionary<string, System.Object> dictAchSet in (IList<System.Object>)v)
-                    achSets_.Add(new AchievementSet(dictAchSet));
+                    achSets_.Add(new AchievementSet(dictAchSet, this));
             }
 
             if (dict.TryGetValue("stats", out v))
@@ -1097,7 +1097,7 @@ public class MissionsSystem : MonoBehaviour
 
                     if (next.Setup(jsonstring) && config_.lastUpdated_ < next.lastUpdated_)
                     {
-                        if(next.minimumVersion == null || currentVersion > next.minimumVersion)
+                        if(next.minimumVersion == null || currentVersion >= next.minimumVersion)
                         {
                             if(next.maximumVersion == null || currentVersion < next.maximumVersion)
                             {
@@ -1323,6 +1323,8 @@ public class MissionsSystem : MonoBehaviour
             ClearProgressiveStats();
 
             instance._EndRound();
+
+            user_.roundActive_ = false;
         }
     }
 
@@ -1628,7 +1630,7 @@ public class MissionsSystem : MonoBehaviour
             }
 
             int numberOfMissionsCanBeAssigned = Mathf.Min(potentialMissions.Count, set.activeCount_ - userAchSet.missions_.Count);
-            if(numberOfMissionsCanBeAssigned < set.activeCount_)
+            if(numberOfMissionsCanBeAssigned < set.activeCount_ - userAchSet.missions_.Count)
             {
                 // If we didn't have enough unique missions lets assign some that are completed currently
                 potentialMissions.Clear();
@@ -2222,12 +2224,13 @@ public class MissionsSystem : MonoBehaviour
             {
                 Rank current = config_.ranks_[index_current];
                 Rank next = config_.ranks_[index_next];
+                long from = current.stat_ == next.stat_ ? current.value_ : 0; // the next rank is reached on its own stat
 
                 UserStat stat;
-                if (user_.stats_.TryGetValue(current.stat_, out stat))
+                if (user_.stats_.TryGetValue(next.stat_, out stat))
                 {
-                    long largeValue = stat.value_ - current.value_;
-                    long smallValue = next.value_ - current.value_;
+                    long largeValue = stat.value_ - from;
+                    long smallValue = next.value_ - from;
 
                     float progress = (float)largeValue / (float)smallValue;
 
@@ -2235,7 +2238,7 @@ public class MissionsSystem : MonoBehaviour
                 }
                 else
                 {
-                    long smallValue = next.value_ - current.value_;
+                    long smallValue = next.value_ - from;
 
                     onCreateStub(index_current, GetText(current.title_), GetText(current.desc_), 0, 0, smallValue);
                 }
@@ -2372,8 +2375,8 @@ public class MissionsSystem : MonoBehaviour
                                         case Comparison.Equal: ratios.Add(value == c.value_ ? 1 : 0); break;
                                         case Comparison.Greater: 
                                         case Comparison.GreaterEqual: ratios.Add((float)value / (float)c.value_); break;
-                                        case Comparison.Less: 
-                                        case Comparison.LessEqual: ratios.Add(value < c.value_ ? 1 : 0); break;
+                                        case Comparison.Less: ratios.Add(value < c.value_ ? 1 : 0); break;
+                                        case Comparison.LessEqual: ratios.Add(value <= c.value_ ? 1 : 0); break;
                                         case Comparison.NotEqual: ratios.Add(value != c.value_ ? 1 : 0); break;
                                     }
                                 }
