@@ -54,6 +54,7 @@ namespace Brakes.Tests
 			Assert.NotNull(Global.instance);
 			var file = Path.Combine(dataFolder, "notes.txt");
 			Assert.True(Persist.WriteAllText(file, "hello", true));
+			Assert.Equal(Encoding.UTF8.GetBytes("hello"), Persist.ReadAllBytes(file, true));
 
 			string read = null;
 			Persist.ReadAllTextAsync(file, text => read = text, true);

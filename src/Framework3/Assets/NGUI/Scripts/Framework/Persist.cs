@@ -136,10 +136,14 @@ public static class Persist {
 			return true;
 		if (LoadDataFromPath(tempPath, loadData, encrypted)) {
 			// write over the file we failed to load
-			if (!File.Exists(filePath))
-				File.Move(tempPath, filePath);
-			else
-				File.Replace(tempPath, filePath, backupPath);
+			try {
+				if (!File.Exists(filePath))
+					File.Move(tempPath, filePath);
+				else
+					File.Replace(tempPath, filePath, backupPath);
+			} catch (Exception e) {
+				// the data is loaded all the same: the next save writes the file again
+			}
 			return true;
 		}
 		if (LoadDataFromPath(backupPath, loadData, encrypted)) {
@@ -209,6 +213,13 @@ public static class Persist {
 	public static byte[] ReadAllBytes(string filePath, bool encrypted = false) {
 		byte[] fileData = null;
 		LoadDataFromPath(filePath, delegate(Stream input) {
+			if (!input.CanSeek) {
+				// a decrypting stream has no length: take what it gives
+				MemoryStream decrypted = new MemoryStream();
+				input.CopyTo(decrypted);
+				decrypted.Position = 0;
+				input = decrypted;
+			}
 			byte[] bytes = new byte[input.Length - input.Position];
 			// Need to use a loop to handle Android platform edge cases where Read was returning 0 if bytes
 			// is large and still much unread data.
