@@ -217,8 +217,9 @@ public class DraranorHttp
 			{
 				onResponse(this);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				Debug.LogException(e);
 			}
 		}
 		// Close after onResponse because sometimes wraps the response in a stream
@@ -290,6 +291,15 @@ public class DraranorHttp
 						offset += len;
 					}
 					http.bytes = bytes;
+				}
+				else if (webResponse.ContentLength < 0)
+				{
+					// no length given (chunked): read to the end
+					using (var body = new MemoryStream())
+					{
+						s.CopyTo(body);
+						http.bytes = body.ToArray();
+					}
 				}
 			}
 			catch (Exception e)

@@ -156,6 +156,8 @@ namespace Brakes.Tests
 				// Version 0.9 and older, and iPhones only: skipped.
 				Assert.Null(Note("OLD_VERSION_NEWS"));
 				Assert.Null(Note("IOS_ONLY"));
+				// A country newer than the locale table (South Sudan) has no continent, "--".
+				Assert.Equal("--", DraranorLocale.GetContinentCode("SS"));
 				// A message withdraws an earlier notification.
 				Assert.Null(Note("LAST_WEEK_SALE"));
 
@@ -338,6 +340,22 @@ namespace Brakes.Tests
 			{
 				silent.Stop();
 			}
+
+			// A body sent without its length (chunked): read to its end.
+			var unsized = new TcpListener(IPAddress.Loopback, 0);
+			unsized.Start();
+			unsized.AcceptSocketAsync().ContinueWith(t =>
+			{
+				using (var socket = t.Result)
+				{
+					socket.Receive(new byte[4096]);
+					socket.Send(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nTransfer-Encoding: chunked\r\n\r\nc\r\nghost frames\r\n0\r\n\r\n"));
+					socket.Shutdown(SocketShutdown.Both);
+				}
+			});
+			var chunked = Send(DraranorHttp.Request("GET", "http://127.0.0.1:" + ((IPEndPoint)unsized.LocalEndpoint).Port + "/run.replay"), out status);
+			unsized.Stop();
+			Assert.Equal("ghost frames", System.Text.Encoding.ASCII.GetString(chunked.bytes));
 
 			// The server stopped: its port refuses the connection.
 			GameServer.Stop();

@@ -88,7 +88,8 @@ public class DraranorLocale
                 country_continent.Add(codes[i],codes[i+1]);
             }
         }
-        return country_continent[country];
+        string continent;
+        return country_continent.TryGetValue(country, out continent) ? continent : "--"; // "--": no continent known, as the table's own A1, A2 and O1
     }
 }
 
@@ -193,7 +194,7 @@ public class DraranorMessages
     }
 
     public static Notification GetNotification(string id) {
-        return (notifications!=null ? notifications[id] : null);
+        return (notifications!=null && notifications.ContainsKey(id) ? notifications[id] : null);
     }
 
     static Dictionary<string,Banner> banners;
