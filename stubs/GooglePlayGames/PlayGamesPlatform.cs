@@ -2,7 +2,7 @@
 // its callers GameCenter_GPGSManager.cs, PlayGamesScreen.cs, PlayGamesWidget.cs and Leaderboards.cs. No Google account is
 // on the phone: sign-in fails unless a test lets a user sign in (LetTestUserSignIn). What a signed-in
 // player reports (achievement progress, scores) and the Play Games screens opened are kept in memory for
-// tests to read. Answers come back at once, on the caller's thread.
+// tests to read. As in Play Games, a score names its player by an opaque player id; the name is the profile's. Answers come back at once, on the caller's thread.
 using System;
 using System.Collections.Generic;
 using GooglePlayGames.BasicApi;
@@ -128,7 +128,14 @@ namespace GooglePlayGames
 				callback?.Invoke(new IScore[0]);
 				return;
 			}
-			callback?.Invoke(new IScore[] { new PlayGamesScore(leaderboardID, best, signedInUser, 1) });
+			callback?.Invoke(new IScore[] { new PlayGamesScore(leaderboardID, best, user.id, 1) });
+		}
+
+		// The profiles asked for that this phone knows: the signed-in player's own.
+		public void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback)
+		{
+			bool known = signedInUser != null && Array.IndexOf(userIDs, user.id) >= 0;
+			callback?.Invoke(known ? new IUserProfile[] { user } : new IUserProfile[0]);
 		}
 
 		public void ShowAchievementsUI(Action<UIStatus> callback)
@@ -181,6 +188,7 @@ namespace GooglePlayGames
 
 		public bool authenticated { get { return platform.signedInUser != null; } }
 		public string userName { get { return platform.signedInUser ?? string.Empty; } }
+		public string id { get { return platform.signedInUser != null ? "g" + (uint)platform.signedInUser.GetHashCode() : string.Empty; } }
 
 		public void Authenticate(Action<bool> callback)
 		{

@@ -1,15 +1,21 @@
 // Stand-in for Unity's social API (UnityEngine.Social and UnityEngine.SocialPlatforms), written from its
 // callers GameCenter_GPGSManager.cs (Social.localUser.authenticated / Authenticate), Leaderboards.cs
-// (Social.LoadScores) and the imports of AdMediation.cs and GameCenter_GPGSConfig.cs. Until a platform is activated (PlayGamesPlatform.Activate)
+// (Social.LoadScores, and Social.LoadUsers for the names of the players the scores name by id) and the imports of AdMediation.cs and GameCenter_GPGSConfig.cs. Until a platform is activated (PlayGamesPlatform.Activate)
 // the active platform is the phone's own, where no user can sign in.
 using System;
 
 namespace UnityEngine.SocialPlatforms
 {
-	public interface ILocalUser
+	// A player: the name shown and the platform's id for the player.
+	public interface IUserProfile
+	{
+		string userName { get; }
+		string id { get; }
+	}
+
+	public interface ILocalUser : IUserProfile
 	{
 		bool authenticated { get; }
-		string userName { get; }
 		void Authenticate(Action<bool> callback);
 	}
 
@@ -28,6 +34,7 @@ namespace UnityEngine.SocialPlatforms
 		void ReportProgress(string achievementID, double progress, Action<bool> callback);
 		void ReportScore(long score, string board, Action<bool> callback);
 		void LoadScores(string leaderboardID, Action<IScore[]> callback);
+		void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback);
 	}
 
 	// The platform Unity has when none is activated: sign-in is not supported, so it always fails.
@@ -36,6 +43,7 @@ namespace UnityEngine.SocialPlatforms
 		public ILocalUser localUser { get { return this; } }
 		public bool authenticated { get { return false; } }
 		public string userName { get { return string.Empty; } }
+		public string id { get { return string.Empty; } }
 
 		public void Authenticate(Action<bool> callback)
 		{
@@ -46,6 +54,7 @@ namespace UnityEngine.SocialPlatforms
 		public void ReportProgress(string achievementID, double progress, Action<bool> callback) { callback?.Invoke(false); }
 		public void ReportScore(long score, string board, Action<bool> callback) { callback?.Invoke(false); }
 		public void LoadScores(string leaderboardID, Action<IScore[]> callback) { callback?.Invoke(new IScore[0]); }
+		public void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback) { callback?.Invoke(new IUserProfile[0]); }
 	}
 }
 
@@ -78,6 +87,11 @@ namespace UnityEngine
 		public static void LoadScores(string leaderboardID, Action<IScore[]> callback)
 		{
 			Active.LoadScores(leaderboardID, callback);
+		}
+
+		public static void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback)
+		{
+			Active.LoadUsers(userIDs, callback);
 		}
 	}
 }
