@@ -39,10 +39,11 @@ public class Facebook {
             data.AddField("event", "MOBILE_APP_INSTALL");
             UnityWebRequest www = UnityWebRequest.Post(string.Format("https://graph.facebook.com/{0}/activities", appid), data);
             yield return www.SendWebRequest();
-            if (!www.isNetworkError) {
+            if (!www.isNetworkError && !www.isHttpError) {
                 PlayerPrefs.SetInt("Installed", 1);
                 string result = www.downloadHandler.text;
             }
+            www.Dispose();
         }
         // Report App Activity
         WWWForm data2 = new WWWForm();
@@ -64,6 +65,7 @@ public class Facebook {
         } else {
             string result = www2.downloadHandler.text;
         }
+        www2.Dispose();
     }
 
     public static void OnLaunch (string appId) {
@@ -89,7 +91,7 @@ public class Facebook {
         // assign texture
         Texture2D tex = new Texture2D(50,50,TextureFormat.RGB24, false);
         www.LoadImageIntoTexture(tex);
-        Rect rect = new Rect (0, 0, 50, 50);
+        Rect rect = new Rect (0, 0, tex.width, tex.height);
         Vector2 pivot = Vector2.zero;
         Sprite sprite= Sprite.Create(tex, rect, pivot);
         destinationImage.sprite = sprite;

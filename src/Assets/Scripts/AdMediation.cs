@@ -59,7 +59,7 @@ public class AdMediation : UnityEngine.MonoBehaviour {
 
     public static int GetRewardAmount (string placementName, int expectedReward = 0) {
         var p = IronSource.Agent.getPlacementInfo(placementName);
-        return p != null ? p.getRewardAmount() : 0;
+        return p != null ? p.getRewardAmount() : expectedReward;
     }
     
     public static void SetFakeAdProxy (GameObject proxy) {

@@ -243,7 +243,7 @@ namespace android.content {
 
         public string getExternalCacheDir () {
             using (AndroidJavaObject cacheDir = jo.Call<AndroidJavaObject>("getExternalCacheDir")) {
-                return cacheDir.Call<string>("getAbsolutePath");
+                return cacheDir != null ? cacheDir.Call<string>("getAbsolutePath") : null; // null: no external storage mounted
             }
         }
 

@@ -11,7 +11,7 @@ public class GameData
 	{
 		None = 0x0,
 		PowerupPopupOne = 0x2,
-		PowerupPopupTwo = 0x3,
+		PowerupPopupTwo = 0x1, // its own bit; saves set it with One's (0x3), which reads the same
 		PowerupPopupThree = 0x4,
 	};
 	public const int DEFAULT_DRIVER = 0;

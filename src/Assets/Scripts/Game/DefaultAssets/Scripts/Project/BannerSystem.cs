@@ -320,6 +320,7 @@ public class BannerSystem : MonoBehaviour {
             if ( banners.Length == 0 ) return;
 
             int lastBannerIndex = this.lastBannerIndex;
+            bool lapped = false;
             while ( bannerTally < NUM_BANNER_SLOTS ) {
                 var banner = banners[indices[this.lastBannerIndex]];
                 if ( banner.eligible ) {
@@ -328,10 +329,11 @@ public class BannerSystem : MonoBehaviour {
                     requestedAmount--;
                 }
                 this.lastBannerIndex = ( this.lastBannerIndex + 1 ) % banners.Length;
-                if ( this.lastBannerIndex == 0 ) Shuffle();
+                if ( this.lastBannerIndex == 0 ) lapped = true;
                 if ( requestedAmount == 0 ) break;
                 if ( this.lastBannerIndex == lastBannerIndex ) break;
             }
+            if ( lapped ) Shuffle(); // not mid-lap: the rest of a lap begun past 0 keeps its order
         }
 
         void Shuffle () {
