@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -145,6 +146,34 @@ namespace Brakes.Tests
 			SavedWith(() => GameData.GetVehicle() == other.index);
 		}
 
+		// J22: a pack bought from the page of a car in it: the page stays on that car, now 3/3 of the forest's cars
+		// (was 2/2), and both pages set up their set tabs again.
+		[Fact]
+		public void APackBoughtInTheCustomisationSceneKeepsTheShownCarAndTheSetTabs()
+		{
+			ReturningPlayer();
+			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"), "{\"currency\": \"EUR\", \"products\": {\"pack.forest\": {\"price\": 1.99}}}");
+			VehicleInfo car = VehicleInfoSet.instance.GetData("vehicle_042"); // the forest pack holds it and vehicle_028
+			StartGameScene();
+			GameData.SetVehicleUnlocked(car.index);
+			OpenCustomization();
+			Seek("Canvas/VehicleScreen", car.label);
+			Assert.Equal("2/2", Label("Canvas/VehicleScreen/Item/IndexText"));
+
+			Click("Canvas/VehicleScreen/Info/Note");
+			UnityEngine.Purchasing.UnityPurchasing.ApproveNextPurchaseForTest("pack.forest");
+			Click("Canvas/PackScreen/Buy");
+			Assert.True(Engine.StepUntil(() => GameData.GetVehicleAvailable(28)));
+			Engine.Step();
+			Assert.Equal(car.label, Label("Canvas/VehicleScreen/Item/Text"));
+			Assert.Equal("3/3", Label("Canvas/VehicleScreen/Item/IndexText"));
+			Click("Canvas/PackScreen/Back");
+			Seek("Canvas/VehicleScreen", car.label);
+			Click("Canvas/Main/TabAnchor0/Costumes");
+			Seek("Canvas/CostumeScreen", CostumeInfoSet.instance.data[0].label);
+			NoExceptionsLogged();
+		}
+
 		// J23: the garage opens with the player's coins; its vehicle and costume tabs browse (drag) and equip; Home closes
 		// it onto the start screen, which shows the chosen vehicle and costume; its Play drives them.
 		[Fact]
@@ -261,6 +290,7 @@ namespace Brakes.Tests
 		[Fact]
 		public void TrialScreenAcceptStartsTheTrialAndRaisesClosed()
 		{
+			ReturningPlayer();
 			StartGameScene();
 			int closed = 0;
 			System.Action onClosed = () => closed++;
@@ -277,6 +307,16 @@ namespace Brakes.Tests
 				Assert.Equal(car, VehicleInfoSet.instance.data[GameData.GetTrialVehicle()].label.ToUpper());
 				Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
 				Assert.Equal(GameData.GetTrialVehicle(), GameManager.instance.playerVehicle.vehicleInfo.index);
+
+				// Customize while the trial car (not owned, so not listed) is driven, and a costume not owned asked
+				// for (as a car's "comes with" note does): each page opens on a set of its own instead.
+				Engine.Step();
+				OpenCustomization();
+				Assert.Equal("1", Label("Canvas/VehicleScreen/Item/IndexText").Split('/')[0]);
+				CostumeScreen.showThisCostume = 3;
+				Click("Canvas/Main/TabAnchor0/Costumes");
+				Assert.Equal("1", Label("Canvas/CostumeScreen/Item/IndexText").Split('/')[0]);
+				NoExceptionsLogged();
 			}
 			finally
 			{

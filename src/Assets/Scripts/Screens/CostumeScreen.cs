@@ -54,13 +54,14 @@ public class CostumeScreen : TabSelectionScreen
         }
     }
 
-    private void FindSetAndIndex()
+    // Finds the costume shown (else the one asked for or worn); one not listed shows the first of its set, or of the first set.
+    private void FindSetAndIndex(int shownCostume = -1)
     {
-        int seekIndex = showThisCostume != -1 ? showThisCostume : GameData.GetCostume(GameData.GetDriver());
+        int seekIndex = shownCostume > -1 ? shownCostume : (showThisCostume != -1 ? showThisCostume : GameData.GetCostume(GameData.GetDriver()));
         CostumeItemInfo seekCostume = costumeSet.GetData(seekIndex);
-        setIndex = costumeBookmarks.FindIndex(x => x.setID == seekCostume.set);
+        setIndex = Mathf.Max(0, costumeBookmarks.FindIndex(x => x.setID == seekCostume.set));
         showThisCostume = -1;
-        itemIndex = Array.FindIndex(costumeSets[setIndex], x => x.index == seekIndex);
+        itemIndex = Mathf.Max(0, Array.FindIndex(costumeSets[setIndex], x => x.index == seekIndex));
     }
 
     protected override void OnDisable()
@@ -76,7 +77,10 @@ public class CostumeScreen : TabSelectionScreen
 
     public void GenerateData()
     {
+        int shownCostume = lastSet > -1 && lastItem > -1 ? costumeSets[lastSet][lastItem].index : -1;
         scrollFocus.ResetItems();
+        setTabAnimators.Clear(); // the tabs went with the focus items: set up again for the new sets
+        tabsSetup = false;
         costumeBookmarks.Clear();
 
         CostumeItemInfo[] ownedCostumes = Array.FindAll(costumeSet.data, costume => GameData.GetCostumeAvailable(costume.index));
@@ -135,8 +139,7 @@ public class CostumeScreen : TabSelectionScreen
 
         if (lastSet > -1 && lastItem > -1)
         {
-            setIndex = lastSet;
-            itemIndex = lastItem;
+            FindSetAndIndex(shownCostume);
             ChangeSet(setIndex, itemIndex);
         }
         else

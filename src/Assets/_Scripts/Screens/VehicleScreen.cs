@@ -119,7 +119,10 @@ public class VehicleScreen : TabSelectionScreen
 
     public void GenerateData()
     {
+        int shownVehicle = lastSet > -1 && lastItem > -1 ? vehicleSets[lastSet][lastItem].index : -1;
         scrollFocus.ResetItems();
+        setTabAnimators.Clear(); // the tabs went with the focus items: set up again for the new sets
+        tabsSetup = false;
         vehicleBookmarks.Clear();
 
         VehicleInfo[] unlocked = System.Array.FindAll(dataSet.data, vehicle => GameData.GetVehicleAvailable(vehicle.index));
@@ -174,8 +177,7 @@ public class VehicleScreen : TabSelectionScreen
 
         if (lastSet > -1 && lastItem > -1)
         {
-            setIndex = lastSet;
-            itemIndex = lastItem;
+            FindSetAndIndex(shownVehicle);
 
             ChangeSet(setIndex, itemIndex);
         }
@@ -200,14 +202,15 @@ public class VehicleScreen : TabSelectionScreen
         return 1;
     }
 
-    private void FindSetAndIndex()
+    // Finds the vehicle shown (else the one asked for or driven); one not listed shows the first of its set, or of the first set.
+    private void FindSetAndIndex(int shownVehicle = -1)
     {
-        int seekIndex = ((showThisVehicle != -1) ? showThisVehicle : GameData.GetVehicle());
+        int seekIndex = shownVehicle > -1 ? shownVehicle : ((showThisVehicle != -1) ? showThisVehicle : GameData.GetVehicle());
 
         VehicleInfo info = dataSet.GetData(seekIndex);
-        setIndex = vehicleBookmarks.FindIndex(x => x.setID == info.set);
+        setIndex = Mathf.Max(0, vehicleBookmarks.FindIndex(x => x.setID == info.set));
 
-        itemIndex = System.Array.FindIndex(vehicleSets[setIndex], x => x.index == seekIndex);
+        itemIndex = Mathf.Max(0, System.Array.FindIndex(vehicleSets[setIndex], x => x.index == seekIndex));
 
         scrollFocus.SetIndex(setIndex, false);
     }
