@@ -186,10 +186,13 @@ namespace Brakes.Tests
 			saleOn = true;
 			Assert.Equal("Sale", shown(showAnOffer));
 
-			// Shown with its cool-off started, the least-viewed offer waits while the others take their turn.
+			// Shown with its cool-off started (by the caller or by the default popup), the least-viewed offer waits while the others take their turn.
 			OfferPopupController.AddOffer("daily", offer("Daily"), () => true, 3600f);
 			Assert.Equal("Daily", shown(() => OfferPopupController.ShowAnOffer(o => DraranorMessages.ShowPopup(o.popup))));
 			Assert.NotEqual("Daily", shown(showAnOffer));
+			OfferPopupController.AddOffer("weekly", offer("Weekly"), () => true, 3600f);
+			Assert.Equal("Weekly", shown(showAnOffer));
+			Assert.NotEqual("Weekly", shown(showAnOffer));
 			NoExceptionsLogged();
 		}
 	}

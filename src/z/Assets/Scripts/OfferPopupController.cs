@@ -69,6 +69,7 @@ public class OfferPopupController {
 			}
 			else if (offer.popup != null) {
 				DraranorMessages.ShowPopup(offer.popup);
+				offer.available = DateTime.UtcNow.AddSeconds(offer.cooloffPeriod);
 			}
 			
 			offer.views++;

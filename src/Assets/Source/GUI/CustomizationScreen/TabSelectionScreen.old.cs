@@ -216,7 +216,7 @@ public abstract class TabSelectionScreen : MonoBehaviour {
         public Transform Get()
         {
             if (poolIndex == pool.Count) {
-                pool.Add(Instantiate(obj, obj.root));
+                pool.Add(Instantiate(obj, obj.parent));
             }
             var inst = pool[poolIndex];
             poolIndex++;
