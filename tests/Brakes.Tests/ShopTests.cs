@@ -345,6 +345,7 @@ namespace Brakes.Tests
 			Engine.Step();
 			Assert.Equal(CostumeInfoSet.instance.GetCostume(18).label, GameObject.Find(Shop + "/CostumeShop/Item/Text").GetComponent<Text>().text);
 			Assert.Equal(3, ShopManager.selectedTheme);
+			Assert.Single(GameObject.Find(Shop).transform.GetChildren(true), rack => rack.name == "CostumeRack(Clone)"); // one rack, for each theme shown
 			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
 			Engine.Step();
 
@@ -353,6 +354,55 @@ namespace Brakes.Tests
 			Engine.Step();
 			Assert.Null(GameObject.Find(Shop));
 			Assert.Equal(HUDManager.Screen.Start, HUDManager.instance.GetCurrentScreen());
+			NoErrors();
+		}
+
+		// The shop's pages hear the store's answers only while open: left with Equip (the shop exits), and opened again.
+		[Fact]
+		public void AShopPageLeftWithEquipListensToTheStoreOnlyWhileOpen()
+		{
+			StartGameScene();
+			OpenShop();
+			Assert.True(PointerInput.Click(Page + "/Actions/Equip"));
+			Engine.Steps(2);
+			Assert.Null(GameObject.Find(Shop));
+			Assert.Equal(0, StoreListeners<VehicleShopUI>());
+			OpenShop();
+			Assert.Equal(1, StoreListeners<VehicleShopUI>());
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/TabLeft/Costumes"));
+			Engine.Steps(3);
+			Assert.True(PointerInput.Click(Shop + "/CostumeShop/Actions/Equip"));
+			Engine.Steps(2);
+			Assert.Null(GameObject.Find(Shop));
+			Assert.Equal(0, StoreListeners<CostumeShopUI>());
+			NoErrors();
+		}
+
+		static int StoreListeners<T>()
+		{
+			var listeners = (System.Delegate)typeof(StoreManager).GetField("TransactionUpdateEvent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			return listeners == null ? 0 : listeners.GetInvocationList().Count(listener => listener.Target is T);
+		}
+
+		// Prices that come after a page shows (the store's cached ones had expired) show on the item on show.
+		[Fact]
+		public void PricesThatComeAfterAPageShowsShowOnItsItem()
+		{
+			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"), "{\"currency\": \"EUR\", \"products\": {\"costume_18\": {\"price\": 1.49}, \"vehicle_042\": {\"price\": 2.99}}}");
+			var cached = (System.Collections.IDictionary)typeof(StoreManager).GetField("cachedStoreProducts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			StartGameScene();
+			cached.Clear();
+			Assert.True(DeepLinks.ExecuteDeeplink("costume", "18", null));
+			Assert.True(Engine.StepUntil(() => GameObject.Find(Shop + "/CostumeShop/Actions/CashBuy") != null, 10));
+			Assert.Equal("1.49 EUR", GameObject.Find(Shop + "/CostumeShop/Actions/CashBuy/Text").GetComponent<Text>().text);
+
+			// The vehicle page, on a new start.
+			Engine.Reset();
+			Engine.dataPath = dataFolder;
+			StartGameScene();
+			cached.Clear();
+			Assert.True(DeepLinks.ExecuteDeeplink("vehicle", "vehicle_042", null));
+			Assert.True(Engine.StepUntil(() => Showing("CashBuy"), 10));
 			NoErrors();
 		}
 	}

@@ -108,10 +108,11 @@ public class VehicleShopUI : MonoBehaviour
 
 	void OnDisable()
 	{
+		StoreManager.TransactionUpdateEvent -= OnTransactionUpdate;
+
 		if(ShopManager.exiting)
 			return;
 
-		StoreManager.TransactionUpdateEvent -= OnTransactionUpdate;
 		DisablePreviewRacks();
 	}
 
@@ -463,6 +464,9 @@ public class VehicleShopUI : MonoBehaviour
 				if(products.ContainsKey(id))
 					prices[i] = products[id].price;
 			}	
+
+			if(setupComplete && isActiveAndEnabled)
+				UpdateActionState();
 		});
 	}
 

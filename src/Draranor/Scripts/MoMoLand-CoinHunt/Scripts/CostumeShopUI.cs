@@ -111,9 +111,9 @@ public class CostumeShopUI : MonoBehaviour
 
 	void OnDisable()
 	{
+		StoreManager.TransactionUpdateEvent -= OnTransactionUpdate;
 		if (ShopManager.exiting)
 			return;
-		StoreManager.TransactionUpdateEvent -= OnTransactionUpdate;
 		DisablePreviewRacks();
 	}
 
@@ -172,7 +172,7 @@ public class CostumeShopUI : MonoBehaviour
 		lastTheme = ShopManager.selectedTheme;
 		costumeDisplays = new CostumePreviewObject[availableCostumes.Length];
 
-		for (int i = 0; i < ThemeMapDatabase.instance.content.Length; i++)
+		if (previewRack.gameObject == itemPreviewRackObj) // one copy of the rack, made once and initialized again for each theme
 		{
 			this.previewRack = Instantiate(itemPreviewRackObj, itemPreviewRackObj.transform.position, itemPreviewRackObj.transform.rotation, itemPreviewRackObj.transform.parent).GetComponent<ItemPreviewRack>();
 		}
@@ -223,7 +223,7 @@ public class CostumeShopUI : MonoBehaviour
 		}
 		else
 		{
-			costume = ItemPreviewSystem.instance.GetPreviewObject(ItemPreviewSystem.ItemType.FemaleCostume, availableCostumes[index].index, null) as CostumePreviewObject;
+			costume = ItemPreviewSystem.instance.GetPreviewObject(ItemPreviewSystem.ItemType.FemaleCostume, availableCostumes[index].index, mat) as CostumePreviewObject;
 		}
 
 		costume.SetInteractible(false);
@@ -375,6 +375,11 @@ public class CostumeShopUI : MonoBehaviour
 				{
 					prices[i] = product.price;
 				}
+			}
+
+			if (setupComplete && isActiveAndEnabled)
+			{
+				UpdateActionState();
 			}
 		});
 	}
