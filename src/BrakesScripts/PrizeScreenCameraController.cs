@@ -93,6 +93,7 @@ public class PrizeScreenCameraController : MonoBehaviour
     public void Init(VehicleInfo[] vehicles, CostumeItemInfo[] costumes)
     {
         prizeCount = Mathf.Max(vehicles.Length, costumes.Length);
+        gamepadSelectedPrize = Mathf.Min(gamepadSelectedPrize, prizeCount - 1); // the middle crate, or the last of fewer
 
         SetPrizeDisplayPositions();
         
@@ -240,13 +241,13 @@ public class PrizeScreenCameraController : MonoBehaviour
 
         yield return new WaitForSeconds(secondCrateDelay);
 
-        if (prizeAnimator.Length > 1)
+        if (prizeCount > 1)
             prizeAnimator[crateOrder[selectedPrizeIndex][1]].SetTrigger("Open");
 
 
         yield return new WaitForSeconds(thirdCrateDelay);
 
-        if (prizeAnimator.Length > 2)
+        if (prizeCount > 2)
             prizeAnimator[crateOrder[selectedPrizeIndex][2]].SetTrigger("Open");
 
     }
@@ -348,7 +349,7 @@ public class PrizeScreenCameraController : MonoBehaviour
 
 
                 for (int j = 0; j < costumeMesh.Length; j++)
-                    newMeshList[j].sharedMesh = costumeMesh[j].mesh;
+                    newMeshList[j].sharedMesh = costumeMesh[j].sharedMesh;
 
                 
                 costumeObj.name = "Doll";

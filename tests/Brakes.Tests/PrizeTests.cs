@@ -115,6 +115,23 @@ namespace Brakes.Tests
 			Assert.DoesNotContain(Engine.log, line => (line.StartsWith("Exception") || line.StartsWith("Error")) && !line.Contains("ArmorEffectsController.UpdateState"));
 		}
 
+		// J19: one prize left: the controller's press picks it (the highlight starts on the middle one of three).
+		[Fact]
+		public void J19_WithOnePrizeLeftTheControllerPicksIt()
+		{
+			StartGameScene();
+			GameData.AddMissionCoins(250);
+			var cars = GameData.GetEligiblePrizeCars();
+			foreach (var vehicle in cars.Skip(1)) GameData.SetVehicleUnlocked(vehicle.index);
+			foreach (var costume in GameData.GetEligiblePrizeCostumes()) GameData.SetCostumeUnlocked(costume.index);
+			OpenPrizeScreen();
+			Assert.Single(PrizeScreenCameraController.instance.prizes);
+			PressAction();
+			PressAction();
+			Assert.True(GameData.GetVehicleUnlocked(cars[0].index));
+			NoExceptionsLogged();
+		}
+
 		[Fact]
 		public void J19_WithFewerThan200CoinsTheDrawIsRefused()
 		{

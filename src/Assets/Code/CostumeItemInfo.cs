@@ -175,7 +175,7 @@ public class CostumeItemInfo : ScriptableObject, ISerializationCallbackReceiver
 
 		for (int i = 0; i < newMeshFilters.Length; i++)
 		{
-			filterList[i].sharedMesh = newMeshFilters[i].mesh;
+			filterList[i].sharedMesh = newMeshFilters[i].sharedMesh;
 		}
 
 		Destroy(newMesh);

@@ -122,6 +122,7 @@ public class PrizeScreen : MonoBehaviour
 		if (GameData.GetTotalCoinCount() < 200 || costumeList.Count + vehicleList.Count == 0)
 		{
 			OnBackPressed();
+			return;
 		}
 
 		prizeScreenSystem.GetComponent<PrizeScreenCameraController>().Init(vehicleList.ToArray(), costumeList.ToArray());
