@@ -60,7 +60,7 @@ public class IAPShopScreen : MonoBehaviour
 
             FillGraphics(label, icon, price);
 
-            if (icon == null)
+            if (icon == null && iconImg.enabled) // the icon's object, made at the first fill
             {
                 iconImg.enabled = false;
 
@@ -258,6 +258,9 @@ public class IAPShopScreen : MonoBehaviour
         AudioManager.instance.PlaySoundEffect(AudioManager.SoundType.UI_WooshIn, false, false, null);
 
         StoreManager.TransactionUpdateEvent += OnTransactionUpdate;
+
+        //Allow transactions again, also after leaving while one was pending
+        EnableInteraction(true);
 
 
 
@@ -626,11 +629,14 @@ public class IAPShopScreen : MonoBehaviour
         //Pull that product display
         ProductDisplay product = System.Array.Find(productDisplays, display => openToProduct == display.ID);
 
-        //Punch the item
-        product.transform.Get<TweenScale>().Play();
+        if (product != null)
+        {
+            //Punch the item
+            product.transform.Get<TweenScale>().Play();
 
-        //Focus onto the product
-        scrollview.CenterOn(product.transform.position);
+            //Focus onto the product
+            scrollview.CenterOn(product.transform.position);
+        }
 
         //Complete the deeplink handling
         openToProduct = null;
