@@ -187,7 +187,7 @@ public class CostumeScreen : TabSelectionScreen
     protected override void RequestPrices()
     {
         CostumeInfoSet costumes = CostumeInfoSet.instance;
-        prices = new string[costumes.data.Length];
+        string[] storePrices = new string[costumes.data.Length]; // prices stays null (loading) until the store answers
         string[] productArray = Array.ConvertAll(costumes.data, costume =>
         {
             if (costume.bundledVehicle != null)
@@ -215,9 +215,10 @@ public class CostumeScreen : TabSelectionScreen
                 StoreProduct product;
                 if (products.TryGetValue(productId, out product))
                 {
-                    prices[i] = product.price;
+                    storePrices[i] = product.price;
                 }
             }
+            prices = storePrices;
 
             if (itemIndex > -1)
             {

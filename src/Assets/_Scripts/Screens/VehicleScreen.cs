@@ -259,7 +259,7 @@ public class VehicleScreen : TabSelectionScreen
         VehicleInfo[] vehicles = VehicleInfoSet.instance.data;
         int count = vehicles.Length;
 
-        prices = new string[count];
+        string[] storePrices = new string[count]; // prices stays null (loading) until the store answers
 
         string[] ids = new string[count];
         for (int i = 0; i < count; i++)
@@ -279,9 +279,10 @@ public class VehicleScreen : TabSelectionScreen
                 string pid = vehicles[i].id;
                 if (products.ContainsKey(pid))
                 {
-                    prices[i] = products[pid].price;
+                    storePrices[i] = products[pid].price;
                 }
             }
+            prices = storePrices;
 
             if (itemIndex > -1)
             {
