@@ -349,6 +349,13 @@ namespace Brakes.Tests
 			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
 			Engine.Step();
 
+			// The piggy bank: special for the money ability, which has no diorama.
+			Assert.True(DeepLinks.ExecuteDeeplink("vehicle", "car.pig", null));
+			Engine.Step();
+			Assert.Equal(VehicleInfoSet.instance.GetData("car.pig").label, ItemName());
+			Assert.True(PointerInput.Click(Shop + "/Main/Screens/Return"));
+			Engine.Step();
+
 			// An unknown name: the handler leaves the start screen as it is.
 			Assert.True(DeepLinks.ExecuteDeeplink("vehicle", "vehicle_999", null));
 			Engine.Step();

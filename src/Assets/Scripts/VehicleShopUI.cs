@@ -355,7 +355,7 @@ public class VehicleShopUI : MonoBehaviour
 
 		int activeDiorama = (int)SelectedVehicle.specialAbility;
 
-		if (powerupDioramas[activeDiorama].gameObject.activeInHierarchy)
+		if (activeDiorama < 0 || powerupDioramas[activeDiorama].gameObject.activeInHierarchy) // the money ability has no diorama
 			return;
 
 		Transform rootVehicle = vehicleDisplay.transform;
