@@ -108,10 +108,11 @@ public class VehicleShopUI : MonoBehaviour
 
 	void OnDisable()
 	{
+		StoreManager.TransactionUpdateEvent -= OnTransactionUpdate;
+
 		if(ShopManager.exiting)
 			return;
 
-		StoreManager.TransactionUpdateEvent -= OnTransactionUpdate;
 		DisablePreviewRacks();
 	}
 
@@ -354,7 +355,7 @@ public class VehicleShopUI : MonoBehaviour
 
 		int activeDiorama = (int)SelectedVehicle.specialAbility;
 
-		if (powerupDioramas[activeDiorama].gameObject.activeInHierarchy)
+		if (activeDiorama < 0 || powerupDioramas[activeDiorama].gameObject.activeInHierarchy) // the money ability has no diorama
 			return;
 
 		Transform rootVehicle = vehicleDisplay.transform;
@@ -463,6 +464,9 @@ public class VehicleShopUI : MonoBehaviour
 				if(products.ContainsKey(id))
 					prices[i] = products[id].price;
 			}	
+
+			if(setupComplete && isActiveAndEnabled)
+				UpdateActionState();
 		});
 	}
 
