@@ -53,7 +53,7 @@ public class DragInputZone : MonoBehaviour, IBeginDragHandler, IEndDragHandler, 
         if (Mathf.Abs(value) > incrementSize)
         {
             int dir = (int)Mathf.Sign(value);
-            if (onDirectionIncrement((int)dir))
+            if (onDirectionIncrement(dir))
             {
                 value -= incrementSize * 2 * dir;
             }

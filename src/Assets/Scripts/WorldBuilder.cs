@@ -230,7 +230,7 @@ public class WorldBuilder : MonoBehaviour
 		GameObject prefab = sectionCount == 0 && sectionRules.firstSection != null ? sectionRules.firstSection : PickSection(sectionRules);
 		int seed = sectionRng.Next();
 
-		var go = (GameObject)Instantiate(prefab, transform);
+		var go = Instantiate(prefab, transform);
 		go.name = prefab.name + "_" + sectionCount;
 		var section = go.GetComponent<WorldSection>();
 		go.transform.position += nextStart - section.startPoint.position;

@@ -58,7 +58,7 @@ public class WorldSection : MonoBehaviour
 			GameObject prefab = themeProps[rng.Next(themeProps.Length)];
 			if (prefab == null)
 				continue;
-			var prop = (GameObject)Instantiate(prefab, propSpots[i].position, propSpots[i].rotation, propSpots[i]);
+			var prop = Instantiate(prefab, propSpots[i].position, propSpots[i].rotation, propSpots[i]);
 			props.Add(prop);
 		}
 
