@@ -134,9 +134,9 @@ public class WorldBuilder : MonoBehaviour
 	// 32 hex characters: the length a replay header keeps for a rules hash.
 	static string Hash(string text)
 	{
-		using (var sha = MD5.Create())
+		using (var md5 = MD5.Create())
 		{
-			var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(text));
+			var bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(text));
 			var hex = new StringBuilder();
 			foreach (var b in bytes)
 				hex.Append(b.ToString("x2"));
