@@ -433,10 +433,10 @@ public class BrakesReplayManager : MonoBehaviour {
 
         if (ChallengingReplay() || bChallengeNext)
         {
-            int inelig = ghost.GetNextSpecialPrizeEligibility();
-            if (inelig >= 0)
-                AddSpecialPrizeEligibility(inelig == 1 ? true : false);
-            return inelig;
+            int eligibility = ghost.GetNextSpecialPrizeEligibility();
+            if (eligibility >= 0)
+                AddSpecialPrizeEligibility(eligibility == 1 ? true : false);
+            return eligibility;
         }
         else if (PlayingReplay() || bReplayNext)
         {
@@ -444,12 +444,12 @@ public class BrakesReplayManager : MonoBehaviour {
         }
         return -1;
     }
-    void AddSpecialPrizeEligibility(bool id)
+    void AddSpecialPrizeEligibility(bool eligible)
     {
         if (!CurrentIsRecorder())
             return;
 
-        current.AddSpecialPrizeEligibility(id);
+        current.AddSpecialPrizeEligibility(eligible);
     }
     int HandleGetTrafficSeed()
     {
@@ -467,12 +467,12 @@ public class BrakesReplayManager : MonoBehaviour {
         return -1;
     }
 
-    void AddTrafficSeedToCurrent(int id)
+    void AddTrafficSeedToCurrent(int seed)
     {
         if (!CurrentIsRecorder())
             return;
 
-        current.AddTrafficSeed(id);
+        current.AddTrafficSeed(seed);
     }
 
     public static int GetThemeForGhost()
