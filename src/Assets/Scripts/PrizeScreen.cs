@@ -71,7 +71,7 @@ public class PrizeScreen : MonoBehaviour
 
 		if (!GameData.HasInAppPurchasedAnything())
 		{
-			BannerAd.ShowBanner(0, 0);
+			BannerAd.ShowBanner(BannerAd.TYPE_STANDARD, BannerAd.POSITION_TOP);
 		}
 
 		ShowPrizes();

@@ -678,7 +678,7 @@ public class VehicleShopUI : MonoBehaviour
 				{
 					ToggleInspection(false);
 					CostumeShopUI.showThisCostume = bundledCostume.index;
-					ShopManager.instance.SetState(2);
+					ShopManager.instance.SetState((int)ShopManager.State.Costume);
 				}, null);
 		}
 
