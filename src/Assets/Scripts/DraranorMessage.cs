@@ -71,9 +71,7 @@ public class DraranorLocale
 
     /// <returns>ISO 3166 2 letter country code</returns>
     public static string GetCountryCode() {
-        string result = string.Empty;
-        result = android.app.Activity.current.jo.Call<AndroidJavaObject>("getResources").Call<AndroidJavaObject>("getConfiguration").Get<AndroidJavaObject>("locale").Call<string>("getCountry");
-        return result;
+        return android.app.Activity.current.jo.Call<AndroidJavaObject>("getResources").Call<AndroidJavaObject>("getConfiguration").Get<AndroidJavaObject>("locale").Call<string>("getCountry");
     }
 
     public static string GetContinentCode(string country=null) {
