@@ -134,9 +134,9 @@ public class WorldBuilder : MonoBehaviour
 	// 32 hex characters: the length a replay header keeps for a rules hash.
 	static string Hash(string text)
 	{
-		using (var sha = MD5.Create())
+		using (var md5 = MD5.Create())
 		{
-			var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(text));
+			var bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(text));
 			var hex = new StringBuilder();
 			foreach (var b in bytes)
 				hex.Append(b.ToString("x2"));
@@ -230,7 +230,7 @@ public class WorldBuilder : MonoBehaviour
 		GameObject prefab = sectionCount == 0 && sectionRules.firstSection != null ? sectionRules.firstSection : PickSection(sectionRules);
 		int seed = sectionRng.Next();
 
-		var go = (GameObject)Instantiate(prefab, transform);
+		var go = Instantiate(prefab, transform);
 		go.name = prefab.name + "_" + sectionCount;
 		var section = go.GetComponent<WorldSection>();
 		go.transform.position += nextStart - section.startPoint.position;
