@@ -142,7 +142,7 @@ public class GameManager : MonoBehaviour
 		}
 
 		VehicleInfo info = VehicleInfoSet.instance.data[GameData.GetVehicle()];
-		var vehicleObj = (GameObject)Instantiate(info.LoadPrefab(), spawnPos, Quaternion.identity);
+		var vehicleObj = Instantiate(info.LoadPrefab(), spawnPos, Quaternion.identity);
 		playerVehicle = vehicleObj.GetComponent<Vehicle>();
 		playerVehicle.vehicleInfo = info;
 		playerVehicle.SetDriverIndex(GameData.GetDriver());
@@ -357,7 +357,7 @@ public class GameManager : MonoBehaviour
 
 	public GameObject CreateGhost(GameObject vehiclePrefab)
 	{
-		var ghost = (GameObject)Instantiate(vehiclePrefab, startPos, Quaternion.identity);
+		var ghost = Instantiate(vehiclePrefab, startPos, Quaternion.identity);
 		ghost.GetComponent<Vehicle>().bGhost = true;
 		return ghost;
 	}
@@ -367,7 +367,7 @@ public class GameManager : MonoBehaviour
 	{
 		HideUIVehicle();
 		Transform at = uiVehiclePosition != null ? uiVehiclePosition : transform;
-		uiVehicle = (GameObject)Instantiate(VehicleInfoSet.instance.data[vehicleIndex].LoadPrefab(), at.position, at.rotation);
+		uiVehicle = Instantiate(VehicleInfoSet.instance.data[vehicleIndex].LoadPrefab(), at.position, at.rotation);
 		var vehicle = uiVehicle.GetComponent<Vehicle>();
 		vehicle.testSteering = true;
 		if (withDriver)

@@ -17,10 +17,10 @@ public class LandingScreen : MonoBehaviour {
 
     void Setup()
     {
-        NotificationArea landingNotificationArea = transform.Find("NotificationArea").GetComponent<NotificationArea>() as NotificationArea;
+        NotificationArea landingNotificationArea = transform.Find("NotificationArea").GetComponent<NotificationArea>();
         GameObject newCustomizationObject = transform.Find("ButtonRow/Customization").gameObject;
-        Button startButton = transform.Find("ButtonRow/Start/Empty").GetComponent<Button>() as Button;
-		Button addButton = transform.Find("ButtonRow/Start/Add").GetComponent<Button>() as Button;
+        Button startButton = transform.Find("ButtonRow/Start/Empty").GetComponent<Button>();
+		Button addButton = transform.Find("ButtonRow/Start/Add").GetComponent<Button>();
 		GameObject tutorialHand = transform.Find("ButtonRow/Start/Play/TutorialHand").gameObject;
 
 		startButton.GetComponentInChildren<TweenColor>().enabled = false;

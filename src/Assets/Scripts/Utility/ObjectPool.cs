@@ -119,7 +119,7 @@ public class ObjectPool : MonoBehaviour
 	// then put away inactive under the pool.
 	GameObject CreateObject(int index)
 	{
-		GameObject obj = (GameObject)Instantiate(objects[index]);
+		GameObject obj = Instantiate(objects[index]);
 		obj.name = objects[index].name;
 		obj.SetActive(false);
 		obj.transform.SetParent(xForm, true);

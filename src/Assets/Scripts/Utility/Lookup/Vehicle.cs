@@ -317,7 +317,7 @@ public class Vehicle : MonoBehaviour
         {
             var driverPositionObj = transform.Find("Body/DriverPosition");
             var driverInfo = DriverInfoSet.instance.data[driverIndex];
-            var newDriver = UnityEngine.Object.Instantiate(driverInfo.prefab, driverPositionObj.position, driverPositionObj.rotation) as GameObject;
+            var newDriver = UnityEngine.Object.Instantiate(driverInfo.prefab, driverPositionObj.position, driverPositionObj.rotation);
             myDriver = newDriver.GetComponent<Driver>();
             myDriver.myVehicle = this;
             myDriver.transform.parent = driverPositionObj;
