@@ -1398,8 +1398,8 @@ public class GameData
 			bool bCostumeSetUnlocked = (current.costumeSetsUnlocked[i / 8] >> (i & 0x7) & 1) != 0x0;
 			if(bCostumeSetUnlocked) continue;
 			
-			CostumeItemInfo [] availablePrizeCar = GetEligiblePrizeCostumes(i);
-			if(availablePrizeCar.Length > 0) continue;
+			CostumeItemInfo [] availablePrizeCostumes = GetEligiblePrizeCostumes(i);
+			if(availablePrizeCostumes.Length > 0) continue;
 			Analytics.UnlockedAllCostumesInTheme(maps[i].theme.themeUIname);
 			current.costumeSetsUnlocked[i / 8] |= (byte)(1 << (i & 0x7));
 			bAnyProcessed |= bProcessed;
