@@ -9,7 +9,7 @@ public class Driver : MonoBehaviour
 {
 	// The player's driver came to rest after being thrown (invoked by replays too).
 	public static Action onDriverRested;
-	// The ghost's driver came to rest.
+	// The player's driver came to rest: its time goes into the run's ghost recording.
 	public static event Action onGhostRested;
 	// The player's run is over for the ghost recording.
 	public static event Action onStopRecordingGhost;
