@@ -16,7 +16,7 @@ public class CarSelection : MonoBehaviour
 			Destroy(car.gameObject);
 
 		carIndex = vehicleIndex;
-		var carObj = (GameObject)Instantiate(VehicleInfoSet.instance.data[vehicleIndex].LoadPrefab(), transform);
+		var carObj = Instantiate(VehicleInfoSet.instance.data[vehicleIndex].LoadPrefab(), transform);
 		carObj.transform.localPosition = Vector3.zero;
 		carObj.transform.localRotation = Quaternion.identity;
 		foreach (Rigidbody body in carObj.GetComponentsInChildren<Rigidbody>(true))

@@ -63,7 +63,7 @@ public class TrafficSpawner : MonoBehaviour
 				if (node.disableSpawn || node.occupied || vehiclePrefabs.Length == 0 || trafficRng.NextDouble() >= spawnChance)
 					continue;
 				GameObject prefab = vehiclePrefabs[trafficRng.Next(vehiclePrefabs.Length)];
-				var car = (GameObject)Instantiate(prefab, node.transform.position, node.transform.rotation, transform);
+				var car = Instantiate(prefab, node.transform.position, node.transform.rotation, transform);
 				node.occupied = true;
 				cars.Add(new Car { gameObject = car, lane = lane, nextNode = i + 1 });
 			}
