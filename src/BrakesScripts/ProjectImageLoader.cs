@@ -8,7 +8,7 @@ public class ProjectImageLoader : MonoBehaviour
 
     void Start()
     {
-        var theme = (BrakesThemeInfo)(object)ThemeInfo.current;
+        var theme = (BrakesThemeInfo)ThemeInfo.current;
 
         Sprite newSprite = BrakesBundleManager.LoadTitleLogo(theme.overrideLogoImage);
         GetComponent<Image>().sprite = newSprite;
