@@ -236,7 +236,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J31_SignInFromTheWidgetOpensThePlayGamesScreenItsAchievementsAndLeaderboardsAndARunReportsAchievements()
+		public void SignInFromTheWidgetOpensThePlayGamesScreenItsAchievementsAndLeaderboardsAndARunReportsAchievements()
 		{
 			StartGame();
 			// Nobody on the phone: the sign-in button stays.
@@ -275,7 +275,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J27_AfterTheRunsItsDataNamesTheGameOverScreenOffersThePopupAndItsVideoGrantsTheReward()
+		public void AfterTheRunsItsDataNamesTheGameOverScreenOffersThePopupAndItsVideoGrantsTheReward()
 		{
 			StartGame();
 			IronSource.MakeVideoAvailable("Popup", 1);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J5: the sound and music settings of the game scene's AudioManager, switched on the settings screen and kept
+	// The sound and music settings of the game scene's AudioManager, switched on the settings screen and kept
 	// in PlayerPrefs across starts.
 	public class AudioSettingsTests : EngineTest
 	{

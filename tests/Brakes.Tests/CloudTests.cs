@@ -78,7 +78,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J4_TheRemoteTranslationPatchReplacesAText()
+		public void TheRemoteTranslationPatchReplacesAText()
 		{
 			// Without a server, the game's own table.
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
@@ -105,7 +105,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J28_SettingsComeFromTheServerOrTheCallersDefaults()
+		public void SettingsComeFromTheServerOrTheCallersDefaults()
 		{
 			int refreshed = 0;
 			Action onRefresh = () => refreshed++;
@@ -131,7 +131,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J28_MessagesForThisVersionAndPlatformBecomeNotificationsPopupsBannersAndDeepLinks()
+		public void MessagesForThisVersionAndPlatformBecomeNotificationsPopupsBannersAndDeepLinks()
 		{
 			var popups = new List<Popup>();
 			Action<Popup> onPopup = p => popups.Add(p);
@@ -201,11 +201,11 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
-		// J28 on the start screen: a returning player sees the server's notifications; tapping one opens its popup
+		// On the start screen, a returning player sees the server's notifications; tapping one opens its popup
 		// in the HUD's dialog, whose button follows the message's deep link, and the tapped notification goes;
 		// another's close button takes it away.
 		[Fact]
-		public void J28_TheStartScreenShowsTheNotificationsAndATapOpensItsPopup()
+		public void TheStartScreenShowsTheNotificationsAndATapOpensItsPopup()
 		{
 			var links = new List<string>();
 			DeepLinks.RegisterDeeplinkHandler("shop", (path, args) => links.Add(path));
@@ -266,7 +266,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J28_XPromoAddsANotificationWhosePopupOpensTheStore()
+		public void XPromoAddsANotificationWhosePopupOpensTheStore()
 		{
 			var popups = new List<Popup>();
 			Action<Popup> onPopup = p => popups.Add(p);
@@ -304,7 +304,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J29_DraranorHttpGetsPostsTimesOutAndReportsARefusedConnection()
+		public void DraranorHttpGetsPostsTimesOutAndReportsARefusedConnection()
 		{
 			HttpStatusCode status;
 			var get = Send(DraranorHttp.Request("GET", server + "/config.json"), out status);
@@ -373,7 +373,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J29_TheLoadersPutAnImageFromResourcesOnTheirImage()
+		public void TheLoadersPutAnImageFromResourcesOnTheirImage()
 		{
 			Engine.resourcesPath = Path.Combine(AppContext.BaseDirectory, "Data", "Resources");
 			var banner = new GameObject("OtherGame");

@@ -11,8 +11,8 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// Issue 16 J34: the HUD's credits screen, opened from the settings screen. Issue 14 J28: the game-over
-	// screen's banner slots, filled with the banners of the server's messages.
+	// The HUD's credits screen, opened from the settings screen, and the game-over screen's banner slots,
+	// filled with the banners of the server's messages.
 	public class CreditsAndBannerTests : EngineTest
 	{
 		static void StartGame()
@@ -33,7 +33,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J34_CreditsOpenFromTheSettingsScreenAndBackOrTheControllersBackReturnsToIt()
+		public void CreditsOpenFromTheSettingsScreenAndBackOrTheControllersBackReturnsToIt()
 		{
 			Environment.SetEnvironmentVariable(CloudConfig.ServerVariable, null);
 			StartGame();
@@ -64,7 +64,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J28_AGameOverBannerSlotShowsTheServersEligibleBanner()
+		public void AGameOverBannerSlotShowsTheServersEligibleBanner()
 		{
 			string served = Path.Combine(dataFolder, "server");
 			string from = Path.Combine(AppContext.BaseDirectory, "Data", "Server");

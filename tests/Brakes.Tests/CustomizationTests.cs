@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// Issue 12: the customisation scene (J22), the garage (J23) and the vehicle trials (J24).
+	// The customisation scene, the garage and the vehicle trials.
 	public class CustomizationTests : EngineTest
 	{
 		public CustomizationTests()
@@ -81,7 +81,7 @@ namespace Brakes.Tests
 			Assert.Fail(label + " not found on " + screen);
 		}
 
-		// J22: Customize, the costume tab: browse by set, equip (saved), the crash-effect prop, Play: the run uses it.
+		// Customize, the costume tab: browse by set, equip (saved), the crash-effect prop, Play: the run uses it.
 		[Fact]
 		public void CostumesBrowseBySetEquipSavedWithPropsAndUsedByTheNextRun()
 		{
@@ -119,7 +119,7 @@ namespace Brakes.Tests
 			SavedWith(() => GameData.GetDriver() == 0 && GameData.GetCostume(0) == 10);
 		}
 
-		// J22: Customize opens on the vehicle tab: browse the owned cars by set, equip one; Home leaves with it.
+		// Customize opens on the vehicle tab: browse the owned cars by set, equip one; Home leaves with it.
 		[Fact]
 		public void VehiclesTabBrowsesOwnedCarsEquipsAndHomeLeavesWithIt()
 		{
@@ -146,7 +146,7 @@ namespace Brakes.Tests
 			SavedWith(() => GameData.GetVehicle() == other.index);
 		}
 
-		// J22: a pack bought from the page of a car in it: the page stays on that car, now 3/3 of the forest's cars
+		// A pack bought from the page of a car in it: the page stays on that car, now 3/3 of the forest's cars
 		// (was 2/2), and both pages set up their set tabs again.
 		[Fact]
 		public void APackBoughtInTheCustomisationSceneKeepsTheShownCarAndTheSetTabs()
@@ -174,7 +174,7 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
-		// J23: the garage opens with the player's coins; its vehicle and costume tabs browse (drag) and equip; Home closes
+		// The garage opens with the player's coins; its vehicle and costume tabs browse (drag) and equip; Home closes
 		// it onto the start screen, which shows the chosen vehicle and costume; its Play drives them.
 		[Fact]
 		public void GarageTabsBrowseEquipAndPlay()
@@ -227,7 +227,7 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
-		// J23: the garage lists each set's cars by tier: the plain ones, then the premium, then the special ones.
+		// The garage lists each set's cars by tier: the plain ones, then the premium, then the special ones.
 		[Fact]
 		public void TheGarageListsEachSetsCarsByTier()
 		{
@@ -250,7 +250,7 @@ namespace Brakes.Tests
 			Assert.Equal(new[] { vehicles[0].label, plain.label, premium.label }, listed.Distinct().Take(3));
 		}
 
-		// J24: GameData's trial bookkeeping: three runs on the trial car, then back to the player's own.
+		// GameData's trial bookkeeping: three runs on the trial car, then back to the player's own.
 		[Fact]
 		public void TrialRunsAreCountedAndTheTrialEnds()
 		{
@@ -269,7 +269,7 @@ namespace Brakes.Tests
 			Assert.False(GameData.IsTrialComplete());
 		}
 
-		// J24: the in-game offer would pick an unowned store car, but the code keeps trials switched off: a run
+		// The in-game offer would pick an unowned store car, but the code keeps trials switched off: a run
 		// from the start screen crashes, ends, and the end of the run goes to game over, not the trial screen.
 		[Fact]
 		public void InGameTrialOfferStaysOffAtTheEndOfARun()
@@ -286,7 +286,7 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
-		// J24: the trial screen, when shown: accepting starts the trial runs and closes the offer.
+		// The trial screen, when shown: accepting starts the trial runs and closes the offer.
 		[Fact]
 		public void TrialScreenAcceptStartsTheTrialAndRaisesClosed()
 		{

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J8 the intro: from the start (scene 0 → game scene), StartGameIntro plays the cutscene's shots,
+	// The intro: from the start (scene 0 → game scene), StartGameIntro plays the cutscene's shots,
 	// which launch the vehicle and start the run; once seen, a later intro can be skipped.
 	public class CutsceneTests : EngineTest
 	{
@@ -47,7 +47,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J8_TheIntroPlaysItsShotsAndStartsTheRun()
+		public void TheIntroPlaysItsShotsAndStartsTheRun()
 		{
 			var gm = StartGameScene();
 			var cutscene = Cutscene.instance;
@@ -90,7 +90,7 @@ namespace Brakes.Tests
 		[Theory]
 		[InlineData(true)]
 		[InlineData(false)]
-		public void J8_ASeenIntroIsSkippedAndTheRunStartsAtOnce(bool gamepad)
+		public void ASeenIntroIsSkippedAndTheRunStartsAtOnce(bool gamepad)
 		{
 			PlayerPrefs.SetInt("CutsceneSkippable", 1); // seen on an earlier run
 			var gm = StartGameScene();

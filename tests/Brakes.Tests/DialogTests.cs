@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J7: the dialogs, through their own code, on the views under Resources/Brakes/UI/Dialogs that the screens hold.
+	// The dialogs, through their own code, on the views under Resources/Brakes/UI/Dialogs that the screens hold.
 	public class DialogTests : EngineTest
 	{
 		readonly Transform canvas;
@@ -172,7 +172,7 @@ namespace Brakes.Tests
 			NoExceptionsLogged();
 		}
 
-		// J27: offers take turns in the start screen's dialog (OfferPopupController, called as the start screen would):
+		// Offers take turns in the start screen's dialog (OfferPopupController, called as the start screen would):
 		// the least-viewed eligible offer first, the other next; an ineligible one never, one in its cool-off not again.
 		[Fact]
 		public void OffersTakeTurnsInTheStartScreensDialog()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J32: Facebook reports the install and each activation to the Graph API with the phone's advertising id
+	// Facebook reports the install and each activation to the Graph API with the phone's advertising id
 	// and tracking flag, and loads a player's avatar into an Image. Its web requests to graph.facebook.com are
 	// answered in process by the FacebookGraph stand-in, which keeps what it was sent.
 	public class FacebookTests : EngineTest

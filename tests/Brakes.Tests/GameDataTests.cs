@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace Brakes.Tests
 {
-	// The save game (J2), coins, stocks, ownership and selection (J3) and store purchases applied to it (J25),
+	// The save game, coins, stocks, ownership and selection, and store purchases applied to it,
 	// through GameData's static API as the game's screens and StoreManager call it.
 	public class GameDataTests : EngineTest
 	{
@@ -57,7 +57,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J2_SaveAndLoadKeepTheProfile()
+		public void SaveAndLoadKeepTheProfile()
 		{
 			int loadedEvents = 0;
 			Action onLoaded = () => loadedEvents++;
@@ -123,7 +123,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J2_ABrokenSaveFallsBackToTheBackupThenToANewGame()
+		public void ABrokenSaveFallsBackToTheBackupThenToANewGame()
 		{
 			GameData.Load();
 			GameData.AddMissionCoins(100);
@@ -146,7 +146,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J2_AnOlderSaveLoadsWithItsMigrations()
+		public void AnOlderSaveLoadsWithItsMigrations()
 		{
 			var lastPresent = new DateTime(2016, 5, 1, 12, 0, 0, DateTimeKind.Utc);
 			// Version 0.13: no creation date, seasons' ids, revives, purchases, power-ups, distances or sets yet.
@@ -198,7 +198,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_CoinsAndPowerupStocksAddUpBySource()
+		public void CoinsAndPowerupStocksAddUpBySource()
 		{
 			GameData.Load();
 			GameData.AddMissionCoins(10);
@@ -231,7 +231,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_BuyingWithCoinsPromosAndTrialsDecideTheVehicle()
+		public void BuyingWithCoinsPromosAndTrialsDecideTheVehicle()
 		{
 			GameData.Load();
 			GameData.AddMissionCoins(500);
@@ -270,7 +270,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_OwnedSharesCountTheItemsOfTheStoreList()
+		public void OwnedSharesCountTheItemsOfTheStoreList()
 		{
 			GameData.Load();
 			VehicleInfo[] vehicles = VehicleInfoSet.instance.data;
@@ -303,7 +303,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_ACompletedPrizeSetIsReportedForItsOwnKindOnce()
+		public void ACompletedPrizeSetIsReportedForItsOwnKindOnce()
 		{
 			GameData.Load();
 			UnityEngine.Analytics.Analytics.events.Clear();
@@ -327,7 +327,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_SeasonalPresentsComeOncePerDayAndCountAStreak()
+		public void SeasonalPresentsComeOncePerDayAndCountAStreak()
 		{
 			GameData.Load();
 			Assert.False(SeasonsBase.usingPresents);   // no server, no season
@@ -339,7 +339,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J25_StorePurchasesApplyThroughGameDataAndRefusedOnesChangeNothing()
+		public void StorePurchasesApplyThroughGameDataAndRefusedOnesChangeNothing()
 		{
 			File.WriteAllText(Path.Combine(dataFolder, "iap-prices.json"), "{\"currency\": \"EUR\", \"products\": {\"fb.coins.1\": {\"price\": 0.99}}}");
 			// The start loads the save game and the packs and opens the store with the game's products.

@@ -14,8 +14,7 @@ using Random = UnityEngine.Random;
 
 namespace Brakes.Tests
 {
-	// Issue 6 pieces that run now: leaderboards, the special prize, the game screen's pickup text, game over,
-	// the end of a run (J15) and its presents (J16).
+	// Leaderboards, the special prize, the game screen's pickup text, game over, the end of a run and its presents.
 	public class HudTests : EngineTest
 	{
 		public HudTests()
@@ -275,7 +274,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J16_TheSixHourPresentIsGivenAtTheEndOfARunOnceItIsDue()
+		public void TheSixHourPresentIsGivenAtTheEndOfARunOnceItIsDue()
 		{
 			StartGameScene();
 			// A new save: the first run's end gives the present.
@@ -300,7 +299,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J16_TheSeasonalPresentIsDailyAndGrowsWithTheStreak()
+		public void TheSeasonalPresentIsDailyAndGrowsWithTheStreak()
 		{
 			// The game's server runs a season with daily presents.
 			string served = Path.Combine(dataFolder, "server");
@@ -345,7 +344,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J15_ReviveSpendsItsCoinsCountsDownAndGoesOnWithTheRun()
+		public void ReviveSpendsItsCoinsCountsDownAndGoesOnWithTheRun()
 		{
 			StartGameScene();
 			GameData.SetPresentCollected(); // no present due: the run ends on the game-over screen
@@ -385,7 +384,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J15_ACrashShowsTheCrashScreenTheEndOfTheRunGameOverAndTheCoinsFlyIn()
+		public void ACrashShowsTheCrashScreenTheEndOfTheRunGameOverAndTheCoinsFlyIn()
 		{
 			GameManager gm = StartGameScene();
 			HUDManager hud = HUDManager.instance;

@@ -124,7 +124,7 @@ namespace Brakes.Tests
 				.ToDictionary(m => m.id_, m => int.Parse(m.transform.Find("Progress/Text").GetComponent<Text>().text.TrimEnd('%')));
 		}
 
-		// A run as the player plays it (RunJobTests): Play, drive, head first into the road, the driver thrown
+		// A run as the player plays it (RunTests): Play, drive, head first into the road, the driver thrown
 		// on and up; from the crash to the game-over screen and back to the menu. The run's stats, as handed on.
 		static Dictionary<string, int> PlayARun(float drive, float thrown, float high)
 		{
@@ -243,7 +243,7 @@ namespace Brakes.Tests
 		const int RunMissions = 245;
 
 		[Fact]
-		public void J18_ANewPlayersMissionsAreMovedByRunsAndTheSetsRewardIsPaidOnLeavingTheScreen()
+		public void ANewPlayersMissionsAreMovedByRunsAndTheSetsRewardIsPaidOnLeavingTheScreen()
 		{
 			Start();
 			Assert.Equal("New", Badge());
@@ -310,7 +310,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J20_MissionMilesThatReachALocationUnlockItsVehicleAndCostume()
+		public void MissionMilesThatReachALocationUnlockItsVehicleAndCostume()
 		{
 			Start();
 			var map = ThemeMapDatabase.instance;

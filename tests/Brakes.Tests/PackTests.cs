@@ -11,8 +11,8 @@ using Object = UnityEngine.Object;
 
 namespace Brakes.Tests
 {
-	// J25 the coin shop (HUD/IAPShopScreen), J26 the pack carousel (the shop's Packs tab) and a pack's page,
-	// and J7 (part) the purchase dialog, from the start (scene 0 → game scene).
+	// The coin shop (HUD/IAPShopScreen), the pack carousel (the shop's Packs tab) and a pack's page, and the
+	// purchase dialog, from the start (scene 0 → game scene).
 	public class PackTests : EngineTest
 	{
 		public PackTests()
@@ -50,7 +50,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J25_TheCoinShopListsTheStoresPricesAppliesOnlyApprovedPurchases()
+		public void TheCoinShopListsTheStoresPricesAppliesOnlyApprovedPurchases()
 		{
 			ReturningPlayer();
 			StartGameScene();
@@ -98,7 +98,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J26_TheShopsPacksTabShowsTodaysPacksOpensOneAndAnApprovedPurchaseGivesItsItems()
+		public void TheShopsPacksTabShowsTodaysPacksOpensOneAndAnApprovedPurchaseGivesItsItems()
 		{
 			StartGameScene();
 			var valid = PurchasePacks.GetAllValidPacks();
@@ -163,7 +163,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J7_ThePurchaseDialogOffersCoinsOrCashAndReportsTheChoice()
+		public void ThePurchaseDialogOffersCoinsOrCashAndReportsTheChoice()
 		{
 			var hud = StartGameScene();
 			GameData.AddMissionCoins(300);

@@ -45,10 +45,10 @@ namespace Brakes.Tests
 		static Collider Body(Vehicle vehicle) { return vehicle.transform.Find("Body/Collision/COL_Body").GetComponent<Collider>(); }
 
 		[Fact]
-		public void J11_SectionsSpawnPickupsThatAreCollectedAndPooled()
+		public void SectionsSpawnPickupsThatAreCollectedAndPooled()
 		{
 			var vehicle = ShowRun();
-			Assert.Empty(WorldBuilder.instance.GetComponentsInChildren<ThrowingHazardProp>(true)); // the forest has no throwers (J13)
+			Assert.Empty(WorldBuilder.instance.GetComponentsInChildren<ThrowingHazardProp>(true)); // the forest has no throwers
 			// Each section after the first has a spawn: at most one power-up (the cooldown), the rest coins.
 			var spawned = OnRoad();
 			Assert.True(spawned.Length >= 2);
@@ -85,7 +85,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J11_TheRollFollowsTheServersOddsAndTheCooldowns()
+		public void TheRollFollowsTheServersOddsAndTheCooldowns()
 		{
 			var vehicle = ShowRun();
 			// The server lowers the power-up odds and distances after the table is made.
@@ -192,7 +192,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J12_TheMissileLauncherFiresAndTheBlastBreaksAProp()
+		public void TheMissileLauncherFiresAndTheBlastBreaksAProp()
 		{
 			ReturningPlayer();
 			var vehicle = ShowRun();
@@ -246,7 +246,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J13_AThrowerTheSnowyRoadPlacesThrowsAtTheVehicleAndItsProjectileHits()
+		public void AThrowerTheSnowyRoadPlacesThrowsAtTheVehicleAndItsProjectileHits()
 		{
 			// The Christmas theme, equipped as the theme screen does: its sections stand snowball throwers.
 			ThemeInfo.SetTheme(6);
@@ -301,7 +301,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J12_AMissileBreaksACrateStandingOnTheRoad()
+		public void AMissileBreaksACrateStandingOnTheRoad()
 		{
 			ReturningPlayer();
 			var vehicle = ShowRun();
@@ -317,7 +317,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J13_CrowsOnTheRoadFlyUpAsTheVehicleComes()
+		public void CrowsOnTheRoadFlyUpAsTheVehicleComes()
 		{
 			var vehicle = ShowRun();
 			var trigger = DriveUntil(vehicle, () => Array.Find(WorldBuilder.instance.GetComponentsInChildren<CrowTrigger>(), t => t.GetComponent<Collider>().bounds.Contains(vehicle.rBody.position + Vector3.forward)));

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J19 the prize draw, from the start (scene 0 → game scene → the start screen's shop → its prize button).
+	// The prize draw, from the start (scene 0 → game scene → the start screen's shop → its prize button).
 	// The refusals open the prize screen as that button does (HUDManager.GoToScreen(Prize)); a crate is picked
 	// with the controller (the stand-in's raycast never hits, so a touch can't pick one).
 	public class PrizeTests : EngineTest
@@ -53,7 +53,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J19_TheDrawTakes200CoinsRevealsAndUnlocksAPrizeAndUseEquipsItAndRestarts()
+		public void TheDrawTakes200CoinsRevealsAndUnlocksAPrizeAndUseEquipsItAndRestarts()
 		{
 			StartGameScene();
 			GameData.AddMissionCoins(250);
@@ -115,9 +115,9 @@ namespace Brakes.Tests
 			Assert.DoesNotContain(Engine.log, line => (line.StartsWith("Exception") || line.StartsWith("Error")) && !line.Contains("ArmorEffectsController.UpdateState"));
 		}
 
-		// J19: one prize left: the controller's press picks it (the highlight starts on the middle one of three).
+		// One prize left: the controller's press picks it (the highlight starts on the middle one of three).
 		[Fact]
-		public void J19_WithOnePrizeLeftTheControllerPicksIt()
+		public void WithOnePrizeLeftTheControllerPicksIt()
 		{
 			StartGameScene();
 			GameData.AddMissionCoins(250);
@@ -133,7 +133,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J19_WithFewerThan200CoinsTheDrawIsRefused()
+		public void WithFewerThan200CoinsTheDrawIsRefused()
 		{
 			StartGameScene();
 			GameData.AddMissionCoins(150);
@@ -154,7 +154,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J19_WithNothingLeftToWinTheDrawSaysSo()
+		public void WithNothingLeftToWinTheDrawSaysSo()
 		{
 			StartGameScene();
 			GameData.AddMissionCoins(500);

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J30 replays through BaseReplay, with its streams set up as BrakesReplay sets them up: a rigid body,
+	// Replays through BaseReplay, with its streams set up as BrakesReplay sets them up: a rigid body,
 	// a steering value through a GenericRecordingStream, a ragdoll from the crash on, effects and pick-ups.
 	public class ReplayTests : EngineTest
 	{
@@ -302,7 +302,7 @@ namespace Brakes.Tests
 			Assert.Equal(BaseReplay.Error.Unknown, cut.GetError());
 		}
 
-		// ---- J30 from the start: a run recorded, shared through the server stand-in, opened by its link and raced ----
+		// ---- From the start: a run recorded, shared through the server stand-in, opened by its link and raced ----
 
 		static void StepUntil(Func<bool> done, int frames = 3000)
 		{
@@ -434,7 +434,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J30_ARunSharedFromTheGameOverScreenIsFetchedByItsLinkOnAnotherPhoneAndRacedAsAGhost()
+		public void ARunSharedFromTheGameOverScreenIsFetchedByItsLinkOnAnotherPhoneAndRacedAsAGhost()
 		{
 			var recording = RecordAndShare();
 			var recordedRoad = new SortedDictionary<float, PickupManager.PickupType>(road);
@@ -500,7 +500,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J30_ALinkedReplayIsWatchedWithItsPickupsToItsEndAndLeavesTheTotals()
+		public void ALinkedReplayIsWatchedWithItsPickupsToItsEndAndLeavesTheTotals()
 		{
 			var recording = RecordAndShare();
 			var recordedRoad = new SortedDictionary<float, PickupManager.PickupType>(road);
@@ -572,7 +572,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J30_ALinkedReplayOfOtherRulesOrANewerVersionIsRefusedWithItsMessage()
+		public void ALinkedReplayOfOtherRulesOrANewerVersionIsRefusedWithItsMessage()
 		{
 			string replays = ServeReplays();
 			StartGameScene();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// Issue 10 (J21): the shop hub of the game scene (the HUD's ShopPanel), its costume and vehicle pages, from the start.
+	// The shop hub of the game scene (the HUD's ShopPanel), its costume and vehicle pages, from the start.
 	public class ShopTests : EngineTest
 	{
 		const string Shop = "HUD/ShopPanel";
@@ -187,7 +187,7 @@ namespace Brakes.Tests
 			NoErrors();
 		}
 
-		// J21, J25: what was paid for is owned by the phone's store account, which gives it back at the next start.
+		// What was paid for is owned by the phone's store account, which gives it back at the next start.
 		[Fact]
 		public void AVehicleAndTheAdRemovalBoughtAreOwnedAgainAfterANewStartARefusedOneNever()
 		{
@@ -219,7 +219,7 @@ namespace Brakes.Tests
 			NoErrors();
 		}
 
-		// J4: a German phone (the game ships no German table) reads the shop in English.
+		// A German phone (the game ships no German table) reads the shop in English.
 		[Fact]
 		public void AGermanPhoneReadsTheEnglishTexts()
 		{
@@ -241,7 +241,7 @@ namespace Brakes.Tests
 			}
 		}
 
-		// J29: the shop's sky ring shows the location's backdrop image.
+		// The shop's sky ring shows the location's backdrop image.
 		[Fact]
 		public void TheSkyRingShowsTheLocationsBackdrop()
 		{
@@ -258,7 +258,7 @@ namespace Brakes.Tests
 			Assert.Empty(Object.FindObjectsOfType<Text>().Where(t => t.gameObject.activeInHierarchy && Regex.IsMatch(t.text, @"^[a-z]+[._][\w.]+$")).Select(t => t.text));
 		}
 
-		// J4: the shop at a desert vehicle, the coin shop with every product priced and the world map show English texts.
+		// The shop at a desert vehicle, the coin shop with every product priced and the world map show English texts.
 		[Fact]
 		public void TheShopsAndTheMapShowTextsNotKeys()
 		{
@@ -298,7 +298,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J20_ARunPastAMilestoneAndALocationShowsTheMapThatPaysAndUnlocksThem()
+		public void ARunPastAMilestoneAndALocationShowsTheMapThatPaysAndUnlocksThem()
 		{
 			StartGameScene();
 			GameData.SetPresentCollected();

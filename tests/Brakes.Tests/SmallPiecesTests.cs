@@ -18,7 +18,7 @@ namespace Brakes.Tests
 		}
 	}
 
-	// J34/J35: the small scene behaviours and UI helpers, driven as the engine drives them.
+	// The small scene behaviours and UI helpers, driven as the engine drives them.
 	public class SmallPiecesTests : EngineTest
 	{
 		static void Near(Vector3 expected, Vector3 actual)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// Issue 6: J14 time control and J17 score markers, from the start (scene 0 → game scene).
+	// Time control and score markers, from the start (scene 0 → game scene).
 	public class TimeAndMarkersTests : EngineTest
 	{
 		public TimeAndMarkersTests() { PlayGamesPlatform.ResetTestState(); }
@@ -50,7 +50,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J14_PauseSlowFastAndScreenshotModeChangeTheTimeScaleAndRestoreIt()
+		public void PauseSlowFastAndScreenshotModeChangeTheTimeScaleAndRestoreIt()
 		{
 			GameManager gm = StartRun();
 			HUDManager hud = HUDManager.instance;
@@ -117,7 +117,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J17_ASignedInRunsBestIsReportedAndMarkedOnTheNextRunAtItsDistance()
+		public void ASignedInRunsBestIsReportedAndMarkedOnTheNextRunAtItsDistance()
 		{
 			// The player is signed in and drives 400 m: at its end the best goes to the leaderboard.
 			PlayGamesPlatform.LetTestUserSignIn("Tester");

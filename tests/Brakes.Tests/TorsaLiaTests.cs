@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J37: the VM's opcode helpers.
+	// The VM's opcode helpers.
 	public class TorsaLiaTests
 	{
 		[Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J35: BakeVertexFilters bakes the lighting of its child meshes into one vertex-coloured mesh.
+	// BakeVertexFilters bakes the lighting of its child meshes into one vertex-coloured mesh.
 	public class VertexBakeTests : EngineTest
 	{
 		static Mesh Quad(string name)

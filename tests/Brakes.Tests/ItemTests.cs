@@ -6,10 +6,10 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J3 ownership and pricing, J20 the world map, and the item previews, on the real catalogues.
-	public class CatalogueJobTests : EngineTest
+	// Ownership and pricing, the world map, and the item previews, on the real catalogues.
+	public class ItemTests : EngineTest
 	{
-		public CatalogueJobTests()
+		public ItemTests()
 		{
 			// Engine.Reset empties the loader's cache but leaves the catalogues that the singletons hold alive,
 			// so a later load would give new themes that the old sets don't know: start from fresh ones.
@@ -19,7 +19,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_CostumePricesFollowPremiumOverridesAndTheBundledVehicle()
+		public void CostumePricesFollowPremiumOverridesAndTheBundledVehicle()
 		{
 			var costumes = CostumeInfoSet.instance;
 			Assert.Equal(200, costumes.GetCostume(2).GetCoinsCost());
@@ -38,7 +38,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J3_DefaultsFreeAndBundledItemsAreOwned()
+		public void DefaultsFreeAndBundledItemsAreOwned()
 		{
 			Assert.True(GameData.GetVehicleAvailable(GameData.DEFAULT_VEHICLE));
 			Assert.True(GameData.GetCostumeAvailable(GameData.DEFAULT_COSTUME_PHIL) && GameData.GetCostumeAvailable(GameData.DEFAULT_COSTUME_ANITA));
@@ -61,7 +61,7 @@ namespace Brakes.Tests
 
 		// From the start: a save whose chosen vehicle and costume are not owned starts the game on the defaults.
 		[Fact]
-		public void J3_AnUnownedSelectionInTheSaveStartsTheGameOnTheDefaults()
+		public void AnUnownedSelectionInTheSaveStartsTheGameOnTheDefaults()
 		{
 			GameData.SetVehicle(GameData.DRAGULA_VEHICLE);
 			GameData.SetDriver(1);
@@ -79,7 +79,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J20_DistanceUnlocksTheFreeItemsOfReachedLocationsAndTheirMilestonesOnce()
+		public void DistanceUnlocksTheFreeItemsOfReachedLocationsAndTheirMilestonesOnce()
 		{
 			var map = ThemeMapDatabase.instance;
 			GameData.AddDistanceFromPurchase(2500);
