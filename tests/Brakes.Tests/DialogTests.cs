@@ -26,7 +26,7 @@ namespace Brakes.Tests
 		// The dialog's view, where a screen holds it under the name the screen finds it by.
 		GameObject View(string prefab, string name)
 		{
-			var view = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/UI/Dialogs/" + prefab), canvas);
+			var view = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/UI/Dialogs/" + prefab), canvas);
 			view.name = name;
 			Assert.False(view.activeSelf);
 			return view;

@@ -8,7 +8,7 @@ namespace Brakes.Tests
 	{
 		static GameObject Spawn(string path)
 		{
-			return (GameObject)Object.Instantiate(Resources.Load<GameObject>(path));
+			return Object.Instantiate(Resources.Load<GameObject>(path));
 		}
 
 		[Fact]

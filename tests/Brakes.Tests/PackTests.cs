@@ -167,7 +167,7 @@ namespace Brakes.Tests
 		{
 			var hud = StartGameScene();
 			GameData.AddMissionCoins(300);
-			var view = (GameObject)Object.Instantiate(Resources.Load<GameObject>("Brakes/UI/Dialogs/PurchaseDialog"), hud);
+			var view = Object.Instantiate(Resources.Load<GameObject>("Brakes/UI/Dialogs/PurchaseDialog"), hud);
 			view.name = "PurchaseDialog";
 			var dialog = view.GetComponent<PurchaseDialog>();
 			int result = -1;

@@ -228,8 +228,8 @@ namespace Brakes.Tests
 			// A crate by the road and a traffic car, in reach of the blast (the run starts at its start point).
 			var spot = new GameObject("PropSpot").transform;
 			spot.position = vehicle.rBody.position + new Vector3(3f, 0f, 5f);
-			var crate = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"), spot.position, Quaternion.identity, spot);
-			var car = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Traffic/TrafficCar"), spot.position + new Vector3(-6f, 0f, 2f), Quaternion.identity);
+			var crate = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"), spot.position, Quaternion.identity, spot);
+			var car = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Traffic/TrafficCar"), spot.position + new Vector3(-6f, 0f, 2f), Quaternion.identity);
 			Engine.Steps(30, 0.02f);
 			// No ground below it (the stand-in's rays hit nothing): it blows up where it is.
 			Assert.Contains(FXManager.instance.GetComponentsInChildren<Transform>(), t => t.name == "Explosion" && t.gameObject.activeSelf);
@@ -272,7 +272,7 @@ namespace Brakes.Tests
 			Assert.True(Vector3.Angle(toward, vehicle.comXForm.position - ball.transform.position) < 30f); // at the vehicle
 
 			// It hits a crate on its way: the crate breaks, the ball bursts and goes back to the pool.
-			var crate = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"));
+			var crate = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"));
 			ball.SendMessage("OnTriggerEnter", crate.GetComponent<Collider>());
 			Assert.False(crate.transform.Find("Intact").gameObject.activeSelf);
 			Assert.False(ball.gameObject.activeSelf);
