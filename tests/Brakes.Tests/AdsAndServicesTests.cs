@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// The outside services as the first commit's code meets them: IronSource rewarded video through
+	// The outside services as the game's code meets them: IronSource rewarded video through
 	// AdMediation, AdMob banners through BannerAd, the ad policy through AdConfiguration and RemoteSettings,
 	// the phone through AndroidFramework's wrappers, and Google Play Games sign-in.
 	public class AdsAndServicesTests : EngineTest

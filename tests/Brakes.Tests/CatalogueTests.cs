@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// The game's catalogues on their real assets (src/Resources/Brakes), through the first commit's code that reads them.
+	// The game's catalogues on their real assets (src/Resources/Brakes), through the game's code that reads them.
 	public class CatalogueTests : EngineTest
 	{
 		static GameObject ThemedObject(Func<ThemeSelectObject.ThemeSelectBool> states)

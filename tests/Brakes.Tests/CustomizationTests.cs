@@ -38,7 +38,6 @@ namespace Brakes.Tests
 			Assert.True(GameObject.Find("Canvas/VehicleScreen").activeInHierarchy);
 		}
 
-		// The save is written off the main thread: read it back once it holds the expected state.
 		static string Label(string path)
 		{
 			return GameObject.Find(path).GetComponent<Text>().text;

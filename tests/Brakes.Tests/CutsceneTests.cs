@@ -39,9 +39,6 @@ namespace Brakes.Tests
 		{
 			SceneManager.LoadScene(0);
 			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
-			// The game scene's cutscene root (Brakes/World/Cutscene), brought in here until scene 1 lists it.
-			if (Cutscene.instance == null)
-				Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Cutscene"));
 			Engine.Step();
 			return GameManager.instance;
 		}

@@ -150,7 +150,7 @@ namespace Brakes.Tests
 		{
 			StartGameScene();
 			var pack = PurchasePacks.GetAllValidPacks()[0];
-			// The shop opened on an item of the pack, as its page's item link would (no caller in the game yet).
+			// The shop opened on an item of the pack, as its page's item link would.
 			ShopManager.OpenPackItem(0, VehicleInfoSet.instance.GetIndex(pack.productIDs[0]), pack.productID, true);
 			Engine.Steps(2);
 			Assert.NotNull(GameObject.Find("HUD/ShopPanel/VehicleShop"));
