@@ -109,7 +109,7 @@ namespace Brakes.Tests
 		}
 
 		// Opened and left: missions handed out to a new player and once a day has passed.
-		static void OpenScreen()
+		static void OpenAndLeaveScreen()
 		{
 			OpenScreen(18);
 			LeaveScreen();
@@ -353,7 +353,7 @@ namespace Brakes.Tests
 		public void ProgressSurvivesARestartAndANewDayBringsNewMissions()
 		{
 			Start();
-			OpenScreen();
+			OpenAndLeaveScreen();
 			var conditions = Bundled();
 			var half = Missions().Keys.Select(id => conditions[id]).Where(c => c.stat != "rounds")
 				.GroupBy(c => c.stat.Replace(MissionsSystem.UserStat.PER_ROUND_SUFFIX, "")).ToDictionary(g => g.Key, g => (g.Max(c => c.value) + 1) / 2);
@@ -370,7 +370,7 @@ namespace Brakes.Tests
 			Restart();
 			Assert.All(Missions().Values, ratio => Assert.Equal(1f, ratio));
 			Assert.Equal("New", Badge());
-			OpenScreen();
+			OpenAndLeaveScreen();
 			var after = Missions();
 			Assert.Equal(3, after.Count);
 			Assert.Empty(after.Keys.Intersect(before.Keys));
@@ -402,7 +402,7 @@ namespace Brakes.Tests
 			Assert.True(Engine.StepUntil(() => { Thread.Sleep(2); return !(bool)patching.GetValue(null); }, 5000));
 			Engine.Steps(3);
 
-			OpenScreen();
+			OpenAndLeaveScreen();
 			Assert.Equal(replaces ? 1 : 0, changed);
 			if (replaces)
 			{
