@@ -40,7 +40,7 @@ namespace GooglePlayGames.BasicApi
 
 namespace GooglePlayGames.BasicApi.SavedGame
 {
-	// The saved-game client; the project only imports its namespace so far.
+	// The saved-game client; the project only imports its namespace.
 	public interface ISavedGameClient
 	{
 	}

@@ -47,14 +47,6 @@ namespace UnityEngine
 
 		public Transform transform { get { return m_Transform; } }
 
-		internal void ReplaceTransform(Transform t)
-		{
-			components.Remove(m_Transform);
-			m_Transform = t;
-			t.m_GameObject = this;
-			components.Insert(0, t);
-		}
-
 		public string tag
 		{
 			get { return m_Tag; }

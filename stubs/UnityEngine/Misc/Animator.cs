@@ -199,9 +199,6 @@ namespace UnityEngine
 
 		public void ResetTrigger(int id) { ResetTrigger(NameOf(id)); }
 
-		/// <summary>Whether the trigger has been set and not reset since.</summary>
-		public bool IsTriggerSet(string name) { return m_Triggers.Contains(name); }
-
 		public void SetBool(string name, bool value)
 		{
 			calls.Add("SetBool " + name + " " + value);

@@ -1,6 +1,6 @@
-// Stand-in for Unity's Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider and
-// WheelCollider, written from the project's callers: plain state, with bounds worked out from the shape
-// and the transform. Nothing collides unless a caller sends the contact (OnTriggerEnter, OnCollisionEnter).
+// Stand-in for Unity's Collider, BoxCollider, SphereCollider, CapsuleCollider and WheelCollider, written
+// from the project's callers: plain state, with bounds worked out from the shape and the transform.
+// Nothing collides unless a caller sends the contact (OnTriggerEnter, OnCollisionEnter).
 namespace UnityEngine
 {
 	public class Collider : Component
@@ -128,29 +128,6 @@ namespace UnityEngine
 				var size = new Vector3(m_Direction == 0 ? h : d, m_Direction == 1 ? h : d, m_Direction == 2 ? h : d);
 				return new Bounds(m_Center, size);
 			}
-		}
-	}
-
-	public class MeshCollider : Collider
-	{
-		Mesh m_SharedMesh;
-		bool m_Convex;
-
-		public Mesh sharedMesh
-		{
-			get { return m_SharedMesh; }
-			set { m_SharedMesh = value; }
-		}
-
-		public bool convex
-		{
-			get { return m_Convex; }
-			set { m_Convex = value; }
-		}
-
-		internal override Bounds localBounds
-		{
-			get { return m_SharedMesh != null ? m_SharedMesh.bounds : base.localBounds; }
 		}
 	}
 

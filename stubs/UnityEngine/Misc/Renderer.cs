@@ -1,6 +1,6 @@
-// Stand-in for Unity's Renderer, MeshRenderer, SkinnedMeshRenderer, SpriteRenderer, TrailRenderer,
-// LineRenderer and ParticleSystemRenderer, and the UnityEngine.Rendering enums, written from the project's
-// callers: plain recorded state (enabled, materials, colours, points); nothing is drawn.
+// Stand-in for Unity's Renderer, MeshRenderer, SpriteRenderer, TrailRenderer, LineRenderer and
+// ParticleSystemRenderer, and the UnityEngine.Rendering enums, written from the project's callers: plain
+// recorded state (enabled, materials, colours, points); nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -161,22 +161,6 @@ namespace UnityEngine
 	}
 
 	public class MeshRenderer : Renderer { }
-
-	public class SkinnedMeshRenderer : Renderer
-	{
-		Mesh m_SharedMesh;
-
-		public Mesh sharedMesh
-		{
-			get { return m_SharedMesh; }
-			set { m_SharedMesh = value; }
-		}
-
-		internal override Bounds localBounds
-		{
-			get { return m_SharedMesh != null ? m_SharedMesh.bounds : base.localBounds; }
-		}
-	}
 
 	public class SpriteRenderer : Renderer
 	{

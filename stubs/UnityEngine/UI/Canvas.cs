@@ -1,4 +1,4 @@
-// Stand-in for Unity's Canvas, CanvasGroup, CanvasScaler and GraphicRaycaster, written from the project's
+// Stand-in for Unity's Canvas, CanvasGroup and CanvasScaler, written from the project's
 // callers: plain state, and a root screen-space canvas that covers the screen (world units = screen pixels).
 using System.Collections.Generic;
 
@@ -269,13 +269,5 @@ namespace UnityEngine.UI
 					return Mathf.Pow(2f, log);
 			}
 		}
-	}
-
-	[RequireComponent(typeof(Canvas))]
-	public class GraphicRaycaster : EventSystems.UIBehaviour
-	{
-		[SerializeField] bool m_IgnoreReversedGraphics = true;
-
-		public bool ignoreReversedGraphics { get { return m_IgnoreReversedGraphics; } set { m_IgnoreReversedGraphics = value; } }
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UI graphics (Graphic, MaskableGraphic, Text, Image, RawImage, Shadow, Outline, Mask,
-// RectMask2D), written from the project's callers: what they show is kept as plain state, nothing is drawn.
+// Stand-in for Unity's UI graphics (Graphic, MaskableGraphic, Text, Image, RawImage, Shadow), written from
+// the project's callers: what they show is kept as plain state, nothing is drawn.
 using System;
 using UnityEngine.EventSystems;
 
@@ -302,25 +302,5 @@ namespace UnityEngine.UI
 			get { return m_UseGraphicAlpha; }
 			set { m_UseGraphicAlpha = value; }
 		}
-	}
-
-	public class Outline : Shadow { }
-
-	public class Mask : UIBehaviour
-	{
-		[SerializeField] bool m_ShowMaskGraphic = true;
-
-		public bool showMaskGraphic
-		{
-			get { return m_ShowMaskGraphic; }
-			set { m_ShowMaskGraphic = value; }
-		}
-
-		public RectTransform rectTransform { get { return transform as RectTransform; } }
-	}
-
-	public class RectMask2D : UIBehaviour
-	{
-		public RectTransform rectTransform { get { return transform as RectTransform; } }
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UI layout types (RectOffset, layout groups, LayoutElement, ContentSizeFitter,
-// AspectRatioFitter, LayoutRebuilder), written from the project's callers: their settings as plain state.
+// Stand-in for Unity's UI layout types (RectOffset, layout groups, LayoutElement), written from the
+// project's callers: their settings as plain state.
 using System;
 using UnityEngine.EventSystems;
 
@@ -104,37 +104,5 @@ namespace UnityEngine.UI
 		public virtual float preferredHeight { get { return m_PreferredHeight; } set { m_PreferredHeight = value; } }
 		public virtual float flexibleWidth { get { return m_FlexibleWidth; } set { m_FlexibleWidth = value; } }
 		public virtual float flexibleHeight { get { return m_FlexibleHeight; } set { m_FlexibleHeight = value; } }
-	}
-
-	[RequireComponent(typeof(RectTransform))]
-	public class ContentSizeFitter : UIBehaviour
-	{
-		public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
-
-		[SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;
-		[SerializeField] protected FitMode m_VerticalFit = FitMode.Unconstrained;
-
-		public FitMode horizontalFit { get { return m_HorizontalFit; } set { m_HorizontalFit = value; } }
-		public FitMode verticalFit { get { return m_VerticalFit; } set { m_VerticalFit = value; } }
-	}
-
-	[RequireComponent(typeof(RectTransform))]
-	public class AspectRatioFitter : UIBehaviour
-	{
-		public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
-
-		[SerializeField] AspectMode m_AspectMode = AspectMode.None;
-		[SerializeField] float m_AspectRatio = 1f;
-
-		public AspectMode aspectMode { get { return m_AspectMode; } set { m_AspectMode = value; } }
-		public float aspectRatio { get { return m_AspectRatio; } set { m_AspectRatio = value; } }
-	}
-
-	// Nothing is laid out here, so there is nothing to rebuild.
-	public static class LayoutRebuilder
-	{
-		public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
-
-		public static void MarkLayoutForRebuild(RectTransform rect) { }
 	}
 }
