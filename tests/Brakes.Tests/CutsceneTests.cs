@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Brakes.Tests
 {
-	// J8 the intro: from the start (scene 0 → game scene), StartGameIntro plays the cutscene's shots,
+	// The intro: from the start (scene 0 → game scene), StartGameIntro plays the cutscene's shots,
 	// which launch the vehicle and start the run; once seen, a later intro can be skipped.
 	public class CutsceneTests : EngineTest
 	{
@@ -39,15 +39,12 @@ namespace Brakes.Tests
 		{
 			SceneManager.LoadScene(0);
 			Assert.True(Engine.StepUntil(() => GameManager.instance != null && GameManager.instance.playerVehicle != null));
-			// The game scene's cutscene root (Brakes/World/Cutscene), brought in here until scene 1 lists it.
-			if (Cutscene.instance == null)
-				Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Cutscene"));
 			Engine.Step();
 			return GameManager.instance;
 		}
 
 		[Fact]
-		public void J8_TheIntroPlaysItsShotsAndStartsTheRun()
+		public void TheIntroPlaysItsShotsAndStartsTheRun()
 		{
 			var gm = StartGameScene();
 			var cutscene = Cutscene.instance;
@@ -90,7 +87,7 @@ namespace Brakes.Tests
 		[Theory]
 		[InlineData(true)]
 		[InlineData(false)]
-		public void J8_ASeenIntroIsSkippedAndTheRunStartsAtOnce(bool gamepad)
+		public void ASeenIntroIsSkippedAndTheRunStartsAtOnce(bool gamepad)
 		{
 			PlayerPrefs.SetInt("CutsceneSkippable", 1); // seen on an earlier run
 			var gm = StartGameScene();

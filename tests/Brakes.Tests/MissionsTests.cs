@@ -109,7 +109,7 @@ namespace Brakes.Tests
 		}
 
 		// Opened and left: missions handed out to a new player and once a day has passed.
-		static void OpenScreen()
+		static void OpenAndLeaveScreen()
 		{
 			OpenScreen(18);
 			LeaveScreen();
@@ -124,7 +124,7 @@ namespace Brakes.Tests
 				.ToDictionary(m => m.id_, m => int.Parse(m.transform.Find("Progress/Text").GetComponent<Text>().text.TrimEnd('%')));
 		}
 
-		// A run as the player plays it (RunJobTests): Play, drive, head first into the road, the driver thrown
+		// A run as the player plays it (RunTests): Play, drive, head first into the road, the driver thrown
 		// on and up; from the crash to the game-over screen and back to the menu. The run's stats, as handed on.
 		static Dictionary<string, int> PlayARun(float drive, float thrown, float high)
 		{
@@ -243,7 +243,7 @@ namespace Brakes.Tests
 		const int RunMissions = 245;
 
 		[Fact]
-		public void J18_ANewPlayersMissionsAreMovedByRunsAndTheSetsRewardIsPaidOnLeavingTheScreen()
+		public void ANewPlayersMissionsAreMovedByRunsAndTheSetsRewardIsPaidOnLeavingTheScreen()
 		{
 			Start();
 			Assert.Equal("New", Badge());
@@ -310,7 +310,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J20_MissionMilesThatReachALocationUnlockItsVehicleAndCostume()
+		public void MissionMilesThatReachALocationUnlockItsVehicleAndCostume()
 		{
 			Start();
 			var map = ThemeMapDatabase.instance;
@@ -353,7 +353,7 @@ namespace Brakes.Tests
 		public void ProgressSurvivesARestartAndANewDayBringsNewMissions()
 		{
 			Start();
-			OpenScreen();
+			OpenAndLeaveScreen();
 			var conditions = Bundled();
 			var half = Missions().Keys.Select(id => conditions[id]).Where(c => c.stat != "rounds")
 				.GroupBy(c => c.stat.Replace(MissionsSystem.UserStat.PER_ROUND_SUFFIX, "")).ToDictionary(g => g.Key, g => (g.Max(c => c.value) + 1) / 2);
@@ -370,7 +370,7 @@ namespace Brakes.Tests
 			Restart();
 			Assert.All(Missions().Values, ratio => Assert.Equal(1f, ratio));
 			Assert.Equal("New", Badge());
-			OpenScreen();
+			OpenAndLeaveScreen();
 			var after = Missions();
 			Assert.Equal(3, after.Count);
 			Assert.Empty(after.Keys.Intersect(before.Keys));
@@ -402,7 +402,7 @@ namespace Brakes.Tests
 			Assert.True(Engine.StepUntil(() => { Thread.Sleep(2); return !(bool)patching.GetValue(null); }, 5000));
 			Engine.Steps(3);
 
-			OpenScreen();
+			OpenAndLeaveScreen();
 			Assert.Equal(replaces ? 1 : 0, changed);
 			if (replaces)
 			{

@@ -11,8 +11,8 @@ using Object = UnityEngine.Object;
 
 namespace Brakes.Tests
 {
-	// J25 the coin shop (HUD/IAPShopScreen), J26 the pack carousel (the shop's Packs tab) and a pack's page,
-	// and J7 (part) the purchase dialog, from the start (scene 0 → game scene).
+	// The coin shop (HUD/IAPShopScreen), the pack carousel (the shop's Packs tab) and a pack's page, and the
+	// purchase dialog, from the start (scene 0 → game scene).
 	public class PackTests : EngineTest
 	{
 		public PackTests()
@@ -50,7 +50,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J25_TheCoinShopListsTheStoresPricesAppliesOnlyApprovedPurchases()
+		public void TheCoinShopListsTheStoresPricesAppliesOnlyApprovedPurchases()
 		{
 			ReturningPlayer();
 			StartGameScene();
@@ -98,7 +98,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J26_TheShopsPacksTabShowsTodaysPacksOpensOneAndAnApprovedPurchaseGivesItsItems()
+		public void TheShopsPacksTabShowsTodaysPacksOpensOneAndAnApprovedPurchaseGivesItsItems()
 		{
 			StartGameScene();
 			var valid = PurchasePacks.GetAllValidPacks();
@@ -150,7 +150,7 @@ namespace Brakes.Tests
 		{
 			StartGameScene();
 			var pack = PurchasePacks.GetAllValidPacks()[0];
-			// The shop opened on an item of the pack, as its page's item link would (no caller in the game yet).
+			// The shop opened on an item of the pack, as its page's item link would.
 			ShopManager.OpenPackItem(0, VehicleInfoSet.instance.GetIndex(pack.productIDs[0]), pack.productID, true);
 			Engine.Steps(2);
 			Assert.NotNull(GameObject.Find("HUD/ShopPanel/VehicleShop"));
@@ -163,11 +163,11 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J7_ThePurchaseDialogOffersCoinsOrCashAndReportsTheChoice()
+		public void ThePurchaseDialogOffersCoinsOrCashAndReportsTheChoice()
 		{
 			var hud = StartGameScene();
 			GameData.AddMissionCoins(300);
-			var view = (GameObject)Object.Instantiate(Resources.Load<GameObject>("Brakes/UI/Dialogs/PurchaseDialog"), hud);
+			var view = Object.Instantiate(Resources.Load<GameObject>("Brakes/UI/Dialogs/PurchaseDialog"), hud);
 			view.name = "PurchaseDialog";
 			var dialog = view.GetComponent<PurchaseDialog>();
 			int result = -1;

@@ -45,10 +45,10 @@ namespace Brakes.Tests
 		static Collider Body(Vehicle vehicle) { return vehicle.transform.Find("Body/Collision/COL_Body").GetComponent<Collider>(); }
 
 		[Fact]
-		public void J11_SectionsSpawnPickupsThatAreCollectedAndPooled()
+		public void SectionsSpawnPickupsThatAreCollectedAndPooled()
 		{
 			var vehicle = ShowRun();
-			Assert.Empty(WorldBuilder.instance.GetComponentsInChildren<ThrowingHazardProp>(true)); // the forest has no throwers (J13)
+			Assert.Empty(WorldBuilder.instance.GetComponentsInChildren<ThrowingHazardProp>(true)); // the forest has no throwers
 			// Each section after the first has a spawn: at most one power-up (the cooldown), the rest coins.
 			var spawned = OnRoad();
 			Assert.True(spawned.Length >= 2);
@@ -85,7 +85,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J11_TheRollFollowsTheServersOddsAndTheCooldowns()
+		public void TheRollFollowsTheServersOddsAndTheCooldowns()
 		{
 			var vehicle = ShowRun();
 			// The server lowers the power-up odds and distances after the table is made.
@@ -192,7 +192,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J12_TheMissileLauncherFiresAndTheBlastBreaksAProp()
+		public void TheMissileLauncherFiresAndTheBlastBreaksAProp()
 		{
 			ReturningPlayer();
 			var vehicle = ShowRun();
@@ -228,8 +228,8 @@ namespace Brakes.Tests
 			// A crate by the road and a traffic car, in reach of the blast (the run starts at its start point).
 			var spot = new GameObject("PropSpot").transform;
 			spot.position = vehicle.rBody.position + new Vector3(3f, 0f, 5f);
-			var crate = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"), spot.position, Quaternion.identity, spot);
-			var car = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Traffic/TrafficCar"), spot.position + new Vector3(-6f, 0f, 2f), Quaternion.identity);
+			var crate = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"), spot.position, Quaternion.identity, spot);
+			var car = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Traffic/TrafficCar"), spot.position + new Vector3(-6f, 0f, 2f), Quaternion.identity);
 			Engine.Steps(30, 0.02f);
 			// No ground below it (the stand-in's rays hit nothing): it blows up where it is.
 			Assert.Contains(FXManager.instance.GetComponentsInChildren<Transform>(), t => t.name == "Explosion" && t.gameObject.activeSelf);
@@ -246,7 +246,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J13_AThrowerTheSnowyRoadPlacesThrowsAtTheVehicleAndItsProjectileHits()
+		public void AThrowerTheSnowyRoadPlacesThrowsAtTheVehicleAndItsProjectileHits()
 		{
 			// The Christmas theme, equipped as the theme screen does: its sections stand snowball throwers.
 			ThemeInfo.SetTheme(6);
@@ -272,7 +272,7 @@ namespace Brakes.Tests
 			Assert.True(Vector3.Angle(toward, vehicle.comXForm.position - ball.transform.position) < 30f); // at the vehicle
 
 			// It hits a crate on its way: the crate breaks, the ball bursts and goes back to the pool.
-			var crate = (GameObject)UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"));
+			var crate = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Brakes/World/Props/Crate"));
 			ball.SendMessage("OnTriggerEnter", crate.GetComponent<Collider>());
 			Assert.False(crate.transform.Find("Intact").gameObject.activeSelf);
 			Assert.False(ball.gameObject.activeSelf);
@@ -301,7 +301,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J12_AMissileBreaksACrateStandingOnTheRoad()
+		public void AMissileBreaksACrateStandingOnTheRoad()
 		{
 			ReturningPlayer();
 			var vehicle = ShowRun();
@@ -317,7 +317,7 @@ namespace Brakes.Tests
 		}
 
 		[Fact]
-		public void J13_CrowsOnTheRoadFlyUpAsTheVehicleComes()
+		public void CrowsOnTheRoadFlyUpAsTheVehicleComes()
 		{
 			var vehicle = ShowRun();
 			var trigger = DriveUntil(vehicle, () => Array.Find(WorldBuilder.instance.GetComponentsInChildren<CrowTrigger>(), t => t.GetComponent<Collider>().bounds.Contains(vehicle.rBody.position + Vector3.forward)));
