@@ -124,7 +124,7 @@ namespace Brakes.Tests
 
 			// With banners off, BannerAd shows none.
 			var before = BannerView.lastCreated;
-			BannerAd.ShowBanner(0, 0);
+			BannerAd.ShowBanner(BannerAd.TYPE_STANDARD, BannerAd.POSITION_TOP);
 			Assert.Same(before, BannerView.lastCreated);
 			AdConfiguration.banners = true;
 		}

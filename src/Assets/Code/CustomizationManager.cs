@@ -86,7 +86,7 @@ public class CustomizationManager : MonoBehaviour
 
 		if(!GameData.HasInAppPurchasedAnything())
 		{
-			BannerAd.ShowBanner(0,0);
+			BannerAd.ShowBanner(BannerAd.TYPE_STANDARD, BannerAd.POSITION_TOP);
 		}
 	}
 

@@ -305,7 +305,7 @@ public class ShopManager : MonoBehaviour
         exiting = false;
 
         if(!GameData.HasInAppPurchasedAnything())
-            BannerAd.ShowBanner(0, 0);
+            BannerAd.ShowBanner(BannerAd.TYPE_STANDARD, BannerAd.POSITION_TOP);
 
         currentVehicleID = GameData.GetVehicle();
         currentCostumeID = GameData.GetCostume(GameData.GetDriver());

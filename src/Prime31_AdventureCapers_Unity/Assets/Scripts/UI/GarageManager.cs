@@ -139,7 +139,7 @@ public class GarageManager : MonoBehaviour
         exiting = false;
 
         if (!GameData.HasInAppPurchasedAnything())
-            BannerAd.ShowBanner(0, 0);
+            BannerAd.ShowBanner(BannerAd.TYPE_STANDARD, BannerAd.POSITION_TOP);
 
         SetState(state);
     }
